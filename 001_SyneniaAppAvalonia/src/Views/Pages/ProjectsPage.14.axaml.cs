@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Synenia.App.Avalonia.Views.Pages;
+
+public partial class ProjectsPage : UserControl
+{
+}
