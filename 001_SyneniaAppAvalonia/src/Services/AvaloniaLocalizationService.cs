@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Serilog;
 using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Services;
 
@@ -15,6 +16,17 @@ namespace Synenia.App.Avalonia.Services;
 /// </summary>
 public partial class AvaloniaLocalizationService : ILocalizationProvider
 {
+    private static readonly ILogger _logger = Log.ForContext<AvaloniaLocalizationService>();
+
+    public static readonly IReadOnlyDictionary<string, Dictionary<string, string>> AllStrings = new Dictionary<string, Dictionary<string, string>>
+    {
+        ["de"] = StringsDe(),
+        ["en"] = StringsEn(),
+        ["it"] = StringsIt(),
+        ["es"] = StringsEs(),
+    };
+
+    private readonly Dictionary<string, string> _englishFallback = AllStrings["en"];
     private readonly ConfigurationService _config;
     private string _currentLanguage;
     private Dictionary<string, string> _strings = new();
@@ -83,9 +95,9 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         // GetString through _strings.
         if (app is null) return;
 
-        // Keys are only ever written, never removed, so after a switch any key missing from the
-        // new language keeps the previous language's text in the resources.
-        foreach (var kv in _strings)
+        // English is written first, so a key missing from the active language shows its English
+        // text, as GetString does. Keys are never removed.
+        foreach (var kv in _englishFallback.Concat(_strings))
         {
             app.Resources[kv.Key] = kv.Value;
         }

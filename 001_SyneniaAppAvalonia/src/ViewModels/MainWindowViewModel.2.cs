@@ -10,10 +10,12 @@ using Synenia.App.Avalonia.Views.Pages;
 using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Messages;
 using Synenia.App.Core.Models;
+using NavigationPage = Synenia.App.Core.Models.NavigationPage;
 using Synenia.App.Core.Services;
 using Synenia.App.Core.Services.Cdp;
 using Synenia.App.Core.Services.ComputerUse;
 using Synenia.App.Core.ViewModels;
+using Synenia.App.Avalonia.ViewModels.Pages;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 

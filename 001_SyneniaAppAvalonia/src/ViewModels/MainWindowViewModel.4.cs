@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Synenia.App.Avalonia.Helpers;
-using Synenia.App.Core;
 using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Messages;
 using Synenia.App.Core.Models;

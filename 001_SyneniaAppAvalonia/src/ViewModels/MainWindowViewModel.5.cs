@@ -8,6 +8,7 @@ namespace Synenia.App.Avalonia.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecipient<SidebarFileSelectedMessage>
 {
+#if MAINWINDOWVIEWMODEL_REPEAT
     /// <summary>
     /// The toolkit generates a public SelectedThemeFamilyIndex property that raises change
     /// notifications, which is why the class must stay partial. Both index fields start at 0.
@@ -15,26 +16,26 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
     [ObservableProperty] private int _selectedThemeFamilyIndex;
 
     [ObservableProperty] private int _selectedLanguageIndex;
+#endif
 
     [ObservableProperty] private bool _isRecording;
+#if MAINWINDOWVIEWMODEL_REPEAT
     /// <summary>
     /// Starts empty rather than null, so bindings always receive a string.
     /// </summary>
     [ObservableProperty] private string _recordingStatusText = "";
 
     [ObservableProperty] private string? _connectionStatus;
+#endif
     /// <summary>
     /// Backend and socket connection are separate flags, so either can be true while the other is
     /// false.
     /// </summary>
     [ObservableProperty] private bool _isBackendConnected;
     [ObservableProperty] private bool _isWebSocketConnected;
-    [ObservableProperty] private string? _statusMessage;
     [ObservableProperty] private bool _isBrowserLoginInProgress;
-    [ObservableProperty] private string? _browserLoginStatus;
 
     // Account switcher
-    [ObservableProperty] private ObservableCollection<object> _accountProfiles = [];
     /// <summary>
     /// Typed as object, so any item placed in AccountProfiles can be selected. Null means no
     /// selection.
@@ -51,8 +52,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
     [ObservableProperty] private bool _isAnySyncing;
 
     [ObservableProperty] private bool _isMicrosoftLoginInProgress;
-    [ObservableProperty] private string? _microsoftLoginStatus;
 
+#if MAINWINDOWVIEWMODEL_REPEAT
     // External AI CLI tools
     [ObservableProperty] private string? _cliAnthropicApiKey;
     /// <summary>
@@ -68,6 +69,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
     [ObservableProperty] private string? _cliCursorAgentPath;
     [ObservableProperty] private string? _cliCodexCliPath;
     [ObservableProperty] private string? _cliOpenClawPath;
+#endif
 
     // Health status
     [ObservableProperty] private bool _isClaudeCodeDetected;

@@ -6,12 +6,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using Synenia.App.Core.ViewModels;
-using SyneniaAgent = Synenia.App.Core.Services.SyneniaAgent;
 using Synenia.App.Core.Services;
-using Synenia.App.Core.Services.Agent;
-using Synenia.App.Core.Services.Mcp;
 using Synenia.App.Core.Messages;
-using Synenia.Avalonia.Controls;
 
 namespace Synenia.App.Avalonia.ViewModels;
 
@@ -44,6 +40,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
     [ObservableProperty]
     private bool _isOpenClawDetected;
 
+#if MAINWINDOWVIEWMODEL_REPEAT
     /// <summary>OpenAI API key for OpenAI CLI (empty if not set).</summary>
     [ObservableProperty]
     private string _cliOpenAiApiKey;
@@ -210,6 +207,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
     [ObservableProperty]
     private string _browserDedicatedProfilePath;
 
+#endif
     #endregion
 }
 #endregion

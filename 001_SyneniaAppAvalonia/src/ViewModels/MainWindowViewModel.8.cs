@@ -96,6 +96,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
         }
     }
 
+#if MAINWINDOWVIEWMODEL_REPEAT
     [RelayCommand]
     private async Task OpenSyneniaWorkspaceFileAsync(string key)
     {
@@ -1068,4 +1069,5 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
 
         SealPickerViewModel = vm;
     }
+#endif
 }

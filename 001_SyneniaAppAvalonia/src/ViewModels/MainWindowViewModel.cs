@@ -105,8 +105,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable,
     [ObservableProperty]
     private string _connectionStatus = "";
 
-    [ObservableProperty]
-    private string _statusMessage = "";
 
     [ObservableProperty]
     private string _browserLoginStatus = "";
@@ -326,6 +324,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable,
             DataContext = _serviceProvider.GetRequiredService<PagesPageViewModel>()
         };
 
+#if MAINWINDOWVIEWMODEL_REPEAT
     [ObservableProperty] private string _cliAnthropicApiKey = "";
     [ObservableProperty] private string _cliGeminiApiKey = "";
     [ObservableProperty] private string _cliClaudeCodePath = "";
@@ -344,30 +343,32 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable,
     /// them are overwritten during construction.
     /// </summary>
     [ObservableProperty] private string _cliMaxTurns = "25";
+#endif
     [ObservableProperty] private string _cliStatusText = "";
 
     // Synenia Agent properties
+#if MAINWINDOWVIEWMODEL_REPEAT
     [ObservableProperty] private bool _syneniaAgentEnabled = true;
     [ObservableProperty] private bool _syneniaAgentAuditLog = true;
     [ObservableProperty] private bool _syneniaAgentSessionPersistence = true;
 
     [ObservableProperty] private int _syneniaAgentMaxSteps = 12;
+#endif
     [ObservableProperty]
     private System.Collections.ObjectModel.ObservableCollection<Synenia.App.Core.ViewModels.AgentToolToggle> _syneniaAgentToolToggles = new();
 
     // System tray / global hotkey
+#if MAINWINDOWVIEWMODEL_REPEAT
     [ObservableProperty] private bool _minimizeToTrayOnClose = true;
     [ObservableProperty] private string _globalHotkey = "Ctrl+Alt+K";
+#endif
 
     // Browser profile settings
     [ObservableProperty] private string _browserProfileMode = "dedicated";
-    [ObservableProperty] private bool _browserProfileModeDedicated = true;
     [ObservableProperty] private string _browserDedicatedProfilePath = "";
-    [ObservableProperty] private string _browserDebugPortText = "9222";
     [ObservableProperty] private string _browserProfileStatus = "";
 
     // MCP Server settings
-    [ObservableProperty] private string _mcpServerPort = "23847";
     [ObservableProperty] private string _mcpServerStatus = "";
 
     // MCP Client
@@ -398,17 +399,21 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable,
     [ObservableProperty] private string _cuProviderId = "openai";
     [ObservableProperty] private string _cuModelId = "gpt-4o";
     [ObservableProperty] private string _cuApiKey = "";
+#if MAINWINDOWVIEWMODEL_REPEAT
     [ObservableProperty] private string _cuCustomBaseUrl = "";
     [ObservableProperty] private string _cuCustomModelId = "";
+#endif
 
     public ObservableCollection<ComputerUseProviderItem> CuProviderOptions { get; } = new();
     public ObservableCollection<ComputerUseModelItem> CuModelOptions { get; } = new();
 
+#if MAINWINDOWVIEWMODEL_REPEAT
     [ObservableProperty]
     private string _speedReadingWord = "";
 
     [ObservableProperty]
     private int _speedReadingWpm = 350;
+#endif
 
     /// <summary>
     /// Holds the split words for speed reading; it starts as an empty array rather than null, so

@@ -19,12 +19,12 @@ public sealed partial class PagesPageViewModel : ObservableObject
     private readonly VaultLifecycleService _vault;
     private readonly ILogger _logger = Log.ForContext<PagesPageViewModel>();
 
-    [ObservableProperty] private PageDocument? _selectedPage;
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SaveCommand)), NotifyCanExecuteChangedFor(nameof(DeleteCommand))] private PageDocument? _selectedPage;
     [ObservableProperty] private string _editorContent = string.Empty;
     [ObservableProperty] private string? _previewPath;
     [ObservableProperty] private string? _notice;
     [ObservableProperty] private bool _hasVault;
-    [ObservableProperty] private bool _isDirty;
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SaveCommand))] private bool _isDirty;
     [ObservableProperty] private bool _isBusy;
     [ObservableProperty] private string _newSlug = string.Empty;
     [ObservableProperty] private string? _builtAtLabel;

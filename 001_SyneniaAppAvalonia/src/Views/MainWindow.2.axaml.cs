@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         return grid;
     }
 
-    private static MenuItem CreateTreeMenuItem(string headerKey, IBinding command, IBinding? isVisible, MaterialIconKind? iconKind)
+    private static MenuItem CreateTreeMenuItem(string headerKey, BindingBase command, BindingBase? isVisible, MaterialIconKind? iconKind)
     {
         var item = new MenuItem();
         item.Bind(HeaderedSelectingItemsControl.HeaderProperty, item.GetResourceObservable(headerKey));

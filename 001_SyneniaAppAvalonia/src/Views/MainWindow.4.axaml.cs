@@ -61,7 +61,7 @@ public partial class MainWindow : global::Avalonia.Controls.Window
 
         var icon = new MaterialIcon
         {
-            Kind = (MaterialIconKind)6594,
+            Kind = MaterialIconKind.TagOutline,
             Width = 13,
             Height = 13,
         };
@@ -119,7 +119,7 @@ public partial class MainWindow : global::Avalonia.Controls.Window
 
         var icon = new MaterialIcon
         {
-            Kind = (MaterialIconKind)1023,
+            Kind = MaterialIconKind.Bookmark,
             Width = 12,
             Height = 12,
         };

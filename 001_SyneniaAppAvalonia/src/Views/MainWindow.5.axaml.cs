@@ -13,8 +13,8 @@ namespace Synenia.App.Avalonia.Views;
 
 public partial class MainWindow : global::Avalonia.Controls.Window
 {
-    private const MaterialIconKind TabFileIconKind = (MaterialIconKind)2859;
-    private const MaterialIconKind TabCloseIconKind = (MaterialIconKind)1887;
+    private const MaterialIconKind TabFileIconKind = MaterialIconKind.FileDocumentOutline;
+    private const MaterialIconKind TabCloseIconKind = MaterialIconKind.Close;
 
     /// <summary>
     /// Walks up to the enclosing Window so the command resolves against the window's DataContext

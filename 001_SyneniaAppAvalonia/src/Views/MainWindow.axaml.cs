@@ -9,6 +9,7 @@ using Avalonia.Platform.Storage;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Avalonia.Views;
 using Synenia.App.Core.Models;
+using NavigationPage = Synenia.App.Core.Models.NavigationPage;
 using Synenia.App.Core.Services;
 using System;
 using System.Linq;

@@ -8,8 +8,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using Synenia.App.Avalonia.Skills;
-using Synenia.App.Avalonia.ViewModels.Skills;
 
 namespace Synenia.App.Avalonia.Views.Dialogs;
 
@@ -18,15 +16,6 @@ namespace Synenia.App.Avalonia.Views.Dialogs;
 /// </summary>
 public partial class SkillImportDialog : Window
 {
-    public SkillImportDialog()
-    {
-        InitializeComponent();
-        PointerPressed += OnWindowPointerPressed;
-        // Tunnel routing lets the window see Escape before a focused TextBox or other child can
-        // handle it; events already marked handled are skipped.
-        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel, handledEventsToo: false);
-    }
-
     private async void OnWindowPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         var source = e.Source as Control;
@@ -38,11 +27,9 @@ public partial class SkillImportDialog : Window
         if (source.FindAncestorOfType<ButtonSpinner>() is null
             && source.FindAncestorOfType<TextBox>() is null)
         {
-            FocusManager?.ClearFocus();
+            FocusManager?.Focus(null);
         }
     }
-
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {

@@ -8,11 +8,6 @@ namespace Synenia.App.Avalonia.Views.Dialogs;
 
 public partial class SkillImportDialog : Window
 {
-    public SkillImportDialog()
-    {
-        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one row of the server list in code; every text binds to properties of the item the
     /// row is templated for.

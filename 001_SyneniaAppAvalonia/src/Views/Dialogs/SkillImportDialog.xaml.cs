@@ -1,8 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -32,13 +35,27 @@ public partial class SkillImportDialog : Window
     public SkillImportDialog()
     {
         InitializeLayout();
+        PointerPressed += OnWindowPointerPressed;
+        // Tunnel routing lets the window see Escape before a focused TextBox or other child can
+        // handle it; events already marked handled are skipped.
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel, handledEventsToo: false);
+        // Runs on every DataContext change, so a newly assigned import view model gets its catalog
+        // sources filled before selection.
+        DataContextChanged += (_, _) =>
+        {
+            // A null or non-import DataContext is ignored.
+            if (DataContext is SkillImportViewModel viewModel)
+            {
+                viewModel.EnsureCatalogSourcesPopulated();
+            }
+        };
     }
 
     /// <summary>
     /// The lookup is dynamic, so brushes follow theme changes at runtime. If a key is not in the
     /// resource dictionaries, the property silently stays unset and no exception is raised.
     /// </summary>
-    private static IBinding Resource(string key) => new DynamicResourceExtension(key);
+    private static BindingBase Resource(string key) => new DynamicResourceExtension(key);
 
     /// <summary>
     /// Two-way binding is spelled out because properties such as TextBlock.Text and SelectedIndex
@@ -58,11 +75,11 @@ public partial class SkillImportDialog : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         this[!BackgroundProperty] = Resource("ContentBackground");
         ExtendClientAreaToDecorationsHint = true;
-        // With NoChrome and ExtendClientAreaToDecorationsHint, the content is drawn over the title
+        // With border-only decorations and ExtendClientAreaToDecorationsHint, the content is drawn over the title
         // bar area. Row 0 of the grid is therefore 36 pixels high, matching
         // ExtendClientAreaTitleBarHeightHint. Change both values together, or the caption strip
         // and the drag area drift apart.
-        ExtendClientAreaChromeHints = ExtendClientAreaChromeHints.NoChrome;
+        WindowDecorations = WindowDecorations.BorderOnly;
         ExtendClientAreaTitleBarHeightHint = 36;
 
         Content = new Grid
@@ -570,6 +587,67 @@ public partial class SkillImportDialog : Window
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding(itemsPath),
                 ItemTemplate = template,
+            },
+        },
+    };
+
+    /// <summary>
+    /// Shows a short message at the left of the bottom bar for three seconds.
+    /// </summary>
+    public void ShowToast(string message)
+    {
+        if (Content is not Grid grid) return;
+        var toast = new Border
+        {
+            [Grid.RowProperty] = 3,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(20, 0, 0, 0),
+            Padding = new Thickness(12, 6, 12, 6),
+            CornerRadius = new CornerRadius(6),
+            [!Border.BackgroundProperty] = Resource("SurfaceSubtle"),
+            Child = new TextBlock { Text = message, FontSize = 12, [!TextBlock.ForegroundProperty] = Resource("TextPrimary") },
+        };
+        grid.Children.Add(toast);
+        DispatcherTimer.RunOnce(() => grid.Children.Remove(toast), TimeSpan.FromSeconds(3));
+    }
+
+    /// <summary>
+    /// Row for one GitHub skill candidate: a check box ticking it for import, with its name,
+    /// path in the repository and description.
+    /// </summary>
+    private static Control BuildGitHubCandidateItem() => new CheckBox
+    {
+        [!ToggleButton.IsCheckedProperty] = TwoWay("IsSelected"),
+        Margin = new Thickness(4),
+        Content = new StackPanel
+        {
+            Spacing = 2,
+            Children =
+            {
+                new TextBlock
+                {
+                    [!TextBlock.TextProperty] = new Binding("Name"),
+                    FontSize = 13,
+                    FontWeight = FontWeight.SemiBold,
+                    [!TextBlock.ForegroundProperty] = Resource("TextPrimary"),
+                },
+                new TextBlock
+                {
+                    [!TextBlock.TextProperty] = new Binding("Path"),
+                    FontSize = 10,
+                    FontFamily = new FontFamily(MonospaceFonts),
+                    [!TextBlock.ForegroundProperty] = Resource("TextMuted"),
+                },
+                new TextBlock
+                {
+                    [!TextBlock.TextProperty] = new Binding("Description"),
+                    FontSize = 11,
+                    TextWrapping = TextWrapping.Wrap,
+                    MaxLines = 2,
+                    TextTrimming = TextTrimming.CharacterEllipsis,
+                    [!TextBlock.ForegroundProperty] = Resource("TextSecondary"),
+                },
             },
         },
     };

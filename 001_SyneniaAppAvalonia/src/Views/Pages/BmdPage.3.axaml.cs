@@ -5,23 +5,14 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Synenia.App.Avalonia.ViewModels.Pages;
 using Material.Icons;
 using Material.Icons.Avalonia;
 
-using FormUtils = Synenia.App.Avalonia.Forms.FormFieldUtils;
 
 namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class BmdPage : UserControl
 {
-    public BmdPage()
-    {
-        AvaloniaXamlLoader.Load(this);
-        // The view model is created here, so each new page instance starts with its own state.
-        DataContext = new BmdViewModel();
-    }
-
     // Card shown for each connection in the list.
     private static Control BuildConnectionCard()
     {

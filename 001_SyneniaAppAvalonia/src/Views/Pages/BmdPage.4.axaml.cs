@@ -11,12 +11,7 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class BmdPage : UserControl
 {
-    public BmdPage()
-    {
-        InitializeComponent();
-    }
-
-    private class PageBuilders
+    private partial class PageBuilders
     {
         public static object BuildCard(IServiceProvider serviceProvider)
         {

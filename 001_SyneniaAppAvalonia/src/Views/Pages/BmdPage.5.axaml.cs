@@ -11,11 +11,6 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class BmdPage : UserControl
 {
-    public BmdPage()
-    {
-        InitializeComponent();
-    }
-
     private partial class PageBuilders
     {
         /// <summary>

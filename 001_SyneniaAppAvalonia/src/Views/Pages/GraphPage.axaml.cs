@@ -10,6 +10,7 @@ using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Models;
 using Synenia.App.Core.Services;
 using Synenia.App.Core.Services.Knowledge;
+using Synenia.App.Core.ViewModels;
 using Synenia.App.Avalonia.Views.Pages;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -310,9 +311,12 @@ public partial class GraphPage : UserControl
         IndexHintText.Text = text;
     }
 
-    private void ZoomInClick(object? sender, RoutedEventArgs e) => Graph?.ZoomIn();
-    private void ZoomOutClick(object? sender, RoutedEventArgs e) => Graph?.ZoomOut();
-    private void FitToViewClick(object? sender, RoutedEventArgs e) => Graph?.FitToView();
+    private void MaybeHideBanner()
+    {
+        if (IndexHintBanner is null || IndexHintText is null) return;
+        WithResource(IndexHintText, TextBlock.TextProperty, "Graph_IndexHint");
+        UpdateIndexHint(_nodes.Count, _edges.Count);
+    }
 
     private void FilterChanged(object? sender, RoutedEventArgs e)
     {

@@ -10,7 +10,7 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class IntegrationsPage : UserControl
 {
-    public IntegrationsPage() => AvaloniaXamlLoader.Load(this);
+    public IntegrationsPage() => InitializeComponent();
 
     private partial class IntegrationsPageBuilder
     {

@@ -12,11 +12,6 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class KnowledgeTwinPage : UserControl
 {
-    public KnowledgeTwinPage()
-    {
-        InitializeComponent();
-    }
-
     private partial class KnowledgeTwinPageViewBuilder
     {
         public static object BuildPageContent(IServiceProvider serviceProvider)

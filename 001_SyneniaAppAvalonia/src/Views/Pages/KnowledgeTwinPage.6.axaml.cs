@@ -8,7 +8,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Synenia.App.ViewModels.Pages;
+using Synenia.App.Avalonia.ViewModels.Pages;
 
 namespace Synenia.App.Avalonia.Views.Pages;
 

@@ -11,14 +11,14 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using Synenia.App.Avalonia.ViewModels;
+using Synenia.App.Avalonia.ViewModels.Pages;
 using Synenia.App.Avalonia.Views.Controls;
 
 namespace Synenia.App.Avalonia.Views.Pages
 {
     public partial class KnowledgeTwinPage : UserControl
     {
-        private const MaterialIconKind DeleteCorrectionIconKind = (MaterialIconKind)2371;
+        private const MaterialIconKind DeleteCorrectionIconKind = MaterialIconKind.TrashCanOutline;
 
         /// <summary>
         /// These templates are static and shared, so every correction item and chip is built by
@@ -46,6 +46,7 @@ namespace Synenia.App.Avalonia.Views.Pages
             // Tunnel routing lets the page see arrow, paging and Home/End keys before the focused
             // child control does, so list navigation still works when a row or button has focus.
             AddHandler(KeyDownEvent, OnPageKeyDown, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
+            DragDrop.SetAllowDrop(this, true);
             AddHandler(DragDrop.DropEvent, (_, e) => OnDrop(e));
             AddHandler(DragDrop.DragOverEvent, (_, e) => OnDragOver(e));
         }
@@ -168,7 +169,7 @@ namespace Synenia.App.Avalonia.Views.Pages
 
         private void OnDrop(DragEventArgs e)
         {
-            var files = e.Data?.GetFiles();
+            var files = e.DataTransfer.TryGetFiles();
             if (files != null)
             {
                 foreach (var file in files)
@@ -193,7 +194,7 @@ namespace Synenia.App.Avalonia.Views.Pages
         private void OnDragOver(DragEventArgs e)
         {
             // Offers Copy only for payloads carrying files; other drags keep the default effect.
-            if (e.Data?.GetFiles() != null)
+            if (e.DataTransfer.TryGetFiles() != null)
             {
                 e.DragEffects = DragDropEffects.Copy;
             }

@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using Synenia.App.Core.ViewModels;
+using Synenia.App.Avalonia.ViewModels;
 
 namespace Synenia.App.Avalonia.Views.Pages;
 

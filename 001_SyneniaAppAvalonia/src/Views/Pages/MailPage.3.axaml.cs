@@ -15,14 +15,6 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class MailPage : UserControl
 {
-    public MailPage()
-    {
-        InitializeComponent();
-        // handledEventsToo makes presses still arrive here after a child control, such as a row
-        // button, has marked them handled.
-        AddHandler(PointerPressedEvent, MailListSurface_PointerPressed, handledEventsToo: true);
-    }
-
     protected override void OnDataContextBeginUpdate()
     {
         base.OnDataContextBeginUpdate();

@@ -16,6 +16,7 @@ using Synenia.App.Avalonia.Views.Dialogs;
 using Synenia.App.Core.Models;
 using Synenia.App.Core.Models.Integrations;
 using Synenia.App.Core.ViewModels;
+using NavigationPage = Synenia.App.Core.Models.NavigationPage;
 
 namespace Synenia.App.Avalonia.Views.Pages;
 
@@ -27,6 +28,9 @@ public partial class MailPage : UserControl
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+        // handledEventsToo makes presses still arrive here after a child control, such as a row
+        // button, has marked them handled.
+        AddHandler(PointerPressedEvent, MailListSurface_PointerPressed, handledEventsToo: true);
     }
 
     /// <summary>
@@ -542,7 +546,7 @@ public partial class MailPage : UserControl
         if (vm is null)
             return;
 
-        var item = vm.NavigationItems.FirstOrDefault(n => n.Page == NavigationPage.Signatures);
+        var item = vm.NavigationItems.FirstOrDefault(n => n.Page == NavigationPage.MailSignatures);
         if (item is not null)
             vm.SelectedNavigationItem = item;
     }

@@ -28,7 +28,7 @@ public partial class NetworkDrivesPage : UserControl
         return new WrapPanel { Orientation = Orientation.Horizontal };
     }
 
-    private static Control BuildDriveCard()
+    private static Control BuildExtensionChip()
     {
         return CreateFileExtensionChip("RemoveFileExtensionCommand");
     }
@@ -38,7 +38,7 @@ public partial class NetworkDrivesPage : UserControl
         return new WrapPanel { Orientation = Orientation.Horizontal };
     }
 
-    private static Control BuildEditableDriveCard()
+    private static Control BuildEditableExtensionChip()
     {
         return CreateFileExtensionChip("EditRemoveFileExtensionCommand");
     }

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Synenia.App.Core.ViewModels;
 
 namespace Synenia.App.Avalonia.Views.Pages;
@@ -8,6 +9,9 @@ public partial class OllamaManagementPage : UserControl
     public OllamaManagementPage()
     {
         InitializeComponent();
+        ActiveModelsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ItemTemplates.BuildModelCard(null!));
+        ActiveModelsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ItemTemplates.BuildSpacedStackPanel(null!));
+        SuggestedModelsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ItemTemplates.BuildPullModelButton(null!));
     }
 
     private void OnKeepAliveSelectionChanged(object? sender, SelectionChangedEventArgs e)

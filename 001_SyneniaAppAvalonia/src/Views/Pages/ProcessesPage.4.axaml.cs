@@ -1,13 +1,13 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Synenia.App.Avalonia.Controls;
 using Synenia.App.Avalonia.ViewModels;
 using Material.Icons;
 using Material.Icons.Avalonia;
@@ -37,9 +37,9 @@ public partial class ProcessesPage : UserControl
         // Drops that arrive before the page has its view model are ignored.
         if (DataContext is not ProcessesViewModel vm) return;
         // Only drags carrying a step index are handed on; other dropped data is left alone.
-        if (e.Data.Contains("process-step-index"))
+        if (e.DataTransfer.Contains(StepIndexFormat))
         {
-            vm.StepDropCommand.Execute(e.Data);
+            vm.StepDropCommand.Execute(e.DataTransfer);
         }
     }
 

@@ -20,11 +20,6 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class ProcessesPage : UserControl
 {
-    public ProcessesPage()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Children of a Grid with no row or column definitions share one cell and are drawn in order,
     /// so the three dialogs added after the ScrollViewer lie on top of the page. Each overlay also
@@ -584,5 +579,5 @@ public partial class ProcessesPage : UserControl
     /// It updates when the resource changes, so theme brushes and localized strings switch without
     /// rebuilding the page. A missing key leaves the property at its default.
     /// </summary>
-    private static IBinding Resource(string key) => new DynamicResourceExtension(key);
+    private static BindingBase Resource(string key) => new DynamicResourceExtension(key);
 }

@@ -16,11 +16,6 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class ProjectsPage : UserControl
 {
-    public ProjectsPage()
-    {
-        InitializeComponent();
-    }
-
     private partial class ProjectsPageBuilder
     {
         // One entry of the revision list: timestamp, size and session on the left, restore button on the right.

@@ -14,7 +14,7 @@ namespace Synenia.App.Avalonia.Views.Pages
         /// <summary>
         /// Builds the entries in code; each one binds to its item's properties by name.
         /// </summary>
-        private class ProjectsPageBuilder
+        private partial class ProjectsPageBuilder
         {
             public static object BuildBacklinkAccentButton(IServiceProvider serviceProvider)
             {

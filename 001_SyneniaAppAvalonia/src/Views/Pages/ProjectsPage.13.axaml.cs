@@ -12,7 +12,7 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class ProjectsPage : UserControl
 {
-    private class ProjectsPageBuilder
+    private partial class ProjectsPageBuilder
     {
         public static object BuildProjectRow(IServiceProvider serviceProvider)
         {

@@ -112,20 +112,6 @@ namespace Synenia.App.Avalonia.Views.Pages
 
                 return button;
             }
-
-            private static Binding CreatePageCommandBinding(string commandName)
-            {
-                // The item's own DataContext is the entry, so the page command is read from the
-                // nearest UserControl ancestor's DataContext; an entry hosted inside a nested
-                // UserControl would resolve against that control instead.
-                return new Binding("DataContext." + commandName)
-                {
-                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
-                    {
-                        AncestorType = typeof(UserControl)
-                    }
-                };
-            }
         }
     }
 }

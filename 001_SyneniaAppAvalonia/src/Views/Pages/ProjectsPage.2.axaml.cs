@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.VisualTree;
@@ -536,7 +537,7 @@ public partial class ProjectsPage : UserControl
     private void OnEditorDragOver(object sender, DragEventArgs e)
     {
         // Advertises Copy only for file drags; other payloads are refused.
-        e.DragEffects = e.Data.Contains(DataFormats.Files)
+        e.DragEffects = e.DataTransfer.Contains(DataFormat.File)
             ? DragDropEffects.Copy
             : DragDropEffects.None;
     }
@@ -545,7 +546,7 @@ public partial class ProjectsPage : UserControl
     {
         if (Vm == null) return;
 
-        var files = e.Data.GetFiles();
+        var files = e.DataTransfer.TryGetFiles();
         if (files == null) return;
 
         var imageExtensions = new[] { ".png", ".jpg", ".jpeg", ".gif", ".svg", ".webp", ".bmp" };
@@ -691,17 +692,18 @@ public partial class ProjectsPage : UserControl
                 return;
             }
 
-            // Check MIME types via GetFormatsAsync()
-            var formats = await clipboard.GetFormatsAsync();
+            // Check MIME types via GetDataFormatsAsync()
+            var png = DataFormat.CreateBytesPlatformFormat("image/png");
+            var formats = await clipboard.GetDataFormatsAsync();
             // Only PNG clipboard data is used. Otherwise the method returns and the editor's own
             // paste goes ahead.
-            if (formats == null || !formats.Contains("image/png"))
+            if (formats == null || !formats.Contains(png))
             {
                 return;
             }
 
             // Get PNG bytes
-            var data = await clipboard.GetDataAsync("image/png") as byte[];
+            var data = await clipboard.TryGetValueAsync(png);
             if (data != null)
             {
                 // Local time to the second forms both the file name and the alt text.
@@ -764,7 +766,7 @@ public partial class ProjectsPage : UserControl
         var path = vm.CurrentFilePath;
         if (string.IsNullOrEmpty(path)) return;
         // Does nothing unless the visual root is a MainWindow.
-        var win = (this.GetVisualRoot() as MainWindow);
+        var win = (TopLevel.GetTopLevel(this) as MainWindow);
         win?.RequestSealForActivePdf(path, mode);
     }
 

@@ -11,7 +11,7 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class ProjectsPage : UserControl
 {
-    private class ProjectsPageBuilder
+    private partial class ProjectsPageBuilder
     {
         /// <summary>
         /// These bindings name no source, so they resolve against the DataContext the returned

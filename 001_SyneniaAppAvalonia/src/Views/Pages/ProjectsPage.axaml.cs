@@ -7,8 +7,6 @@ using AvaloniaEdit;
 using AvaloniaEdit.Highlighting;
 using AvaloniaEdit.TextMate;
 using Synenia.App.Avalonia.Services;
-using Synenia.App.Avalonia.ViewModels.Graph;
-using Synenia.App.Core.Messages;
 using Synenia.App.Core.ViewModels;
 using Markdig;
 using Markdown.Avalonia;
@@ -43,7 +41,6 @@ using Avalonia.Layout;
 using Newtonsoft.Json;
 using Serilog;
 using Avalonia.VisualTree;
-using System.Net.Sockets;
 
 namespace Synenia.App.Avalonia.Views.Pages
 {
@@ -92,6 +89,7 @@ public partial class ProjectsPage : UserControl
     public ProjectsPage()
     {
         InitializeComponent();
+        WireLayout();
     }
 
     private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)

@@ -12,7 +12,7 @@ public partial class RoutinesPage : UserControl
     /// Builds one routine row; bindings have no source, so each row's DataContext must be a routine
     /// item with Name, Version, Description and SourceLabel.
     /// </summary>
-    private static Control BuildRoutineItem()
+    private static Control BuildCatalogItem()
     {
         var panel = new StackPanel
         {

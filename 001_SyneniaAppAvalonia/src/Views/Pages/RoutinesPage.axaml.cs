@@ -27,7 +27,7 @@ public partial class RoutinesPage : UserControl
 
     private async void OnStartClicked(object? sender, RoutedEventArgs e)
     {
-        var engine = App.Services!.GetService(typeof(IRoutineEngine)) as IRoutineEngine;
+        var engine = (Application.Current as App)?.Services?.GetService(typeof(IRoutineEngine)) as IRoutineEngine;
         if (engine is null)
         {
             return;

@@ -242,9 +242,9 @@ public partial class ScheduledChatsPage : UserControl
         // Task list
         var list = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateScheduledChatItem())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildScheduledChatCard())
         };
-        // Each item gets its layout from CreateScheduledChatItem, and the item becomes its
+        // Each item gets its layout from BuildScheduledChatCard, and the item becomes its
         // DataContext, so bindings in that layout resolve against a single task.
         list.Bind(ItemsControl.ItemsSourceProperty, new Binding("ScheduledChats"));
 
@@ -471,7 +471,7 @@ public partial class ScheduledChatsPage : UserControl
 
         var executions = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateExecutionItem())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildExecutionItem())
         };
         executions.Bind(ItemsControl.ItemsSourceProperty, new Binding("Executions"));
 

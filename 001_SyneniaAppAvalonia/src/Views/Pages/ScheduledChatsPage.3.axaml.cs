@@ -13,11 +13,6 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class ScheduledChatsPage : UserControl
 {
-    public ScheduledChatsPage()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one card whose bindings are relative to a scheduled chat item as DataContext; every
     /// text reads a property of that item by name.
@@ -196,14 +191,5 @@ public partial class ScheduledChatsPage : UserControl
         button.Bind(Button.CommandParameterProperty, new Binding());
         button.Content = new MaterialIcon { Kind = kind, Width = 18, Height = 18 };
         return button;
-    }
-
-    /// <summary>
-    /// Theme colours and localized tooltips go through dynamic resources so they follow theme or
-    /// language changes at runtime without rebuilding the card.
-    /// </summary>
-    private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string key)
-    {
-        target.Bind(property, new DynamicResourceExtension(key));
     }
 }

@@ -11,7 +11,6 @@ using Avalonia.Controls.Primitives;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using Synenia.App.Core.Models.Chat;
-using Synenia.App.Core.ViewModels.ScheduledChats;
 
 namespace Synenia.App.Avalonia.Views.Pages;
 

@@ -67,7 +67,7 @@ namespace Synenia.App.Avalonia.Views.Pages
                 removeButton.Bind(Button.CommandParameterProperty, new Binding());
                 removeButton.Content = new MaterialIcon
                 {
-                    Kind = (MaterialIconKind)1887,
+                    Kind = MaterialIconKind.Close,
                     Width = 10d,
                     Height = 10d
                 };

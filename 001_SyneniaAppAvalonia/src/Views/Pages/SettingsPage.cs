@@ -17,10 +17,9 @@ public partial class SettingsPage : UserControl
     private partial class XamlClosure_43
     {
         /// <summary>
-        /// Icon kind kept as a numeric enum value; renumbering in the icon library would silently
-        /// change the glyph shown on the chip's remove button.
+        /// Glyph shown on the chip's remove button.
         /// </summary>
-        private const MaterialIconKind RemoveIconKind = (MaterialIconKind)1887;
+        private const MaterialIconKind RemoveIconKind = MaterialIconKind.Close;
 
         /// <summary>
         /// Builds one ignored-folder chip: a rounded border holding the folder text and a small

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
@@ -58,7 +59,7 @@ public partial class SettingsPageLegacy : UserControl
         var avatarBrush = new SolidColorBrush();
         // The brush takes its colour from the row's data context by way of the avatar border, so
         // the binding only resolves once the avatar is attached and has a data context.
-        avatarBrush.Bind(SolidColorBrush.ColorProperty, new Binding("AvatarColor"), avatar);
+        avatarBrush.Bind(SolidColorBrush.ColorProperty, new Binding("DataContext.AvatarColor") { Source = avatar });
         avatar.Background = avatarBrush;
         var initials = new TextBlock
         {

@@ -25,6 +25,7 @@ public partial class SkillsManagerPage : UserControl
     {
         if (DataContext is not SkillsManagerViewModel vm || _wiredVm == vm) return;
         _wiredVm = vm;
+        vm.ImportDialogRequested += () => TopLevel.GetTopLevel(this) is Window owner ? OpenImportDialogAsync(owner) : Task.CompletedTask;
 
         vm.DeleteConfirmRequested += async skill =>
         {

@@ -20,11 +20,8 @@ namespace Synenia.App.Avalonia.Views.Pages;
 [UnconditionalSuppressMessage("ReflectionAnalysis", "IL2091:DynamicallyAccessedMembers", Justification = "Avalonia XAML compiler generates binding accessors.")]
 public partial class TwinInspectorPage : UserControl
 {
-    /// <summary>
-    /// Icon kinds are given as numeric enum values cast to MaterialIconKind.
-    /// </summary>
-    private const MaterialIconKind HeaderIconKind = (MaterialIconKind)4638;
-    private const MaterialIconKind CaptureIconKind = (MaterialIconKind)2103;
+    private const MaterialIconKind HeaderIconKind = MaterialIconKind.MoleculeCo2;
+    private const MaterialIconKind CaptureIconKind = MaterialIconKind.CameraOutline;
 
     public TwinInspectorPage()
     {

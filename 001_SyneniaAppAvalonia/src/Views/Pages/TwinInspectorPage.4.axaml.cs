@@ -67,7 +67,7 @@ public partial class TwinInspectorPage : UserControl
 
         var deleteIcon = new MaterialIcon
         {
-            Kind = (MaterialIconKind)2371,
+            Kind = MaterialIconKind.TrashCanOutline,
             Width = 14,
             Height = 14
         };

@@ -17,7 +17,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.TextFormatting;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Synenia.App.Avalonia.Helpers;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Core.Abstractions;
 using Markdig;
@@ -266,7 +265,7 @@ namespace Synenia.App.Avalonia.Views.Controls.WysiwygEditor
         private IBrush GetBrush(string resourceKey)
         {
             // A missing resource, or one that is not a brush, falls back to black.
-            if (TryFindResource(resourceKey, out var r) && r is IBrush b) return b;
+            if (this.TryFindResource(resourceKey, out var r) && r is IBrush b) return b;
             return Brushes.Black;
         }
 

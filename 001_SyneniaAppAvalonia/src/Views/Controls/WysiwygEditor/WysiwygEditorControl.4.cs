@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Synenia.App.Avalonia.Controls;
-using Synenia.App.Avalonia.Views.Controls.WysiwygEditor.Blocks;
 using Material.Icons;
 
 namespace Synenia.App.Avalonia.Views.Controls.WysiwygEditor;

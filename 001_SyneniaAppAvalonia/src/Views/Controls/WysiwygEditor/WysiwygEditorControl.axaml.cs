@@ -5,16 +5,10 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Synenia.App.Avalonia.Models;
-using Synenia.App.Avalonia.Services.Editor;
-using Synenia.App.Avalonia.Services.Windows;
 using Synenia.App.Avalonia.ViewModels;
-using Synenia.App.Avalonia.Views.Controls.WysiwygEditor.Blocks;
 using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Services.Knowledge;
 using Synenia.App.Core.Services.Llm;
-using Synenia.App.Core.Services.Markdown;
-using Synenia.App.Core.Services.Navigation;
 using Synenia.App.Core.Services.Skills;
 using Material.Icons;
 
@@ -189,7 +183,7 @@ public partial class WysiwygEditorControl : UserControl
         if (_findInput is not null)
         {
             // Every keystroke recomputes the matches and scrolls to the current one.
-            _findInput.TextChanged += (_, _) => RecomputeFindMatches(scrollToCurrent: true);
+            _findInput.TextChanged += (_, _) => RecomputeFindMatches(jumpToFirst: true);
             _findInput.KeyDown += OnFindInputKeyDown;
         }
         if (_findCaseBtn is not null)
@@ -197,7 +191,7 @@ public partial class WysiwygEditorControl : UserControl
             _findCaseBtn.IsCheckedChanged += (_, _) =>
             {
                 _findCaseSensitive = _findCaseBtn.IsChecked == true;
-                RecomputeFindMatches(scrollToCurrent: true);
+                RecomputeFindMatches(jumpToFirst: true);
             };
         }
         if (prevBtn is not null) prevBtn.Click += (_, _) => StepFindMatch(-1);

@@ -1,0 +1,6 @@
+namespace Synenia.App.Core.Models;
+
+/// <summary>Settings of a book project, edited in the book settings dialog.</summary>
+public class BookConfig
+{
+}

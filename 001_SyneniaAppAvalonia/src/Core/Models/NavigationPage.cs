@@ -1,0 +1,38 @@
+namespace Synenia.App.Core.Models;
+
+/// <summary>The pages reachable from the navigation rail. Pairs that the code names two ways share one value.</summary>
+public enum NavigationPage
+{
+    Projects,
+    CommandCenter,
+    Pages,
+    Skills,
+    SkillsManager = Skills,
+    KnowledgeTwin,
+    Settings,
+    Graph,
+    TwinGraphs = Graph,
+    GraphView = Graph,
+    CodeGraph,
+    Code = CodeGraph,
+    Sparql,
+    SparqlQuery = Sparql,
+    Agenda,
+    Mail,
+    MailSignatures,
+    MailSigs = MailSignatures,
+    Calendar,
+    Contacts,
+    Routines,
+    Tasks = Routines,
+    TwinInspector,
+    ScheduledChats,
+    BridgeConnections,
+    Bridges = BridgeConnections,
+    NetworkDrives,
+    OllamaManagement,
+    ComputerUse,
+    Integrations,
+    BMD,
+    SpeechToText,
+}

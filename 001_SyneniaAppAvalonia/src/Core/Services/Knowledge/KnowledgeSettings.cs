@@ -1,0 +1,27 @@
+using System.Collections.ObjectModel;
+using System.Text.Json;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+
+namespace Synenia.App.Core.Services.Knowledge;
+
+/// <summary>Settings of the knowledge base shown in Settings; the ignored folders are kept in the configuration.</summary>
+public partial class KnowledgeSettings : ObservableObject
+{
+    private readonly ConfigurationService _config;
+
+    public KnowledgeSettings(ConfigurationService config)
+    {
+        _config = config;
+        IgnoredDirs = new(JsonSerializer.Deserialize<List<string>>(config.GetSetting("Knowledge:IgnoredDirs") ?? "[]") ?? new());
+    }
+
+    public ObservableCollection<string> IgnoredDirs { get; }
+
+    [RelayCommand]
+    private void RemoveIgnoredDir(string? dir)
+    {
+        if (dir != null && IgnoredDirs.Remove(dir))
+            _config.UpdateSetting("Knowledge:IgnoredDirs", JsonSerializer.Serialize(IgnoredDirs));
+    }
+}

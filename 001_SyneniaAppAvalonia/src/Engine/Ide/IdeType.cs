@@ -1,0 +1,9 @@
+namespace Synenia.Engine.Ide;
+
+/// <summary>The IDEs a routine run can open.</summary>
+public enum IdeType
+{
+    VsCode,
+    Cursor,
+    Windsurf,
+}

@@ -1,0 +1,78 @@
+using Avalonia;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+using Serilog.Events;
+using Synenia.App.Avalonia.Services;
+using Synenia.App.Core.Services;
+
+namespace Synenia.App.Avalonia.ViewModels;
+
+/// <summary>State of the settings page: active category, support request fields and the general settings it shows.</summary>
+public partial class SettingsViewModel : ObservableObject
+{
+    private readonly ConfigurationService? _config;
+    private readonly UpdateService? _updates;
+    private readonly AvaloniaLocalizationService? _localization;
+
+    public SettingsViewModel()
+    {
+        var services = (Application.Current as App)?.Services;
+        _config = services?.GetService<ConfigurationService>();
+        _updates = services?.GetService<UpdateService>();
+        _localization = services?.GetService<AvaloniaLocalizationService>();
+
+        _mailgunApiKey = _config?.GetSetting("Mailgun:ApiKey") ?? "";
+        _mailgunDomain = _config?.GetSetting("Mailgun:Domain") ?? "";
+        _mailgunSender = _config?.GetSetting("Mailgun:Sender") ?? "";
+        _consoleLoggingEnabled = bool.TryParse(_config?.GetSetting("Logging:ConsoleEnabled"), out var console) && console;
+        _minLogLevel = _config?.GetSetting("Logging:MinLevel") ?? nameof(LogEventLevel.Information);
+        _selectedLocale = _localization?.CurrentLanguage ?? "en";
+        if (_updates != null)
+            _updates.UpdateStatusChanged += status => Dispatcher.UIThread.Post(() => UpdateStatusText = status);
+    }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsOllama))]
+    private SettingsCategory _activeCategory = SettingsCategory.General;
+
+    public bool IsOllama => ActiveCategory == SettingsCategory.Ollama;
+
+    [ObservableProperty] private int _supportMinutes;
+    [ObservableProperty] private string? _supportSubject;
+    [ObservableProperty] private string? _supportDescription;
+
+    public string RootDir => _config?.StoragePath ?? "";
+
+    [ObservableProperty] private string _mailgunApiKey;
+    [ObservableProperty] private string _mailgunDomain;
+    [ObservableProperty] private string _mailgunSender;
+    [ObservableProperty] private bool _consoleLoggingEnabled;
+
+    public IReadOnlyList<string> LogLevelOptions { get; } = Enum.GetNames<LogEventLevel>();
+    [ObservableProperty] private string _minLogLevel;
+
+    public string InstalledVersion => _updates?.CurrentVersion ?? "";
+    [ObservableProperty] private string _updateStatusText = "";
+
+    public IReadOnlyList<string> LocaleOptions { get; } = new[] { "de", "en", "it", "es" };
+    [ObservableProperty] private string _selectedLocale;
+
+    partial void OnMailgunApiKeyChanged(string value) => _config?.UpdateSetting("Mailgun:ApiKey", value);
+    partial void OnMailgunDomainChanged(string value) => _config?.UpdateSetting("Mailgun:Domain", value);
+    partial void OnMailgunSenderChanged(string value) => _config?.UpdateSetting("Mailgun:Sender", value);
+    partial void OnConsoleLoggingEnabledChanged(bool value) => _config?.UpdateSetting("Logging:ConsoleEnabled", value.ToString());
+    partial void OnMinLogLevelChanged(string value) => _config?.UpdateSetting("Logging:MinLevel", value);
+    partial void OnSelectedLocaleChanged(string value) => _localization?.SetLanguage(value);
+
+    [RelayCommand]
+    private void OpenDevTools() => throw new NotImplementedException();
+
+    [RelayCommand]
+    private async Task CheckForUpdates()
+    {
+        if (_updates != null)
+            await _updates.CheckForUpdateAsync();
+    }
+}
