@@ -5,6 +5,8 @@ using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Avalonia.Views;
+using Synenia.App.Avalonia.Views.Pages;
+using NavigationPage = Synenia.App.Core.Models.NavigationPage;
 
 [assembly: AvaloniaTestApplication(typeof(Synenia.Tests.HeadlessApp))]
 
@@ -35,11 +37,15 @@ public class AppStartTests
         Dispatcher.UIThread.RunJobs();
 
         Assert.NotEmpty(vm.NavigationItems);
-        foreach (var item in vm.NavigationItems.ToList())
+        // The first item is already selected at start (the chat surface shows), so it is selected again last.
+        foreach (var item in vm.NavigationItems.Skip(1).Append(vm.NavigationItems[0]).ToList())
         {
             vm.SelectedNavigationItem = item;
             Dispatcher.UIThread.RunJobs();
             Assert.True(vm.CurrentPageView is not null, $"no page for {item.Page}");
+            if (item.Page == NavigationPage.Projects) Assert.IsType<ProjectsPage>(vm.CurrentPageView);
+            if (item.Page == NavigationPage.Pages) Assert.IsType<PagesPage>(vm.CurrentPageView);
+            if (item.Page == NavigationPage.Settings) Assert.IsType<SettingsPage>(vm.CurrentPageView);
         }
         window.Close();
     }
