@@ -48,8 +48,14 @@ public static class CompositionRoot
         s.AddSingleton<GraphLayoutService>();
         s.AddSingleton<GraphAlgorithmsService>();
         s.AddSingleton<WikiLinkService>();
+        s.AddSingleton<TrustLayerService>();
         s.AddSingleton<SkillsSettings>();
+        s.AddSingleton<SkillLibrary>();
+        s.AddSingleton<SkillSourceClient>();
         s.AddSingleton<OpenApiImportService>();
+        s.AddSingleton<IDesktopInputDevice, InputDeviceStub>();
+        s.AddSingleton<Synenia.Engine.Routines.RoutineEngine>();
+        s.AddSingleton<Synenia.Engine.Routines.IRoutineEngine>(sp => sp.GetRequiredService<Synenia.Engine.Routines.RoutineEngine>());
 
         // Settings panels
         s.AddSingleton<SettingsViewModel>();
@@ -89,6 +95,7 @@ public static class CompositionRoot
         s.AddSingleton<KnowledgeTwinPageViewModel>();
         s.AddSingleton<CodeGraphPageViewModel>();
         s.AddSingleton<ScheduledChatsViewModel>();
+        s.AddSingleton<ProcessesViewModel>();
         s.AddSingleton<BridgeConnectionsViewModel>();
         s.AddSingleton<BmdViewModel>();
         s.AddSingleton<NetworkDrivesViewModel>();
@@ -97,6 +104,8 @@ public static class CompositionRoot
         var provider = s.BuildServiceProvider();
         // Fills the Application resources with the strings and sets L's provider before any view asks for text.
         provider.GetRequiredService<AvaloniaLocalizationService>();
+        // Due scheduled chats run while the app runs.
+        provider.GetRequiredService<ScheduledChatsViewModel>();
         return provider;
     }
 }

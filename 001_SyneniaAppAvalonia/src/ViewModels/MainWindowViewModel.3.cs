@@ -718,10 +718,14 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
         }
     }
 
+    private int _cliDetectionRun;
+
     private async Task DetectCliCapabilitiesAsync()
     {
         try
         {
+            // Runs overlap (start-up and every path edit); only the latest one may set the status line.
+            var run = Interlocked.Increment(ref _cliDetectionRun);
             var caps = await _cliProcessService.DetectCapabilitiesAsync();
 
             var availableParts = new List<string>();
@@ -730,9 +734,15 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
             if (caps.GeminiCliAvailable)
                 availableParts.Add($"Gemini CLI {caps.GeminiCliVersion}".Trim());
 
-            CliStatusText = availableParts.Count > 0
-                ? $"Available: {string.Join(", ", availableParts)}"
-                : "No CLI agent found. Install claude or gemini.";
+            // Detection also runs from the start-up task off the UI thread, so the bound text is
+            // set through the dispatcher, where a run that is no longer the latest is dropped.
+            _dispatcher.RunOnUI(() =>
+            {
+                if (run == Volatile.Read(ref _cliDetectionRun))
+                    CliStatusText = availableParts.Count > 0
+                        ? $"Available: {string.Join(", ", availableParts)}"
+                        : "No CLI agent found. Install claude or gemini.";
+            });
         }
         catch (Exception ex)
         {

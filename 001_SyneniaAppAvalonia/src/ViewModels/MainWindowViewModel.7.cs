@@ -272,6 +272,8 @@ public partial class MainWindowViewModel : ObservableObject
         _config.ClaudeCodePath = string.IsNullOrWhiteSpace(value) ? null : value;
         // Auto-detect availability
         IsClaudeCodeDetected = CliAgentDetector.IsAvailable(value, "claude");
+        // The status line shows the version the tool reports for the new path.
+        _ = DetectCliCapabilitiesAsync();
     }
 
     /// <summary>
@@ -286,6 +288,7 @@ public partial class MainWindowViewModel : ObservableObject
         // availability is checked again on every edit.
         _config.GeminiCliPath = string.IsNullOrWhiteSpace(value) ? null : value;
         IsGeminiCliDetected = CliAgentDetector.IsAvailable(value, "gemini");
+        _ = DetectCliCapabilitiesAsync();
     }
 
     /// <summary>

@@ -116,12 +116,37 @@ public partial class MainWindowViewModel
             Icon = item.IconGlyph,
             Execute = () => SelectedNavigationItem = item,
         }).ToList();
+        // Pages that no navigation item lists are reached through the palette only.
+        foreach (var (page, label, icon, create) in new (NavigationPage, string, string, Func<object>)[]
+        {
+            (NavigationPage.ScheduledChats, L.GetString("Nav_ScheduledChats"), "CalendarClock", () => _scheduledChatsPage ??= CreateScheduledChatsPage()),
+            (NavigationPage.BridgeConnections, L.GetString("Nav_DatabaseBridge"), "DatabaseArrowRight", () => _bridgeConnectionsPage ??= CreateBridgeConnectionsPage()),
+            (NavigationPage.BMD, "BMD", "DatabaseExport", () => _bmdPage ??= CreateBmdPage()),
+            (NavigationPage.NetworkDrives, L.GetString("NetDrive_Title"), "FolderNetworkOutline", () => _networkDrivesPage ??= CreateNetworkDrivesPage()),
+            (NavigationPage.OllamaManagement, L.GetString("Nav_LocalAI"), "Robot", () => _ollamaManagementPage ??= CreateOllamaManagementPage()),
+            (NavigationPage.ComputerUse, "Computer Use", "MonitorDashboard", () => _computerUsePage ??= CreateComputerUsePage()),
+        })
+            items.Add(new CommandPaletteItem { Id = "nav." + page, Label = label, Category = L.GetString("Cmd_Cat_Navigation"), Icon = icon,
+                Execute = () => { CurrentPageView = create(); IsChatTabActive = false; } });
+        ProcessesPage? processesPage = null;
+        items.Add(new CommandPaletteItem { Id = "nav.Processes", Label = L.GetString("Nav_Processes"), Category = L.GetString("Cmd_Cat_Navigation"), Icon = "RecordRec",
+            Execute = () => { CurrentPageView = processesPage ??= new ProcessesPage { DataContext = (ProcessesViewModel)_serviceProvider.GetService(typeof(ProcessesViewModel))! }; IsChatTabActive = false; } });
         items.Add(new CommandPaletteItem { Id = "view.sidebar", Label = L.GetString("Cmd_ToggleSidebar"), Keywords = L.GetString("Cmd_ToggleSidebar_Kw"),
             Category = L.GetString("Cmd_Cat_View"), Icon = "DockLeft", Execute = () => _sidebar.IsSidebarCollapsed = !_sidebar.IsSidebarCollapsed });
         items.Add(new CommandPaletteItem { Id = "view.writing", Label = L.GetString("Cmd_WritingMode"), Keywords = L.GetString("Cmd_WritingMode_Kw"),
-            Category = L.GetString("Cmd_Cat_View"), Icon = "FountainPenTip", Execute = () => ToggleWritingModeCommand.Execute(null) });
+            Category = L.GetString("Cmd_Cat_View"), Icon = "FountainPenTip", Shortcut = $"{Mod}{Shift}F", Execute = () => ToggleWritingModeCommand.Execute(null) });
         items.Add(new CommandPaletteItem { Id = "view.speedreading", Label = L.GetString("Cmd_SpeedReading"), Keywords = L.GetString("Cmd_SpeedReading_Kw"),
             Category = L.GetString("Cmd_Cat_View"), Icon = "EyeOutline", Execute = () => StartSpeedReadingCommand.Execute(null) });
+        items.Add(new CommandPaletteItem { Id = "system.onboarding", Label = L.GetString("Cmd_OpenOnboarding"), Keywords = L.GetString("Cmd_OpenOnboarding_Kw"),
+            Category = L.GetString("Cmd_Cat_System"), Icon = "SchoolOutline", Execute = () => OpenOnboardingCommand.Execute(null) });
+        items.Add(new CommandPaletteItem { Id = "view.theme", Label = L.GetString("Settings_Theme"), Keywords = "theme dark light dunkel hell",
+            Category = L.GetString("Cmd_Cat_View"), Icon = "ThemeLightDark", Execute = () => SelectedThemeIndex = _themeService.IsDark ? (int)ThemeMode.Light : (int)ThemeMode.Dark });
+        items.Add(new CommandPaletteItem { Id = "system.update", Label = L.GetString("Update_CheckNow"), Category = L.GetString("Cmd_Cat_System"),
+            Icon = "Update", Execute = () => CheckForUpdatesCommand.Execute(null) });
+        items.Add(new CommandPaletteItem { Id = "system.about", Label = L.GetString("About_Title"), Category = L.GetString("Cmd_Cat_System"),
+            Icon = "InformationOutline", Execute = () => ShowAboutCommand.Execute(null) });
+        items.Add(new CommandPaletteItem { Id = "system.exit", Label = L.GetString("Common_Exit"), Category = L.GetString("Cmd_Cat_System"),
+            Icon = "ExitToApp", Execute = () => ExitApplicationCommand.Execute(null) });
         _commandPalette.RegisterCommands("Navigation", items);
     }
 

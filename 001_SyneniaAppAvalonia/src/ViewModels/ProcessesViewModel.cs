@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Material.Icons;
 using Newtonsoft.Json;
+using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Models;
 using Synenia.App.Core.Services;
 
@@ -14,16 +15,36 @@ namespace Synenia.App.Avalonia.ViewModels;
 public partial class ProcessesViewModel : ObservableObject
 {
     private const string SettingKey = "Processes:Items";
-    private readonly ConfigurationService _config;
-    private ProcessDefinition? _editing;
 
-    public ProcessesViewModel(ConfigurationService config) => _config = config;
+    /// <summary>The drag data of a step row in the step editor: the step's index.</summary>
+    public static readonly DataFormat<string> StepIndexFormat = DataFormat.CreateStringApplicationFormat("process-step-index");
+
+    private readonly ConfigurationService _config;
+    private readonly IDesktopInputDevice _device;
+    private readonly IDispatcherService _dispatcher;
+    private ProcessDefinition? _editing;
+    private ProcessDefinition? _recording;
+    private CancellationTokenSource? _replayCts;
+
+    public ProcessesViewModel(ConfigurationService config, IDesktopInputDevice device, IDispatcherService dispatcher)
+    {
+        _config = config;
+        _device = device;
+        _dispatcher = dispatcher;
+        LoadProcesses();
+    }
+
+    /// <summary>Pause between two replayed steps, so the target application can follow.</summary>
+    public TimeSpan ReplayStepDelay { get; set; } = TimeSpan.FromMilliseconds(300);
+
+    /// <summary>The step the pointer is over while a step is dragged; a drop moves the dragged step to its place.</summary>
+    public ProcessStep? DropTargetStep { get; set; }
 
     public ObservableCollection<ProcessDefinition> Processes { get; } = new();
     public ObservableCollection<ProcessStep> EditSteps { get; } = new();
     public ObservableCollection<FlowNode> FlowNodes { get; } = new();
 
-    public bool IsRecordingAvailable => OperatingSystem.IsWindows();
+    public bool IsRecordingAvailable => _device.IsAvailable;
 
     [ObservableProperty] private string? _errorMessage;
     [ObservableProperty] private bool _isLoading;
@@ -65,11 +86,90 @@ public partial class ProcessesViewModel : ObservableObject
     [RelayCommand]
     private void CancelNewRecording() => IsNewRecordingDialogOpen = false;
 
-    [RelayCommand] private Task StartRecording() => throw new NotImplementedException();
-    [RelayCommand] private Task StopRecording() => throw new NotImplementedException();
-    [RelayCommand] private Task ReplayProcess(ProcessDefinition process) => throw new NotImplementedException();
-    [RelayCommand] private Task StopReplay() => throw new NotImplementedException();
-    [RelayCommand] private void StepDrop(IDataTransfer data) => throw new NotImplementedException();
+    [RelayCommand]
+    private void StartRecording()
+    {
+        if (string.IsNullOrWhiteSpace(NewProcessName) || IsRecording) return;
+        var recording = _recording = new ProcessDefinition { Name = NewProcessName.Trim(), Description = NewProcessDescription };
+        IsNewRecordingDialogOpen = false;
+        ErrorMessage = null;
+        IsRecording = true;
+        RecordingStatusText = $"{recording.Name}: 0 steps";
+        _device.StartCapture(input =>
+        {
+            int count;
+            lock (recording.Steps)
+            {
+                recording.Steps.Add(new ProcessStep { StepNumber = recording.Steps.Count + 1, Type = input.Type, Value = input.Value, Target = input.Target });
+                count = recording.Steps.Count;
+            }
+            _dispatcher.RunOnUI(() => { if (_recording == recording) RecordingStatusText = $"{recording.Name}: {count} steps"; });
+        });
+    }
+
+    [RelayCommand]
+    private void StopRecording()
+    {
+        if (_recording is not { } recording) return;
+        _device.StopCapture();
+        _recording = null;
+        IsRecording = false;
+        if (recording.Steps.Count == 0)
+        {
+            ErrorMessage = "No input was recorded.";
+            return;
+        }
+        Processes.Add(recording);
+        Save();
+    }
+
+    /// <summary>Sends the process's steps to the input device in order, with progress; Stop cancels.</summary>
+    [RelayCommand]
+    private async Task ReplayProcess(ProcessDefinition process)
+    {
+        if (IsReplaying || process.Steps.Count == 0) return;
+        using var cts = _replayCts = new CancellationTokenSource();
+        IsReplaying = true;
+        ReplayTotalSteps = process.Steps.Count;
+        ReplayProgress = ReplayCurrentStep = 0;
+        try
+        {
+            for (var i = 0; i < process.Steps.Count; i++)
+            {
+                var step = process.Steps[i];
+                ReplayCurrentStep = i + 1;
+                ReplayStatusText = $"{process.Name}: {step.Type} {step.Target}";
+                if (i > 0) await Task.Delay(ReplayStepDelay, cts.Token);
+                await _device.SendAsync(new InputEvent(step.Type, step.Value, step.Target), cts.Token);
+                ReplayProgress = 100.0 * (i + 1) / process.Steps.Count;
+            }
+            process.ExecutionCount++;
+            if (Processes.IndexOf(process) is var index and >= 0) Processes[index] = process;
+            Save();
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        finally
+        {
+            IsReplaying = false;
+            _replayCts = null;
+        }
+    }
+
+    [RelayCommand]
+    private void StopReplay() => _replayCts?.Cancel();
+
+    /// <summary>A dragged step dropped on another step of the editor takes that step's place.</summary>
+    [RelayCommand]
+    private void StepDrop(IDataTransfer data)
+    {
+        if (!int.TryParse(data.TryGetValue(StepIndexFormat), out var from) || from < 0 || from >= EditSteps.Count
+            || DropTargetStep is not { } target || EditSteps.IndexOf(target) is not (>= 0 and var to) || to == from)
+            return;
+        EditSteps.Move(from, to);
+        Renumber();
+    }
 
     [RelayCommand]
     private void OpenEditDialog(ProcessDefinition process)
@@ -123,8 +223,9 @@ public partial class ProcessesViewModel : ObservableObject
     {
         FlowProcess = process;
         FlowNodes.Clear();
-        foreach (var step in process.Steps)
-            FlowNodes.Add(new FlowNode(step.StepNumber, Brushes.SteelBlue, MaterialIconKind.RayStartArrow, step.Type, step.Target, step.Value));
+        // The flow view draws a connector above every node but the one numbered 0, so nodes count from 0.
+        for (var i = 0; i < process.Steps.Count; i++)
+            FlowNodes.Add(new FlowNode(i, Brushes.SteelBlue, MaterialIconKind.RayStartArrow, process.Steps[i].Type, process.Steps[i].Target, process.Steps[i].Value));
         IsFlowViewOpen = true;
     }
 

@@ -66,8 +66,11 @@ public partial class SettingsViewModel : ObservableObject
     partial void OnMinLogLevelChanged(string value) => _config?.UpdateSetting("Logging:MinLevel", value);
     partial void OnSelectedLocaleChanged(string value) => _localization?.SetLanguage(value);
 
+    /// <summary>Avalonia's developer tools are an outside program not shipped with the app; a plain stand-in says so.</summary>
     [RelayCommand]
-    private void OpenDevTools() => throw new NotImplementedException();
+    private Task OpenDevTools()
+        => (Application.Current as App)?.Services?.GetService<Synenia.App.Core.Abstractions.IMessageDialogService>()
+               ?.ShowInfoAsync("The Avalonia developer tools are not part of this build.", "Developer tools") ?? Task.CompletedTask;
 
     [RelayCommand]
     private async Task CheckForUpdates()

@@ -36,9 +36,10 @@ partial class MainWindow : global::Avalonia.Controls.Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(icon, 0);
-            // If the resource is not an IValueConverter, the cast yields null and the binding
-            // passes Icon through unconverted.
-            var iconConverter = new StaticResourceExtension("StringToIconKind").ProvideValue(serviceProvider) as IValueConverter;
+            // Looked up in the application resources, since a row built from code has no XAML
+            // service provider; if the resource is not an IValueConverter, the cast yields null
+            // and the binding passes Icon through unconverted.
+            var iconConverter = Application.Current?.FindResource("StringToIconKind") as IValueConverter;
             icon.Bind(MaterialIcon.KindProperty, new Binding("Icon") { Converter = iconConverter });
             // DynamicResource rather than a fixed brush, so theme switches recolour existing rows.
             icon.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TextSecondary"));

@@ -1,5 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Input;
+using Avalonia.Threading;
+using System.Windows.Input;
+using Synenia.App.Avalonia.ViewModels;
+using Synenia.App.Core.Services;
+using Synenia.App.Core.ViewModels;
 using Synenia.App.Core.Models;
 
 namespace Synenia.App.Avalonia.Views;
@@ -17,6 +23,16 @@ public partial class MainWindow : Window
         FileTreeView.ItemTemplate = new FuncTreeDataTemplate<FileTreeItem>((_, _) => BuildFileTreeItem(), item => item.Children);
         TabStrip.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTabHeader());
         TabStrip.ItemsPanel = HorizontalItemsPanel;
+        SidebarSearchList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSearchResultTemplate());
+        SidebarTagList.ItemTemplate = TagChipTemplate;
+        SidebarBookmarkList.ItemTemplate = BookmarkItemTemplate;
+        ScheduledTaskList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildScheduledTaskCard());
+        // Touching SkillScheduler starts its timer, so scheduled skills run while the window is open.
+        Opened += (_, _) => _ = (DataContext as Synenia.App.Avalonia.ViewModels.MainWindowViewModel)?.SkillScheduler;
+        CommandPaletteList.ItemTemplate = new FuncDataTemplate<CommandPaletteItem>((_, _) => (Control)XamlClosure_25.Build_10(null!));
+        OnboardingCliList.ItemTemplate = new FuncDataTemplate<OnboardingCliTool>((_, _) => (Control)XamlClosure_25.Build_15(null!));
+        CommandPaletteInput.KeyDown += OnCommandPaletteKeyDown;
+        CommandPaletteList.Tapped += (_, _) => (DataContext as MainWindowViewModel)?.CommandPaletteConfirmCommand.Execute(null);
         Opened += OnOpenedSizeToScreen;
         Opened += OnOpenedInitToasts;
         Opened += OnWireViewModelEvents;
@@ -24,7 +40,47 @@ public partial class MainWindow : Window
         Opened += OnOpenedAutoOpenOnboarding;
     }
 
-    private void InitToasts() => _toastHost = ToastHost;
+    /// <summary>Shows the status messages the view model raises (status, update state) as toasts that fade after a few seconds.</summary>
+    private void InitToasts()
+    {
+        _toastHost = ToastHost;
+        if (DataContext is not MainWindowViewModel vm) return;
+        vm.PropertyChanged += (_, args) =>
+        {
+            if (args.PropertyName is nameof(MainWindowViewModel.StatusMessage) or nameof(MainWindowViewModel.UpdateStatusText))
+                ShowToast(args.PropertyName == nameof(MainWindowViewModel.StatusMessage) ? vm.StatusMessage : vm.UpdateStatusText);
+        };
+        // The palette input takes the focus whenever the palette opens.
+        vm.CommandPalette.PropertyChanged += (_, args) =>
+        {
+            if (args.PropertyName == nameof(CommandPaletteService.IsOpen) && vm.CommandPalette.IsOpen)
+                Dispatcher.UIThread.Post(FocusCommandPaletteInput, DispatcherPriority.Input);
+        };
+    }
+
+    private void ShowToast(string? message)
+    {
+        if (_toastHost is null || string.IsNullOrWhiteSpace(message)) return;
+        var toast = new Border { Classes = { "SyneniaCard" }, Child = new TextBlock { Text = message, MaxWidth = 360, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap } };
+        _toastHost.Children.Add(toast);
+        DispatcherTimer.RunOnce(() => _toastHost.Children.Remove(toast), TimeSpan.FromSeconds(4));
+    }
+
+    private void OnCommandPaletteKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (DataContext is not MainWindowViewModel vm) return;
+        ICommand? command = e.Key switch
+        {
+            Key.Up => vm.CommandPaletteMoveUpCommand,
+            Key.Down => vm.CommandPaletteMoveDownCommand,
+            Key.Enter => vm.CommandPaletteConfirmCommand,
+            Key.Escape => vm.CloseCommandPaletteCommand,
+            _ => null,
+        };
+        if (command is null) return;
+        command.Execute(null);
+        e.Handled = true;
+    }
 
     private void UpdateSidebarColumnWidth(bool collapsed) =>
         ShellGrid.ColumnDefinitions[1].Width = new GridLength(collapsed ? 0 : SidebarWidth);
@@ -34,7 +90,4 @@ public partial class MainWindow : Window
 
     public void RequestSealForActivePdf(string path, string mode) => JumpToCommandCenterAndInvokeSeal(path, mode);
 
-    private void JumpToCommandCenterAndInvokeSeal(string pdfPath, string mode) => throw new NotImplementedException();
-
-    private Task OpenFolderSealPickerAsync(string folderPath) => throw new NotImplementedException();
 }

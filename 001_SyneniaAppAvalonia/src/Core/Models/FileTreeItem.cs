@@ -6,7 +6,7 @@ namespace Synenia.App.Core.Models;
 /// <summary>One file or folder of the project tree.</summary>
 public partial class FileTreeItem : ObservableObject
 {
-    private static readonly string[] SkippedFolders = [".git", "node_modules"];
+    private static readonly string[] SkippedFolders = [".git", "node_modules", ".synenia"];
 
     public string Name { get; init; } = "";
     public string FullPath { get; init; } = "";
@@ -34,14 +34,16 @@ public partial class FileTreeItem : ObservableObject
         _ => "FileDocumentOutline",
     };
 
-    /// <summary>Builds the tree of a folder: folders first, then files, each by name; .git and node_modules are left out.</summary>
-    public static FileTreeItem FromDirectory(string path)
+    /// <summary>Builds the tree of a folder: folders first, then files, each by name; .git, node_modules and the
+    /// project's .synenia folder are left out. With a filter only the files it accepts (and the folders holding them) are kept.</summary>
+    public static FileTreeItem FromDirectory(string path, Func<string, bool>? include = null)
     {
         var dir = new DirectoryInfo(path);
         var children = new List<FileTreeItem>();
         foreach (var sub in dir.EnumerateDirectories().Where(d => !SkippedFolders.Contains(d.Name)).OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase))
-            children.Add(FromDirectory(sub.FullName));
-        foreach (var file in dir.EnumerateFiles().OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase))
+            if (FromDirectory(sub.FullName, include) is var child && (include == null || child.Children.Count > 0))
+                children.Add(child);
+        foreach (var file in dir.EnumerateFiles().Where(f => include == null || include(f.FullName)).OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase))
             children.Add(new FileTreeItem
             {
                 Name = file.Name,

@@ -1,15 +1,28 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
 namespace Synenia.App.Core.Models;
 
 /// <summary>A network drive or share whose files are indexed.</summary>
-public sealed class NetworkDrive
+public sealed partial class NetworkDrive : ObservableObject
 {
     public string ConnectionName { get; set; } = "";
     public string DrivePath { get; set; } = "";
-    public bool SyncEnabled { get; set; }
-    public string? DisplaySyncStatus { get; set; }
+    /// <summary>Where a sync copies the share's files to.</summary>
+    public string LocalFolder { get; set; } = "";
+    [ObservableProperty] private bool _syncEnabled;
+    [ObservableProperty] private string? _displaySyncStatus;
     public string ProcessingMode { get; set; } = "Local";
     public string EmbeddingMode { get; set; } = "Local";
-    public int TotalFilesIndexed { get; set; }
-    public int TotalFoldersIndexed { get; set; }
+    [ObservableProperty] private int _totalFilesIndexed;
+    [ObservableProperty] private int _totalFoldersIndexed;
     public List<string> FileExtensions { get; set; } = new();
+    /// <summary>Top-level folders of the share to sync; empty means all.</summary>
+    public List<string> SelectedFolders { get; set; } = new();
+}
+
+/// <summary>A folder pick row: a top-level folder of the share and whether it is synced.</summary>
+public sealed partial class NetworkDriveFolder : ObservableObject
+{
+    public string Name { get; set; } = "";
+    [ObservableProperty] private bool _isSelected = true;
 }

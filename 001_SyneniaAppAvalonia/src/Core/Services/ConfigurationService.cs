@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace Synenia.App.Core.Services;
 
-/// <summary>App settings as "Area:Key" string pairs in settings.json in the app data folder (SYNENIA_DATA_DIR overrides the folder).</summary>
+/// <summary>App settings as "Area:Key" string pairs in settings.json in the app data folder (SYNENIA_DATA_DIR overrides the folder); flags are stored as "true"/"false", as bool.Parse readers expect.</summary>
 public class ConfigurationService
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -70,21 +70,21 @@ public class ConfigurationService
     public string? OpenClawPath { get => GetSetting("CliAgents:OpenClawPath"); set => Set("CliAgents:OpenClawPath", value); }
     public string? DefaultWorkingDirectory { get => GetSetting("CliAgents:DefaultWorkingDirectory"); set => Set("CliAgents:DefaultWorkingDirectory", value); }
     public int CliMaxTurns { get => GetInt("CliAgents:MaxTurns", 25); set => UpdateSetting("CliAgents:MaxTurns", value.ToString()); }
-    public bool CliSkipPermissions { get => GetBool("CliAgents:SkipPermissions", false); set => UpdateSetting("CliAgents:SkipPermissions", value.ToString()); }
-    public bool ClaudeCodeEnabled { get => GetBool("CliAgents:ClaudeCodeEnabled", true); set => UpdateSetting("CliAgents:ClaudeCodeEnabled", value.ToString()); }
-    public bool GeminiCliEnabled { get => GetBool("CliAgents:GeminiCliEnabled", true); set => UpdateSetting("CliAgents:GeminiCliEnabled", value.ToString()); }
-    public bool OpenCodeEnabled { get => GetBool("CliAgents:OpenCodeEnabled", true); set => UpdateSetting("CliAgents:OpenCodeEnabled", value.ToString()); }
-    public bool AiderEnabled { get => GetBool("CliAgents:AiderEnabled", true); set => UpdateSetting("CliAgents:AiderEnabled", value.ToString()); }
-    public bool ClineEnabled { get => GetBool("CliAgents:ClineEnabled", true); set => UpdateSetting("CliAgents:ClineEnabled", value.ToString()); }
-    public bool ContinueEnabled { get => GetBool("CliAgents:ContinueEnabled", true); set => UpdateSetting("CliAgents:ContinueEnabled", value.ToString()); }
-    public bool CursorAgentEnabled { get => GetBool("CliAgents:CursorAgentEnabled", true); set => UpdateSetting("CliAgents:CursorAgentEnabled", value.ToString()); }
-    public bool CodexCliEnabled { get => GetBool("CliAgents:CodexCliEnabled", true); set => UpdateSetting("CliAgents:CodexCliEnabled", value.ToString()); }
-    public bool OpenClawEnabled { get => GetBool("CliAgents:OpenClawEnabled", true); set => UpdateSetting("CliAgents:OpenClawEnabled", value.ToString()); }
-    public bool ShellExecutionEnabled { get => GetBool("CliAgents:ShellExecutionEnabled", false); set => UpdateSetting("CliAgents:ShellExecutionEnabled", value.ToString()); }
+    public bool CliSkipPermissions { get => GetBool("CliAgents:SkipPermissions", false); set => UpdateSetting("CliAgents:SkipPermissions", value ? "true" : "false"); }
+    public bool ClaudeCodeEnabled { get => GetBool("CliAgents:ClaudeCodeEnabled", true); set => UpdateSetting("CliAgents:ClaudeCodeEnabled", value ? "true" : "false"); }
+    public bool GeminiCliEnabled { get => GetBool("CliAgents:GeminiCliEnabled", true); set => UpdateSetting("CliAgents:GeminiCliEnabled", value ? "true" : "false"); }
+    public bool OpenCodeEnabled { get => GetBool("CliAgents:OpenCodeEnabled", true); set => UpdateSetting("CliAgents:OpenCodeEnabled", value ? "true" : "false"); }
+    public bool AiderEnabled { get => GetBool("CliAgents:AiderEnabled", true); set => UpdateSetting("CliAgents:AiderEnabled", value ? "true" : "false"); }
+    public bool ClineEnabled { get => GetBool("CliAgents:ClineEnabled", true); set => UpdateSetting("CliAgents:ClineEnabled", value ? "true" : "false"); }
+    public bool ContinueEnabled { get => GetBool("CliAgents:ContinueEnabled", true); set => UpdateSetting("CliAgents:ContinueEnabled", value ? "true" : "false"); }
+    public bool CursorAgentEnabled { get => GetBool("CliAgents:CursorAgentEnabled", true); set => UpdateSetting("CliAgents:CursorAgentEnabled", value ? "true" : "false"); }
+    public bool CodexCliEnabled { get => GetBool("CliAgents:CodexCliEnabled", true); set => UpdateSetting("CliAgents:CodexCliEnabled", value ? "true" : "false"); }
+    public bool OpenClawEnabled { get => GetBool("CliAgents:OpenClawEnabled", true); set => UpdateSetting("CliAgents:OpenClawEnabled", value ? "true" : "false"); }
+    public bool ShellExecutionEnabled { get => GetBool("CliAgents:ShellExecutionEnabled", false); set => UpdateSetting("CliAgents:ShellExecutionEnabled", value ? "true" : "false"); }
 
-    public bool SyneniaAgentEnabled { get => GetBool("Agent:Enabled", true); set => UpdateSetting("Agent:Enabled", value.ToString()); }
-    public bool AgentAuditLogEnabled { get => GetBool("Agent:AuditLog", true); set => UpdateSetting("Agent:AuditLog", value.ToString()); }
-    public bool AgentSessionPersistenceEnabled { get => GetBool("Agent:SessionPersistence", true); set => UpdateSetting("Agent:SessionPersistence", value.ToString()); }
+    public bool SyneniaAgentEnabled { get => GetBool("Agent:Enabled", true); set => UpdateSetting("Agent:Enabled", value ? "true" : "false"); }
+    public bool AgentAuditLogEnabled { get => GetBool("Agent:AuditLog", true); set => UpdateSetting("Agent:AuditLog", value ? "true" : "false"); }
+    public bool AgentSessionPersistenceEnabled { get => GetBool("Agent:SessionPersistence", true); set => UpdateSetting("Agent:SessionPersistence", value ? "true" : "false"); }
     public int AgentMaxSteps { get => GetInt("Agent:MaxSteps", 20); set => UpdateSetting("Agent:MaxSteps", value.ToString()); }
     public string? AgentAllowedTools { get => GetSetting("Agent:AllowedTools"); set => Set("Agent:AllowedTools", value); }
 
@@ -96,13 +96,13 @@ public class ConfigurationService
         set => UpdateSetting("Browser:DedicatedProfilePath", value);
     }
     public int BrowserDebugPort { get => GetInt("Browser:DebugPort", 9222); set => UpdateSetting("Browser:DebugPort", value.ToString()); }
-    public bool BrowserAllowAutonomousStart { get => GetBool("Browser:AllowAutonomousStart", false); set => UpdateSetting("Browser:AllowAutonomousStart", value.ToString()); }
+    public bool BrowserAllowAutonomousStart { get => GetBool("Browser:AllowAutonomousStart", false); set => UpdateSetting("Browser:AllowAutonomousStart", value ? "true" : "false"); }
 
-    public bool McpServerEnabled { get => GetBool("Mcp:ServerEnabled", false); set => UpdateSetting("Mcp:ServerEnabled", value.ToString()); }
+    public bool McpServerEnabled { get => GetBool("Mcp:ServerEnabled", false); set => UpdateSetting("Mcp:ServerEnabled", value ? "true" : "false"); }
     public int McpServerPort { get => GetInt("Mcp:ServerPort", 23847); set => UpdateSetting("Mcp:ServerPort", value.ToString()); }
-    public bool McpClientEnabled { get => GetBool("Mcp:ClientEnabled", false); set => UpdateSetting("Mcp:ClientEnabled", value.ToString()); }
+    public bool McpClientEnabled { get => GetBool("Mcp:ClientEnabled", false); set => UpdateSetting("Mcp:ClientEnabled", value ? "true" : "false"); }
 
-    public bool BetaFeaturesEnabled { get => GetBool("UI:BetaFeaturesEnabled", false); set => UpdateSetting("UI:BetaFeaturesEnabled", value.ToString()); }
+    public bool BetaFeaturesEnabled { get => GetBool("UI:BetaFeaturesEnabled", false); set => UpdateSetting("UI:BetaFeaturesEnabled", value ? "true" : "false"); }
     public string? OllamaUrl { get => GetSetting("Ollama:Url"); set => Set("Ollama:Url", value); }
     public string RemoteSupportUrl { get => GetSetting("Support:RemoteSupportUrl") ?? ""; set => UpdateSetting("Support:RemoteSupportUrl", value); }
     public string SupportRequestUrl { get => GetSetting("Support:SupportRequestUrl") ?? ""; set => UpdateSetting("Support:SupportRequestUrl", value); }

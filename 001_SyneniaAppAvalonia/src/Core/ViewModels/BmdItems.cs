@@ -17,6 +17,7 @@ public sealed class BmdConnection
 /// <summary>The click-path settings of one BMD extractor.</summary>
 public sealed class BmdExtractorEditor
 {
+    public string Key { get; set; } = "";
     public string DisplayName { get; set; } = "";
     public string? Description { get; set; }
     public ObservableCollection<BmdFieldEditor> Fields { get; } = new();
@@ -25,6 +26,7 @@ public sealed class BmdExtractorEditor
 /// <summary>One editable field of an extractor.</summary>
 public partial class BmdFieldEditor : ObservableObject
 {
+    public string Key { get; set; } = "";
     public string Label { get; set; } = "";
     public string Type { get; set; } = "";
     public string? DefaultPreview { get; set; }

@@ -25,7 +25,10 @@ public partial class OllamaManagementViewModel(ConfigurationService config) : Ob
     [ObservableProperty] private bool _isPulling;
     [ObservableProperty] private string? _statusMessage;
     [ObservableProperty] private string _pullModelName = "";
+    [ObservableProperty] private double _pullProgress;
     [ObservableProperty] private string _createQuantize = "";
+    [ObservableProperty] private OllamaModelItem? _createFromModel;
+    [ObservableProperty] private string _createModelName = "";
     public ObservableCollection<OllamaModelItem> InstalledModels { get; } = new();
     public ObservableCollection<OllamaModelItem> ActiveModels { get; } = new();
     public IReadOnlyList<string> SuggestedModels { get; } = ["bge-m3", "llama3.2", "qwen2.5", "mistral", "gemma2"];
@@ -71,19 +74,36 @@ public partial class OllamaManagementViewModel(ConfigurationService config) : Ob
     [RelayCommand]
     private Task RefreshAsync() => InitializeAsync();
 
+    /// <summary>Pulls a model, showing the server's streamed progress lines as they come.</summary>
     [RelayCommand]
     private async Task PullModelAsync(string? name)
     {
         name = name?.Trim();
         if (string.IsNullOrEmpty(name) || IsPulling) return;
         IsPulling = true;
+        PullProgress = 0;
         StatusMessage = $"Pulling {name}…";
         try
         {
-            using var response = await Http.PostAsJsonAsync($"{BaseUrl}/api/pull", new { model = name, stream = false });
-            StatusMessage = response.IsSuccessStatusCode ? $"{name} pulled." : $"Pull of {name} failed: {await response.Content.ReadAsStringAsync()}";
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"{BaseUrl}/api/pull") { Content = JsonContent.Create(new { model = name, stream = true }) };
+            using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+            using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
+            while (await reader.ReadLineAsync() is { } line)
+            {
+                if (line.Length == 0) continue;
+                var progress = JsonDocument.Parse(line).RootElement;
+                if (progress.TryGetProperty("error", out var error))
+                {
+                    StatusMessage = $"Pull of {name} failed: {error.GetString()}";
+                    break;
+                }
+                var status = progress.GetProperty("status").GetString();
+                if (progress.TryGetProperty("total", out var total) && progress.TryGetProperty("completed", out var completed) && total.GetInt64() > 0)
+                    PullProgress = 100.0 * completed.GetInt64() / total.GetInt64();
+                StatusMessage = status == "success" ? $"{name} pulled." : $"Pulling {name}: {status} {PullProgress:0}%";
+            }
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or IOException or KeyNotFoundException)
         {
             StatusMessage = $"Pull of {name} failed: {ex.Message}";
         }
@@ -91,7 +111,9 @@ public partial class OllamaManagementViewModel(ConfigurationService config) : Ob
         {
             IsPulling = false;
         }
+        var result = StatusMessage;
         await InitializeAsync();
+        StatusMessage ??= result;
     }
 
     /// <summary>Sets how long each loaded model stays in memory (an Ollama duration such as "30m", or "-1" for permanent).</summary>
@@ -110,6 +132,30 @@ public partial class OllamaManagementViewModel(ConfigurationService config) : Ob
         {
             StatusMessage = $"Keep-alive not set: {ex.Message}";
         }
+        var result = StatusMessage;
         await InitializeAsync();
+        StatusMessage ??= result;
+    }
+
+    /// <summary>Creates a copy of the chosen installed model under a new name, quantized to <see cref="CreateQuantize"/> when one is chosen.</summary>
+    [RelayCommand]
+    private async Task CreateModelAsync()
+    {
+        var name = CreateModelName.Trim();
+        if (CreateFromModel is null || name.Length == 0) return;
+        StatusMessage = $"Creating {name}…";
+        string result;
+        try
+        {
+            using var response = await Http.PostAsJsonAsync($"{BaseUrl}/api/create",
+                new { model = name, from = CreateFromModel.Name, quantize = CreateQuantize.Length > 0 ? CreateQuantize : null, stream = false });
+            result = response.IsSuccessStatusCode ? $"{name} created." : $"Creating {name} failed: {(await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString()}";
+        }
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or KeyNotFoundException)
+        {
+            result = $"Creating {name} failed: {ex.Message}";
+        }
+        await InitializeAsync();
+        StatusMessage ??= result;
     }
 }

@@ -1,9 +1,11 @@
+using System.Collections.ObjectModel;
 using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Services;
 
 namespace Synenia.App.Core.ViewModels;
@@ -20,10 +22,52 @@ public partial class OnboardingViewModel : ObservableObject
 
     public OnboardingViewModel(ConfigurationService config) => _config = config;
 
+    /// <summary>The CLI assistants of the AI-assistants step; Exe is the name looked up on PATH.</summary>
+    public ObservableCollection<OnboardingCliTool> CliTools { get; } = new()
+    {
+        new() { Name = "Claude Code", Exe = "claude", IsRecommended = true, Description = L.GetString("Settings_ClaudeCodeEnabledDesc"),
+            InstallCommand = "npm install -g @anthropic-ai/claude-code", DocsUrl = "https://docs.anthropic.com/en/docs/claude-code" },
+        new() { Name = "Gemini CLI", Exe = "gemini", Description = L.GetString("Settings_GeminiCliEnabledDesc"),
+            InstallCommand = "npm install -g @google/gemini-cli", DocsUrl = "https://github.com/google-gemini/gemini-cli" },
+        new() { Name = "OpenCode", Exe = "opencode", Description = L.GetString("Settings_OpenCodeEnabledDesc"),
+            InstallCommand = "npm install -g opencode-ai", DocsUrl = "https://opencode.ai/docs" },
+    };
+
     public bool ShouldAutoOpen() => !string.Equals(_config.GetSetting(CompletedKey), "true", StringComparison.OrdinalIgnoreCase);
 
     [RelayCommand]
-    private void Open() => IsOpen = true;
+    private void Open()
+    {
+        RefreshCliStatus();
+        IsOpen = true;
+    }
+
+    /// <summary>Skip and finish both close the overlay and mark onboarding done, so it does not open by itself again.</summary>
+    [RelayCommand]
+    private void Finish()
+    {
+        IsOpen = false;
+        _config.UpdateSetting(CompletedKey, "true");
+    }
+
+    [RelayCommand]
+    private void RefreshCliStatus()
+    {
+        foreach (var tool in CliTools)
+        {
+            var path = CliAgentDetector.Resolve(null, tool.Exe);
+            tool.IsInstalled = path is not null;
+            tool.StatusLabel = path ?? L.GetString("Standalone_CliNotFound");
+        }
+    }
+
+    [RelayCommand]
+    private void OpenSettingsCategory(string? category)
+    {
+        if (string.IsNullOrEmpty(category)) return;
+        Finish();
+        NavigateToSettingsCategoryRequested?.Invoke(category);
+    }
 
     [RelayCommand]
     private async Task CopyInstallCommand(OnboardingCliTool? tool)
@@ -45,6 +89,7 @@ public partial class OnboardingViewModel : ObservableObject
 public partial class OnboardingCliTool : ObservableObject
 {
     public string Name { get; init; } = "";
+    public string Exe { get; init; } = "";
     public string Description { get; init; } = "";
     public string InstallCommand { get; init; } = "";
     public string DocsUrl { get; init; } = "";

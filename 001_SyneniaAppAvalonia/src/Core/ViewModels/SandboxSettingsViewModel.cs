@@ -21,6 +21,31 @@ public partial class SandboxSettingsViewModel : ObservableObject
     public ObservableCollection<string> AllowedDomains { get; }
     public ObservableCollection<string> AllowedApps { get; }
 
+    /// <summary>The domain and the program typed in the add boxes.</summary>
+    [ObservableProperty] private string _newDomain = "";
+    [ObservableProperty] private string _newApp = "";
+
+    [RelayCommand]
+    private void AddAllowedDomain()
+    {
+        if (Add(AllowedDomains, NewDomain, "Sandbox:AllowedDomains")) NewDomain = "";
+    }
+
+    [RelayCommand]
+    private void AddAllowedApp()
+    {
+        if (Add(AllowedApps, NewApp, "Sandbox:AllowedApps")) NewApp = "";
+    }
+
+    private bool Add(ObservableCollection<string> list, string value, string key)
+    {
+        value = value.Trim();
+        if (value.Length == 0 || list.Contains(value)) return false;
+        list.Add(value);
+        _config.UpdateSetting(key, JsonSerializer.Serialize(list));
+        return true;
+    }
+
     [RelayCommand]
     private void RemoveAllowedDomain(string? value)
     {

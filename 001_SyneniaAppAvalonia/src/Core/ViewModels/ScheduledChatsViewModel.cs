@@ -1,10 +1,16 @@
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Globalization;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
+using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Models.Chat;
 using Synenia.App.Core.Services;
+using Synenia.App.Core.Services.Llm;
 
 namespace Synenia.App.Core.ViewModels;
 
@@ -13,13 +19,18 @@ public partial class ScheduledChatsViewModel : ObservableObject
 {
     private const string SettingKey = "ScheduledChats:Items";
     private static readonly string[] Frequencies = { "Once", "Daily", "Weekly", "Monthly", "Yearly" };
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
     private readonly ConfigurationService _config;
+    private readonly HashSet<string> _running = new();
+    private readonly Timer _timer;
     private ScheduledChat? _editing;
 
-    public ScheduledChatsViewModel(ConfigurationService config)
+    public ScheduledChatsViewModel(ConfigurationService config, IDispatcherService dispatcher)
     {
         _config = config;
         LoadScheduledChats();
+        // Due chats run while the app runs: checked every 30 seconds on the UI thread.
+        _timer = new Timer(_ => dispatcher.RunOnUI(() => _ = RunDueAsync(DateTime.Now)), null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
     }
 
     public ObservableCollection<ScheduledChat> ScheduledChats { get; } = new();
@@ -47,6 +58,7 @@ public partial class ScheduledChatsViewModel : ObservableObject
     [ObservableProperty] private DateTime? _dialogStartDate;
     [ObservableProperty] private int _dialogNotificationIndex;
     [ObservableProperty] private string _dialogNotificationEmail = "";
+    [ObservableProperty] private string _dialogError = "";
     [ObservableProperty] private bool _isExecutionHistoryOpen;
     [ObservableProperty] private string _executionHistoryTitle = "";
 
@@ -75,6 +87,7 @@ public partial class ScheduledChatsViewModel : ObservableObject
         DialogDayOfMonth = 1;
         DialogStartDate = DateTime.Today;
         DialogNotificationIndex = 0;
+        DialogError = "";
         IsDialogOpen = true;
     }
 
@@ -99,6 +112,7 @@ public partial class ScheduledChatsViewModel : ObservableObject
         DialogStartDate = chat.StartDate;
         DialogNotificationIndex = chat.NotificationIndex;
         DialogNotificationEmail = chat.NotificationEmail ?? "";
+        DialogError = "";
         IsDialogOpen = true;
     }
 
@@ -110,6 +124,17 @@ public partial class ScheduledChatsViewModel : ObservableObject
     {
         if (string.IsNullOrWhiteSpace(DialogName) || string.IsNullOrWhiteSpace(DialogPrompt))
             return;
+        if (!TimeSpan.TryParseExact(DialogScheduleTime, "hh\\:mm", CultureInfo.InvariantCulture, out _))
+        {
+            DialogError = "Enter the time as HH:mm, e.g. 09:00.";
+            return;
+        }
+        if (DialogFrequencyIndex == 2 && !(DialogMonday || DialogTuesday || DialogWednesday || DialogThursday || DialogFriday || DialogSaturday || DialogSunday))
+        {
+            DialogError = "Choose at least one weekday for a weekly task.";
+            return;
+        }
+        DialogError = "";
         var chat = _editing ?? new ScheduledChat();
         chat.Name = DialogName.Trim();
         chat.Description = DialogDescription;
@@ -133,13 +158,68 @@ public partial class ScheduledChatsViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private Task ExecuteNow(ScheduledChat chat) => throw new NotImplementedException();
+    private Task ExecuteNow(ScheduledChat chat) => RunAsync(chat);
+
+    /// <summary>Runs every active chat whose next run is due, then moves its next run on.</summary>
+    public async Task RunDueAsync(DateTime now)
+    {
+        foreach (var chat in ScheduledChats.Where(c => c.Status == "Active" && c.NextRunAt <= now).ToList())
+        {
+            if (!await RunAsync(chat)) continue;
+            chat.NextRunAt = NextRun(chat, now.AddSeconds(1));
+            Replace(chat);
+            Save();
+        }
+    }
+
+    /// <summary>Sends the chat's prompt to the LLM and records the outcome; false when a run of it is still going.</summary>
+    private async Task<bool> RunAsync(ScheduledChat chat)
+    {
+        if (!_running.Add(chat.Id)) return false;
+        var watch = Stopwatch.StartNew();
+        string? reply = null, error = null;
+        try { reply = await AskLlmAsync(chat.Prompt); }
+        catch (Exception ex) { error = ex.Message; }
+        finally { _running.Remove(chat.Id); }
+        chat.Executions.Add(new ScheduledChatExecution(error is null, DateTime.Now, error, watch.ElapsedMilliseconds, reply));
+        chat.RunCount++;
+        Replace(chat);
+        Save();
+        return true;
+    }
+
+    /// <summary>One chat completion with the LLM settings (Llm:CustomBaseUrl, Llm:Model, Llm:ApiKey).</summary>
+    private async Task<string> AskLlmAsync(string prompt)
+    {
+        var body = new JsonObject
+        {
+            ["model"] = _config.GetSetting(AiEditorActionsService.ModelKey),
+            ["messages"] = new JsonArray(new JsonObject { ["role"] = "user", ["content"] = prompt }),
+        };
+        var baseUrl = _config.GetSetting(AiEditorActionsService.BaseUrlKey);
+        using var request = new HttpRequestMessage(HttpMethod.Post,
+            (string.IsNullOrWhiteSpace(baseUrl) ? "https://api.openai.com/v1" : baseUrl).TrimEnd('/') + "/chat/completions")
+        {
+            Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
+        };
+        if (_config.GetSetting(AiEditorActionsService.ApiKeyKey) is { Length: > 0 } key)
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
+        using var response = await Http.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        return JsonNode.Parse(await response.Content.ReadAsStringAsync())?["choices"]?[0]?["message"]?["content"]?.GetValue<string>() ?? "";
+    }
+
+    private void Replace(ScheduledChat chat)
+    {
+        if (ScheduledChats.IndexOf(chat) is var index and >= 0)
+            ScheduledChats[index] = chat;
+    }
 
     [RelayCommand]
     private void PauseScheduledChat(ScheduledChat chat)
     {
         chat.Status = chat.Status == "Paused" ? "Active" : "Paused";
-        ScheduledChats[ScheduledChats.IndexOf(chat)] = chat;
+        Replace(chat);
         Save();
     }
 

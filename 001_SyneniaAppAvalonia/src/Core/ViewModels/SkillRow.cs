@@ -9,6 +9,7 @@ public partial class SkillRow(Skill skill) : ObservableObject
     public Skill Skill { get; } = skill;
     public bool IsBuiltIn { get; init; }
     [ObservableProperty] private bool _isHiddenInWorkspace;
+    [ObservableProperty] private bool _isDisabled;
     public string SourceBadge => Skill.Source is { Length: > 0 } ? "git" : Skill.Scope switch
     {
         SkillScope.Workspace => "project",

@@ -21,6 +21,31 @@ public partial class SkillsSettingsViewModel : ObservableObject
     public ObservableCollection<string> CatalogSources { get; }
     public ObservableCollection<string> TrustedSources { get; }
 
+    /// <summary>The sources typed in the add boxes.</summary>
+    [ObservableProperty] private string _newCatalogSource = "";
+    [ObservableProperty] private string _newTrustedSource = "";
+
+    [RelayCommand]
+    private void AddCatalogSource()
+    {
+        if (Add(CatalogSources, NewCatalogSource, "Skills:CatalogSources")) NewCatalogSource = "";
+    }
+
+    [RelayCommand]
+    private void AddTrustedSource()
+    {
+        if (Add(TrustedSources, NewTrustedSource, "Skills:TrustedSources")) NewTrustedSource = "";
+    }
+
+    private bool Add(ObservableCollection<string> list, string value, string key)
+    {
+        value = value.Trim();
+        if (value.Length == 0 || list.Contains(value)) return false;
+        list.Add(value);
+        _config.UpdateSetting(key, JsonSerializer.Serialize(list));
+        return true;
+    }
+
     [RelayCommand]
     private void RemoveCatalogSource(string? source)
     {

@@ -2,6 +2,8 @@ using System.Collections.ObjectModel;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Synenia.App.Core.Abstractions;
+using Synenia.App.Core.Services.Knowledge;
 
 namespace Synenia.App.Core.ViewModels;
 
@@ -9,10 +11,17 @@ namespace Synenia.App.Core.ViewModels;
 public partial class TwinInspectorViewModel : ObservableObject
 {
     private readonly SidebarViewModel _sidebar;
+    private readonly IndexingService _indexing;
 
-    public TwinInspectorViewModel(SidebarViewModel sidebar)
+    public TwinInspectorViewModel(SidebarViewModel sidebar, IndexingService indexing, IDispatcherService dispatcher)
     {
         _sidebar = sidebar;
+        _indexing = indexing;
+        // A finished indexing run changes the live counts.
+        indexing.StatusChanged += s =>
+        {
+            if (s == IndexStatus.Completed) dispatcher.RunOnUI(RefreshLive);
+        };
         sidebar.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(SidebarViewModel.CurrentProjectPath)) WorkspacePath = _sidebar.CurrentProjectPath;
@@ -46,6 +55,24 @@ public partial class TwinInspectorViewModel : ObservableObject
         if (SnapshotFile is { } file && File.Exists(file))
             foreach (var s in JsonSerializer.Deserialize<List<TwinSnapshotRow>>(File.ReadAllText(file)) ?? new())
                 SnapshotRows.Add(s);
+        RefreshLive();
+    }
+
+    private ProjectIndex? _index;
+
+    private void RefreshLive()
+    {
+        _index = HasWorkspace ? _indexing.Load(WorkspacePath!) : null;
+        if (_index is null)
+        {
+            Live = null;
+            return;
+        }
+        var entities = _index.Entities.ToList();
+        var relations = _index.Relations.ToList();
+        Live = new TwinLiveStats(_index.Files.Count, _index.Chunks.Count(), _index.Chunks.Count(c => c.Embedding.Length > 0), entities.Count,
+            entities.Select(e => e.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count(), relations.Count,
+            entities.Select(e => e.Label).Distinct().Count(), relations.Select(r => r.Predicate).Distinct(StringComparer.OrdinalIgnoreCase).Count());
     }
 
     partial void OnSelectedBeforeChanged(TwinSnapshotRow? value) => UpdateDiff();
@@ -62,7 +89,25 @@ public partial class TwinInspectorViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void CaptureSnapshot() => throw new NotImplementedException();
+    private void CaptureSnapshot()
+    {
+        RefreshLive();
+        if (_index is null || Live is null) return;
+        var snapshot = new TwinSnapshotRow
+        {
+            CapturedAt = DateTime.UtcNow,
+            FileCount = Live.FileCount,
+            EmbeddingCount = Live.EmbeddingCount,
+            EntityCount = Live.EntityCount,
+            EntityDistinctCount = Live.EntityDistinctCount,
+            RelationCount = Live.RelationCount,
+            EntityLabels = _index.Entities.GroupBy(e => e.Label).ToDictionary(g => g.Key, g => g.Count()),
+            RelationPredicates = _index.Relations.GroupBy(r => r.Predicate, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Count())
+        };
+        SnapshotRows.Insert(0, snapshot);
+        SaveSnapshots();
+        StatusMessage = snapshot.Display;
+    }
 
     [RelayCommand]
     private void DeleteSnapshot(TwinSnapshotRow snapshot)

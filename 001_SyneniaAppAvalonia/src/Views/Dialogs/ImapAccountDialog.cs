@@ -14,6 +14,7 @@ public class ImapAccountDialog : Window
     private readonly TextBox _imapHost = new(), _smtpHost = new();
     private readonly NumericUpDown _imapPort = new() { Value = 993, Minimum = 1, Maximum = 65535, FormatString = "0" };
     private readonly NumericUpDown _smtpPort = new() { Value = 587, Minimum = 1, Maximum = 65535, FormatString = "0" };
+    private readonly CheckBox _imapSsl = new() { Content = "SSL/TLS", IsChecked = true }, _smtpStartTls = new() { Content = "STARTTLS", IsChecked = true };
 
     public ImapAccountDialog()
     {
@@ -26,7 +27,7 @@ public class ImapAccountDialog : Window
         {
             if (string.IsNullOrWhiteSpace(_email.Text) || string.IsNullOrWhiteSpace(_imapHost.Text)) return;
             Close(new Result(_name.Text ?? "", _email.Text.Trim(), _password.Text ?? "",
-                new ImapConfig(_imapHost.Text.Trim(), (int)(_imapPort.Value ?? 993), true, _smtpHost.Text?.Trim() ?? "", (int)(_smtpPort.Value ?? 587), true)));
+                new ImapConfig(_imapHost.Text.Trim(), (int)(_imapPort.Value ?? 993), _imapSsl.IsChecked == true, _smtpHost.Text?.Trim() ?? "", (int)(_smtpPort.Value ?? 587), _smtpStartTls.IsChecked == true)));
         };
         var cancel = new Button { Content = "Cancel", IsCancel = true };
         cancel.Click += (_, _) => Close(null);
@@ -39,8 +40,8 @@ public class ImapAccountDialog : Window
                 new TextBlock { Text = "Name" }, _name,
                 new TextBlock { Text = "E-mail" }, _email,
                 new TextBlock { Text = "Password" }, _password,
-                new TextBlock { Text = "IMAP server" }, _imapHost, _imapPort,
-                new TextBlock { Text = "SMTP server" }, _smtpHost, _smtpPort,
+                new TextBlock { Text = "IMAP server" }, _imapHost, _imapPort, _imapSsl,
+                new TextBlock { Text = "SMTP server" }, _smtpHost, _smtpPort, _smtpStartTls,
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancel, ok } },
             },
         };

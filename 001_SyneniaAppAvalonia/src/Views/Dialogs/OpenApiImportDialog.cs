@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Avalonia.Platform.Storage;
+using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Services.RestApi;
 
 namespace Synenia.App.Avalonia.Views.Dialogs;
@@ -11,12 +13,18 @@ public class OpenApiImportDialog : Window
 
     public OpenApiImportDialog(OpenApiImportService importer)
     {
-        Title = "Import OpenAPI";
+        Title = L.GetString("OpenApi_DialogTitle");
         Width = 480;
         SizeToContent = SizeToContent.Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         var source = new TextBox { PlaceholderText = "https://example.com/openapi.json" };
+        var choose = new Button { Content = L.GetString("OpenApi_ChooseFile") };
+        choose.Click += async (_, _) =>
+        {
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = Title, AllowMultiple = false });
+            if (files.Count > 0 && files[0].TryGetLocalPath() is { } path) source.Text = path;
+        };
         var replace = new CheckBox { Content = "Replace existing APIs" };
         var error = new TextBlock { TextWrapping = global::Avalonia.Media.TextWrapping.Wrap, IsVisible = false };
         var import = new Button { Content = "Import", IsDefault = true };
@@ -44,6 +52,7 @@ public class OpenApiImportDialog : Window
             Children =
             {
                 source,
+                choose,
                 replace,
                 error,
                 new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { cancel, import } }

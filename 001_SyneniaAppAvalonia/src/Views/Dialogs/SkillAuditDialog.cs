@@ -44,6 +44,15 @@ public class SkillAuditDialog : Window
                     TextWrapping = TextWrapping.Wrap,
                     Margin = new Thickness(0, 0, 0, 12),
                 },
+                new TextBlock
+                {
+                    [DockPanel.DockProperty] = Dock.Top,
+                    Text = string.Join("\n", audit_backend.Findings(skill_files.Select(f => (f.RelativePath, f.Size, f.GateKind)))),
+                    TextWrapping = TextWrapping.Wrap,
+                    FontSize = 12,
+                    Margin = new Thickness(0, 0, 0, 12),
+                    [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("StatusWarning"),
+                },
                 new StackPanel
                 {
                     [DockPanel.DockProperty] = Dock.Bottom,

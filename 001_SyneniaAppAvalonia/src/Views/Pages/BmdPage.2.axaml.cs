@@ -610,11 +610,7 @@ public partial class BmdPage : UserControl
                     {
                         [!SelectingItemsControl.SelectedItemProperty] = new Binding("ExtractKind"),
                         HorizontalAlignment = HorizontalAlignment.Stretch,
-                        Items =
-                        {
-                            new ComboBoxItem { Content = "Kunden" },
-                            new ComboBoxItem { Content = "Interessenten" },
-                        },
+                        ItemsSource = new[] { "Kunden", "Interessenten" },
                     },
                 },
             },

@@ -112,6 +112,9 @@ public partial class GraphPage : UserControl
         switch (s)
         {
             case Synenia.App.Core.Services.Knowledge.IndexStatus.Completed:
+                // A finished run brings new entity, tag, relation and similarity edges.
+                global::Avalonia.Threading.Dispatcher.UIThread.Post(ReloadGraph);
+                goto case Synenia.App.Core.Services.Knowledge.IndexStatus.Idle;
             case Synenia.App.Core.Services.Knowledge.IndexStatus.Idle:
                 // Status events can come from a worker thread, like progress, so the banner update
                 // is posted to the UI thread.

@@ -20,7 +20,7 @@ public partial class KnowledgeTwinPage : UserControl
     /// The template ignores its data argument; the card's bindings resolve against the DataContext
     /// Avalonia assigns to each built control.
     /// </summary>
-    internal static IDataTemplate EntryCardTemplate { get; } =
+    public static IDataTemplate EntryCardTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildEntryCard());
 
     internal static IDataTemplate PrimaryItemTemplate { get; } =

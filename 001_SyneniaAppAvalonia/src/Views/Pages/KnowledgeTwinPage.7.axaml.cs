@@ -24,7 +24,7 @@ namespace Synenia.App.Avalonia.Views.Pages
         /// These templates are static and shared, so every correction item and chip is built by
         /// code here, not by markup.
         /// </summary>
-        internal static readonly IDataTemplate CorrectionItemTemplate =
+        public static readonly IDataTemplate CorrectionItemTemplate =
             new FuncDataTemplate<object>((_, _) => BuildCorrectionItem());
 
         internal static readonly ITemplate<Panel?> AccentChipsPanelTemplate =

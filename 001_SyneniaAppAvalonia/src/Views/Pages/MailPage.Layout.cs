@@ -68,6 +68,12 @@ public partial class MailPage
         addImap.Click += OnAddImapClicked;
         var signatures = MailButton("Mail_Signature");
         signatures.Click += OnOpenSignaturesClicked;
+        var saveDraft = MailButton("Mail_SaveDraft");
+        saveDraft.Bind(Button.CommandProperty, new Binding("SaveDraftCommand"));
+        var send = MailButton("Mail_Send");
+        send.Bind(Button.CommandProperty, new Binding("SendCommand"));
+        var status = new TextBlock { Foreground = global::Avalonia.Media.Brushes.IndianRed, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap, VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center };
+        status.Bind(TextBlock.TextProperty, new Binding("Accounts.Status"));
 
         var compose = new StackPanel
         {
@@ -78,12 +84,13 @@ public partial class MailPage
                 new TextBox { [!TextBox.TextProperty] = new Binding("Composer.To") { Mode = BindingMode.TwoWay }, [!TextBox.PlaceholderTextProperty] = new DynamicResourceExtension("Mail_To") },
                 new TextBox { [!TextBox.TextProperty] = new Binding("Composer.Subject") { Mode = BindingMode.TwoWay }, [!TextBox.PlaceholderTextProperty] = new DynamicResourceExtension("Mail_SubjectPlaceholder") },
                 toolbar, composeBox, attachments,
+                new StackPanel { Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Children = { saveDraft, send } },
                 MailText("Mail_DraftsTitle", 14), drafts,
             },
         };
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("320,*,360"), RowDefinitions = new RowDefinitions("Auto,*"), Margin = new Thickness(20) };
-        grid.Children.Add(new StackPanel { Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 8, [Grid.ColumnSpanProperty] = 3, Children = { MailText("Mail_Title", 24), addImap, signatures, identities } });
+        grid.Children.Add(new StackPanel { Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 8, [Grid.ColumnSpanProperty] = 3, Children = { MailText("Mail_Title", 24), addImap, signatures, identities, status } });
         grid.Children.Add(new ScrollViewer { [Grid.RowProperty] = 1, Content = _messageList });
         grid.Children.Add(new ScrollViewer { [Grid.RowProperty] = 1, [Grid.ColumnProperty] = 1, Margin = new Thickness(12, 0), Content = bodyHost });
         grid.Children.Add(new ScrollViewer { [Grid.RowProperty] = 1, [Grid.ColumnProperty] = 2, Content = compose });

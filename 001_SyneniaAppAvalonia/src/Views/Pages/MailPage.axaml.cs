@@ -218,7 +218,7 @@ public partial class MailPage : UserControl
                         Margin = new Thickness(0, 4, 0, 4),
                         Child = new SelectableTextBlock
                         {
-                            Text = child.InnerText,
+                            Text = WebUtility.HtmlDecode(child.InnerText),
                             FontFamily = new FontFamily("JetBrains Mono, Menlo, Consolas, monospace"),
                             FontSize = 12,
                             TextWrapping = TextWrapping.Wrap
@@ -377,11 +377,10 @@ public partial class MailPage : UserControl
                     case "em" or "i":
                         AppendInlines(child, target, bold, italic: true);
                         break;
-                    // Inline code takes its raw InnerText without decoding and ignores the bold
-                    // and italic state.
+                    // Inline code takes its decoded InnerText and ignores the bold and italic state.
                     case "code":
                     {
-                        var run = new Run(child.InnerText)
+                        var run = new Run(WebUtility.HtmlDecode(child.InnerText))
                         {
                             FontFamily = new FontFamily("JetBrains Mono, Menlo, Consolas, monospace")
                         };
@@ -391,7 +390,7 @@ public partial class MailPage : UserControl
                     case "a":
                     {
                         var href = child.GetAttributeValue("href", "")?.Trim() ?? string.Empty;
-                        var label = child.InnerText;
+                        var label = WebUtility.HtmlDecode(child.InnerText);
                         if (string.IsNullOrEmpty(label)) label = href;
 
                         // Links are hosted as TextBlocks inside InlineUIContainer so they can

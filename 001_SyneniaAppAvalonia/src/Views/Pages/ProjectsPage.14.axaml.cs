@@ -1,9 +1,15 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
+using Avalonia.Data;
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
+using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Core.Models;
+using Synenia.App.Core.Services.Llm;
+using Synenia.App.Core.ViewModels;
 
 namespace Synenia.App.Avalonia.Views.Pages;
 
@@ -21,22 +27,90 @@ public partial class ProjectsPage : UserControl
         _canvasView = CanvasView;
         _xmlRenderHost = XmlRenderHost;
 
+        var services = new PageServices(this);
         RecentProjectsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.Build(null!));
         FileTreeView.ItemTemplate = new FuncTreeDataTemplate<FileTreeItem>((_, _) => (Control)ProjectsPageBuilder.BuildView2(null!), item => item.Children);
+        SearchResultsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildSearchResultButton(services));
+        TagList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildFilterTagButton(services));
+        BookmarkList.ItemTemplate = new FuncDataTemplate<Bookmark>((_, _) => new Button
+        {
+            Classes = { "SyneniaGhost" },
+            [!Button.CommandProperty] = new Binding("DataContext.OpenBookmarkCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } },
+            [!Button.CommandParameterProperty] = new Binding(),
+            [!ContentProperty] = new Binding(nameof(Bookmark.RelativePath)),
+        });
+        XmlTreeView.ItemTemplate = new FuncTreeDataTemplate<XmlNodeItem>((_, _) => (Control)ProjectsPageBuilder.BuildView(services), node => node.Children);
+        OutlineList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildOutlineItemButton(services));
+        BacklinkList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildBacklinkAccentButton(services));
+        GitStagedList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildFileRow(services));
+        TrashList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildProjectRow(services));
+        RevisionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildPageContent(services));
+        QuickSwitcherList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildSelectCommandItem(services));
+        CommandPaletteList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildExecuteCommandItem(services));
+        WorkspaceTypeList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildContent(services));
+        ExcelSheetTabs.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildNameLabel(services));
+        ExcelSheetTabs.ContentTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildExcelSheetGrid(services));
+        SealActivePdfPanel.DataContext = (Application.Current as App)?.Services?.GetService<SwissTrustLayerSettingsViewModel>();
 
         _codeEditor.TextChanged += OnCodeEditorTextChanged;
         _markdownSourceEditor.TextChanged += OnMarkdownSourceTextChanged;
         EnsureTextMateInstalled();
-        _codeEditor.AddHandler(DragDrop.DragOverEvent, OnEditorDragOver);
-        _codeEditor.AddHandler(DragDrop.DropEvent, OnEditorDrop);
-        _codeEditor.AddHandler(KeyDownEvent, OnEditorKeyDown, RoutingStrategies.Tunnel);
+        foreach (Control editor in new Control[] { _codeEditor, _markdownSourceEditor, _wysiwygEditor })
+        {
+            editor.AddHandler(DragDrop.DragOverEvent, OnEditorDragOver);
+            editor.AddHandler(DragDrop.DropEvent, OnEditorDrop);
+            editor.AddHandler(KeyDownEvent, OnEditorKeyDown, RoutingStrategies.Tunnel);
+        }
+        _wysiwygEditor.AiActions = (Application.Current as App)?.Services?.GetService<AiEditorActionsService>();
         _wysiwygEditor.WikiLinkClicked += OnNavigateToLinkFromSource;
         _wysiwygEditor.LinkClicked += OnOpenUrlFromSource;
         _wysiwygEditor.SourceFileClicked += OnOpenFileByPath;
         _canvasView.CardLinkActivated += OnCanvasCardLinkActivated;
+        _graphView.NodeClicked += OnGraphNodeClicked;
         KeyDown += OnKeyDown;
         DataContextChanged += OnViewModelAttached;
+        DataContextChanged += OnViewModelAttachedForTools;
         WireBtn("OpenProjectButton", OpenProjectFolder);
+        WireBtn("OpenProjectToolbarButton", OpenProjectFolder);
+        WireBtn("SaveCanvasButton", SaveCanvas);
+        WireBtn("BookSettingsButton", EditBookSettings);
+    }
+
+    private void OnViewModelAttachedForTools(object? sender, EventArgs e)
+    {
+        if (Vm is not { } vm) return;
+        vm.ScrollToLineRequested += ScrollEditorsToLine;
+        vm.PropertyChanged += (_, args) =>
+        {
+            if (args.PropertyName == nameof(ProjectsViewModel.IsQuickSwitcherOpen) && vm.IsQuickSwitcherOpen) QuickSwitcherBox.Focus();
+            if (args.PropertyName == nameof(ProjectsViewModel.IsCommandPaletteOpen) && vm.IsCommandPaletteOpen) CommandPaletteBox.Focus();
+        };
+    }
+
+    /// <summary>Scrolls the text editors to an outline heading's line.</summary>
+    private void ScrollEditorsToLine(int line)
+    {
+        foreach (var editor in new[] { _codeEditor, _markdownSourceEditor })
+        {
+            if (editor == null || line > editor.Document.LineCount) continue;
+            editor.TextArea.Caret.Line = line;
+            editor.ScrollTo(line, 0);
+        }
+    }
+
+    private async void EditBookSettings()
+    {
+        if (Vm is not { IsBookProject: true } vm) return;
+        if (await EditBookSettingsAsync(vm.LoadBookConfig()) is { } config) vm.SaveBookConfig(config);
+    }
+
+    /// <summary>What the row builders ask their service provider for: the page as XAML root object and the "vm:" prefix of their bindings.</summary>
+    private sealed class PageServices(ProjectsPage page) : IServiceProvider, IRootObjectProvider, IXamlTypeResolver
+    {
+        public object RootObject => page;
+        public object IntermediateRootObject => page;
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
+        public Type Resolve(string qualifiedTypeName) => typeof(ProjectsViewModel);
     }
 
     private async void OpenProjectFolder()

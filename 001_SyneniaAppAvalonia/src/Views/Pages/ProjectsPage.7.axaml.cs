@@ -97,6 +97,7 @@ public partial class ProjectsPage : UserControl
             };
             renameItem.Bind(MenuItem.HeaderProperty, new DynamicResourceExtension("Palette_Rename"));
             renameItem.Bind(MenuItem.CommandProperty, CreatePageCommandBinding("RenameSelectedCommand"));
+            renameItem.Bind(MenuItem.CommandParameterProperty, new Binding());
             flyout.Items.Add(renameItem);
 
             var duplicateItem = new MenuItem
@@ -105,6 +106,7 @@ public partial class ProjectsPage : UserControl
             };
             duplicateItem.Bind(MenuItem.HeaderProperty, new DynamicResourceExtension("Projects_Duplicate"));
             duplicateItem.Bind(MenuItem.CommandProperty, CreatePageCommandBinding("DuplicateSelectedCommand"));
+            duplicateItem.Bind(MenuItem.CommandParameterProperty, new Binding());
             // Duplicate is offered for files only.
             duplicateItem.Bind(Visual.IsVisibleProperty, new Binding("!IsDirectory"));
             flyout.Items.Add(duplicateItem);
@@ -124,6 +126,7 @@ public partial class ProjectsPage : UserControl
             };
             deleteItem.Bind(MenuItem.HeaderProperty, new DynamicResourceExtension("Projects_Delete"));
             deleteItem.Bind(MenuItem.CommandProperty, CreatePageCommandBinding("DeleteSelectedCommand"));
+            deleteItem.Bind(MenuItem.CommandParameterProperty, new Binding());
             flyout.Items.Add(deleteItem);
 
             menuButton.Flyout = flyout;

@@ -42,6 +42,11 @@ public partial class RoutinesPage
                     new StackPanel { Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Children = { ideDropdown, start } },
                     empty,
                     RoutinesList("Routines", BuildRoutineItem),
+                    RoutinesText("Routines_History", 16),
+                    RoutinesList("RunHistory", BuildRunHistoryRow),
+                    RoutinesText("Routines_ViewSteps", 16),
+                    RoutinesList("TraceSteps", BuildHistoryStep),
+                    RoutinesList("Credentials", BuildCredentialField),
                     RoutinesList("Catalog", BuildCatalogItem),
                     RoutinesList("References", BuildReferenceLink),
                 },
@@ -56,6 +61,18 @@ public partial class RoutinesPage
         if (sender is not Control { Tag: string url } || !Uri.TryCreate(url, UriKind.Absolute, out var uri))
             return;
         _ = TopLevel.GetTopLevel(this)?.Launcher.LaunchUriAsync(uri);
+    }
+
+    /// <summary>One run of the history: started, status, trigger, IDE and duration.</summary>
+    private static Control BuildRunHistoryRow()
+    {
+        var text = new TextBlock { FontSize = 12 };
+        text.Bind(TextBlock.TextProperty, new MultiBinding
+        {
+            StringFormat = "{0} · {1} · {2} · {3} · {4}",
+            Bindings = { new Binding("StartedAtDisplay"), new Binding("StatusDisplay"), new Binding("Run.Trigger"), new Binding("Run.RunVia"), new Binding("DurationDisplay") },
+        });
+        return text;
     }
 
     private static TextBlock RoutinesText(string key, double size)

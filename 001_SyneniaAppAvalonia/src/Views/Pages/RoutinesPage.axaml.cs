@@ -19,7 +19,6 @@ public partial class RoutinesPage : UserControl
     public RoutinesPage()
     {
         InitializeComponent();
-        this.DataContext = new RoutinesViewModel();
         // Tunnel routing runs this handler before any child sees the release, so a child that
         // marks the event handled does not stop it.
         this.AddHandler(InputElement.PointerReleasedEvent, OnPointerReleased, RoutingStrategies.Tunnel);
@@ -67,7 +66,8 @@ public partial class RoutinesPage : UserControl
 
     protected override void OnDataContextChanged(EventArgs e)
     {
-        // This also runs for the view model set in the constructor, so the banner starts empty.
+        base.OnDataContextChanged(e);
+        // The banner starts empty when the page gets its view model.
         if (DataContext is RoutinesViewModel vm)
             vm.StatusBanner = "";
     }

@@ -334,7 +334,8 @@ public partial class ScheduledChatsPage : UserControl
 
         // Weekdays
         var weekdaysField = new StackPanel { Spacing = 4 };
-        weekdaysField.Bind(Visual.IsVisibleProperty, new Binding("DialogFrequencyIndex") { Converter = ObjectConverters.IsNotNull });
+        // Weekdays are asked for weekly tasks only (frequency index 2).
+        weekdaysField.Bind(Visual.IsVisibleProperty, new Binding("DialogFrequencyIndex") { Converter = new FuncValueConverter<int, bool>(i => i == 2) });
         var weekdaysLabel = CreateFieldLabel("Scheduled_Weekdays");
         weekdaysLabel.Name = "WeekdaysLabel";
         // The label is registered in the page's name scope so it can be found by name. Renaming it
@@ -355,6 +356,7 @@ public partial class ScheduledChatsPage : UserControl
 
         // Day of month
         var dayOfMonthField = new StackPanel { Spacing = 4 };
+        dayOfMonthField.Bind(Visual.IsVisibleProperty, new Binding("DialogFrequencyIndex") { Converter = new FuncValueConverter<int, bool>(i => i == 3) });
         var dayOfMonthLabel = CreateFieldLabel("Scheduled_DayOfMonth");
         dayOfMonthLabel.Name = "DayOfMonthLabel";
         nameScope.Register("DayOfMonthLabel", dayOfMonthLabel);
@@ -394,6 +396,7 @@ public partial class ScheduledChatsPage : UserControl
 
         // Notification e-mail
         var emailField = new StackPanel { Spacing = 4 };
+        emailField.Bind(Visual.IsVisibleProperty, new Binding("DialogNotificationIndex") { Converter = new FuncValueConverter<int, bool>(i => i > 0) });
         var emailLabel = CreateFieldLabel("Scheduled_NotifEmailLabel");
         emailLabel.Name = "NotificationEmailLabel";
         nameScope.Register("NotificationEmailLabel", emailLabel);
@@ -403,6 +406,12 @@ public partial class ScheduledChatsPage : UserControl
         emailBox.Watermark = "email@example.com";
         emailField.Children.Add(emailBox);
         form.Children.Add(emailField);
+
+        var errorText = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        errorText.Bind(TextBlock.TextProperty, new Binding("DialogError"));
+        errorText.Bind(Visual.IsVisibleProperty, new Binding("DialogError") { Converter = StringConverters.IsNotNullOrEmpty });
+        BindResource(errorText, TextBlock.ForegroundProperty, "StatusDanger");
+        form.Children.Add(errorText);
 
         // Dialog buttons
         var buttons = new StackPanel

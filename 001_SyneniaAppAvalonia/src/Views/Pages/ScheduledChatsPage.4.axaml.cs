@@ -50,11 +50,15 @@ public partial class ScheduledChatsPage : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             [!MaterialIcon.KindProperty] = new Binding("Success")
             {
-                Converter = ObjectConverters.IsNotNull
+                Converter = new FuncValueConverter<bool?, MaterialIconKind>(ok => ok == false ? MaterialIconKind.AlertCircle : MaterialIconKind.CheckCircle)
             }
         };
         Grid.SetColumn(statusIcon, 0);
-        BindResource(statusIcon, TemplatedControl.ForegroundProperty, "StatusSuccess");
+        // A failed run shows in the danger colour, the others in the success colour.
+        statusIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("Success")
+        {
+            Converter = new FuncValueConverter<bool?, object?>(ok => statusIcon.FindResource(ok == false ? "StatusDanger" : "StatusSuccess"))
+        });
         grid.Children.Add(statusIcon);
 
         var details = new StackPanel

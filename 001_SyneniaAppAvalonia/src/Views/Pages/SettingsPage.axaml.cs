@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
+using Synenia.App.Core.Abstractions;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Avalonia.Views.Dialogs;
 using Synenia.App.Core.Services.RestApi;
@@ -16,9 +18,34 @@ public partial class SettingsPage : UserControl
 {
     private static readonly ILogger Logger = Log.ForContext<SettingsPage>();
 
+    /// <summary>Every settings category, in the order the category list shows them.</summary>
+    public static IReadOnlyList<SettingsCategory> Categories { get; } = Enum.GetValues<SettingsCategory>();
+
     public SettingsPage()
     {
         InitializeComponent();
+        CategoryList.ItemTemplate = new FuncDataTemplate<SettingsCategory>((category, _) =>
+            new TextBlock { Text = L.GetString("Settings_Cat_" + category) is var label && !label.StartsWith('[') ? label : category.ToString() });
+
+        // The list templates are the page's own builders; their command bindings climb to the
+        // enclosing ItemsControl or to this page.
+        static FuncDataTemplate<object> Template(Func<IServiceProvider, object> build) => new((_, _) => (Control)build(null!));
+        IgnoredDirsList.ItemTemplate = Template(XamlClosure_43.Build_6);
+        IgnoredDirsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_43.Build_17(null!));
+        CatalogSourcesList.ItemTemplate = Template(XamlClosure_43.Build_7);
+        TrustedSourcesList.ItemTemplate = Template(XamlClosure_43.Build_8);
+        McpCatalogList.ItemTemplate = Template(XamlClosure_43.Build_11);
+        EmailRagAccounts.ItemTemplate = Template(XamlClosure_43.Build_15);
+        RestApiList.ItemTemplate = Template(XamlClosure_43.Build_16);
+        SandboxDomainsList.ItemTemplate = Template(XamlClosure_43.Build_18);
+        SandboxDomainsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_43.Build_17(null!));
+        SandboxAppsList.ItemTemplate = Template(XamlClosure_43.Build_20);
+        SandboxAppsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_43.Build_19(null!));
+        LlmModelList.ItemTemplate = Template(XamlClosure_43.Build_21);
+        LlmLinkList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLlmReferenceLink());
+        AgentBridgeCards.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAgentBridgeCard());
+        McpServerList.ItemTemplate = Template(SettingsPageLegacy.XamlClosure_44.BuildSettingsView);
+        AccountList.ItemTemplate = new FuncDataTemplate<object>((_, _) => SettingsPageLegacy.BuildAccountItem());
     }
 
     private void OpenLlmReferenceLink_Click(object? sender, RoutedEventArgs e)

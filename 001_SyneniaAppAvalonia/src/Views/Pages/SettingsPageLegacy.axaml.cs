@@ -32,7 +32,7 @@ public partial class SettingsPageLegacy : UserControl
     /// <summary>
     /// Builds one account row, binding every value by name against the row's data context.
     /// </summary>
-    private static Control BuildAccountItem()
+    internal static Control BuildAccountItem()
     {
         var item = new Border
         {

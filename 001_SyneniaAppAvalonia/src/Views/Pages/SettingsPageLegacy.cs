@@ -13,7 +13,7 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class SettingsPageLegacy : UserControl
 {
-	private partial class XamlClosure_44
+	internal partial class XamlClosure_44
 	{
 		/// <summary>
 		/// Builds one server row.

@@ -120,6 +120,14 @@ public partial class SkillsManagerPage : UserControl
         };
     }
 
+    // The three lists share one SelectedRow: each list only pushes a row it holds, so a list that does not hold the
+    // selected row (and shows no selection) cannot clear it.
+    private void OnSkillListSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (sender is ListBox { SelectedItem: SkillRow row } && DataContext is SkillsManagerViewModel vm)
+            vm.SelectedRow = row;
+    }
+
     private async Task OpenImportDialogAsync(Window owner)
     {
         if (App.Current is not App app || app.Services is not { } sp) return;
@@ -184,6 +192,17 @@ public partial class SkillsManagerPage : UserControl
                 }
             }
 
+            // Sources the user trusts (Skills:TrustedSources, and the Anthropic catalog) install without the
+            // review; the audit's files and the source are still recorded.
+            if (IsTrustedSource(preview.Source, configService))
+            {
+                if (trustDbPath is not null)
+                    SkillTrustService.RecordInstallation(trustDbPath, preview.Source ?? "", preview.CommitSha ?? "(direct_download)",
+                        System.IO.Path.GetDirectoryName(trustDbPath)!);
+                dialog.ShowToast($"Trusted source {preview.Source}, installed without review");
+                return true;
+            }
+
             // Adapt the import-side SkillPreview into SkillAuditDialog's
             // parameter shape. The Dialog itself is platform-agnostic
             // (it lives in Synenia.App.Avalonia.Views); auditor + files
@@ -242,6 +261,13 @@ public partial class SkillsManagerPage : UserControl
         return full.StartsWith(rootWithSep, StringComparison.Ordinal)
             ? System.IO.Path.Combine(baseDir, identifier)
             : null;
+    }
+
+    private static bool IsTrustedSource(string? source, ConfigurationService? config)
+    {
+        var trusted = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.List<string>>(config?.GetSetting("Skills:TrustedSources") ?? "[]") ?? new();
+        var repo = NormalizeSourceForTrust(source ?? "").Split('?', '#')[0];
+        return trusted.Append("anthropics/skills").Any(t => string.Equals(NormalizeSourceForTrust(t).TrimEnd('/'), repo, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>

@@ -197,6 +197,11 @@ namespace Synenia.App.Avalonia.Views.Pages {
                 agentLabel.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextSecondary"));
                 agentRow.Children.Add(agentLabel);
 
+                var agentStatusText = new TextBlock { FontSize = 12D, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+                agentStatusText.Bind(TextBlock.TextProperty, new Binding("AgentStatus"));
+                agentStatusText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextPrimary"));
+                agentRow.Children.Add(agentStatusText);
+
                 var startAgentButton = new Button { Padding = new Thickness(10, 4, 10, 4) };
                 startAgentButton.Classes.Add("SyneniaPrimary");
                 startAgentButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenAgentConfigForConnectionCommand")

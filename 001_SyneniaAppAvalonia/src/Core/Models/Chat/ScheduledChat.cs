@@ -20,5 +20,5 @@ public sealed class ScheduledChat
     public List<ScheduledChatExecution> Executions { get; set; } = new();
 }
 
-/// <summary>One run of a scheduled chat.</summary>
-public sealed record ScheduledChatExecution(bool? Success, DateTime ExecutedAt, string? ErrorMessage, long ExecutionTimeMs);
+/// <summary>One run of a scheduled chat, with the LLM's reply.</summary>
+public sealed record ScheduledChatExecution(bool? Success, DateTime ExecutedAt, string? ErrorMessage, long ExecutionTimeMs, string? Response = null);

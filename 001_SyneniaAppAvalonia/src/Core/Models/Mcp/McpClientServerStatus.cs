@@ -16,5 +16,5 @@ public class McpClientServerStatus
     public string Transport { get; set; } = "stdio";
     public McpClientConnectionStatus Status { get; set; }
     public int ToolCount { get; set; }
-    public string? Error { get; set; }
+    public string? ErrorMessage { get; set; }
 }

@@ -18,6 +18,19 @@ public partial class KnowledgeSettings : ObservableObject
 
     public ObservableCollection<string> IgnoredDirs { get; }
 
+    /// <summary>The folder name typed in the add box.</summary>
+    [ObservableProperty] private string _newIgnoredDir = "";
+
+    [RelayCommand]
+    private void AddIgnoredDir()
+    {
+        var dir = NewIgnoredDir.Trim();
+        if (dir.Length == 0 || IgnoredDirs.Contains(dir)) return;
+        IgnoredDirs.Add(dir);
+        _config.UpdateSetting("Knowledge:IgnoredDirs", JsonSerializer.Serialize(IgnoredDirs));
+        NewIgnoredDir = "";
+    }
+
     [RelayCommand]
     private void RemoveIgnoredDir(string? dir)
     {

@@ -17,7 +17,7 @@ public sealed record Skill
     public string FilePath => System.IO.Path.Combine(Path, "SKILL.md");
 }
 
-/// <summary>A saved copy of a skill folder taken before an update.</summary>
+/// <summary>A saved copy of a skill folder taken before a save or an update.</summary>
 public sealed record Snapshot(string Path, DateTime CreatedAt);
 
 /// <summary>A file of a fetched skill, as shown in the audit dialog.</summary>

@@ -10,6 +10,9 @@ public class EditableBlock(BlockType type, TextBox? editor, Control control, int
     public Control Control { get; } = control;
     public int HeadingLevel { get; } = headingLevel;
     public string? Lang { get; } = lang;
+
+    /// <summary>The block's Markdown when it is not its editor's text (a table; an unchanged block keeps its source).</summary>
+    public Func<string>? Markdown { get; set; }
 }
 
 /// <summary>Markdown block kinds; list items serialise as their list kind.</summary>

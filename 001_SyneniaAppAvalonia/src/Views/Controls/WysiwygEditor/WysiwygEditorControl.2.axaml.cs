@@ -352,7 +352,9 @@ public partial class WysiwygEditorControl : UserControl
             Width = width,
             Height = height,
             Padding = padding,
-            Content = content
+            Content = content,
+            // Not focusable, so a click keeps the text box's focus and selection for the action.
+            Focusable = false
         }, name);
         // Every icon button shares this class so a single style selector can target all of them.
         button.Classes.Add(IconClass);

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -92,7 +93,7 @@ public partial class WysiwygEditorControl : UserControl
 
         tb.TextChanged += (_, _) =>
         {
-            if (_suppressChange) return;
+            if (_suppressChange || _settling) return;
             // Set before assigning Text so a change notification coming back from the Text
             // property cannot re-serialize while this pass is still running. The popup checks
             // below run after the flag is cleared, because they may edit the text themselves.
@@ -119,8 +120,9 @@ public partial class WysiwygEditorControl : UserControl
             HideBubbleToolbar();
         };
 
-        // Handle Enter to open new blocks, and Backspace to remove empty ones
-        tb.KeyDown += (_, e) =>
+        // Handle Enter to open new blocks, and Backspace to remove empty ones. Tunnel, so it runs
+        // before the TextBox itself takes Enter for a new line.
+        tb.AddHandler(KeyDownEvent, (_, e) =>
         {
             // Route keys to tag auto-complete popup
             if (_tagAutoCompleteActive)
@@ -214,7 +216,7 @@ public partial class WysiwygEditorControl : UserControl
                     RemoveBlock(idx);
                 }
             }
-        };
+        }, RoutingStrategies.Tunnel);
 
         // Auto-close: bracket pairing, single backtick
         tb.TextInput += (_, e) =>
@@ -480,6 +482,12 @@ public partial class WysiwygEditorControl : UserControl
         foreach (var block in _blocks)
         {
             var txt = block.Editor?.Text ?? "";
+            if (block.Markdown?.Invoke() is { } md)
+            {
+                sb.AppendLine(md);
+                sb.AppendLine();
+                continue;
+            }
 
             switch (block.Type)
             {

@@ -123,7 +123,7 @@ EditableBlock CreateTableBlock(Table table)
                 {
                     // While the flag is set, edits caused by serializing or rebuilding are
                     // ignored. Without it, setting Text could trigger this handler again.
-                    if (_suppressChange) return;
+                    if (_suppressChange || _settling) return;
                     _suppressChange = true;
                     Text = SerializeToMarkdown();
                     _suppressChange = false;
@@ -169,6 +169,8 @@ EditableBlock CreateTableBlock(Table table)
             }
 
             newData.Add(Enumerable.Repeat("", colCount).ToList());
+            // The buttons take no focus, so the table to rebuild is the one holding this toolbar.
+            _focusedBlockIndex = _blocks.FindIndex(b => b.Control == tableToolbar.Parent);
             RebuildTable(newData);
         };
         tableToolbar.Children.Add(addRowBtn);
@@ -195,6 +197,7 @@ EditableBlock CreateTableBlock(Table table)
                 newData.Add(newRow);
             }
 
+            _focusedBlockIndex = _blocks.FindIndex(b => b.Control == tableToolbar.Parent);
             RebuildTable(newData);
         };
         tableToolbar.Children.Add(addColBtn);
@@ -224,6 +227,7 @@ EditableBlock CreateTableBlock(Table table)
         // The table is reported as a Paragraph block, and the whole panel, including the toolbar,
         // is its control.
         var tableBlock = new EditableBlock(BlockType.Paragraph, firstTb, tablePanel, 2);
+        tableBlock.Markdown = () => TableToMarkdown(textBoxes.Select(r => r.Select(tb => tb.Text ?? "").ToList()).ToList());
 
         // Track focus within table cells
         foreach (var cellTbList in textBoxes)
@@ -250,7 +254,7 @@ EditableBlock CreateTableBlock(Table table)
         return tableBlock;
     }
 
-    EditableBlock CreateListBlock(ListBlock list)
+    EditableBlock CreateListBlock(ListBlock list, string? source = null)
     {
         var lines = new List<string>();
         var idx = 1;
@@ -276,7 +280,10 @@ EditableBlock CreateTableBlock(Table table)
             }
         }
 
-        var joined = string.Join("\n", lines);
+        // With the source at hand the list's own lines are edited, so nesting, markers and numbering stay.
+        var joined = source is not null && list.Span.End < source.Length
+            ? source[list.Span.Start..(list.Span.End + 1)].TrimEnd()
+            : string.Join("\n", lines);
         var tb = CreateEditableTextBox(joined, 14, FontWeight.Normal);
         // The overlay uses the same line height so that its lines stay aligned with the text box.
         tb.LineHeight = 26;

@@ -135,31 +135,7 @@ public partial class WysiwygEditorControl
         // ── Find which block index the table is being inserted into ──────
         var blockIdx = _focusedBlockIndex >= 0 ? _focusedBlockIndex : -1;
 
-        // Calculate column count
-        var colCount = data.Max(r => r.Count);
-
-        var sb = new System.Text.StringBuilder();
-        // Header row
-        var header = data[0];
-        sb.Append("|");
-        for (int c = 0; c < colCount; c++)
-            sb.Append($" {(c < header.Count ? header[c] : "")} |");
-        sb.AppendLine();
-
-        // Separator
-        sb.Append("|");
-        for (int c = 0; c < colCount; c++)
-            sb.Append("--------|");
-        sb.AppendLine();
-
-        // Data rows
-        for (int r = 1; r < data.Count; r++)
-        {
-            sb.Append("|");
-            for (int c = 0; c < colCount; c++)
-                sb.Append($" {(c < data[r].Count ? data[r][c] : "")} |");
-            sb.AppendLine();
-        }
+        var sb = new System.Text.StringBuilder(TableToMarkdown(data));
 
         // ── Remove old table block to avoid document duplication ──────────
         _suppressChange = true;
@@ -188,6 +164,38 @@ public partial class WysiwygEditorControl
 
         // ── Restore scroll position ───────────────────────────────────────
         RestoreScrollPosition(scrollY);
+    }
+
+    /// <summary>Pipe-table Markdown of the cell texts; row 0 is the header.</summary>
+    private static string TableToMarkdown(List<List<string>> data)
+    {
+        // Calculate column count
+        var colCount = data.Max(r => r.Count);
+
+        var sb = new System.Text.StringBuilder();
+        // Header row
+        var header = data[0];
+        sb.Append("|");
+        for (int c = 0; c < colCount; c++)
+            sb.Append($" {(c < header.Count ? header[c] : "")} |");
+        sb.AppendLine();
+
+        // Separator
+        sb.Append("|");
+        for (int c = 0; c < colCount; c++)
+            sb.Append("--------|");
+        sb.AppendLine();
+
+        // Data rows
+        for (int r = 1; r < data.Count; r++)
+        {
+            sb.Append("|");
+            for (int c = 0; c < colCount; c++)
+                sb.Append($" {(c < data[r].Count ? data[r][c] : "")} |");
+            sb.AppendLine();
+        }
+
+        return sb.ToString().TrimEnd();
     }
 
     public void InsertTable()
@@ -435,6 +443,8 @@ public partial class WysiwygEditorControl
             }
 
             _bubbleToolbar.IsVisible = true;
+            // The LLM settings may have changed since the service was set.
+            UpdateAiBubbleVisibility();
             var x = Math.Max(24, p.Value.X);
             // The bar sits 44 px above the top of the text box, but never less than 8 px from the
             // top of the control.

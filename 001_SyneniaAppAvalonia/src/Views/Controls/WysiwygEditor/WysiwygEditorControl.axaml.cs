@@ -156,6 +156,9 @@ public partial class WysiwygEditorControl : UserControl
         WireAiMenuItem("AiMenuContinue", AiEditorAction.Continue);
         WireAiMenuItem("AiMenuSummarize", AiEditorAction.Summarize);
         WireAiMenuItem("AiMenuFixGrammar", AiEditorAction.FixGrammar);
+        // Opening the AI menu takes the focus, and with it the selection, from the text box; the menu items put it back.
+        if (this.FindControl<Button>("BubbleBtnAi")?.Flyout is PopupFlyoutBase aiFlyout)
+            aiFlyout.Opening += (_, _) => _aiSelection = FocusedBlock?.Editor is { } t ? (t.SelectionStart, t.SelectionEnd) : (0, 0);
 
         // A tunnel handler runs before the focused child TextBox gets the key, so these shortcuts
         // are not swallowed by it.
@@ -230,11 +233,18 @@ public partial class WysiwygEditorControl : UserControl
     // Cancellation for an in-flight AI stream — a new action cancels the old one.
     private CancellationTokenSource? _aiRunCts;
 
+    // The text box selection when the AI menu opened.
+    private (int Start, int End) _aiSelection;
+
     private void WireAiMenuItem(string name, AiEditorAction action)
     {
         // A menu item missing from the XAML is skipped without error.
         if (this.FindControl<MenuItem>(name) is { } item)
-            item.Click += (_, _) => RunAiActionAsync(action);
+            item.Click += (_, _) =>
+            {
+                if (FocusedBlock?.Editor is { } tb) (tb.SelectionStart, tb.SelectionEnd) = _aiSelection;
+                RunAiActionAsync(action);
+            };
     }
 
     /// <summary>Shows or hides the AI flyout based on whether the service is configured.</summary>
@@ -316,8 +326,9 @@ public partial class WysiwygEditorControl : UserControl
         var end = tb.SelectionEnd;
         // A backwards selection is normalised so that start <= end for the Substring calls below.
         if (end < start) (start, end) = (end, start);
-        // With no selection the whole block is used as the input. A blank or whitespace-only input
-        // stops the run before anything is changed.
+        // With no selection the whole block is used as the input, and is what the result replaces.
+        // A blank or whitespace-only input stops the run before anything is changed.
+        if (end == start) (start, end) = (0, fullText.Length);
         var selected = end > start ? fullText.Substring(start, end - start) : fullText;
         if (string.IsNullOrWhiteSpace(selected)) return;
 

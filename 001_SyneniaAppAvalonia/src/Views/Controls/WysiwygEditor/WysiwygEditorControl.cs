@@ -11,6 +11,7 @@ using Markdig.Syntax.Inlines;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Synenia.App.Avalonia.Views.Controls.WysiwygEditor;
 
@@ -174,7 +175,11 @@ public partial class WysiwygEditorControl : UserControl
 			if (block is ParagraphBlock p)
 				sb.Add(GetInlineText(p.Inline!));
 		}
-		var text = string.Join("\n", sb);
+		// Where the source is at hand, its lines without the markers, so an edit keeps what the inline text drops
+		// (a callout's [!type], strike-through, nested blocks).
+		var text = quote.Span.End < source.Length
+			? string.Join("\n", source[quote.Span.Start..(quote.Span.End + 1)].TrimEnd().Split('\n').Select(l => Regex.Replace(l, @"^ {0,3}> ?", "")))
+			: string.Join("\n", sb);
 
 		var tb = CreateEditableTextBox(text, 13, FontWeight.Normal);
 		tb.FontStyle = FontStyle.Italic;

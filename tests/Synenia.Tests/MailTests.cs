@@ -1,0 +1,158 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using MailStub;
+using Microsoft.Extensions.DependencyInjection;
+using Synenia.App.Avalonia.ViewModels;
+using Synenia.App.Avalonia.Views.Dialogs;
+using Synenia.App.Avalonia.Views.Pages;
+using Synenia.App.Core.Models.Integrations;
+using Synenia.App.Core.Services;
+
+namespace Synenia.Tests;
+
+public class MailTests
+{
+    /// <summary>A mail stand-in over a copy of its sample data (alice@example.test / secret, two messages in INBOX).</summary>
+    private static MailStubServer StartServer()
+    {
+        var data = Directory.CreateTempSubdirectory("mail-stub-").FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "maildata"), "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(data, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "maildata"), file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        var server = new MailStubServer(data, 0, 0);
+        server.Start();
+        return server;
+    }
+
+    private static (MailViewModel Vm, MailPage Page, Window Window) ShowPage()
+    {
+        var vm = HeadlessApp.Services.GetRequiredService<MailViewModel>();
+        var page = new MailPage { DataContext = vm };
+        var window = new Window { Content = page };
+        window.Show();
+        return (vm, page, window);
+    }
+
+    private static Task AddAlice(MailViewModel vm, MailStubServer server, string password) =>
+        vm.Accounts.AddImapAsync("Alice", "alice@example.test", password, new ImapConfig("127.0.0.1", server.ImapPort, false, "127.0.0.1", server.SmtpPort, false));
+
+    [AvaloniaFact]
+    public async Task Added_account_lists_its_inbox_and_the_html_message_shows_its_text_and_link()
+    {
+        using var server = StartServer();
+        var (vm, page, window) = ShowPage();
+        page.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Connect IMAP/SMTP")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var dialog = Assert.IsType<ImapAccountDialog>(window.OwnedWindows.Single());
+        var boxes = dialog.GetVisualDescendants().OfType<TextBox>().Where(b => b.TemplatedParent is null).ToList();
+        foreach (var (box, text) in boxes.Zip(["Alice", "alice@example.test", "secret", "127.0.0.1", "127.0.0.1"])) box.Text = text;
+        var ports = dialog.GetVisualDescendants().OfType<NumericUpDown>().ToList();
+        (ports[0].Value, ports[1].Value) = (server.ImapPort, server.SmtpPort);
+        foreach (var check in dialog.GetVisualDescendants().OfType<CheckBox>()) check.IsChecked = false;
+        dialog.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "OK")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (var i = 0; i < 100 && !vm.Messages.Any(m => m.Id.StartsWith("alice@example.test/")); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+
+        var inbox = vm.Messages.Where(m => m.Id.StartsWith("alice@example.test/INBOX/")).ToList();
+        Assert.Equal(["Lunch on Friday?", "Release notes"], inbox.Select(m => m.Subject));
+        Assert.Contains(vm.Accounts.Identities, i => i.Email == "alice@example.test" && i.Name == "Alice");
+        Assert.Equal("secret", new MailAccountsViewModel(new ConfigurationService(), []).Default!.Password);
+        vm.SelectedMessage = inbox[1];
+        Dispatcher.UIThread.RunJobs();
+
+        var body = page.FindControl<ContentControl>("MessageBodyHost")!;
+        Assert.Contains(body.GetVisualDescendants().OfType<SelectableTextBlock>(), t => t.Text == "Release 2.0");
+        var link = body.GetVisualDescendants().OfType<SelectableTextBlock>().SelectMany(t => t.Inlines ?? []).OfType<InlineUIContainer>()
+            .Select(c => c.Child).OfType<TextBlock>().Single();
+        Assert.Equal("notes & changes", link.Text);
+        Assert.Equal("https://example.test/notes", ToolTip.GetTip(link));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Wrong_password_shows_the_servers_refusal_and_keeps_no_account()
+    {
+        using var server = StartServer();
+        var (vm, _, window) = ShowPage();
+        var identities = vm.Accounts.Identities.Count;
+        await AddAlice(vm, server, "wrong");
+
+        Assert.Contains("Authentication failed: wrong user name or password.", vm.Accounts.Status);
+        Assert.Equal(identities, vm.Accounts.Identities.Count);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Formatted_draft_with_an_attachment_is_listed_reopened_and_deleted()
+    {
+        var (vm, page, window) = ShowPage();
+        var file = Path.Combine(Directory.CreateTempSubdirectory("mail-att-").FullName, "plan.txt");
+        File.WriteAllText(file, "plan");
+        vm.Composer.To = "bob@example.test";
+        vm.Composer.Subject = "Plan";
+        vm.Composer.BodyMarkdown = "see plan";
+        vm.Composer.AddAttachment(file);
+        Dispatcher.UIThread.RunJobs();
+        var box = page.FindControl<TextBox>("ComposeBodyBox")!;
+        box.SelectionStart = 4;
+        box.SelectionEnd = 8;
+        page.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "B")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("see **plan**", vm.Composer.BodyMarkdown);
+        page.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Link")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var dialog = Assert.IsType<MailLinkDialog>(window.OwnedWindows.Single());
+        var fields = dialog.GetVisualDescendants().OfType<TextBox>().Where(b => b.TemplatedParent is null).ToList();
+        (fields[0].Text, fields[1].Text) = ("doc", "https://example.test/doc");
+        dialog.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "OK")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("see **plan**[doc](https://example.test/doc)", vm.Composer.BodyMarkdown);
+
+        vm.SaveDraftCommand.Execute(null);
+        var draft = vm.Drafts[0];
+        Assert.Equal("Plan", draft.Subject);
+        Assert.Equal([file], draft.Attachments);
+        Assert.Contains("plan.txt", new ConfigurationService().GetSetting("Mail:Drafts"));
+        vm.Composer.Attachments.Clear();
+        vm.OpenDraftCommand.Execute(draft);
+        Assert.Equal("plan.txt", vm.Composer.Attachments.Single().FileName);
+
+        vm.DeleteDraftCommand.Execute(draft);
+        Assert.DoesNotContain(draft, vm.Drafts);
+        Assert.DoesNotContain("Plan", new ConfigurationService().GetSetting("Mail:Drafts"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Sent_mail_reaches_the_smtp_server_with_its_html_body_and_attachment()
+    {
+        using var server = StartServer();
+        var (vm, _, window) = ShowPage();
+        await AddAlice(vm, server, "secret");
+        var file = Path.Combine(Directory.CreateTempSubdirectory("mail-att-").FullName, "report.txt");
+        File.WriteAllText(file, "report");
+        vm.Composer.To = "bob@example.test";
+        vm.Composer.Subject = "Report";
+        vm.Composer.BodyMarkdown = "**done**";
+        vm.Composer.AddAttachment(file);
+
+        await vm.SendCommand.ExecuteAsync(null);
+
+        Assert.Null(vm.Accounts.Status);
+        var sent = File.ReadAllText(Directory.GetFiles(Path.Combine(server.DataDir, "smtp")).Single());
+        Assert.Contains("Subject: Report", sent);
+        Assert.Contains("<strong>done</strong>", sent);
+        Assert.Contains("report.txt", sent);
+        Assert.Empty(vm.Composer.Attachments);
+        window.Close();
+    }
+}

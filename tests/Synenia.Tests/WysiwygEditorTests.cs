@@ -1,0 +1,200 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Synenia.App.Avalonia.Views.Controls.WysiwygEditor;
+using Synenia.App.Core.Services;
+using Synenia.App.Core.Services.Llm;
+
+namespace Synenia.Tests;
+
+public class WysiwygEditorTests
+{
+    private const string Note = """
+        ---
+        tags: [plan]
+        ---
+
+        # Plan
+
+
+        The quick fox jumps.
+
+        - one
+        - two
+          - nested
+
+        | A | B |
+        |---|:-:|
+        | 1 | 2 |
+
+
+        ```cs
+        var x = 1;
+        ```
+
+        """;
+
+    private static (Window Window, WysiwygEditorControl Editor) Open(string text)
+    {
+        var editor = new WysiwygEditorControl();
+        var window = new Window { Content = editor, Width = 900, Height = 700 };
+        window.Show();
+        editor.Text = text;
+        Dispatcher.UIThread.RunJobs();
+        return (window, editor);
+    }
+
+    private static List<EditableBlock> Blocks(WysiwygEditorControl editor) =>
+        (List<EditableBlock>)typeof(WysiwygEditorControl).GetField("_blocks", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(editor)!;
+
+    [AvaloniaFact]
+    public void Note_opens_as_blocks_and_typing_a_word_changes_only_that_word()
+    {
+        var (window, editor) = Open(Note);
+        var blocks = Blocks(editor);
+        Assert.Equal([BlockType.Heading, BlockType.Paragraph, BlockType.BulletList, BlockType.Paragraph, BlockType.Code], blocks.Select(b => b.Type));
+        Assert.Equal("Plan", blocks[0].Editor!.Text);
+        Assert.Contains(blocks[3].Control.GetLogicalDescendants(), c => c is Grid);
+
+        blocks[1].Editor!.Text = "The swift fox jumps.";
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(Note.Replace("quick", "swift"), editor.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Table_add_row_rebuilds_that_table_only()
+    {
+        var (window, editor) = Open("Intro\n\n| A | B |\n|---|---|\n| 1 | 2 |\n");
+        Blocks(editor)[0].Editor!.Focus();
+        var addRow = Blocks(editor)[1].Control.GetLogicalDescendants().OfType<Button>().First();
+        addRow.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Equal("Intro\n\n| A | B |\n|--------|--------|\n| 1 | 2 |\n|  |  |\n", editor.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Slash_offers_the_block_menu_and_turns_the_line_into_a_heading()
+    {
+        var (window, editor) = Open("Intro\n");
+        var tb = Blocks(editor)[0].Editor!;
+        tb.Focus();
+        tb.Text = "/h2";
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(editor.FindControl<Border>("SlashCommandPopup")!.IsVisible);
+
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("## Heading\n", editor.Text);
+        Assert.Equal(BlockType.Heading, Blocks(editor)[0].Type);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Wiki_link_completion_takes_the_first_match_on_enter()
+    {
+        var (window, editor) = Open("See\n");
+        editor.AvailableFileNames = ["Alpha", "Beta"];
+        var tb = Blocks(editor)[0].Editor!;
+        tb.Focus();
+        tb.Text = "See [[Al";
+        tb.CaretIndex = tb.Text.Length;
+        Dispatcher.UIThread.RunJobs();
+
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("See [[Alpha]]\n", editor.Text);
+        window.Close();
+    }
+
+    /// <summary>Starts the LLM stand-in on a free port and points the app's LLM settings at it.</summary>
+    private static LlmStub.LlmStubServer StartLlm()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var stub = new LlmStub.LlmStubServer(port);
+        stub.Start();
+        var config = HeadlessApp.Services.GetRequiredService<ConfigurationService>();
+        config.UpdateSetting(AiEditorActionsService.BaseUrlKey, stub.BaseUrl);
+        config.UpdateSetting(AiEditorActionsService.ModelKey, "stub-model");
+        return stub;
+    }
+
+    private static async Task WaitForText(WysiwygEditorControl editor, string expected)
+    {
+        for (var i = 0; i < 200 && editor.Text != expected; i++)
+        {
+            await Task.Delay(25);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.Equal(expected, editor.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task Shorten_replaces_the_selected_sentence_with_the_streamed_reply()
+    {
+        using var stub = StartLlm();
+        var (window, editor) = Open("Keep this. The meeting was really very long (again).\n");
+        editor.AiActions = HeadlessApp.Services.GetRequiredService<AiEditorActionsService>();
+        var tb = Blocks(editor)[0].Editor!;
+        tb.Focus();
+        tb.CaretIndex = 11;
+        window.KeyPress(Key.End, RawInputModifiers.Shift, PhysicalKey.End, null);
+        window.KeyRelease(Key.End, RawInputModifiers.Shift, PhysicalKey.End, null);
+        Dispatcher.UIThread.RunJobs();
+        var ai = editor.FindControl<Button>("BubbleBtnAi")!;
+        Assert.True(ai.IsEffectivelyVisible);
+        var at = ai.TranslatePoint(new Point(8, 8), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        editor.FindControl<MenuItem>("AiMenuShorten")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+        await WaitForText(editor, "Keep this. The meeting was long.\n");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_skill_runs_on_the_block_and_the_sources_pill_opens_the_project_note_it_drew_on()
+    {
+        using var stub = StartLlm();
+        var project = Directory.CreateTempSubdirectory("synenia-editor-").FullName;
+        File.WriteAllText(Path.Combine(project, "budget.md"), "# Budget\n\nThe quarterly budget review covers travel costs.\n");
+        await HeadlessApp.Services.GetRequiredService<Synenia.App.Core.Services.Knowledge.IndexingService>().IndexProjectAsync(project, true, default);
+        var skillDir = Directory.CreateDirectory(Path.Combine(project, "skills", "tldr")).FullName;
+        File.WriteAllText(Path.Combine(skillDir, "SKILL.md"), "---\nname: tldr\ndescription: Short form\n---\nSummarize the text in its first sentences.\n");
+        var sidebar = new Synenia.App.Core.ViewModels.SidebarViewModel(HeadlessApp.Services.GetRequiredService<Synenia.App.Core.Abstractions.IFileDialogService>())
+        {
+            CurrentProjectPath = project,
+        };
+
+        var (window, editor) = Open("The budget review covers travel costs. It runs every quarter.\n");
+        editor.AiActions = new AiEditorActionsService(HeadlessApp.Services.GetRequiredService<ConfigurationService>(), sidebar);
+        string? opened = null;
+        editor.SourceFileClicked += path => opened = path;
+        Blocks(editor)[0].Editor!.Focus();
+        await editor.RunSkillAsync(new Synenia.App.Core.Services.Skills.Skill { Identifier = "tldr", Path = skillDir });
+        await WaitForText(editor, "The budget review covers travel costs.\n");
+
+        var hit = Assert.Single(((MenuFlyout)editor.FindControl<Button>("BubbleBtnSources")!.Flyout!).Items.OfType<MenuItem>());
+        Assert.Equal("budget.md \u203A Budget", hit.Header);
+        hit.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal(Path.Combine(project, "budget.md"), opened);
+        window.Close();
+    }
+}
