@@ -27,10 +27,7 @@ while (true)
     if (request.Url?.AbsolutePath != "/test") { context.Response.StatusCode = 404; error = "Unknown request " + request.Url?.AbsolutePath; }
     else if (request.Headers["X-Client-Id"] != Get("ClientId") || request.Headers["X-Api-Key"] != Get("ApiKey"))
     { context.Response.StatusCode = 401; error = "Invalid client id or key"; }
-    var body = JsonSerializer.SerializeToUtf8Bytes(new { ok = error is null, error });
-    context.Response.ContentType = "application/json";
-    await context.Response.OutputStream.WriteAsync(body);
-    context.Response.Close();
+    // The log line is written before the answer, so a caller that reads the log after its answer finds it.
     var line = JsonSerializer.Serialize(new
     {
         Timestamp = DateTime.Now,
@@ -40,4 +37,8 @@ while (true)
         ResultRows = error is null ? 1 : (int?)null,
     });
     File.AppendAllText(logFile, line + Environment.NewLine);
+    var body = JsonSerializer.SerializeToUtf8Bytes(new { ok = error is null, error });
+    context.Response.ContentType = "application/json";
+    await context.Response.OutputStream.WriteAsync(body);
+    context.Response.Close();
 }

@@ -104,16 +104,14 @@ public class GraphTests
 
     private static string L(string nodes, string links) => Synenia.App.Core.Abstractions.L.GetString("Graph_Status", nodes, links);
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Index_holds_tags_entities_relations_and_embeddings_the_graph_joins_notes_by()
     {
         var dir = Directory.CreateTempSubdirectory("synenia-index-").FullName;
         File.WriteAllText(Path.Combine(dir, "ann.md"), "# Ann\nAnn met Bob Smith at the fair. #people #fair\nworks_at:: acme\n");
         File.WriteAllText(Path.Combine(dir, "acme.md"), "A company. #people #fair\n");
         File.WriteAllText(Path.Combine(dir, "other.md"), "nothing shared\n");
-        var config = new ConfigurationService();
-        var links = new WikiLinkService(config);
-        var indexing = new IndexingService(links);
+        var indexing = HeadlessApp.Services.GetRequiredService<IndexingService>();
         await indexing.IndexProjectAsync(dir, force: false, CancellationToken.None);
 
         var ann = indexing.Load(dir).Files.Single(f => f.Id == "ann");
@@ -122,7 +120,7 @@ public class GraphTests
         Assert.Equal(new IndexedRelation("ann", "works_at", "acme"), Assert.Single(ann.Relations));
         Assert.Equal(IndexingService.EmbeddingSize, ann.Chunks.Single().Embedding.Length);
 
-        var graph = new GraphLayoutService(indexing, links);
+        var graph = HeadlessApp.Services.GetRequiredService<GraphLayoutService>();
         GraphEdge[] Edges(bool tags, bool relations, string? predicate) =>
             graph.BuildGraph(dir, false, 2, tags, 2, relations, predicate, false, 0.6, GraphLayoutForces.Default,
                 GraphLayoutService.LayoutMode.Force, false).Edges.ToArray();

@@ -11,6 +11,7 @@ using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Services;
 using Synenia.App.Core.Services.Knowledge;
 using Synenia.App.Core.ViewModels;
+using Synenia.Engine.Routines;
 
 namespace Synenia.Tests;
 
@@ -34,7 +35,7 @@ public class KnowledgeTwinTests
     {
         var sidebar = await OpenProject();
         var project = sidebar.CurrentProjectPath!;
-        var vm = new TwinInspectorViewModel(sidebar, Get<IndexingService>(), Get<IDispatcherService>());
+        var vm = new TwinInspectorViewModel(sidebar, Get<IndexingService>(), Get<IDispatcherService>(), Get<ConfigurationService>(), Get<RoutineEngine>());
         Assert.Equal(5, vm.Live!.FileCount);
         Assert.True(vm.Live.EntityCount > 0);
         vm.CaptureSnapshotCommand.Execute(null);

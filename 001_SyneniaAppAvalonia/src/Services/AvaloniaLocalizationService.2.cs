@@ -1309,6 +1309,7 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         ["Graph_Reindex"] = "Projekt indexieren (Entitäten & Relationen extrahieren)",
         ["Graph_IndexHint"] = "Noch keine Verbindungen. Klick auf das Datenbank-Symbol oben, um dieses Projekt zu indexieren — dabei laufen Entity- und Relations-Extraktion und füllen den Graph.",
         ["Graph_IndexStarting"] = "Indexierung läuft im Hintergrund…",
+        ["Graph_IndexProgress"] = "Indexierung: {0} ({1}%)",
         ["Graph_IndexFailed"] = "Indexierung fehlgeschlagen: {0}",
         ["Graph_IndexAlreadyRunning"] = "Indexierung läuft bereits — du kannst weiterarbeiten, der Graph aktualisiert sich live.",
         ["Graph_SimilarityEdges"] = "Verbindungen aus Embedding-Ähnlichkeit",

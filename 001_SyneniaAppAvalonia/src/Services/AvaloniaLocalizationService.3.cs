@@ -1313,6 +1313,7 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         ["Graph_Reindex"] = "Index project (extract entities & relations)",
         ["Graph_IndexHint"] = "No connections yet. Click the database icon above to index this project — that runs entity and relation extraction and fills the graph.",
         ["Graph_IndexStarting"] = "Indexing started in background…",
+        ["Graph_IndexProgress"] = "Indexing: {0} ({1}%)",
         ["Graph_IndexFailed"] = "Indexing failed: {0}",
         ["Graph_IndexAlreadyRunning"] = "Indexing already running — keep working, the graph updates live.",
         ["Graph_SimilarityEdges"] = "Connect via embedding similarity",

@@ -1349,6 +1349,7 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         ["Graph_Reindex"] = "Indicizza progetto (estrai entità e relazioni)",
         ["Graph_IndexHint"] = "Ancora nessun collegamento. Clicca l'icona database sopra per indicizzare questo progetto — esegue l'estrazione di entità e relazioni e riempie il grafo.",
         ["Graph_IndexStarting"] = "Indicizzazione avviata in background…",
+        ["Graph_IndexProgress"] = "Indicizzazione: {0} ({1}%)",
         ["Graph_IndexFailed"] = "Indicizzazione fallita: {0}",
         ["Graph_IndexAlreadyRunning"] = "Indicizzazione già in corso — continua a lavorare, il grafo si aggiorna in tempo reale.",
         ["Graph_SimilarityEdges"] = "Connetti tramite similarità degli embedding",

@@ -820,6 +820,7 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         ["Graph_Reindex"] = "Indexar proyecto (extraer entidades y relaciones)",
         ["Graph_IndexHint"] = "Aún sin conexiones. Haz clic en el icono de base de datos arriba para indexar este proyecto — ejecuta la extracción de entidades y relaciones y llena el grafo.",
         ["Graph_IndexStarting"] = "Indexación iniciada en segundo plano…",
+        ["Graph_IndexProgress"] = "Indexación: {0} ({1}%)",
         ["Graph_IndexFailed"] = "Indexación fallida: {0}",
         ["Graph_IndexAlreadyRunning"] = "Indexación en curso — sigue trabajando, el grafo se actualiza en vivo.",
         ["Graph_SimilarityEdges"] = "Conectar mediante similitud de embeddings",

@@ -36,8 +36,16 @@ public class ConfigurationService
         lock (_lock)
         {
             _settings[key] = value;
-            File.WriteAllText(_settingsFile, JsonSerializer.Serialize(_settings, JsonOptions));
+            Save();
         }
+    }
+
+    // Written to a temp file and moved into place, so a reader never sees a half-written file.
+    private void Save()
+    {
+        var temp = _settingsFile + "." + Environment.ProcessId + "." + Environment.CurrentManagedThreadId + ".tmp";
+        File.WriteAllText(temp, JsonSerializer.Serialize(_settings, JsonOptions));
+        File.Move(temp, _settingsFile, overwrite: true);
     }
 
     private void Set(string key, string? value)
@@ -47,7 +55,7 @@ public class ConfigurationService
             lock (_lock)
             {
                 if (!_settings.Remove(key)) return;
-                File.WriteAllText(_settingsFile, JsonSerializer.Serialize(_settings, JsonOptions));
+                Save();
             }
         }
         else UpdateSetting(key, value);

@@ -1,9 +1,12 @@
 using System.Collections.ObjectModel;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Synenia.App.Core.Abstractions;
+using Synenia.App.Core.Services;
 using Synenia.App.Core.Services.Knowledge;
+using Synenia.Engine.Routines;
 
 namespace Synenia.App.Core.ViewModels;
 
@@ -12,11 +15,16 @@ public partial class TwinInspectorViewModel : ObservableObject
 {
     private readonly SidebarViewModel _sidebar;
     private readonly IndexingService _indexing;
+    private readonly ConfigurationService _config;
+    private readonly RoutineEngine _routines;
 
-    public TwinInspectorViewModel(SidebarViewModel sidebar, IndexingService indexing, IDispatcherService dispatcher)
+    public TwinInspectorViewModel(SidebarViewModel sidebar, IndexingService indexing, IDispatcherService dispatcher,
+        ConfigurationService config, RoutineEngine routines)
     {
         _sidebar = sidebar;
         _indexing = indexing;
+        _config = config;
+        _routines = routines;
         // A finished indexing run changes the live counts.
         indexing.StatusChanged += s =>
         {
@@ -62,6 +70,13 @@ public partial class TwinInspectorViewModel : ObservableObject
 
     private void RefreshLive()
     {
+        ActiveRoutineCount = _routines.Routines.Count(r => _routines.IsRunning(r.Id));
+        // The configured mail and Slack accounts are the sources synchronised into the workspace.
+        SyncSources.Clear();
+        foreach (var a in JsonNode.Parse(_config.GetSetting("Mail:Accounts") ?? "[]")!.AsArray())
+            SyncSources.Add(new TwinSyncSourceRow((string?)a?["DisplayName"] ?? "", (string?)a?["Email"] ?? ""));
+        foreach (var a in JsonNode.Parse(_config.GetSetting("Slack:Accounts") ?? "[]")!.AsArray())
+            SyncSources.Add(new TwinSyncSourceRow((string?)a?["DisplayName"] ?? "", "Slack"));
         _index = HasWorkspace ? _indexing.Load(WorkspacePath!) : null;
         if (_index is null)
         {

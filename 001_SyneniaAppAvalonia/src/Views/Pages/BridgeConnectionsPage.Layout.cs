@@ -28,7 +28,8 @@ public partial class BridgeConnectionsPage
         details.Bind(IsVisibleProperty, new Binding("DetailsText") { Converter = StringConverters.IsNotNullOrEmpty });
 
         var dialog = BridgePanel("IsDialogOpen",
-            BridgeText("Bridge_NewConnectionTitle", 16),
+            BridgeTitle("Bridge_NewConnectionTitle", ObjectConverters.IsNull),
+            BridgeTitle("Bridge_EditConnectionTitle", ObjectConverters.IsNotNull),
             BridgeText("Bridge_NameLabel", 12),
             new TextBox { [!TextBox.TextProperty] = new Binding("DialogName") { Mode = BindingMode.TwoWay }, [!TextBox.WatermarkProperty] = new DynamicResourceExtension("Bridge_NameWatermark") },
             BridgeText("Bridge_Description", 12),
@@ -61,6 +62,13 @@ public partial class BridgeConnectionsPage
         var text = new TextBlock { FontSize = size, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap };
         text.Bind(TextBlock.TextProperty, new DynamicResourceExtension(key));
         return text;
+    }
+
+    private static TextBlock BridgeTitle(string key, IValueConverter whenEditing)
+    {
+        var title = BridgeText(key, 16);
+        title.Bind(IsVisibleProperty, new Binding("EditingConnection") { Converter = whenEditing });
+        return title;
     }
 
     private static Button BridgeButton(string key, string command) =>

@@ -99,6 +99,11 @@ namespace Synenia.App.Avalonia.Views.Pages {
                 readOnlyText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextSecondary"));
                 readOnlyBadge.Child = readOnlyText;
 
+                var agentStatusText = new TextBlock { FontSize = 12D, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+                agentStatusText.Bind(TextBlock.TextProperty, new Binding("AgentStatus"));
+                agentStatusText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextPrimary"));
+                statusRow.Children.Add(agentStatusText);
+
                 var clientIdPanel = new StackPanel { Spacing = 2D };
                 content.Children.Add(clientIdPanel);
 
@@ -196,11 +201,6 @@ namespace Synenia.App.Avalonia.Views.Pages {
                 agentLabel.Bind(TextBlock.TextProperty, new DynamicResourceExtension("Bridge_LocalAgent"));
                 agentLabel.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextSecondary"));
                 agentRow.Children.Add(agentLabel);
-
-                var agentStatusText = new TextBlock { FontSize = 12D, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-                agentStatusText.Bind(TextBlock.TextProperty, new Binding("AgentStatus"));
-                agentStatusText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextPrimary"));
-                agentRow.Children.Add(agentStatusText);
 
                 var startAgentButton = new Button { Padding = new Thickness(10, 4, 10, 4) };
                 startAgentButton.Classes.Add("SyneniaPrimary");
