@@ -61,6 +61,11 @@ public class ConfigurationService
         else UpdateSetting(key, value);
     }
 
+    /// <summary>A list of strings kept as JSON under one key.</summary>
+    public List<string> GetList(string key) => JsonSerializer.Deserialize<List<string>>(GetSetting(key) ?? "[]") ?? [];
+
+    public void SetList(string key, IEnumerable<string> values) => UpdateSetting(key, JsonSerializer.Serialize(values));
+
     private bool GetBool(string key, bool fallback) => bool.TryParse(GetSetting(key), out var b) ? b : fallback;
     private int GetInt(string key, int fallback) => int.TryParse(GetSetting(key), out var i) ? i : fallback;
 

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace Synenia.App.Core.Services;
@@ -29,7 +28,7 @@ public partial class WikiLinkService
     /// <summary>The project's note files, leaving out hidden folders and the folders ignored in the knowledge settings.</summary>
     public List<string> NoteFiles(string projectPath)
     {
-        var ignored = JsonSerializer.Deserialize<List<string>>(_config.GetSetting("Knowledge:IgnoredDirs") ?? "[]") ?? new();
+        var ignored = _config.GetList("Knowledge:IgnoredDirs");
         var result = new List<string>();
         if (!Directory.Exists(projectPath)) return result;
         var pending = new Stack<string>();

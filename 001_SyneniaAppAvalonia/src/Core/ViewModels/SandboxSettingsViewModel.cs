@@ -1,5 +1,3 @@
-using System.Collections.ObjectModel;
-using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Synenia.App.Core.Services;
@@ -9,17 +7,14 @@ namespace Synenia.App.Core.ViewModels;
 /// <summary>Settings panel for the sandbox: domains and programs the agent may reach, kept in the configuration.</summary>
 public partial class SandboxSettingsViewModel : ObservableObject
 {
-    private readonly ConfigurationService _config;
-
     public SandboxSettingsViewModel(ConfigurationService config)
     {
-        _config = config;
-        AllowedDomains = new(JsonSerializer.Deserialize<List<string>>(config.GetSetting("Sandbox:AllowedDomains") ?? "[]") ?? new());
-        AllowedApps = new(JsonSerializer.Deserialize<List<string>>(config.GetSetting("Sandbox:AllowedApps") ?? "[]") ?? new());
+        AllowedDomains = new(config, "Sandbox:AllowedDomains");
+        AllowedApps = new(config, "Sandbox:AllowedApps");
     }
 
-    public ObservableCollection<string> AllowedDomains { get; }
-    public ObservableCollection<string> AllowedApps { get; }
+    public SettingsList AllowedDomains { get; }
+    public SettingsList AllowedApps { get; }
 
     /// <summary>The domain and the program typed in the add boxes.</summary>
     [ObservableProperty] private string _newDomain = "";
@@ -28,35 +23,18 @@ public partial class SandboxSettingsViewModel : ObservableObject
     [RelayCommand]
     private void AddAllowedDomain()
     {
-        if (Add(AllowedDomains, NewDomain, "Sandbox:AllowedDomains")) NewDomain = "";
+        if (AllowedDomains.TryAdd(NewDomain)) NewDomain = "";
     }
 
     [RelayCommand]
     private void AddAllowedApp()
     {
-        if (Add(AllowedApps, NewApp, "Sandbox:AllowedApps")) NewApp = "";
-    }
-
-    private bool Add(ObservableCollection<string> list, string value, string key)
-    {
-        value = value.Trim();
-        if (value.Length == 0 || list.Contains(value)) return false;
-        list.Add(value);
-        _config.UpdateSetting(key, JsonSerializer.Serialize(list));
-        return true;
+        if (AllowedApps.TryAdd(NewApp)) NewApp = "";
     }
 
     [RelayCommand]
-    private void RemoveAllowedDomain(string? value)
-    {
-        if (value != null && AllowedDomains.Remove(value))
-            _config.UpdateSetting("Sandbox:AllowedDomains", JsonSerializer.Serialize(AllowedDomains));
-    }
+    private void RemoveAllowedDomain(string? value) => AllowedDomains.TryRemove(value);
 
     [RelayCommand]
-    private void RemoveAllowedApp(string? value)
-    {
-        if (value != null && AllowedApps.Remove(value))
-            _config.UpdateSetting("Sandbox:AllowedApps", JsonSerializer.Serialize(AllowedApps));
-    }
+    private void RemoveAllowedApp(string? value) => AllowedApps.TryRemove(value);
 }

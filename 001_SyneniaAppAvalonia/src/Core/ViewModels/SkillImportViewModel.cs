@@ -63,9 +63,8 @@ public partial class SkillImportViewModel(ConfigurationService config, SkillLibr
         SelectedCatalogSource ??= CatalogSources[0];
     }
 
-    // Kept as a JSON list, the format SkillsSettingsViewModel reads and writes under the same key.
-    private List<string> ConfiguredSources() =>
-        JsonSerializer.Deserialize<List<string>>(config.GetSetting(CatalogSourcesKey) ?? "[]") ?? [];
+    // The list SkillsSettingsViewModel edits under the same key.
+    private List<string> ConfiguredSources() => config.GetList(CatalogSourcesKey);
 
     [RelayCommand]
     private void ToggleAddSource() => IsAddSourceVisible = !IsAddSourceVisible;
@@ -82,7 +81,7 @@ public partial class SkillImportViewModel(ConfigurationService config, SkillLibr
         if (!CatalogSources.Contains(source))
         {
             CatalogSources.Add(source);
-            config.UpdateSetting(CatalogSourcesKey, JsonSerializer.Serialize(ConfiguredSources().Append(source).Distinct()));
+            config.SetList(CatalogSourcesKey, ConfiguredSources().Append(source).Distinct());
         }
         SelectedCatalogSource = source;
         NewCatalogSourceInput = "";

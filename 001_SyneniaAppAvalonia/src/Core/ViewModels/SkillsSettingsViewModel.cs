@@ -1,5 +1,3 @@
-using System.Collections.ObjectModel;
-using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Synenia.App.Core.Services;
@@ -9,17 +7,14 @@ namespace Synenia.App.Core.ViewModels;
 /// <summary>Settings panel for skill catalogue sources and trusted sources, kept in the configuration.</summary>
 public partial class SkillsSettingsViewModel : ObservableObject
 {
-    private readonly ConfigurationService _config;
-
     public SkillsSettingsViewModel(ConfigurationService config)
     {
-        _config = config;
-        CatalogSources = new(JsonSerializer.Deserialize<List<string>>(config.GetSetting("Skills:CatalogSources") ?? "[]") ?? new());
-        TrustedSources = new(JsonSerializer.Deserialize<List<string>>(config.GetSetting("Skills:TrustedSources") ?? "[]") ?? new());
+        CatalogSources = new(config, "Skills:CatalogSources");
+        TrustedSources = new(config, "Skills:TrustedSources");
     }
 
-    public ObservableCollection<string> CatalogSources { get; }
-    public ObservableCollection<string> TrustedSources { get; }
+    public SettingsList CatalogSources { get; }
+    public SettingsList TrustedSources { get; }
 
     /// <summary>The sources typed in the add boxes.</summary>
     [ObservableProperty] private string _newCatalogSource = "";
@@ -28,35 +23,18 @@ public partial class SkillsSettingsViewModel : ObservableObject
     [RelayCommand]
     private void AddCatalogSource()
     {
-        if (Add(CatalogSources, NewCatalogSource, "Skills:CatalogSources")) NewCatalogSource = "";
+        if (CatalogSources.TryAdd(NewCatalogSource)) NewCatalogSource = "";
     }
 
     [RelayCommand]
     private void AddTrustedSource()
     {
-        if (Add(TrustedSources, NewTrustedSource, "Skills:TrustedSources")) NewTrustedSource = "";
-    }
-
-    private bool Add(ObservableCollection<string> list, string value, string key)
-    {
-        value = value.Trim();
-        if (value.Length == 0 || list.Contains(value)) return false;
-        list.Add(value);
-        _config.UpdateSetting(key, JsonSerializer.Serialize(list));
-        return true;
+        if (TrustedSources.TryAdd(NewTrustedSource)) NewTrustedSource = "";
     }
 
     [RelayCommand]
-    private void RemoveCatalogSource(string? source)
-    {
-        if (source != null && CatalogSources.Remove(source))
-            _config.UpdateSetting("Skills:CatalogSources", JsonSerializer.Serialize(CatalogSources));
-    }
+    private void RemoveCatalogSource(string? source) => CatalogSources.TryRemove(source);
 
     [RelayCommand]
-    private void RemoveTrustedSource(string? source)
-    {
-        if (source != null && TrustedSources.Remove(source))
-            _config.UpdateSetting("Skills:TrustedSources", JsonSerializer.Serialize(TrustedSources));
-    }
+    private void RemoveTrustedSource(string? source) => TrustedSources.TryRemove(source);
 }

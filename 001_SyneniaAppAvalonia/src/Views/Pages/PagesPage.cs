@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -18,11 +17,6 @@ namespace Synenia.App.Avalonia.Views.Pages;
 /// uses the HtmlAgilityPack rendering the Projects page uses for HTML/XML files.</summary>
 public class PagesPage : UserControl
 {
-    // ProjectsPage keeps its renderer private; it is reached once by reflection, as the app reaches its WebView.
-    private static readonly Action<HtmlNode, StackPanel> RenderHtmlNode = typeof(ProjectsPage)
-        .GetMethod("RenderHtmlNode", BindingFlags.NonPublic | BindingFlags.Static)!
-        .CreateDelegate<Action<HtmlNode, StackPanel>>();
-
     private readonly ContentControl _preview = new();
     private PagesPageViewModel? _vm;
 
@@ -123,7 +117,7 @@ public class PagesPage : UserControl
             var doc = new HtmlDocument();
             doc.Load(path);
             var panel = new StackPanel { Spacing = 10, Margin = new Thickness(16) };
-            RenderHtmlNode(doc.DocumentNode.SelectSingleNode("//body") ?? doc.DocumentNode, panel);
+            ProjectsPage.RenderHtmlNode(doc.DocumentNode.SelectSingleNode("//body") ?? doc.DocumentNode, panel);
             _preview.Content = panel;
         }
         catch (Exception ex)

@@ -312,7 +312,7 @@ public partial class ProjectsPage : UserControl
     /// structural and unknown elements are descended into, while scripts,
     /// styles and images are skipped. No CSS engine.
     /// </summary>
-    private static void RenderHtmlNode(HtmlNode node, StackPanel target)
+    internal static void RenderHtmlNode(HtmlNode node, StackPanel target)
     {
         foreach (var child in node.ChildNodes)
         {

@@ -265,7 +265,7 @@ public partial class SkillsManagerPage : UserControl
 
     private static bool IsTrustedSource(string? source, ConfigurationService? config)
     {
-        var trusted = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.List<string>>(config?.GetSetting("Skills:TrustedSources") ?? "[]") ?? new();
+        var trusted = config?.GetList("Skills:TrustedSources") ?? [];
         var repo = NormalizeSourceForTrust(source ?? "").Split('?', '#')[0];
         return trusted.Append("anthropics/skills").Any(t => string.Equals(NormalizeSourceForTrust(t).TrimEnd('/'), repo, StringComparison.OrdinalIgnoreCase));
     }

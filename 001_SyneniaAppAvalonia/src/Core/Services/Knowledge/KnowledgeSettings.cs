@@ -1,5 +1,3 @@
-using System.Collections.ObjectModel;
-using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -8,15 +6,9 @@ namespace Synenia.App.Core.Services.Knowledge;
 /// <summary>Settings of the knowledge base shown in Settings; the ignored folders are kept in the configuration.</summary>
 public partial class KnowledgeSettings : ObservableObject
 {
-    private readonly ConfigurationService _config;
+    public KnowledgeSettings(ConfigurationService config) => IgnoredDirs = new(config, "Knowledge:IgnoredDirs");
 
-    public KnowledgeSettings(ConfigurationService config)
-    {
-        _config = config;
-        IgnoredDirs = new(JsonSerializer.Deserialize<List<string>>(config.GetSetting("Knowledge:IgnoredDirs") ?? "[]") ?? new());
-    }
-
-    public ObservableCollection<string> IgnoredDirs { get; }
+    public SettingsList IgnoredDirs { get; }
 
     /// <summary>The folder name typed in the add box.</summary>
     [ObservableProperty] private string _newIgnoredDir = "";
@@ -24,17 +16,9 @@ public partial class KnowledgeSettings : ObservableObject
     [RelayCommand]
     private void AddIgnoredDir()
     {
-        var dir = NewIgnoredDir.Trim();
-        if (dir.Length == 0 || IgnoredDirs.Contains(dir)) return;
-        IgnoredDirs.Add(dir);
-        _config.UpdateSetting("Knowledge:IgnoredDirs", JsonSerializer.Serialize(IgnoredDirs));
-        NewIgnoredDir = "";
+        if (IgnoredDirs.TryAdd(NewIgnoredDir)) NewIgnoredDir = "";
     }
 
     [RelayCommand]
-    private void RemoveIgnoredDir(string? dir)
-    {
-        if (dir != null && IgnoredDirs.Remove(dir))
-            _config.UpdateSetting("Knowledge:IgnoredDirs", JsonSerializer.Serialize(IgnoredDirs));
-    }
+    private void RemoveIgnoredDir(string? dir) => IgnoredDirs.TryRemove(dir);
 }

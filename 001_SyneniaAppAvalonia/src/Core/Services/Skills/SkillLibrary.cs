@@ -100,7 +100,7 @@ public sealed class SkillLibrary(ConfigurationService config, SkillsSettings set
     }
 
     // Disabled skills: their folders, kept in the settings so the choice survives a restart.
-    private List<string> DisabledPaths() => JsonSerializer.Deserialize<List<string>>(config.GetSetting(DisabledKey) ?? "[]") ?? [];
+    private List<string> DisabledPaths() => config.GetList(DisabledKey);
 
     public bool IsDisabled(Skill skill) => DisabledPaths().Contains(Path.GetFullPath(skill.Path));
 
@@ -109,7 +109,7 @@ public sealed class SkillLibrary(ConfigurationService config, SkillsSettings set
         var list = DisabledPaths();
         list.Remove(Path.GetFullPath(skill.Path));
         if (disabled) list.Add(Path.GetFullPath(skill.Path));
-        config.UpdateSetting(DisabledKey, JsonSerializer.Serialize(list));
+        config.SetList(DisabledKey, list);
     }
 
     // Skills hidden from the agent in one workspace: <workspace>/.synenia/skills/.allowlist.json {"hidden": [ids]}.

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text.Json;
 using Synenia.App.Core.Services.Sandbox;
 
 namespace Synenia.App.Core.Services.Skills;
@@ -22,7 +21,7 @@ public sealed class SkillSecurityAuditor(SandboxService sandbox, ConfigurationSe
     /// <summary>What the reviewer should look at: scripts, binaries, large files and where the skill will be trusted.</summary>
     public IReadOnlyList<string> Findings(IEnumerable<(string RelativePath, long Size, string GateKind)> files)
     {
-        var allowed = JsonSerializer.Deserialize<List<string>>(Config?.GetSetting("Sandbox:AllowedApps") ?? "[]") ?? [];
+        var allowed = Config?.GetList("Sandbox:AllowedApps") ?? [];
         var list = new List<string>();
         foreach (var (path, size, gate) in files)
         {
