@@ -1,11 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Avalonia.Views;
+using Synenia.App.Avalonia.Views.Dialogs;
 
 namespace Synenia.App.Avalonia;
 
@@ -27,38 +27,9 @@ public partial class App : Application
     public static async Task<bool> ConfirmAsync(string title, string message, string okText, string cancelText)
     {
         var owner = (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
-        var ok = new Button { Content = okText, Classes = { "SyneniaPrimary" }, IsDefault = true };
-        var cancel = new Button { Content = cancelText, Classes = { "SyneniaSecondary" }, IsCancel = true };
-        var dialog = new Window
-        {
-            Title = title,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            MaxWidth = 480,
-            CanResize = false,
-            WindowStartupLocation = owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
-            Content = new StackPanel
-            {
-                Margin = new Thickness(20),
-                Spacing = 16,
-                Children =
-                {
-                    new TextBlock { Text = message, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap },
-                    new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancel, ok } },
-                },
-            },
-        };
-        var result = false;
-        ok.Click += (_, _) => { result = true; dialog.Close(); };
-        cancel.Click += (_, _) => dialog.Close();
-        if (owner is not null)
-        {
-            await dialog.ShowDialog(owner);
-            return result;
-        }
-        var closed = new TaskCompletionSource();
-        dialog.Closed += (_, _) => closed.TrySetResult();
-        dialog.Show();
-        await closed.Task;
-        return result;
+        if (owner is null) return false;
+        var dialog = new ConfirmDialog();
+        dialog.Configure(title, message, okText, isDestructive: false, cancelText);
+        return await dialog.ShowDialog<bool>(owner);
     }
 }

@@ -2,6 +2,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using static Stubs.StubHttp;
 
 namespace IntegrationsStub;
 
@@ -32,17 +33,7 @@ public sealed class IntegrationsStubServer : IDisposable
     public void Start()
     {
         Directory.CreateDirectory(DataDir);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => HandleAsync(ctx));
-            }
-        });
+        Serve(_listener, HandleAsync);
     }
 
     private async Task HandleAsync(HttpListenerContext ctx)
@@ -160,16 +151,6 @@ public sealed class IntegrationsStubServer : IDisposable
         return File.Exists(path)
             ? File.ReadAllLines(path).Where(l => l.Trim().Length > 0).Select(l => l.Split('\t')).ToList()
             : [];
-    }
-
-    private static async Task WriteJsonAsync(HttpListenerContext ctx, JsonNode? body, int status = 200)
-    {
-        ctx.Response.StatusCode = status;
-        var bytes = body is null ? [] : Encoding.UTF8.GetBytes(body.ToJsonString());
-        ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.ContentLength64 = bytes.Length;
-        await ctx.Response.OutputStream.WriteAsync(bytes);
-        ctx.Response.Close();
     }
 
     public void Dispose()

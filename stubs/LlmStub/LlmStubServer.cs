@@ -2,6 +2,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using static Stubs.StubHttp;
 
 namespace LlmStub;
 
@@ -26,17 +27,7 @@ public sealed class LlmStubServer : IDisposable
     public void Start()
     {
         if (_dataDir is not null) Directory.CreateDirectory(_dataDir);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => HandleAsync(ctx));
-            }
-        });
+        Serve(_listener, HandleAsync);
     }
 
     private async Task HandleAsync(HttpListenerContext ctx)
@@ -62,8 +53,7 @@ public sealed class LlmStubServer : IDisposable
         {
             try
             {
-                ctx.Response.StatusCode = 400;
-                await WriteJsonAsync(ctx, new JsonObject { ["error"] = new JsonObject { ["message"] = ex.Message, ["type"] = "invalid_request_error" } });
+                await WriteJsonAsync(ctx, new JsonObject { ["error"] = new JsonObject { ["message"] = ex.Message, ["type"] = "invalid_request_error" } }, 400);
             }
             catch (Exception) { }
         }
@@ -146,15 +136,6 @@ public sealed class LlmStubServer : IDisposable
             ? File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0).ToList()
             : [];
         return names.Count > 0 ? names : ["stub-model"];
-    }
-
-    private static async Task WriteJsonAsync(HttpListenerContext ctx, JsonObject json)
-    {
-        var bytes = Encoding.UTF8.GetBytes(json.ToJsonString());
-        ctx.Response.ContentType = "application/json";
-        ctx.Response.ContentLength64 = bytes.Length;
-        await ctx.Response.OutputStream.WriteAsync(bytes);
-        ctx.Response.Close();
     }
 
     public void Dispose()

@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using static Stubs.StubHttp;
 
 namespace OllamaStub;
 
@@ -152,11 +153,8 @@ public sealed partial class OllamaStubServer
         await lines.WriteAsync(new JsonObject { ["status"] = "success" });
     }
 
-    private static Task ErrorAsync(HttpListenerContext ctx, int status, string error)
-    {
-        ctx.Response.StatusCode = status;
-        return WriteJsonAsync(ctx, new JsonObject { ["error"] = error });
-    }
+    private static Task ErrorAsync(HttpListenerContext ctx, int status, string error) =>
+        WriteJsonAsync(ctx, new JsonObject { ["error"] = error }, status);
 
     private static bool Stream(JsonNode body) => body["stream"]?.GetValue<bool>() ?? true;
 

@@ -3,6 +3,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using static Stubs.StubHttp;
 
 namespace OllamaStub;
 
@@ -30,17 +31,7 @@ public sealed partial class OllamaStubServer : IDisposable
     public void Start()
     {
         Directory.CreateDirectory(ModelDir);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => HandleAsync(ctx));
-            }
-        });
+        Serve(_listener, HandleAsync);
     }
 
     private async Task HandleAsync(HttpListenerContext ctx)
@@ -58,8 +49,7 @@ public sealed partial class OllamaStubServer : IDisposable
                     break;
                 default:
                     if (await HandleModelsAsync(ctx, route)) break;
-                    ctx.Response.StatusCode = 404;
-                    await WriteJsonAsync(ctx, new JsonObject { ["error"] = $"unknown route {route.Item1} {route.Item2}" });
+                    await WriteJsonAsync(ctx, new JsonObject { ["error"] = $"unknown route {route.Item1} {route.Item2}" }, 404);
                     break;
             }
         }
@@ -67,8 +57,7 @@ public sealed partial class OllamaStubServer : IDisposable
         {
             try
             {
-                ctx.Response.StatusCode = 500;
-                await WriteJsonAsync(ctx, new JsonObject { ["error"] = ex.Message });
+                await WriteJsonAsync(ctx, new JsonObject { ["error"] = ex.Message }, 500);
             }
             catch (Exception) { }
         }
@@ -93,15 +82,6 @@ public sealed partial class OllamaStubServer : IDisposable
                     ["details"] = new JsonObject { ["format"] = "gguf", ["family"] = info.Directory.Name },
                 };
             }
-    }
-
-    private static async Task WriteJsonAsync(HttpListenerContext ctx, JsonNode body)
-    {
-        var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
-        ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.ContentLength64 = bytes.Length;
-        await ctx.Response.OutputStream.WriteAsync(bytes);
-        ctx.Response.Close();
     }
 
     public void Dispose()

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static Stubs.StubHttp;
 
 namespace SkillSourcesStub;
 
@@ -21,33 +22,23 @@ public sealed class SkillSourcesServer : IDisposable
     public static SkillSourcesServer Start(int port, string dataDir)
     {
         var server = new SkillSourcesServer(port, dataDir);
-        server._listener.Start();
-        _ = Task.Run(server.LoopAsync);
+        Serve(server._listener, server.HandleAsync);
         return server;
     }
 
     public void Dispose() => _listener.Close();
 
-    private async Task LoopAsync()
+    private async Task HandleAsync(HttpListenerContext ctx)
     {
-        while (_listener.IsListening)
+        try
         {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            try
-            {
-                var (status, body) = Handle(ctx.Request.Url!);
-                var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
-                ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = "application/json";
-                await ctx.Response.OutputStream.WriteAsync(bytes);
-            }
-            catch (Exception e)
-            {
-                ctx.Response.StatusCode = 500;
-                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(e.Message));
-            }
+            var (status, body) = Handle(ctx.Request.Url!);
+            await WriteJsonAsync(ctx, body, status);
+        }
+        catch (Exception e)
+        {
+            ctx.Response.StatusCode = 500;
+            await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(e.Message));
             ctx.Response.Close();
         }
     }

@@ -3,6 +3,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using static Stubs.StubHttp;
 
 namespace TrustStub;
 
@@ -31,17 +32,7 @@ public sealed class TrustStubServer : IDisposable
         var keyFile = Path.Combine(_dataDir, "key.bin");
         if (!File.Exists(keyFile)) File.WriteAllBytes(keyFile, RandomNumberGenerator.GetBytes(32));
         _key = File.ReadAllBytes(keyFile);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => HandleAsync(ctx));
-            }
-        });
+        Serve(_listener, HandleAsync);
     }
 
     private async Task HandleAsync(HttpListenerContext ctx)
@@ -82,20 +73,10 @@ public sealed class TrustStubServer : IDisposable
         {
             try
             {
-                ctx.Response.StatusCode = 400;
-                await WriteJsonAsync(ctx, new JsonObject { ["error"] = ex.Message });
+                await WriteJsonAsync(ctx, new JsonObject { ["error"] = ex.Message }, 400);
             }
             catch (Exception) { }
         }
-    }
-
-    private static async Task WriteJsonAsync(HttpListenerContext ctx, JsonNode body)
-    {
-        var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
-        ctx.Response.ContentType = "application/json";
-        ctx.Response.ContentLength64 = bytes.Length;
-        await ctx.Response.OutputStream.WriteAsync(bytes);
-        ctx.Response.Close();
     }
 
     public void Dispose() => _listener.Close();

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -13,8 +12,7 @@ namespace Synenia.Tests;
 /// <summary>The A2UI renderer, hosted the way examples/A2UIExample hosts it, on that example's surface.</summary>
 public class A2UITests
 {
-    private static string ExampleSurface([CallerFilePath] string here = "") =>
-        Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "examples", "A2UIExample", "surface.json");
+    private static string ExampleSurface() => Path.Combine(SettingsTests.RepoRoot, "examples", "A2UIExample", "surface.json");
 
     [AvaloniaFact]
     public void Example_surface_renders_writes_the_field_to_the_data_model_delivers_the_click_and_shows_table_rows()

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace Synenia.Tests;
@@ -27,7 +26,7 @@ public sealed class McpStdioBridgeTests : IDisposable
         {
             null => ["--config"], // a trailing --config without a path counts as absent
             "missing" => ["--config", Path.Combine(_dir.FullName, "missing.json")],
-            _ => ["--config", WriteConfig(config.Replace("$live", server.Endpoint).Replace("$dead", $"http://127.0.0.1:{FreePort()}/mcp"))],
+            _ => ["--config", WriteConfig(config.Replace("$live", server.Endpoint).Replace("$dead", $"http://127.0.0.1:{OllamaManagementTests.FreePort()}/mcp"))],
         };
 
         var (exit, stdout, stderr) = await Bridge(args, "");
@@ -93,14 +92,6 @@ public sealed class McpStdioBridgeTests : IDisposable
         return (process.ExitCode, await stdout, await stderr);
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     /// <summary>Answers GET /health with HealthStatus and every POST with McpStatus and Reply.</summary>
     private sealed class FakeServer : IDisposable
@@ -109,7 +100,7 @@ public sealed class McpStdioBridgeTests : IDisposable
 
         public FakeServer()
         {
-            Port = FreePort();
+            Port = OllamaManagementTests.FreePort();
             _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
             _listener.Start();
             _ = Task.Run(ServeAsync);

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
@@ -88,10 +86,7 @@ public sealed class McpTests : IDisposable
     {
         var config = HeadlessApp.Services.GetRequiredService<ConfigurationService>();
         config.UpdateSetting("Mcp:ClientConfigDir", _dir);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _vm.McpServerPort = ((IPEndPoint)probe.LocalEndpoint).Port.ToString();
-        probe.Stop();
+        _vm.McpServerPort = OllamaManagementTests.FreePort().ToString();
         _vm.McpServerEnabled = false;
         _vm.McpServerEnabled = true;
         return Assert.Single(Directory.GetFiles(_dir, "*.json"));

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -23,10 +20,7 @@ public class SchedulingAndAutomationTests
     [AvaloniaFact]
     public async Task Daily_chat_due_in_a_minute_runs_once_then_next_runs_tomorrow_and_run_now_adds_history()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = OllamaManagementTests.FreePort();
         var llm = new LlmStub.LlmStubServer(port);
         llm.Start();
         Get<ConfigurationService>().UpdateSetting(AiEditorActionsService.BaseUrlKey, llm.BaseUrl);
@@ -79,7 +73,7 @@ public class SchedulingAndAutomationTests
     [AvaloniaFact]
     public async Task Deploy_routine_in_the_stand_in_IDE_records_a_run_with_its_steps()
     {
-        var stubDir = Path.Combine(RepoRoot(), "stubs", "IdeStub");
+        var stubDir = Path.Combine(SettingsTests.RepoRoot, "stubs", "IdeStub");
         Environment.SetEnvironmentVariable("PATH", stubDir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         var ide = Assert.Single(IdeDetector.Detect(), i => i.IdeType == IdeType.VsCode);
         var engine = Get<RoutineEngine>();
@@ -143,6 +137,4 @@ public class SchedulingAndAutomationTests
         Assert.Equal([1, 2, 3], process.Steps.Select(s => s.StepNumber));
         vm.DeleteProcessCommand.Execute(process);
     }
-
-    private static string RepoRoot([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
@@ -71,7 +69,7 @@ public class SettingsPanelsTests
         var models = Directory.CreateTempSubdirectory("s56-ollama-").FullName;
         Directory.CreateDirectory(Path.Combine(models, "llama3"));
         File.WriteAllText(Path.Combine(models, "llama3", "8b"), "weights");
-        var port = FreePort();
+        var port = OllamaManagementTests.FreePort();
         var vm = HeadlessApp.Services.GetRequiredService<MainWindowViewModel>();
         var ollama = vm.OllamaSettings;
         var server = new OllamaStubServer(port, models);
@@ -98,7 +96,7 @@ public class SettingsPanelsTests
     {
         var data = Directory.CreateTempSubdirectory("s56-llm-").FullName;
         File.WriteAllLines(Path.Combine(data, "models.txt"), ["alpha-1", "beta-2"]);
-        using var server = new LlmStubServer(FreePort(), data);
+        using var server = new LlmStubServer(OllamaManagementTests.FreePort(), data);
         server.Start();
         var llm = HeadlessApp.Services.GetRequiredService<MainWindowViewModel>().LlmSettings;
         var previous = llm.BaseUrl;
@@ -141,14 +139,6 @@ public class SettingsPanelsTests
         Assert.NotNull(Alice().LastSynced);
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     [AvaloniaFact]
     public void Agent_bridge_installs_its_entry_into_a_config_file_and_keeps_the_others()

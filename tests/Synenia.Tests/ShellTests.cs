@@ -73,18 +73,6 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public void Typed_settings_are_written_to_the_settings_file_under_their_keys()
-    {
-        var config = HeadlessApp.Services.GetRequiredService<ConfigurationService>();
-        config.BrowserAllowAutonomousStart = false;
-        config.BrowserDebugPort = 9222;
-
-        var reread = new ConfigurationService();
-        Assert.Equal("false", reread.GetSetting("Browser:AllowAutonomousStart"));
-        Assert.Equal("9222", reread.GetSetting("Browser:DebugPort"));
-    }
-
-    [AvaloniaFact]
     public void Palette_finds_Settings_and_opens_it()
     {
         var vm = Vm;

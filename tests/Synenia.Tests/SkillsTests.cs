@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -43,14 +41,6 @@ public class SkillsTests
         public SkillImportViewModel Import() => new(Config, Library, Sources, Sidebar);
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     /// <summary>The skill-sources stand-in on a copy of its data folder, with the app's base-address settings pointing at it.</summary>
     private static (SkillSourcesStub.SkillSourcesServer Server, string Data) StartSources()
@@ -62,7 +52,7 @@ public class SkillsTests
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target);
         }
-        var port = FreePort();
+        var port = OllamaManagementTests.FreePort();
         foreach (var key in new[] { "Skills:GitHubApiBaseUrl", "Skills:SkillsMpBaseUrl", "Skills:McpRegistryBaseUrl" })
             Config.UpdateSetting(key, $"http://127.0.0.1:{port}");
         return (SkillSourcesStub.SkillSourcesServer.Start(port, data), data);
@@ -297,11 +287,7 @@ public class SkillsTests
     public async Task Test_run_and_scheduled_task_run_the_skill_through_the_LLM()
     {
         var env = new Env();
-        var port = FreePort();
-        using var llm = new LlmStub.LlmStubServer(port);
-        llm.Start();
-        Config.UpdateSetting(AiEditorActionsService.BaseUrlKey, llm.BaseUrl);
-        Config.UpdateSetting(AiEditorActionsService.ModelKey, "stub-model");
+        using var llm = WysiwygEditorTests.StartLlm();
         SkillLibrary.Install(SkillLibrary.WorkspaceRoot(env.Workspace), "shorten", new Dictionary<string, byte[]>
         {
             ["SKILL.md"] = "---\nname: shorten\n---\n\nShorten the text.\n"u8.ToArray(),

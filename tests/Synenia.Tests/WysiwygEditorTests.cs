@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -121,13 +119,9 @@ public class WysiwygEditorTests
     }
 
     /// <summary>Starts the LLM stand-in on a free port and points the app's LLM settings at it.</summary>
-    private static LlmStub.LlmStubServer StartLlm()
+    internal static LlmStub.LlmStubServer StartLlm()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var stub = new LlmStub.LlmStubServer(port);
+        var stub = new LlmStub.LlmStubServer(OllamaManagementTests.FreePort());
         stub.Start();
         var config = HeadlessApp.Services.GetRequiredService<ConfigurationService>();
         config.UpdateSetting(AiEditorActionsService.BaseUrlKey, stub.BaseUrl);

@@ -39,8 +39,20 @@ public partial class MailAccountsViewModel : ObservableObject
     {
         _config = config;
         _messages = messages;
-        _accounts = JsonSerializer.Deserialize<List<MailAccount>>(config.GetSetting(AccountsSetting) ?? "[]") ?? new();
+        _accounts = Load(config);
         RefreshIdentities();
+    }
+
+    /// <summary>The accounts kept in settings.</summary>
+    public static List<MailAccount> Load(ConfigurationService config) =>
+        JsonSerializer.Deserialize<List<MailAccount>>(config.GetSetting(AccountsSetting) ?? "[]") ?? new();
+
+    /// <summary>Connects the client to the account's IMAP server and logs in.</summary>
+    public static async Task ConnectImapAsync(ImapClient client, MailAccount account)
+    {
+        await client.ConnectAsync(account.Config.ImapHost, account.Config.ImapPort,
+            account.Config.ImapUseSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable);
+        await client.AuthenticateAsync(account.Email, account.Password);
     }
 
     public ObservableCollection<MailIdentity> Identities { get; } = new();
@@ -93,9 +105,7 @@ public partial class MailAccountsViewModel : ObservableObject
     private static async Task<List<MailMessage>> FetchAsync(MailAccount account)
     {
         using var client = new ImapClient();
-        await client.ConnectAsync(account.Config.ImapHost, account.Config.ImapPort,
-            account.Config.ImapUseSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable);
-        await client.AuthenticateAsync(account.Email, account.Password);
+        await ConnectImapAsync(client, account);
         var result = new List<MailMessage>();
         foreach (var folder in await client.GetFoldersAsync(client.PersonalNamespaces[0]))
         {

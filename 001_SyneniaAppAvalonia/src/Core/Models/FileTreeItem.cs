@@ -6,7 +6,8 @@ namespace Synenia.App.Core.Models;
 /// <summary>One file or folder of the project tree.</summary>
 public partial class FileTreeItem : ObservableObject
 {
-    private static readonly string[] SkippedFolders = [".git", "node_modules", ".synenia"];
+    /// <summary>The folders a project's tree and file lists leave out.</summary>
+    public static readonly string[] SkippedFolders = [".git", "node_modules", ".synenia"];
 
     public string Name { get; init; } = "";
     public string FullPath { get; init; } = "";

@@ -67,6 +67,7 @@ public class ConfigurationService
     public void SetList(string key, IEnumerable<string> values) => UpdateSetting(key, JsonSerializer.Serialize(values));
 
     private bool GetBool(string key, bool fallback) => bool.TryParse(GetSetting(key), out var b) ? b : fallback;
+    private void SetBool(string key, bool value) => UpdateSetting(key, value ? "true" : "false");
     private int GetInt(string key, int fallback) => int.TryParse(GetSetting(key), out var i) ? i : fallback;
 
     public string? AnthropicApiKey { get => GetSetting("CliAgents:AnthropicApiKey"); set => Set("CliAgents:AnthropicApiKey", value); }
@@ -83,21 +84,21 @@ public class ConfigurationService
     public string? OpenClawPath { get => GetSetting("CliAgents:OpenClawPath"); set => Set("CliAgents:OpenClawPath", value); }
     public string? DefaultWorkingDirectory { get => GetSetting("CliAgents:DefaultWorkingDirectory"); set => Set("CliAgents:DefaultWorkingDirectory", value); }
     public int CliMaxTurns { get => GetInt("CliAgents:MaxTurns", 25); set => UpdateSetting("CliAgents:MaxTurns", value.ToString()); }
-    public bool CliSkipPermissions { get => GetBool("CliAgents:SkipPermissions", false); set => UpdateSetting("CliAgents:SkipPermissions", value ? "true" : "false"); }
-    public bool ClaudeCodeEnabled { get => GetBool("CliAgents:ClaudeCodeEnabled", true); set => UpdateSetting("CliAgents:ClaudeCodeEnabled", value ? "true" : "false"); }
-    public bool GeminiCliEnabled { get => GetBool("CliAgents:GeminiCliEnabled", true); set => UpdateSetting("CliAgents:GeminiCliEnabled", value ? "true" : "false"); }
-    public bool OpenCodeEnabled { get => GetBool("CliAgents:OpenCodeEnabled", true); set => UpdateSetting("CliAgents:OpenCodeEnabled", value ? "true" : "false"); }
-    public bool AiderEnabled { get => GetBool("CliAgents:AiderEnabled", true); set => UpdateSetting("CliAgents:AiderEnabled", value ? "true" : "false"); }
-    public bool ClineEnabled { get => GetBool("CliAgents:ClineEnabled", true); set => UpdateSetting("CliAgents:ClineEnabled", value ? "true" : "false"); }
-    public bool ContinueEnabled { get => GetBool("CliAgents:ContinueEnabled", true); set => UpdateSetting("CliAgents:ContinueEnabled", value ? "true" : "false"); }
-    public bool CursorAgentEnabled { get => GetBool("CliAgents:CursorAgentEnabled", true); set => UpdateSetting("CliAgents:CursorAgentEnabled", value ? "true" : "false"); }
-    public bool CodexCliEnabled { get => GetBool("CliAgents:CodexCliEnabled", true); set => UpdateSetting("CliAgents:CodexCliEnabled", value ? "true" : "false"); }
-    public bool OpenClawEnabled { get => GetBool("CliAgents:OpenClawEnabled", true); set => UpdateSetting("CliAgents:OpenClawEnabled", value ? "true" : "false"); }
-    public bool ShellExecutionEnabled { get => GetBool("CliAgents:ShellExecutionEnabled", false); set => UpdateSetting("CliAgents:ShellExecutionEnabled", value ? "true" : "false"); }
+    public bool CliSkipPermissions { get => GetBool("CliAgents:SkipPermissions", false); set => SetBool("CliAgents:SkipPermissions", value); }
+    public bool ClaudeCodeEnabled { get => GetBool("CliAgents:ClaudeCodeEnabled", true); set => SetBool("CliAgents:ClaudeCodeEnabled", value); }
+    public bool GeminiCliEnabled { get => GetBool("CliAgents:GeminiCliEnabled", true); set => SetBool("CliAgents:GeminiCliEnabled", value); }
+    public bool OpenCodeEnabled { get => GetBool("CliAgents:OpenCodeEnabled", true); set => SetBool("CliAgents:OpenCodeEnabled", value); }
+    public bool AiderEnabled { get => GetBool("CliAgents:AiderEnabled", true); set => SetBool("CliAgents:AiderEnabled", value); }
+    public bool ClineEnabled { get => GetBool("CliAgents:ClineEnabled", true); set => SetBool("CliAgents:ClineEnabled", value); }
+    public bool ContinueEnabled { get => GetBool("CliAgents:ContinueEnabled", true); set => SetBool("CliAgents:ContinueEnabled", value); }
+    public bool CursorAgentEnabled { get => GetBool("CliAgents:CursorAgentEnabled", true); set => SetBool("CliAgents:CursorAgentEnabled", value); }
+    public bool CodexCliEnabled { get => GetBool("CliAgents:CodexCliEnabled", true); set => SetBool("CliAgents:CodexCliEnabled", value); }
+    public bool OpenClawEnabled { get => GetBool("CliAgents:OpenClawEnabled", true); set => SetBool("CliAgents:OpenClawEnabled", value); }
+    public bool ShellExecutionEnabled { get => GetBool("CliAgents:ShellExecutionEnabled", false); set => SetBool("CliAgents:ShellExecutionEnabled", value); }
 
-    public bool SyneniaAgentEnabled { get => GetBool("Agent:Enabled", true); set => UpdateSetting("Agent:Enabled", value ? "true" : "false"); }
-    public bool AgentAuditLogEnabled { get => GetBool("Agent:AuditLog", true); set => UpdateSetting("Agent:AuditLog", value ? "true" : "false"); }
-    public bool AgentSessionPersistenceEnabled { get => GetBool("Agent:SessionPersistence", true); set => UpdateSetting("Agent:SessionPersistence", value ? "true" : "false"); }
+    public bool SyneniaAgentEnabled { get => GetBool("Agent:Enabled", true); set => SetBool("Agent:Enabled", value); }
+    public bool AgentAuditLogEnabled { get => GetBool("Agent:AuditLog", true); set => SetBool("Agent:AuditLog", value); }
+    public bool AgentSessionPersistenceEnabled { get => GetBool("Agent:SessionPersistence", true); set => SetBool("Agent:SessionPersistence", value); }
     public int AgentMaxSteps { get => GetInt("Agent:MaxSteps", 20); set => UpdateSetting("Agent:MaxSteps", value.ToString()); }
     public string? AgentAllowedTools { get => GetSetting("Agent:AllowedTools"); set => Set("Agent:AllowedTools", value); }
 
@@ -109,14 +110,17 @@ public class ConfigurationService
         set => UpdateSetting("Browser:DedicatedProfilePath", value);
     }
     public int BrowserDebugPort { get => GetInt("Browser:DebugPort", 9222); set => UpdateSetting("Browser:DebugPort", value.ToString()); }
-    public bool BrowserAllowAutonomousStart { get => GetBool("Browser:AllowAutonomousStart", false); set => UpdateSetting("Browser:AllowAutonomousStart", value ? "true" : "false"); }
+    public bool BrowserAllowAutonomousStart { get => GetBool("Browser:AllowAutonomousStart", false); set => SetBool("Browser:AllowAutonomousStart", value); }
 
-    public bool McpServerEnabled { get => GetBool("Mcp:ServerEnabled", false); set => UpdateSetting("Mcp:ServerEnabled", value ? "true" : "false"); }
+    public bool McpServerEnabled { get => GetBool("Mcp:ServerEnabled", false); set => SetBool("Mcp:ServerEnabled", value); }
     public int McpServerPort { get => GetInt("Mcp:ServerPort", 23847); set => UpdateSetting("Mcp:ServerPort", value.ToString()); }
-    public bool McpClientEnabled { get => GetBool("Mcp:ClientEnabled", false); set => UpdateSetting("Mcp:ClientEnabled", value ? "true" : "false"); }
+    public bool McpClientEnabled { get => GetBool("Mcp:ClientEnabled", false); set => SetBool("Mcp:ClientEnabled", value); }
 
-    public bool BetaFeaturesEnabled { get => GetBool("UI:BetaFeaturesEnabled", false); set => UpdateSetting("UI:BetaFeaturesEnabled", value ? "true" : "false"); }
+    public bool BetaFeaturesEnabled { get => GetBool("UI:BetaFeaturesEnabled", false); set => SetBool("UI:BetaFeaturesEnabled", value); }
     public string? OllamaUrl { get => GetSetting("Ollama:Url"); set => Set("Ollama:Url", value); }
+
+    /// <summary>The Ollama address to call: the setting, or Ollama's default when it is empty.</summary>
+    public string OllamaBaseUrl => (string.IsNullOrWhiteSpace(OllamaUrl) ? "http://localhost:11434" : OllamaUrl).TrimEnd('/');
     public string RemoteSupportUrl { get => GetSetting("Support:RemoteSupportUrl") ?? ""; set => UpdateSetting("Support:RemoteSupportUrl", value); }
     public string SupportRequestUrl { get => GetSetting("Support:SupportRequestUrl") ?? ""; set => UpdateSetting("Support:SupportRequestUrl", value); }
 }

@@ -76,7 +76,7 @@ public partial class AgentBridgeCard : ObservableObject
         Icon = icon;
         ConfigFilePath = configFilePath;
         Snippet = new JsonObject { ["mcpServers"] = new JsonObject { [AgentBridgeViewModel.EntryName] = owner.Entry() } }.ToJsonString(Indented);
-        try { _syneniaEntryPresent = ReadConfig()?["mcpServers"]?[AgentBridgeViewModel.EntryName] is not null; }
+        try { _syneniaEntryPresent = ReadConfig(ConfigFilePath)?["mcpServers"]?[AgentBridgeViewModel.EntryName] is not null; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { _statusMessage = ex.Message; }
     }
 
@@ -110,12 +110,7 @@ public partial class AgentBridgeCard : ObservableObject
     {
         try
         {
-            var root = ReadConfig() ?? new JsonObject();
-            if (root["mcpServers"] is not JsonObject servers)
-                root["mcpServers"] = servers = new JsonObject();
-            servers[AgentBridgeViewModel.EntryName] = _owner.Entry();
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath)!);
-            File.WriteAllText(ConfigFilePath, root.ToJsonString(Indented));
+            AddServerEntry(ConfigFilePath, AgentBridgeViewModel.EntryName, _owner.Entry());
             SyneniaEntryPresent = true;
             OnPropertyChanged(nameof(CanOpenConfig));
             StatusMessage = L.GetString("AgentBridge_Card_Installed", ConfigFilePath);
@@ -141,5 +136,16 @@ public partial class AgentBridgeCard : ObservableObject
         }
     }
 
-    private JsonObject? ReadConfig() => File.Exists(ConfigFilePath) ? JsonNode.Parse(File.ReadAllText(ConfigFilePath)) as JsonObject : null;
+    /// <summary>Puts the entry under "mcpServers" in an MCP config file, keeping everything else in it.</summary>
+    public static void AddServerEntry(string configFile, string name, JsonNode entry)
+    {
+        var root = ReadConfig(configFile) ?? new JsonObject();
+        if (root["mcpServers"] is not JsonObject servers)
+            root["mcpServers"] = servers = new JsonObject();
+        servers[name] = entry;
+        Directory.CreateDirectory(Path.GetDirectoryName(configFile)!);
+        File.WriteAllText(configFile, root.ToJsonString(Indented));
+    }
+
+    private static JsonObject? ReadConfig(string file) => File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file)) as JsonObject : null;
 }

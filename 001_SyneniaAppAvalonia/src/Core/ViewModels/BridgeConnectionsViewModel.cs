@@ -68,7 +68,7 @@ public partial class BridgeConnectionsViewModel : ObservableObject
     {
         StopAgentForConnection(connection);
         Connections.Remove(connection);
-        _config.UpdateSetting(SettingKey, JsonConvert.SerializeObject(Connections.ToList()));
+        Save();
     }
 
     private void Save() => _config.UpdateSetting(SettingKey, JsonConvert.SerializeObject(Connections.ToList()));

@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
+using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Services;
 
@@ -37,11 +38,11 @@ public partial class EmailRagSettingsViewModel : ObservableObject
     {
         var index = Index();
         Accounts.Clear();
-        foreach (var account in JsonNode.Parse(_config.GetSetting("Mail:Accounts") ?? "[]")!.AsArray())
+        foreach (var account in MailAccountsViewModel.Load(_config))
         {
-            var email = account!["Email"]!.GetValue<string>();
+            var email = account.Email;
             var entry = index[email];
-            Accounts.Add(new EmailRagAccount(email, account["DisplayName"]?.GetValue<string>() ?? email,
+            Accounts.Add(new EmailRagAccount(email, account.DisplayName ?? email,
                 entry?["MessageCount"]?.GetValue<int>() ?? 0, entry?["LastSynced"]?.GetValue<DateTime?>(),
                 entry?["UpToDate"]?.GetValue<DateTime?>(), entry?["LastError"]?.GetValue<string>()));
         }
@@ -51,17 +52,13 @@ public partial class EmailRagSettingsViewModel : ObservableObject
     private async Task ReindexAccount(object? account)
     {
         if (account is not EmailRagAccount target) return;
-        var stored = JsonNode.Parse(_config.GetSetting("Mail:Accounts") ?? "[]")!.AsArray()
-            .FirstOrDefault(a => a!["Email"]!.GetValue<string>() == target.AccountId);
+        var stored = MailAccountsViewModel.Load(_config).FirstOrDefault(a => a.Email == target.AccountId);
         if (stored is null) return;
         var entry = new JsonObject { ["LastSynced"] = DateTime.Now };
         try
         {
-            var imap = stored["Config"]!;
             using var client = new ImapClient();
-            await client.ConnectAsync(imap["ImapHost"]!.GetValue<string>(), imap["ImapPort"]!.GetValue<int>(),
-                imap["ImapUseSsl"]!.GetValue<bool>() ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable);
-            await client.AuthenticateAsync(target.AccountId, stored["Password"]!.GetValue<string>());
+            await MailAccountsViewModel.ConnectImapAsync(client, stored);
             var count = 0;
             DateTime? newest = null;
             foreach (var folder in await client.GetFoldersAsync(client.PersonalNamespaces[0]))

@@ -33,7 +33,7 @@ public partial class OllamaManagementViewModel(ConfigurationService config) : Ob
     public ObservableCollection<OllamaModelItem> ActiveModels { get; } = new();
     public IReadOnlyList<string> SuggestedModels { get; } = ["bge-m3", "llama3.2", "qwen2.5", "mistral", "gemma2"];
 
-    private string BaseUrl => (string.IsNullOrWhiteSpace(config.OllamaUrl) ? "http://localhost:11434" : config.OllamaUrl).TrimEnd('/');
+    private string BaseUrl => config.OllamaBaseUrl;
 
     [RelayCommand]
     private async Task InitializeAsync()

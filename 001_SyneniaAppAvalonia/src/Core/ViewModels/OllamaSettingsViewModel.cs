@@ -37,7 +37,7 @@ public partial class OllamaSettingsViewModel : ObservableObject
         Models.Clear();
         try
         {
-            var url = (string.IsNullOrEmpty(_config.OllamaUrl) ? "http://localhost:11434" : _config.OllamaUrl).TrimEnd('/');
+            var url = _config.OllamaBaseUrl;
             using var version = JsonDocument.Parse(await Http.GetStringAsync(url + "/api/version"));
             Version = version.RootElement.GetProperty("version").GetString() ?? "";
             using var tags = JsonDocument.Parse(await Http.GetStringAsync(url + "/api/tags"));

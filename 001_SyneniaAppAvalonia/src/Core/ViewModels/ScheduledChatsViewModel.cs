@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -191,19 +189,10 @@ public partial class ScheduledChatsViewModel : ObservableObject
     /// <summary>One chat completion with the LLM settings (Llm:CustomBaseUrl, Llm:Model, Llm:ApiKey).</summary>
     private async Task<string> AskLlmAsync(string prompt)
     {
-        var body = new JsonObject
+        using var request = AiEditorActionsService.ChatRequest(_config, new JsonObject
         {
-            ["model"] = _config.GetSetting(AiEditorActionsService.ModelKey),
             ["messages"] = new JsonArray(new JsonObject { ["role"] = "user", ["content"] = prompt }),
-        };
-        var baseUrl = _config.GetSetting(AiEditorActionsService.BaseUrlKey);
-        using var request = new HttpRequestMessage(HttpMethod.Post,
-            (string.IsNullOrWhiteSpace(baseUrl) ? "https://api.openai.com/v1" : baseUrl).TrimEnd('/') + "/chat/completions")
-        {
-            Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
-        };
-        if (_config.GetSetting(AiEditorActionsService.ApiKeyKey) is { Length: > 0 } key)
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
+        });
         using var response = await Http.SendAsync(request);
         response.EnsureSuccessStatusCode();
         return JsonNode.Parse(await response.Content.ReadAsStringAsync())?["choices"]?[0]?["message"]?["content"]?.GetValue<string>() ?? "";

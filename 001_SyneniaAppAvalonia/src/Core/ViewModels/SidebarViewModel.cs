@@ -66,9 +66,6 @@ public partial class SidebarViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private void ToggleSidebar() => IsSidebarCollapsed = !IsSidebarCollapsed;
-
-    [RelayCommand]
     private void RevealInExplorer(FileTreeItem? item)
     {
         if (item is null) return;

@@ -249,14 +249,9 @@ public partial class SkillImportViewModel(ConfigurationService config, SkillLibr
             var server = await sources.GetMcpServerAsync(name);
             if (server.Url is null && server.Command is null) { McpStatus = $"{name} offers no connection this app can use."; return; }
             var file = Path.Combine(WorkspacePath!, ".synenia", "mcp_servers.json");
-            var root = File.Exists(file) ? JsonNode.Parse(await File.ReadAllTextAsync(file)) as JsonObject ?? new() : new JsonObject();
-            var servers = root["mcpServers"] as JsonObject ?? new JsonObject();
-            root["mcpServers"] = servers;
-            servers[name] = server.Url is { } url
+            AgentBridgeCard.AddServerEntry(file, name, server.Url is { } url
                 ? new JsonObject { ["url"] = url }
-                : new JsonObject { ["command"] = server.Command, ["args"] = new JsonArray(server.Args.Select(a => (JsonNode?)a).ToArray()) };
-            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            await File.WriteAllTextAsync(file, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+                : new JsonObject { ["command"] = server.Command, ["args"] = new JsonArray(server.Args.Select(a => (JsonNode?)a).ToArray()) });
             McpStatus = $"Installed {name} into {file}. Restart to connect.";
             ToastRequested?.Invoke($"Installed MCP server {name}");
         }

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Services;
 using Synenia.App.Core.Services.Knowledge;
@@ -73,8 +74,8 @@ public partial class TwinInspectorViewModel : ObservableObject
         ActiveRoutineCount = _routines.Routines.Count(r => _routines.IsRunning(r.Id));
         // The configured mail and Slack accounts are the sources synchronised into the workspace.
         SyncSources.Clear();
-        foreach (var a in JsonNode.Parse(_config.GetSetting("Mail:Accounts") ?? "[]")!.AsArray())
-            SyncSources.Add(new TwinSyncSourceRow((string?)a?["DisplayName"] ?? "", (string?)a?["Email"] ?? ""));
+        foreach (var a in MailAccountsViewModel.Load(_config))
+            SyncSources.Add(new TwinSyncSourceRow(a.DisplayName ?? "", a.Email ?? ""));
         foreach (var a in JsonNode.Parse(_config.GetSetting("Slack:Accounts") ?? "[]")!.AsArray())
             SyncSources.Add(new TwinSyncSourceRow((string?)a?["DisplayName"] ?? "", "Slack"));
         _index = HasWorkspace ? _indexing.Load(WorkspacePath!) : null;

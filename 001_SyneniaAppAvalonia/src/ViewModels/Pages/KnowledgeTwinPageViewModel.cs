@@ -178,13 +178,17 @@ public partial class KnowledgeTwinPageViewModel : ObservableObject
     }
 
     /// <summary>Lists the records (note sections) of the open project's index that contain the search text.</summary>
+    /// <summary>The index the records were listed from; selecting a record reads its triples from it.</summary>
+    private ProjectIndex? _index;
+
     [RelayCommand]
     private void Search()
     {
         Rows.Clear();
         if (_sidebar.CurrentProjectPath is not { Length: > 0 } project) return;
         var q = SearchText.Trim();
-        foreach (var file in _indexing.Load(project).Files)
+        _index = _indexing.Load(project);
+        foreach (var file in _index.Files)
             for (var i = 0; i < file.Chunks.Count; i++)
             {
                 var c = file.Chunks[i];
@@ -210,8 +214,8 @@ public partial class KnowledgeTwinPageViewModel : ObservableObject
         {
             Key = value.PageKey, Title = value.Title, Body = value.Body, FilePath = value.FilePath, Open = OpenNote
         };
-        if (value is null || _sidebar.CurrentProjectPath is not { Length: > 0 } project) return;
-        var file = _indexing.Load(project).Files.FirstOrDefault(f => value.PageKey.StartsWith(f.Id + "#", StringComparison.Ordinal));
+        if (value is null || _index is null || string.IsNullOrEmpty(_sidebar.CurrentProjectPath)) return;
+        var file = _index.Files.FirstOrDefault(f => value.PageKey.StartsWith(f.Id + "#", StringComparison.Ordinal));
         if (file is null) return;
         var subject = Path.GetFileName(file.Id);
         foreach (var (p, o) in file.Relations.Select(r => (r.Predicate, r.Object))

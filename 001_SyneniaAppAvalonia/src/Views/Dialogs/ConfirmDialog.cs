@@ -11,6 +11,7 @@ public class ConfirmDialog : Window
 {
     private readonly TextBlock _message = new() { TextWrapping = TextWrapping.Wrap, FontSize = 13 };
     private readonly Button _confirm = new() { Padding = new Thickness(20, 8, 20, 8) };
+    private readonly Button _cancel = new() { Content = "Cancel", Padding = new Thickness(20, 8, 20, 8), IsCancel = true };
 
     public ConfirmDialog()
     {
@@ -21,8 +22,7 @@ public class ConfirmDialog : Window
         this[!BackgroundProperty] = new DynamicResourceExtension("ContentBackground");
         _message[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TextPrimary");
         _confirm.Click += (_, _) => Close(true);
-        var cancel = new Button { Content = "Cancel", Padding = new Thickness(20, 8, 20, 8), IsCancel = true };
-        cancel.Click += (_, _) => Close(false);
+        _cancel.Click += (_, _) => Close(false);
         Content = new StackPanel
         {
             Margin = new Thickness(20),
@@ -35,17 +35,18 @@ public class ConfirmDialog : Window
                     Orientation = Orientation.Horizontal,
                     HorizontalAlignment = HorizontalAlignment.Right,
                     Spacing = 8,
-                    Children = { cancel, _confirm },
+                    Children = { _cancel, _confirm },
                 },
             },
         };
     }
 
-    public void Configure(string title, string message, string confirmButtonText, bool isDestructive)
+    public void Configure(string title, string message, string confirmButtonText, bool isDestructive, string cancelButtonText = "Cancel")
     {
         Title = title;
         _message.Text = message;
         _confirm.Content = confirmButtonText;
+        _cancel.Content = cancelButtonText;
         if (isDestructive)
             _confirm[!ForegroundProperty] = new DynamicResourceExtension("DangerRed");
         else

@@ -49,9 +49,7 @@ public class AiEditorActionsService
     /// <summary>Runs a skill: the body of its SKILL.md (without frontmatter) is the instruction for the text.</summary>
     public IAsyncEnumerable<string> StreamSkillAsync(Skill skill, string input, Action<IReadOnlyList<RagHit>> onRagHits, CancellationToken ct)
     {
-        var body = File.Exists(skill.FilePath) ? File.ReadAllText(skill.FilePath) : skill.Description;
-        if (body.StartsWith("---") && body.IndexOf("\n---", 3, StringComparison.Ordinal) is var end and > 0)
-            body = body[(end + 4)..];
+        var body = File.Exists(skill.FilePath) ? new FrontmatterService().Parse(File.ReadAllText(skill.FilePath)).Body : skill.Description;
         return StreamAsync(body.Trim() + "\nApply this skill to the text. Reply with the resulting text only.", input, onRagHits, ct);
     }
 
@@ -62,23 +60,13 @@ public class AiEditorActionsService
         onRagHits(hits);
 
         var system = context.Length == 0 ? instruction : instruction + "\n\nNotes from the project that may help:\n" + context;
-        var body = new JsonObject
+        using var request = ChatRequest(_config, new JsonObject
         {
-            ["model"] = _config.GetSetting(ModelKey),
             ["stream"] = true,
             ["messages"] = new JsonArray(
                 new JsonObject { ["role"] = "system", ["content"] = system },
                 new JsonObject { ["role"] = "user", ["content"] = input }),
-        };
-        var baseUrl = _config.GetSetting(BaseUrlKey);
-        using var request = new HttpRequestMessage(HttpMethod.Post,
-            (string.IsNullOrWhiteSpace(baseUrl) ? DefaultBaseUrl : baseUrl).TrimEnd('/') + "/chat/completions")
-        {
-            Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
-        };
-        if (_config.GetSetting(ApiKeyKey) is { Length: > 0 } key)
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
-
+        });
         using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
         using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(ct));
@@ -91,6 +79,21 @@ public class AiEditorActionsService
             var delta = JsonNode.Parse(data)?["choices"]?[0]?["delta"]?["content"]?.GetValue<string>();
             if (!string.IsNullOrEmpty(delta)) yield return delta;
         }
+    }
+
+    /// <summary>A chat-completions request to the provider in the LLM settings; the model is taken from them.</summary>
+    public static HttpRequestMessage ChatRequest(ConfigurationService config, JsonObject body)
+    {
+        body["model"] = config.GetSetting(ModelKey);
+        var baseUrl = config.GetSetting(BaseUrlKey);
+        var request = new HttpRequestMessage(HttpMethod.Post,
+            (string.IsNullOrWhiteSpace(baseUrl) ? DefaultBaseUrl : baseUrl).TrimEnd('/') + "/chat/completions")
+        {
+            Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
+        };
+        if (config.GetSetting(ApiKeyKey) is { Length: > 0 } key)
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
+        return request;
     }
 
     /// <summary>The three note sections of the open project's index nearest to the text, as hits and as prompt context.</summary>
