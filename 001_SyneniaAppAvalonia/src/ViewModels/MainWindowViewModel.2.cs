@@ -248,6 +248,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
         return page;
     }
 
+    /// <summary>The Command Center's view model, shown by both the Command Center tab and the Command Center page.</summary>
+    public CommandCenterViewModel CommandCenter => (CommandCenterViewModel)(_commandCenterPage ??= CreateCommandCenterPage()).DataContext!;
+
     private CommandCenterPage CreateCommandCenterPage()
     {
         var page = new CommandCenterPage();
@@ -271,6 +274,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
 
         // Give the Command Center the active project as its working directory.
         SyncCommandCenterWorkspace();
+        RefreshCommandCenterAgents();
 
         page.DataContext = vm;
         return page;

@@ -27,9 +27,8 @@ public partial class MainWindow : Window
         if (routinesNav is null) return;
 
         vm.SelectedNavigationItem = routinesNav;
-        // Posted at Background priority so the tab switch from the selection change can realize
-        // the command center view before it is looked up; if the view is not realized yet, the
-        // jump is dropped.
+        // Posted at Background priority so the Routines page from the selection change is in front
+        // before the command center view shows the run through that page's view model.
         Dispatcher.UIThread.Post(() =>
         {
             CommandCenterView? ccView = this.FindControl<TabItem>("CommandCenterTab")?

@@ -27,6 +27,9 @@ public partial class CommandCenterViewModel : ObservableObject
 
     public void ApplyWorkspaceRoot(string? root) => WorkspaceRoot = root;
 
+    /// <summary>Asks the main window to open Settings, where the CLI agents are enabled.</summary>
+    public void OpenSettings() => OpenSettingsRequested?.Invoke();
+
     public async Task RefreshCliAgentsAsync()
     {
         var candidates = new (bool Enabled, string? Path, string Exe, string Name)[]

@@ -38,6 +38,14 @@ public partial class RoutinesViewModel : ObservableObject
     /// <summary>A click on the page outside a button dismisses the status banner.</summary>
     public void HandlePointerReleased() => StatusBanner = "";
 
+    /// <summary>Shows the trace of one recorded run of a routine in place of the newest run's.</summary>
+    public void ShowRun(string routineId, string runId)
+    {
+        TraceSteps.Clear();
+        foreach (var step in _engine.Runs.FirstOrDefault(r => r.RoutineId == routineId && r.Id == runId)?.Steps ?? [])
+            TraceSteps.Add(step);
+    }
+
     /// <summary>Rebuilds the lists from the engine's routines and recorded runs (newest first; the trace is the newest run's).</summary>
     private void Refresh()
     {
