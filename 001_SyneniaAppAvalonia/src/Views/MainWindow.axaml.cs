@@ -98,6 +98,11 @@ public partial class MainWindow : Window
             {
                 UpdateIconRailColumnWidth(vm.IsWritingMode);
             }
+            // A new page (navigation item, palette) is shown on the page tab, so that tab comes to the front.
+            if (args.PropertyName == "CurrentPageView")
+            {
+                MainTabs.SelectedItem = PageTab;
+            }
         };
 
         vm.Onboarding.NavigateToSettingsCategoryRequested += categoryName =>
