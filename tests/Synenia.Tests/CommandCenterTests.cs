@@ -1,0 +1,97 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Synenia.App.Avalonia.ViewModels;
+using Synenia.App.Avalonia.Views;
+using Synenia.App.Avalonia.Views.Pages;
+using Synenia.App.Core.Abstractions;
+using Synenia.App.Core.ViewModels;
+using Synenia.Engine.Ide;
+using Synenia.Engine.Routines;
+using NavigationPage = Synenia.App.Core.Models.NavigationPage;
+
+namespace Synenia.Tests;
+
+/// <summary>The main window's Command Center (start screen and tab), the jump to a routine's run, and the page tab coming back to the front.</summary>
+public class CommandCenterTests
+{
+    private static MainWindowViewModel Vm => HeadlessApp.Services.GetRequiredService<MainWindowViewModel>();
+
+    private static MainWindow OpenWindow()
+    {
+        var window = new MainWindow { DataContext = Vm };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static object? PageTabContent(MainWindow window) =>
+        ((ContentControl)window.FindControl<TabControl>("MainTabs")!.SelectedContent!).Content;
+
+    [AvaloniaFact]
+    public async Task Start_screen_shows_the_Command_Center_whose_no_agent_notice_opens_Settings()
+    {
+        var vm = Vm;
+        var window = OpenWindow();
+        var page = Assert.IsType<CommandCenterPage>(PageTabContent(window));
+
+        // No CLI agent is on the test run's PATH.
+        await vm.CommandCenter.RefreshCliAgentsAsync();
+        Dispatcher.UIThread.RunJobs();
+        var shown = page.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        Assert.Contains(L.GetString("CC_WelcomeTitle"), shown);
+        Assert.Contains(L.GetString("CommandCenter_NoAgentsTitle"), shown);
+
+        var tabs = window.FindControl<TabControl>("MainTabs")!;
+        tabs.SelectedItem = window.FindControl<TabItem>("CommandCenterTab");
+        Dispatcher.UIThread.RunJobs();
+        var view = Assert.IsType<CommandCenterView>(tabs.SelectedContent);
+        Assert.Same(page.DataContext, view.DataContext);
+        view.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, L.GetString("CommandCenter_NoAgentsOpenSettings")))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.IsType<SettingsPage>(PageTabContent(window));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Jump_to_a_routine_run_shows_that_runs_trace_on_the_Routines_page()
+    {
+        var engine = HeadlessApp.Services.GetRequiredService<RoutineEngine>();
+        await engine.StartRunAsync(new RoutineStartRequest("standard-coding-task-deploy", IdeType.Cursor));
+        var older = engine.Runs[^1];
+        await engine.StartRunAsync(new RoutineStartRequest("standard-coding-task-deploy", IdeType.Windsurf));
+        var window = OpenWindow();
+
+        typeof(MainWindow).GetMethod("JumpToRoutine", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, [older.RoutineId, older.Id]);
+        Dispatcher.UIThread.RunJobs();
+
+        var page = Assert.IsType<RoutinesPage>(PageTabContent(window));
+        var trace = page.GetLogicalDescendants().OfType<ItemsControl>().Single(i => i.ItemsSource == ((RoutinesViewModel)page.DataContext!).TraceSteps);
+        Assert.Equal(older.Steps, trace.Items.Cast<RoutineTraceStep>());
+        Assert.NotEqual(engine.Runs[^1].Steps, older.Steps);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Choosing_Graph_with_the_Schedules_tab_in_front_shows_the_Graph_page()
+    {
+        var vm = Vm;
+        var window = OpenWindow();
+        var navigation = window.FindControl<ListBox>("NavigationList")!;
+        navigation.SelectedItem = vm.NavigationItems.First(n => n.Page == NavigationPage.Projects);
+        window.FindControl<TabControl>("MainTabs")!.SelectedItem = window.FindControl<TabItem>("SchedulerTab");
+
+        navigation.SelectedItem = vm.NavigationItems.First(n => n.Page == NavigationPage.Graph);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Same(window.FindControl<TabItem>("PageTab"), window.FindControl<TabControl>("MainTabs")!.SelectedItem);
+        Assert.IsType<GraphPage>(PageTabContent(window));
+        window.Close();
+    }
+}
