@@ -128,4 +128,42 @@ public class GraphTests
         Assert.Single(Edges(false, true, "works_at"));
         Assert.Empty(Edges(false, true, "lives_in"));
     }
+
+    [AvaloniaFact]
+    public async Task Note_added_while_the_graph_is_open_appears_without_a_re_index()
+    {
+        var vm = HeadlessApp.Services.GetRequiredService<MainWindowViewModel>();
+        var before = vm.Sidebar.CurrentProjectPath;
+        vm.Sidebar.CurrentProjectPath = NewProject();
+        try
+        {
+            var (window, page) = Open(vm);
+            var view = page.FindControl<GraphViewControl>("GraphView")!;
+            File.WriteAllText(Path.Combine(vm.Sidebar.CurrentProjectPath, "epsilon.md"), "elderberries, see [[alpha]]");
+            for (var i = 0; i < 50 && !Drawn(view).Any(n => n.Id == "epsilon"); i++)
+            {
+                await Task.Delay(100);
+                Dispatcher.UIThread.RunJobs();
+            }
+            Assert.Contains(Drawn(view), n => n.Id == "epsilon");
+            Assert.Equal(L("6", "4"), page.FindControl<TextBlock>("GraphStatusText")!.Text);
+            window.Close();
+        }
+        finally
+        {
+            vm.Sidebar.CurrentProjectPath = before;
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Indexer_keeps_a_capitalised_word_out_of_the_link_after_it()
+    {
+        var dir = Directory.CreateTempSubdirectory("synenia-index-").FullName;
+        File.WriteAllText(Path.Combine(dir, "note.md"), "We met. See [[Alpha]] and [[Bob Smith]].\n");
+        var indexing = HeadlessApp.Services.GetRequiredService<IndexingService>();
+        await indexing.IndexProjectAsync(dir, force: false, CancellationToken.None);
+
+        var entities = indexing.Load(dir).Files.Single().Entities;
+        Assert.Equal([new IndexedEntity("Bob Smith", "Name"), new IndexedEntity("Alpha", "Note"), new IndexedEntity("Bob Smith", "Note")], entities);
+    }
 }

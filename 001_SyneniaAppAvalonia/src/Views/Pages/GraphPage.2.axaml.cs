@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Models;
 using Synenia.App.Core.Services;
@@ -15,6 +16,37 @@ namespace Synenia.App.Avalonia.Views.Pages;
 public partial class GraphPage : UserControl
 {
     private static readonly TimeSpan LiveReloadCooldown = TimeSpan.FromMilliseconds(1200);
+
+    /// <summary>Watches the open project's Markdown files, so a note added, changed, renamed or deleted shows in the graph.</summary>
+    private void WatchProject(string? path)
+    {
+        _projectWatcher?.Dispose();
+        _projectWatcher = null;
+        if (string.IsNullOrEmpty(path) || !System.IO.Directory.Exists(path)) return;
+        _projectWatcher = new System.IO.FileSystemWatcher(path, "*.md") { IncludeSubdirectories = true };
+        _projectWatcher.Created += OnProjectFileChanged;
+        _projectWatcher.Changed += OnProjectFileChanged;
+        _projectWatcher.Deleted += OnProjectFileChanged;
+        _projectWatcher.Renamed += OnProjectFileChanged;
+        _projectWatcher.EnableRaisingEvents = true;
+    }
+
+    /// <summary>
+    /// Reloads at most once per cooldown: a change within it is taken up by one reload when it ends.
+    /// The watcher raises its events on a worker thread, so the work is posted to the UI thread.
+    /// </summary>
+    private void OnProjectFileChanged(object sender, System.IO.FileSystemEventArgs e) => Dispatcher.UIThread.Post(() =>
+    {
+        if (_liveReloadPending) return;
+        _liveReloadPending = true;
+        var wait = _lastLiveReload + LiveReloadCooldown - DateTime.Now;
+        DispatcherTimer.RunOnce(() =>
+        {
+            _liveReloadPending = false;
+            _lastLiveReload = DateTime.Now;
+            HandleFileChanged();
+        }, wait > TimeSpan.Zero ? wait : TimeSpan.FromMilliseconds(1));
+    });
 
     private void HandleFileChanged()
     {

@@ -25,6 +25,8 @@ public partial class GraphPage : UserControl
     private readonly GraphLayoutPositionStore _positionStore = new();
     private bool _nodeDragHooked;
     private DateTime _lastLiveReload = DateTime.MinValue;
+    private bool _liveReloadPending;
+    private System.IO.FileSystemWatcher? _projectWatcher;
     private bool _globalProgressHooked;
     private WikiLinkService? _wikiLinkServiceCache;
 
@@ -59,6 +61,7 @@ public partial class GraphPage : UserControl
                 {
                     ReloadGraph();
                     var path = vm.Sidebar.CurrentProjectPath;
+                    WatchProject(path);
                     // Starts indexing only when no run is active, so switching projects while a
                     // run is active does not start a second run for the new path.
                     if (!string.IsNullOrEmpty(path) && bg is not null && !bg.IsRunning)
@@ -84,6 +87,7 @@ public partial class GraphPage : UserControl
 
             // Auto-trigger background indexing if needed.
             var projectPath = vm.Sidebar.CurrentProjectPath;
+            WatchProject(projectPath);
             if (!string.IsNullOrEmpty(projectPath) && bg is not null && !bg.IsRunning)
             {
                 bg.Start(projectPath);

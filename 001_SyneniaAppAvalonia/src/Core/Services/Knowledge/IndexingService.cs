@@ -94,13 +94,13 @@ public partial class IndexingService
         }
         Flush();
 
-        // Capitalised words and phrases are named entities; a single word right at the start of a sentence is not.
-        var plain = text.Replace("[[", " ").Replace("]]", " ");
-        foreach (Match m in NameRegex().Matches(plain))
+        // Capitalised words and phrases are named entities; a single word right at the start of a sentence or of a
+        // [[link]] is not. The brackets stay, so a phrase does not run into a link ("See [[Alpha]]" is no "See Alpha").
+        foreach (Match m in NameRegex().Matches(text))
         {
             var i = m.Index - 1;
-            while (i >= 0 && plain[i] == ' ') i--;
-            if (!m.Value.Contains(' ') && (i < 0 || ".!?:\n#*->|[(\"".Contains(plain[i]))) continue;
+            while (i >= 0 && text[i] == ' ') i--;
+            if (!m.Value.Contains(' ') && (i < 0 || ".!?:\n#*->|[(\"".Contains(text[i]))) continue;
             file.Entities.Add(new IndexedEntity(m.Value, "Name"));
         }
         file.Entities.AddRange(file.Links.Select(l => new IndexedEntity(l, "Note")));
