@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -114,5 +115,45 @@ public class KnowledgeTwinTests
         Assert.False(Assert.Single(vm.Twins, t => t.Twin.Folder == docs).IsActive);
         vm.DeleteCommand.Execute(vm.Twins.Single(t => t.Twin.Folder == docs));
         Assert.DoesNotContain(vm.Twins, t => t.Twin.Folder == docs);
+    }
+
+    [AvaloniaFact]
+    public async Task Inspector_counts_the_routines_a_graph_event_triggers()
+    {
+        var routine = Path.Combine(Get<ConfigurationService>().StoragePath, "routines", "on-new-entity.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(routine)!);
+        File.WriteAllText(routine, """{"id":"on-new-entity","name":"On new entity","version":"1.0","description":"","trigger":"graph.entity.created","steps":[]}""");
+        try
+        {
+            var vm = new TwinInspectorViewModel(await OpenProject(), Get<IndexingService>(), Get<IDispatcherService>(), Get<ConfigurationService>(), Get<RoutineEngine>());
+            var window = new Window { Content = new TwinInspectorPage { DataContext = vm } };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var line = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Inlines?.OfType<Run>().FirstOrDefault()?.Text == L.GetString("Twin_GraphRoutines"));
+            Assert.Equal("1", line.Inlines!.OfType<Run>().Last().Text);
+            window.Close();
+        }
+        finally
+        {
+            File.Delete(routine);
+        }
+    }
+
+    [AvaloniaFact]
+    public void Docs_folder_picked_with_a_trailing_slash_is_one_twin_with_its_name_as_category()
+    {
+        var vm = NewTwinPageVm(new SidebarViewModel(Get<IFileDialogService>()));
+        var docs = Directory.CreateTempSubdirectory("synenia-docs-").FullName;
+        File.WriteAllText(Path.Combine(docs, "finding.md"), "# Slow builds\nBuilds take long.\n");
+        var window = new Window { Content = new KnowledgeTwinPage { DataContext = vm } };
+        window.Show();
+
+        vm.KnowledgeFolderPath = docs + "/";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == Path.GetFileName(docs));
+        vm.KnowledgeFolderPath = docs;
+        Assert.Equal(docs, Assert.Single(vm.Twins, t => t.Twin.Folder.StartsWith(docs)).Twin.Folder);
+        vm.DeleteCommand.Execute(vm.Twins.Single(t => t.Twin.Folder == docs));
+        window.Close();
     }
 }

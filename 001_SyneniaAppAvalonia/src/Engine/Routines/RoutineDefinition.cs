@@ -1,7 +1,8 @@
 namespace Synenia.Engine.Routines;
 
-/// <summary>A routine the engine can run: its catalog data and the steps a run goes through.</summary>
-public sealed record RoutineDefinition(string Id, string Name, string Version, string Description, string SourceLabel, List<RoutineStepDefinition> Steps);
+/// <summary>A routine the engine can run: its catalog data, the steps a run goes through and what triggers it
+/// ("manual", or a graph event such as "graph.entity.created").</summary>
+public sealed record RoutineDefinition(string Id, string Name, string Version, string Description, string SourceLabel, List<RoutineStepDefinition> Steps, string Trigger = "manual");
 
 /// <summary>One step of a routine: a tool with its arguments ("{workspace}" stands for the open project folder) and why it runs.</summary>
 public sealed record RoutineStepDefinition(string Tool, string Thought, Dictionary<string, string> Args);

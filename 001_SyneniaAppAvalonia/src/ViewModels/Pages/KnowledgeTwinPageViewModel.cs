@@ -106,6 +106,8 @@ public partial class KnowledgeTwinPageViewModel : ObservableObject
         Entries.Clear();
         Corrections.Clear();
         if (string.IsNullOrEmpty(value) || !Directory.Exists(value)) return;
+        // A folder picked as "docs/" is the same twin as "docs", and its name is the entries' category.
+        value = Path.TrimEndingDirectorySeparator(value);
         _config.UpdateSetting("KnowledgeTwin:Folder", value);
         var twins = StoredTwins();
         if (!twins.Any(t => t.Folder == value))
