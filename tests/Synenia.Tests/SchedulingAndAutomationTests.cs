@@ -1,9 +1,15 @@
+using System.Text.Json;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using MailStub;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Avalonia.Services;
 using Synenia.App.Avalonia.ViewModels;
+using Synenia.App.Avalonia.Views;
+using Synenia.App.Core.Models.Integrations;
 using Synenia.App.Core.Services;
 using Synenia.App.Core.Services.Llm;
 using Synenia.App.Core.ViewModels;
@@ -136,5 +142,57 @@ public class SchedulingAndAutomationTests
         Assert.Equal(["b", "c", "a"], process.Steps.Select(s => s.Type));
         Assert.Equal([1, 2, 3], process.Steps.Select(s => s.StepNumber));
         vm.DeleteProcessCommand.Execute(process);
+    }
+
+    [AvaloniaFact]
+    public async Task Run_now_of_a_chat_notified_in_app_and_by_mail_shows_a_toast_and_mails_the_reply()
+    {
+        var config = Get<ConfigurationService>();
+        using var llm = new LlmStub.LlmStubServer(OllamaManagementTests.FreePort());
+        llm.Start();
+        config.UpdateSetting(AiEditorActionsService.BaseUrlKey, llm.BaseUrl);
+        config.UpdateSetting(AiEditorActionsService.ModelKey, "stub-model");
+        var data = Directory.CreateTempSubdirectory("mail-stub-").FullName;
+        File.WriteAllText(Path.Combine(data, "passwd"), "alice@example.test secret\n");
+        using var mail = new MailStubServer(data, 0, 0);
+        mail.Start();
+        var accounts = config.GetSetting("Mail:Accounts");
+        config.UpdateSetting("Mail:Accounts", JsonSerializer.Serialize(new[] { new MailAccount("Alice", "alice@example.test", "secret",
+            new ImapConfig("127.0.0.1", mail.ImapPort, false, "127.0.0.1", mail.SmtpPort, false)) }));
+        var vm = Get<ScheduledChatsViewModel>();
+        vm.OpenCreateDialogCommand.Execute(null);
+        (vm.DialogName, vm.DialogPrompt, vm.DialogNotificationIndex, vm.DialogNotificationEmail) = ("Build report", "Summarize: The build is green. Nothing else.", 2, "bob@example.test");
+        vm.SaveScheduledChatCommand.Execute(null);
+        var chat = vm.ScheduledChats.Single(c => c.Name == "Build report");
+        var main = Get<MainWindowViewModel>();
+        var window = new MainWindow { DataContext = main };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        try
+        {
+            main.CommandPalette.Toggle();
+            main.CommandPalette.Execute(main.CommandPalette.Results.Single(r => r.Id == "nav.ScheduledChats"));
+            Dispatcher.UIThread.RunJobs();
+            window.GetVisualDescendants().OfType<Button>().First(b => b.Command == vm.ExecuteNowCommand && b.CommandParameter == chat).RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            var toasts = window.FindControl<StackPanel>("ToastHost")!;
+            bool Toasted() => toasts.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Build report: Summarize: The build is green.");
+            for (var i = 0; i < 50 && !Toasted(); i++)
+            {
+                await Task.Delay(100);
+                Dispatcher.UIThread.RunJobs();
+            }
+            Assert.True(Toasted());
+            Assert.True(Assert.Single(chat.Executions).Success, chat.Executions[0].ErrorMessage);
+            var sent = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(data, "smtp"))));
+            Assert.Contains("To: bob@example.test", sent);
+            Assert.Contains("Subject: Build report", sent);
+            Assert.Contains("Summarize: The build is green.", sent);
+        }
+        finally
+        {
+            config.UpdateSetting("Mail:Accounts", accounts ?? "[]");
+            vm.DeleteScheduledChatCommand.Execute(chat);
+            window.Close();
+        }
     }
 }

@@ -3,6 +3,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Threading;
 using System.Windows.Input;
+using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Core.Services;
 using Synenia.App.Core.ViewModels;
@@ -40,10 +41,12 @@ public partial class MainWindow : Window
         Opened += OnOpenedAutoOpenOnboarding;
     }
 
-    /// <summary>Shows the status messages the view model raises (status, update state) as toasts that fade after a few seconds.</summary>
+    /// <summary>Shows the status messages the view model raises (status, update state) and the scheduled chats' notifications as toasts that fade after a few seconds.</summary>
     private void InitToasts()
     {
         _toastHost = ToastHost;
+        // A scheduled chat with an in-app notification shows the outcome of its run here.
+        ((App)global::Avalonia.Application.Current!).Services!.GetRequiredService<ScheduledChatsViewModel>().ToastRequested += ShowToast;
         if (DataContext is not MainWindowViewModel vm) return;
         vm.PropertyChanged += (_, args) =>
         {

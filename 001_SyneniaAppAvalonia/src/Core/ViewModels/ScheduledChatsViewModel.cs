@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
+using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Models.Chat;
 using Synenia.App.Core.Services;
@@ -33,6 +34,9 @@ public partial class ScheduledChatsViewModel : ObservableObject
 
     public ObservableCollection<ScheduledChat> ScheduledChats { get; } = new();
     public ObservableCollection<ScheduledChatExecution> Executions { get; } = new();
+
+    /// <summary>Raised after a run whose notification is in-app, with the text of its toast.</summary>
+    public event Action<string>? ToastRequested;
 
     [ObservableProperty] private int _activeCount;
     [ObservableProperty] private int _totalExecutions;
@@ -170,19 +174,28 @@ public partial class ScheduledChatsViewModel : ObservableObject
         }
     }
 
-    /// <summary>Sends the chat's prompt to the LLM and records the outcome; false when a run of it is still going.</summary>
+    /// <summary>Sends the chat's prompt to the LLM, records the outcome and notifies as the chat asks; false when a run of it is still going.</summary>
     private async Task<bool> RunAsync(ScheduledChat chat)
     {
         if (!_running.Add(chat.Id)) return false;
         var watch = Stopwatch.StartNew();
         string? reply = null, error = null;
-        try { reply = await AskLlmAsync(chat.Prompt); }
+        try
+        {
+            reply = await AskLlmAsync(chat.Prompt);
+            // E-mail (1) and Both (2) send the reply to the chat's address from the first mail account, as the mail page sends.
+            if (chat.NotificationIndex != 0)
+                await MailAccountsViewModel.SendAsync(MailAccountsViewModel.Load(_config).FirstOrDefault() ?? throw new InvalidOperationException("No mail account to send the reply from."),
+                    new MailComposerViewModel { To = chat.NotificationEmail ?? "", Subject = chat.Name, BodyMarkdown = reply });
+        }
         catch (Exception ex) { error = ex.Message; }
         finally { _running.Remove(chat.Id); }
         chat.Executions.Add(new ScheduledChatExecution(error is null, DateTime.Now, error, watch.ElapsedMilliseconds, reply));
         chat.RunCount++;
         Replace(chat);
         Save();
+        // In-App (0) and Both (2) show the outcome as a toast in the main window.
+        if (chat.NotificationIndex != 1) ToastRequested?.Invoke($"{chat.Name}: {error ?? reply}");
         return true;
     }
 
