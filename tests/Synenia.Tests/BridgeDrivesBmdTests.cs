@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Avalonia.Views.Pages;
@@ -124,6 +126,41 @@ public class BridgeDrivesBmdTests
         Dispatcher.UIThread.RunJobs();
         var run = Assert.Single(vm.HistoryLogs);
         Assert.Equal(("Kunden", 5), (run.EntityType, run.ItemsOk));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Network_drive_with_every_folder_unticked_syncs_only_the_top_level_files()
+    {
+        var vm = HeadlessApp.Services.GetRequiredService<NetworkDrivesViewModel>();
+        var window = new Window { Content = new NetworkDrivesPage { DataContext = vm } };
+        window.Show();
+        var share = Directory.CreateTempSubdirectory("synenia-share-").FullName;
+        foreach (var f in new[] { "top.txt", "one/a.txt", "two/b.txt" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(share, f))!);
+            File.WriteAllText(Path.Combine(share, f), f);
+        }
+        void Click(System.Windows.Input.ICommand command)
+        {
+            window.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && b.Command == command).RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Click(vm.OpenAddDialogCommand);
+        vm.NewDriveLabel = "Share " + Guid.NewGuid().ToString("N");
+        vm.NewDrivePath = share;
+        Click(vm.LoadFoldersCommand);
+        Click(vm.DeselectAllFoldersCommand);
+        Assert.Equal([false, false], window.GetVisualDescendants().OfType<CheckBox>().Where(c => c.IsEffectivelyVisible).Select(c => c.IsChecked));
+        Click(vm.AddDriveCommand);
+        var drive = vm.Drives.Last();
+        await vm.StartSyncCommand.ExecuteAsync(drive);
+
+        Assert.Equal(1, drive.TotalFilesIndexed);
+        Assert.True(File.Exists(Path.Combine(drive.LocalFolder, "top.txt")));
+        Assert.False(Directory.Exists(Path.Combine(drive.LocalFolder, "one")));
+        vm.RemoveDriveCommand.Execute(drive);
         window.Close();
     }
 }

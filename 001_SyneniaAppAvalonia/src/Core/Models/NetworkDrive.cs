@@ -16,8 +16,8 @@ public sealed partial class NetworkDrive : ObservableObject
     [ObservableProperty] private int _totalFilesIndexed;
     [ObservableProperty] private int _totalFoldersIndexed;
     public List<string> FileExtensions { get; set; } = new();
-    /// <summary>Top-level folders of the share to sync; empty means all.</summary>
-    public List<string> SelectedFolders { get; set; } = new();
+    /// <summary>Top-level folders of the share to sync; null means all, empty none.</summary>
+    public List<string>? SelectedFolders { get; set; }
 }
 
 /// <summary>A folder pick row: a top-level folder of the share and whether it is synced.</summary>

@@ -109,7 +109,7 @@ public partial class NetworkDrivesViewModel : ObservableObject
             DrivePath = NewDrivePath.Trim(),
             LocalFolder = Path.Combine(_config.StoragePath, "NetworkDrives", name),
             FileExtensions = FileExtensions.ToList(),
-            SelectedFolders = Folders.All(f => f.IsSelected) ? new() : Folders.Where(f => f.IsSelected).Select(f => f.Name).ToList(),
+            SelectedFolders = Folders.All(f => f.IsSelected) ? null : Folders.Where(f => f.IsSelected).Select(f => f.Name).ToList(),
         });
         Save();
         IsAddDialogOpen = false;
@@ -131,7 +131,7 @@ public partial class NetworkDrivesViewModel : ObservableObject
                 {
                     var relative = Path.GetRelativePath(drive.DrivePath, file);
                     var top = relative.Split(Path.DirectorySeparatorChar)[0];
-                    if (top != relative && drive.SelectedFolders.Count > 0 && !drive.SelectedFolders.Contains(top)) continue;
+                    if (top != relative && drive.SelectedFolders is { } chosen && !chosen.Contains(top)) continue;
                     if (drive.FileExtensions.Count > 0 && !drive.FileExtensions.Contains(Path.GetExtension(file).ToLowerInvariant())) continue;
                     var target = Path.Combine(drive.LocalFolder, relative);
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
