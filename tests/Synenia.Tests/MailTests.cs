@@ -1,6 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -153,6 +156,58 @@ public class MailTests
         Assert.Contains("<strong>done</strong>", sent);
         Assert.Contains("report.txt", sent);
         Assert.Empty(vm.Composer.Attachments);
+        window.Close();
+    }
+
+    /// <summary>A left click in the middle of the control, through the window's headless mouse.</summary>
+    internal static void ClickAt(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task Clicked_link_in_an_opened_mail_reaches_the_url_opener()
+    {
+        // A stand-in xdg-open first on PATH writes the URL it is given to a file.
+        var bin = Directory.CreateTempSubdirectory("mail-open-").FullName;
+        var opened = Path.Combine(bin, "opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        using var server = StartServer();
+        var (vm, page, window) = ShowPage();
+        await AddAlice(vm, server, "secret");
+        vm.SelectedMessage = vm.Messages.First(m => m.Subject == "Release notes");
+        Dispatcher.UIThread.RunJobs();
+
+        var link = page.FindControl<ContentControl>("MessageBodyHost")!.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "notes & changes");
+        ClickAt(window, link);
+        await SettingsTests.WaitForAsync(() => File.Exists(opened));
+        Environment.SetEnvironmentVariable("PATH", path);
+        Assert.Equal("https://example.test/notes", File.ReadAllText(opened).Trim());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Bold_button_wraps_the_selection_and_leaves_the_focus_in_the_body()
+    {
+        var (vm, page, window) = ShowPage();
+        vm.Composer.BodyMarkdown = "alpha beta";
+        Dispatcher.UIThread.RunJobs();
+        var box = page.FindControl<TextBox>("ComposeBodyBox")!;
+        box.Focus();
+        (box.SelectionStart, box.SelectionEnd) = (6, 10);
+        ClickAt(window, page.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "B")));
+        Assert.Equal("alpha **beta**", vm.Composer.BodyMarkdown);
+
+        // Space then types into the body rather than pressing the button again.
+        window.KeyTextInput(" ");
+        Assert.Equal("alpha **beta** ", vm.Composer.BodyMarkdown);
+        vm.Composer.BodyMarkdown = "";
         window.Close();
     }
 }

@@ -59,7 +59,8 @@ public partial class MailPage
             ("1.", OnFmtNumbered), (">", OnFmtQuote), ("—", OnFmtRule), ("Link", OnFmtLink), ("📎", OnAttachClicked),
         })
         {
-            var button = new Button { Content = label, Margin = new Thickness(0, 0, 4, 4) };
+            // Not focusable, so a click leaves the focus and the selection in the body box.
+            var button = new Button { Content = label, Margin = new Thickness(0, 0, 4, 4), Focusable = false };
             button.Click += handler;
             toolbar.Children.Add(button);
         }

@@ -394,12 +394,14 @@ public partial class MailPage : UserControl
                         if (string.IsNullOrEmpty(label)) label = href;
 
                         // Links are hosted as TextBlocks inside InlineUIContainer so they can
-                        // carry a hand cursor, a tooltip and a Tapped handler, which plain Runs
+                        // carry a hand cursor, a tooltip and a press handler, which plain Runs
                         // don't provide here.
                         var linkBlock = new TextBlock
                         {
                             Text = label,
                             Foreground = Brushes.SteelBlue,
+                            // A background makes the whole link a target, the gaps between its words too.
+                            Background = Brushes.Transparent,
                             TextDecorations = TextDecorations.Underline,
                             Cursor = new Cursor(StandardCursorType.Hand)
                         };
@@ -410,7 +412,14 @@ public partial class MailPage : UserControl
                         if (!string.IsNullOrEmpty(href))
                         {
                             ToolTip.SetTip(linkBlock, href);
-                            linkBlock.Tapped += (_, _) => OpenUrl(href);
+                            // The press is handled here: left to the surrounding SelectableTextBlock,
+                            // it captures the pointer for a selection and the link never sees a tap.
+                            linkBlock.PointerPressed += (_, e) =>
+                            {
+                                if (!e.GetCurrentPoint(linkBlock).Properties.IsLeftButtonPressed) return;
+                                e.Handled = true;
+                                OpenUrl(href);
+                            };
                         }
                         target.Add(new InlineUIContainer { Child = linkBlock });
                         break;
