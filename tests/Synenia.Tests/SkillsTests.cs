@@ -105,7 +105,7 @@ public class SkillsTests
     {
         var env = new Env();
         var manager = env.Manager();
-        manager.NewSkillRequested += () => Task.FromResult<(string, SkillScope)?>(("Release Notes", SkillScope.Workspace));
+        manager.NewSkillRequested += () => Task.FromResult<(string, string?, SkillScope)?>(("Release Notes", null, SkillScope.Workspace));
         await manager.NewSkillCommand.ExecuteAsync(null);
         var dir = Path.Combine(SkillLibrary.WorkspaceRoot(env.Workspace), "release-notes");
         Assert.Equal(dir, manager.SelectedRow?.Skill.Path);
@@ -325,5 +325,79 @@ public class SkillsTests
         Assert.Equal(new DateTime(2026, 12, 14, 9, 0, 0), Cron.Next("*/15 9-17 * * 1-5", new DateTime(2026, 12, 11, 17, 50, 0)));
         Assert.Equal(new DateTime(2026, 12, 11, 17, 45, 0), Cron.Next("*/15 9-17 * * 1-5", new DateTime(2026, 12, 11, 17, 30, 0)));
         Assert.Null(Cron.Next("61 * * * *", DateTime.Now));
+    }
+
+    [AvaloniaFact]
+    public async Task New_skill_dialog_writes_its_description_into_the_skill()
+    {
+        var env = new Env();
+        var vm = env.Manager();
+        var page = new SkillsManagerPage { DataContext = vm };
+        var window = new Window { Content = page };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        MailTests.ClickAt(window, page.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "New skill"));
+        var dialog = await WaitFor(() => window.OwnedWindows.OfType<NewSkillDialog>().FirstOrDefault());
+        var boxes = dialog.GetVisualDescendants().OfType<TextBox>().Where(b => b.TemplatedParent is null).ToList();
+        (boxes[0].Text, boxes[1].Text) = ("Weekly digest", "Sums up the week.");
+        dialog.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Create").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var row = await WaitFor(() => vm.PersonalRows.FirstOrDefault());
+        Assert.Equal(Path.Combine(env.Personal, "weekly-digest"), row.Skill.Path);
+        Assert.Equal("Sums up the week.", row.Skill.Description);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task MCP_registry_paging_stops_at_the_last_page_and_a_new_search_starts_on_the_first()
+    {
+        var env = new Env();
+        var (server, data) = StartSources();
+        using var _ = server;
+        // Eleven servers in all: two pages of ten.
+        for (var i = 0; i < 9; i++)
+            File.WriteAllText(Path.Combine(data, "mcp", $"extra{i}.json"), $$"""{"qualifiedName":"@example/extra{{i}}","displayName":"Extra {{i}}","description":"A spare server"}""");
+        var import = env.Import();
+        var dialog = new SkillImportDialog { DataContext = import };
+        dialog.Show();
+        dialog.GetVisualDescendants().OfType<TabItem>().First(t => t.Header as string == "MCP registry").IsSelected = true;
+        Dispatcher.UIThread.RunJobs();
+        var buttons = dialog.GetVisualDescendants().OfType<Button>().ToList();
+        async Task Press(string label)
+        {
+            MailTests.ClickAt(dialog, buttons.First(b => b.Content as string == label && b.IsEffectivelyVisible));
+            await SettingsTests.WaitForAsync(() => !import.IsSearchingMcp);
+        }
+
+        await Press("Search");
+        await Press("Next ›");
+        await Press("Next ›");
+        Assert.Equal("1 server(s), page 2 of 2.", import.McpStatus);
+        dialog.GetVisualDescendants().OfType<TextBox>().First(b => b.Watermark == "Search MCP servers…").Text = "files";
+        await Press("Search");
+        Assert.Equal("1 server(s), page 1 of 1.", import.McpStatus);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Disabled_skill_does_not_run_on_its_schedule()
+    {
+        var env = new Env();
+        SkillLibrary.Install(SkillLibrary.WorkspaceRoot(env.Workspace), "shorten", new Dictionary<string, byte[]>
+        {
+            ["SKILL.md"] = "---\nname: shorten\n---\n\nShorten the text.\n"u8.ToArray(),
+        });
+        var manager = env.Manager();
+        manager.SelectedRow = manager.WorkspaceRows[0];
+        manager.ToggleEnabledCommand.Execute(null);
+        Directory.CreateDirectory(Path.Combine(env.Workspace, ".synenia"));
+        File.WriteAllText(Path.Combine(env.Workspace, ".synenia", "scheduled-tasks.json"),
+            """[{"name":"Digest","skill":"shorten","schedule":"* * * * *","input":"A long sentence.","output":"out/digest.md"}]""");
+        var scheduler = new SkillSchedulerViewModel(env.Library, new AiEditorActionsService(Config, env.Sidebar), env.Sidebar,
+            HeadlessApp.Services.GetRequiredService<IDispatcherService>());
+
+        await scheduler.RunDueAsync(scheduler.Tasks[0].NextRun!.Value);
+        manager.ToggleEnabledCommand.Execute(null);
+        Assert.Equal("Skill 'shorten' is disabled.", scheduler.Tasks[0].Task.LastError);
+        Assert.False(File.Exists(Path.Combine(env.Workspace, "out", "digest.md")));
     }
 }

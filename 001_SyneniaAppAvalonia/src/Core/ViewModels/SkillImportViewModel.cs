@@ -18,6 +18,7 @@ public partial class SkillImportViewModel(ConfigurationService config, SkillLibr
     private const string MarketplaceSource = "skillsmp.com";
     private readonly Dictionary<CatalogSkillRow, string> _catalogSkillSources = new();
     private readonly Dictionary<SmitheryServerRow, string> _mcpServerNames = new();
+    private int _mcpPages = 1;
 
     public event Action? CloseRequested;
     public event Action<string>? ToastRequested;
@@ -200,8 +201,15 @@ public partial class SkillImportViewModel(ConfigurationService config, SkillLibr
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or InvalidOperationException or IOException or ArgumentException or JsonException) { CatalogStatus = $"Install failed: {e.Message}"; }
     }
 
+    /// <summary>A new search starts on the first page.</summary>
     [RelayCommand]
-    private async Task SearchMcpAsync()
+    private Task SearchMcpAsync()
+    {
+        McpPage = 1;
+        return LoadMcpPageAsync();
+    }
+
+    private async Task LoadMcpPageAsync()
     {
         IsSearchingMcp = true;
         McpStatus = "Searching…";
@@ -217,6 +225,7 @@ public partial class SkillImportViewModel(ConfigurationService config, SkillLibr
                 _mcpServerNames[row] = s.QualifiedName;
             }
             McpResults = new(rows);
+            _mcpPages = pages;
             McpStatus = $"{rows.Count} server(s), page {McpPage} of {Math.Max(1, pages)}.";
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException) { McpStatus = $"Search failed: {e.Message}"; }
@@ -228,14 +237,15 @@ public partial class SkillImportViewModel(ConfigurationService config, SkillLibr
     {
         if (McpPage <= 1) return Task.CompletedTask;
         McpPage--;
-        return SearchMcpAsync();
+        return LoadMcpPageAsync();
     }
 
     [RelayCommand]
     private Task NextMcpPageAsync()
     {
+        if (McpPage >= _mcpPages) return Task.CompletedTask;
         McpPage++;
-        return SearchMcpAsync();
+        return LoadMcpPageAsync();
     }
 
     /// <summary>Adds the server to &lt;workspace&gt;/.synenia/mcp_servers.json under "mcpServers" (url, or command and args).</summary>

@@ -112,6 +112,7 @@ public partial class SkillSchedulerViewModel : ObservableObject
             var workspace = _sidebar.CurrentProjectPath!;
             var skill = _library.Scan(workspace).Skills.FirstOrDefault(s => s.Identifier == task.Skill)
                 ?? throw new InvalidOperationException($"Skill '{task.Skill}' not found.");
+            if (_library.IsDisabled(skill)) throw new InvalidOperationException($"Skill '{task.Skill}' is disabled.");
             var reply = new System.Text.StringBuilder();
             await foreach (var chunk in _ai.StreamSkillAsync(skill, task.Input, _ => { }, CancellationToken.None))
                 reply.Append(chunk);

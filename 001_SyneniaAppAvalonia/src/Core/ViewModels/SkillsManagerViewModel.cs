@@ -29,7 +29,7 @@ public partial class SkillsManagerViewModel : ObservableObject
     }
 
     public event Func<Skill, Task<bool>>? DeleteConfirmRequested;
-    public event Func<Task<(string, SkillScope)?>>? NewSkillRequested;
+    public event Func<Task<(string, string?, SkillScope)?>>? NewSkillRequested;
     public event Func<UpdateInfo, Task<bool>>? UpdateReviewRequested;
     public event Func<Skill, IReadOnlyList<Snapshot>, Task<Snapshot?>>? RevertSnapshotRequested;
     public event Func<Task>? ImportDialogRequested;
@@ -105,7 +105,7 @@ public partial class SkillsManagerViewModel : ObservableObject
     private async Task NewSkillAsync()
     {
         if (NewSkillRequested is not { } prompt || await prompt() is not { } answer) return;
-        var (name, scope) = answer;
+        var (name, description, scope) = answer;
         var id = SkillLibrary.ToIdentifier(name);
         if (_library.RootOf(scope, WorkspacePath) is not { } root || !SkillLibrary.IsValidIdentifier(id))
         {
@@ -119,7 +119,7 @@ public partial class SkillsManagerViewModel : ObservableObject
         }
         var dir = SkillLibrary.Install(root, id, new Dictionary<string, byte[]>
         {
-            ["SKILL.md"] = System.Text.Encoding.UTF8.GetBytes($"---\nname: {name}\ndescription: \n---\n\n# {name}\n\nDescribe what the agent should do when this skill applies.\n"),
+            ["SKILL.md"] = System.Text.Encoding.UTF8.GetBytes($"---\nname: {name}\ndescription: {description?.ReplaceLineEndings(" ")}\n---\n\n# {name}\n\nDescribe what the agent should do when this skill applies.\n"),
         });
         Reload(dir);
         StatusMessage = $"Created {Path.Combine(dir, "SKILL.md")}";

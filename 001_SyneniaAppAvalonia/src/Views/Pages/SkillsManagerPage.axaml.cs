@@ -47,7 +47,7 @@ public partial class SkillsManagerPage : UserControl
             if (name is null) return null;
             // Default new skills to Agent scope. The Scan list shows
             // both scopes regardless.
-            return (name, SkillScope.Agent);
+            return (name, description, SkillScope.Agent);
         };
 
         vm.UpdateReviewRequested += async info =>
