@@ -1,10 +1,16 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using AvaloniaEdit;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Avalonia.Views;
+using Synenia.App.Avalonia.Views.Controls;
 using Synenia.App.Avalonia.Views.Pages;
 using Synenia.App.Core.Models;
 using Synenia.App.Core.ViewModels;
@@ -29,6 +35,8 @@ public class ProjectsTests
         // Projects is the first item, selected at start under the chat surface: another page first, then Projects.
         shell.SelectedNavigationItem = shell.NavigationItems.First(n => n.Page == NavigationPage.Settings);
         shell.SelectedNavigationItem = shell.NavigationItems.First(n => n.Page == NavigationPage.Projects);
+        // The first-run overlay (shown while onboarding is not finished) is put away, so clicks reach the page.
+        shell.Onboarding.IsOpen = false;
         Dispatcher.UIThread.RunJobs();
         var page = Assert.IsType<ProjectsPage>(shell.CurrentPageView);
         var vm = (ProjectsViewModel)page.DataContext!;
@@ -158,6 +166,109 @@ public class ProjectsTests
 
         sidebar.SelectTagCommand.Execute(Assert.Single(sidebar.Tags));
         Assert.Equal(["alpha.md"], sidebar.FileTree.Select(i => i.Name));
+        window.Close();
+    }
+
+    /// <summary>Clicks the middle of a shown control with the mouse, as a user would (once the window has drawn it).</summary>
+    internal static void Tap(Window window, Control control)
+    {
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static Button ButtonOf(Control root, System.Windows.Input.ICommand command) =>
+        root.GetVisualDescendants().OfType<Button>().First(b => b.Command == command);
+
+    [AvaloniaFact]
+    public void An_unsaved_edit_survives_switching_to_another_tab_and_back()
+    {
+        var (window, page, vm, dir) = Open();
+        vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "Program.cs"));
+        vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "beta.md"));
+        Dispatcher.UIThread.RunJobs();
+        // The tab strip's header of Program.cs: its switch button (the close button beside it shows an icon).
+        var programTab = window.GetVisualDescendants().OfType<Button>().First(b => b.CommandParameter is FileTab { FileName: "Program.cs" } && b.Content is StackPanel);
+        Tap(window, programTab);
+        var editor = page.FindControl<TextEditor>("CodeEditor")!;
+        editor.Document.Insert(0, "// note\n");
+        Tap(window, window.GetVisualDescendants().OfType<Button>().First(b => b.CommandParameter is FileTab { FileName: "beta.md" } && b.Content is StackPanel));
+        Assert.Equal("beta.md", vm.CurrentFileName);
+        Tap(window, programTab);
+        Assert.Equal("// note\nclass Program { }\n", editor.Document.Text);
+        Assert.True(vm.OpenTabs.First(t => t.FileName == "Program.cs").HasUnsavedChanges);
+        Assert.Equal("class Program { }\n", File.ReadAllText(Path.Combine(dir, "Program.cs")));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task The_pages_search_hit_and_tag_chip_buttons_work()
+    {
+        var (window, page, vm, _) = Open();
+        var search = page.FindControl<Grid>("EditorMainGrid")!.GetVisualDescendants().OfType<TextBox>().First();
+        search.Text = "zebra";
+        await SettingsTests.WaitForAsync(() => vm.SearchResults.Count > 0);
+        Tap(window, page.FindControl<ItemsControl>("SearchResultsList")!.GetVisualDescendants().OfType<Button>().Single());
+        Assert.Equal("beta.md", vm.CurrentFileName);
+        Tap(window, page.FindControl<ItemsControl>("TagList")!.GetVisualDescendants().OfType<Button>().Single());
+        Assert.Equal(["alpha.md"], TreeNames(vm));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void The_quick_switcher_takes_typed_letters_and_opens_the_pick()
+    {
+        var (window, page, vm, _) = Open();
+        Tap(window, ButtonOf(page, vm.ToggleQuickSwitcherCommand));
+        window.KeyTextInput("beta");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("beta", page.FindControl<TextBox>("QuickSwitcherBox")!.Text);
+        Assert.Equal(["beta.md"], vm.QuickSwitcherResults);
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("beta.md", vm.CurrentFileName);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_standard_canvas_file_shows_its_cards_and_is_unchanged_after_save()
+    {
+        var (window, page, vm, dir) = Open();
+        var path = Path.Combine(dir, "board.canvas");
+        var json = ("{'nodes':[{'id':'a1','type':'text','text':'Hello board','x':0,'y':-20,'width':250,'height':60,'color':'1'},"
+            + "{'id':'b2','type':'file','file':'beta.md','x':300,'y':0,'width':400,'height':400}],"
+            + "'edges':[{'id':'e1','fromNode':'a1','fromSide':'right','toNode':'b2','toSide':'left','label':'see'}]}").Replace('\'', '"');
+        File.WriteAllText(path, json);
+        vm.OpenFileByPathCommand.Execute(path);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(page.FindControl<CanvasViewControl>("CanvasView")!.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Hello board");
+        Tap(window, page.FindControl<Button>("SaveCanvasButton")!);
+        await SettingsTests.WaitForAsync(() => File.ReadAllText(path) != json);
+        Assert.True(JToken.DeepEquals(JToken.Parse(json), JToken.Parse(File.ReadAllText(path))), File.ReadAllText(path));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Rename_updates_the_open_tabs_text_and_the_bookmark()
+    {
+        var (window, page, vm, dir) = Open();
+        vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "beta.md"));
+        Dispatcher.UIThread.RunJobs();
+        Tap(window, ButtonOf(page, vm.ToggleBookmarkCommand));
+        vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "alpha.md"));
+        vm.RenameSelectedCommand.Execute(vm.FileTree.First(i => i.Name == "beta.md"));
+        Dispatcher.UIThread.RunJobs();
+        page.FindControl<TextBox>("RenameBox")!.Text = "gamma.md";
+        Tap(window, ButtonOf(page, vm.ConfirmRenameCommand));
+        Assert.Contains("[[gamma]]", vm.EditorContent);
+        await vm.SaveFileCommand.ExecuteAsync(null);
+        Assert.Contains("[[gamma]]", File.ReadAllText(Path.Combine(dir, "alpha.md")));
+        Tap(window, page.FindControl<ItemsControl>("BookmarkList")!.GetVisualDescendants().OfType<Button>().Single());
+        Assert.Equal("gamma.md", vm.CurrentFileName);
+        vm.ToggleBookmarkCommand.Execute(null);
         window.Close();
     }
 }

@@ -15,4 +15,7 @@ public partial class FileTab : ObservableObject
 
     [ObservableProperty]
     private bool _hasUnsavedChanges;
+
+    /// <summary>The tab's edited text while it has unsaved changes, shown again when the tab is activated.</summary>
+    public string? UnsavedText { get; set; }
 }

@@ -30,7 +30,7 @@ public class CanvasViewControl : UserControl
                 Padding = new Thickness(10),
                 CornerRadius = new CornerRadius(6),
                 BorderThickness = new Thickness(1),
-                Child = new TextBlock { Text = card.Text, TextWrapping = TextWrapping.Wrap },
+                Child = new TextBlock { Text = card.Text ?? card.LinkedFilePath, TextWrapping = TextWrapping.Wrap },
                 [!Border.BackgroundProperty] = new DynamicResourceExtension("CardBackground"),
                 [!Border.BorderBrushProperty] = new DynamicResourceExtension("BorderDefault"),
             };

@@ -6,6 +6,7 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Core.Models;
 using Synenia.App.Core.Services.Llm;
@@ -82,8 +83,9 @@ public partial class ProjectsPage : UserControl
         vm.ScrollToLineRequested += ScrollEditorsToLine;
         vm.PropertyChanged += (_, args) =>
         {
-            if (args.PropertyName == nameof(ProjectsViewModel.IsQuickSwitcherOpen) && vm.IsQuickSwitcherOpen) QuickSwitcherBox.Focus();
-            if (args.PropertyName == nameof(ProjectsViewModel.IsCommandPaletteOpen) && vm.IsCommandPaletteOpen) CommandPaletteBox.Focus();
+            // Posted, so the box is focused once its overlay has become visible.
+            if (args.PropertyName == nameof(ProjectsViewModel.IsQuickSwitcherOpen) && vm.IsQuickSwitcherOpen) Dispatcher.UIThread.Post(() => QuickSwitcherBox.Focus());
+            if (args.PropertyName == nameof(ProjectsViewModel.IsCommandPaletteOpen) && vm.IsCommandPaletteOpen) Dispatcher.UIThread.Post(() => CommandPaletteBox.Focus());
         };
     }
 
@@ -104,13 +106,15 @@ public partial class ProjectsPage : UserControl
         if (await EditBookSettingsAsync(vm.LoadBookConfig()) is { } config) vm.SaveBookConfig(config);
     }
 
-    /// <summary>What the row builders ask their service provider for: the page as XAML root object and the "vm:" prefix of their bindings.</summary>
+    /// <summary>What the row builders ask their service provider for: the page as XAML root object, the "vm:" prefix of their bindings
+    /// and the Avalonia controls they name without a prefix ($parent[UserControl]).</summary>
     private sealed class PageServices(ProjectsPage page) : IServiceProvider, IRootObjectProvider, IXamlTypeResolver
     {
         public object RootObject => page;
         public object IntermediateRootObject => page;
         public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
-        public Type Resolve(string qualifiedTypeName) => typeof(ProjectsViewModel);
+        public Type Resolve(string qualifiedTypeName) => qualifiedTypeName.StartsWith("vm:") ? typeof(ProjectsViewModel)
+            : typeof(Control).Assembly.GetType("Avalonia.Controls." + qualifiedTypeName)!;
     }
 
     private async void OpenProjectFolder()
