@@ -1,9 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Avalonia.ViewModels;
+using Synenia.App.Avalonia.Views.Dialogs;
 using Synenia.App.Avalonia.Views.Pages;
 using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Services;
@@ -110,6 +112,47 @@ public class PagesTests
         {
             vault.Close();
             Directory.Delete(parent, true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Pages_delete_asks_first_and_keeps_the_page_when_cancelled()
+    {
+        var vault = HeadlessApp.Services.GetRequiredService<VaultLifecycleService>();
+        var vm = HeadlessApp.Services.GetRequiredService<PagesPageViewModel>();
+        var folder = Directory.CreateTempSubdirectory("synenia-vault-").FullName;
+        var window = new Window { Content = new PagesPage { DataContext = vm } };
+        window.Show();
+        try
+        {
+            HeadlessApp.Services.GetRequiredService<MainWindowViewModel>().VaultIndicator.OpenFolder(folder);
+            await SettingsTests.WaitForAsync(() => vm.Templates.Count > 0);
+            vm.NewSlug = "bye";
+            await vm.CreateNewCommand.ExecuteAsync(null);
+            var md = Path.Combine(folder, "Pages", "bye.md");
+            var delete = window.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("SyneniaDanger"));
+
+            ConfirmDialog Ask()
+            {
+                ProjectsTests.Tap(window, delete);
+                var dialog = Assert.IsType<ConfirmDialog>(window.OwnedWindows.Single());
+                Assert.Contains(dialog.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == L.GetString("Pages_DeleteConfirm"));
+                return dialog;
+            }
+            var dialog = Ask();
+            ProjectsTests.Tap(dialog, dialog.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, L.GetString("Common_Cancel"))));
+            Assert.True(File.Exists(md));
+            dialog = Ask();
+            ProjectsTests.Tap(dialog, dialog.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, L.GetString("Pages_Delete"))));
+            await SettingsTests.WaitForAsync(() => !File.Exists(md));
+            Assert.False(File.Exists(md));
+            Assert.Empty(vm.Pages);
+        }
+        finally
+        {
+            vault.Close();
+            window.Close();
+            Directory.Delete(folder, true);
         }
     }
 }

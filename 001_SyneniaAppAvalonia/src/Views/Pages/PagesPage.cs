@@ -3,17 +3,20 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using HtmlAgilityPack;
 using Synenia.App.Avalonia.ViewModels;
+using Synenia.App.Avalonia.Views.Dialogs;
+using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Models.Pages;
 
 namespace Synenia.App.Avalonia.Views.Pages;
 
 /// <summary>Pages page; its DataContext is the PagesPageViewModel. Page list, slug box and New, the Markdown
-/// editor with Save and Delete, and the preview of the built HTML. No WebView package is served, so the preview
+/// editor with Save and Delete (asked first), and the preview of the built HTML. No WebView package is served, so the preview
 /// uses the HtmlAgilityPack rendering the Projects page uses for HTML/XML files.</summary>
 public class PagesPage : UserControl
 {
@@ -48,8 +51,14 @@ public class PagesPage : UserControl
 
         var save = new Button { Classes = { "SyneniaPrimary" }, [!Button.CommandProperty] = new Binding("SaveCommand") };
         save.Bind(ContentProperty, new DynamicResourceExtension("Pages_Save"));
-        var delete = new Button { Classes = { "SyneniaDanger" }, [!Button.CommandProperty] = new Binding("DeleteCommand") };
+        var delete = new Button { Classes = { "SyneniaDanger" }, [!IsEnabledProperty] = new Binding("SelectedPage") { Converter = ObjectConverters.IsNotNull } };
         delete.Bind(ContentProperty, new DynamicResourceExtension("Pages_Delete"));
+        delete.Click += async (_, _) =>
+        {
+            var dialog = new ConfirmDialog();
+            dialog.Configure(L.GetString("Pages_Delete"), L.GetString("Pages_DeleteConfirm"), L.GetString("Pages_Delete"), isDestructive: true, L.GetString("Common_Cancel"));
+            if (_vm is not null && TopLevel.GetTopLevel(this) is Window owner && await dialog.ShowDialog<bool>(owner)) await _vm.DeleteCommand.ExecuteAsync(null);
+        };
         var builtAt = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Opacity = 0.7, [!TextBlock.TextProperty] = new Binding("BuiltAtLabel") };
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { save, delete, builtAt } };
 
