@@ -66,7 +66,7 @@ public partial class LlmSettingsViewModel : ObservableObject
             }
             StatusText = $"{Models.Count} model(s)";
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException or JsonException or KeyNotFoundException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException or NotSupportedException or JsonException or KeyNotFoundException or InvalidOperationException)
         {
             StatusText = "Error: " + ex.Message;
         }

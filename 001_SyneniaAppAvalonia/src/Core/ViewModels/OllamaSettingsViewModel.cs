@@ -46,7 +46,7 @@ public partial class OllamaSettingsViewModel : ObservableObject
             IsReachable = true;
             StatusText = $"Ollama {Version}: {Models.Count} model(s)";
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException or JsonException or KeyNotFoundException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException or NotSupportedException or JsonException or KeyNotFoundException or InvalidOperationException)
         {
             IsReachable = false;
             Version = "";
