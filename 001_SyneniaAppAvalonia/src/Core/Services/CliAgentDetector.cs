@@ -1,6 +1,6 @@
 namespace Synenia.App.Core.Services;
 
-/// <summary>Finds CLI coding agents: a configured path that exists, or the executable on PATH.</summary>
+/// <summary>Finds CLI coding agents: a configured path that exists, or the executable on PATH; on Linux and macOS the file must be executable.</summary>
 public static class CliAgentDetector
 {
     public static bool IsAvailable(string? path, string exeName) => Resolve(path, exeName) is not null;
@@ -9,7 +9,7 @@ public static class CliAgentDetector
     {
         if (!string.IsNullOrWhiteSpace(path))
         {
-            if (File.Exists(path)) return path;
+            if (IsExecutable(path)) return path;
             if (Path.IsPathRooted(path)) return null;
             exeName = path;
         }
@@ -20,8 +20,11 @@ public static class CliAgentDetector
             foreach (var ext in exts)
             {
                 var candidate = Path.Combine(dir, exeName + ext);
-                if (File.Exists(candidate)) return candidate;
+                if (IsExecutable(candidate)) return candidate;
             }
         return null;
     }
+
+    private static bool IsExecutable(string file) => File.Exists(file)
+        && (OperatingSystem.IsWindows() || (File.GetUnixFileMode(file) & (UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute)) != 0);
 }
