@@ -26,11 +26,14 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
 {
     partial void OnCuProviderIdChanged(string value)
     {
+        // While the Settings page binds its boxes, the provider box sends null and then the stored
+        // id again; neither is a choice, and rebuilding the model list would overwrite the model.
+        if (value is null || value == _config.GetSetting("ComputerUse:ProviderId")) return;
         // The new provider is persisted before the model list is rebuilt from it.
         _config.UpdateSetting("ComputerUse:ProviderId", value);
         UpdateCuModelOptions();
     }
-    partial void OnCuModelIdChanged(string value) => _config.UpdateSetting("ComputerUse:ModelId", value);
+    partial void OnCuModelIdChanged(string value) { if (value is not null) _config.UpdateSetting("ComputerUse:ModelId", value); }
     partial void OnCuApiKeyChanged(string value) => _config.UpdateSetting("ComputerUse:ApiKey", value);
     partial void OnCuCustomBaseUrlChanged(string value) => _config.UpdateSetting("ComputerUse:CustomBaseUrl", value);
     partial void OnCuCustomModelIdChanged(string value) => _config.UpdateSetting("ComputerUse:CustomModelId", value);
