@@ -1,21 +1,20 @@
 using Avalonia;
 using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+using Synenia.App.Core.Services;
 using Velopack;
 
 namespace Synenia.App.Avalonia;
 
-/// <summary>Entry point: logging, the Velopack install/update hook, then the Avalonia desktop lifetime.</summary>
+/// <summary>Entry point: logging (level and console as stored in settings), the Velopack install/update hook, then the Avalonia desktop lifetime.</summary>
 public static class Program
 {
     [STAThread]
     public static int Main(string[] args)
     {
         VelopackApp.Build().Run();
-        var logs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Synenia", "Logs");
-        Log.Logger = new LoggerConfiguration()
-            .MinimumLevel.Information()
-            .WriteTo.File(Path.Combine(logs, "synenia-.log"), rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14)
-            .CreateLogger();
+        Log.Logger = CreateLogger(new ConfigurationService());
         try
         {
             Log.Information("Starting");
@@ -30,6 +29,23 @@ public static class Program
         {
             Log.CloseAndFlush();
         }
+    }
+
+    /// <summary>The daily log file, and the console when Settings > General turns it on, at the log level chosen there.</summary>
+    public static Logger CreateLogger(ConfigurationService config)
+    {
+        var logs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Synenia", "Logs");
+        var logger = new LoggerConfiguration()
+            .MinimumLevel.Is(Enum.TryParse<LogEventLevel>(config.GetSetting("Logging:MinLevel"), out var level) ? level : LogEventLevel.Information)
+            .WriteTo.File(Path.Combine(logs, "synenia-.log"), rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14);
+        if (bool.TryParse(config.GetSetting("Logging:ConsoleEnabled"), out var console) && console)
+            logger.WriteTo.Sink(new ConsoleSink());
+        return logger.CreateLogger();
+    }
+
+    private sealed class ConsoleSink : ILogEventSink
+    {
+        public void Emit(LogEvent e) => Console.WriteLine($"{e.Timestamp:HH:mm:ss} [{e.Level}] {e.RenderMessage()} {e.Exception}");
     }
 
     public static AppBuilder BuildAvaloniaApp() =>

@@ -1,6 +1,6 @@
 namespace Synenia.App.Avalonia.ViewModels;
 
-/// <summary>Categories of the settings page (one per Settings_Cat_* entry, plus SpeechToText).</summary>
+/// <summary>Categories of the settings page (one per Settings_Cat_* entry).</summary>
 public enum SettingsCategory
 {
     General,
