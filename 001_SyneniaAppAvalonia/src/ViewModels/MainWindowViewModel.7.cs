@@ -218,6 +218,7 @@ public partial class MainWindowViewModel : ObservableObject
             _ => "de"
         };
         _localizationService.SetLanguage(culture);
+        Onboarding.RefreshCliStatusCommand.Execute(null);
         // Navigation is rebuilt after the language switch so the sidebar labels come from the new
         // culture.
         InitializeNavigation();

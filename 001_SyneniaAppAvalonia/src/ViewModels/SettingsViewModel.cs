@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog.Events;
-using Synenia.App.Avalonia.Services;
 using Synenia.App.Core.Services;
 
 namespace Synenia.App.Avalonia.ViewModels;
@@ -14,21 +13,18 @@ public partial class SettingsViewModel : ObservableObject
 {
     private readonly ConfigurationService? _config;
     private readonly UpdateService? _updates;
-    private readonly AvaloniaLocalizationService? _localization;
 
     public SettingsViewModel()
     {
         var services = (Application.Current as App)?.Services;
         _config = services?.GetService<ConfigurationService>();
         _updates = services?.GetService<UpdateService>();
-        _localization = services?.GetService<AvaloniaLocalizationService>();
 
         _mailgunApiKey = _config?.GetSetting("Mailgun:ApiKey") ?? "";
         _mailgunDomain = _config?.GetSetting("Mailgun:Domain") ?? "";
         _mailgunSender = _config?.GetSetting("Mailgun:Sender") ?? "";
         _consoleLoggingEnabled = bool.TryParse(_config?.GetSetting("Logging:ConsoleEnabled"), out var console) && console;
         _minLogLevel = _config?.GetSetting("Logging:MinLevel") ?? nameof(LogEventLevel.Information);
-        _selectedLocale = _localization?.CurrentLanguage ?? "en";
         if (_updates != null)
             _updates.UpdateStatusChanged += status => Dispatcher.UIThread.Post(() => UpdateStatusText = status);
     }
@@ -56,15 +52,14 @@ public partial class SettingsViewModel : ObservableObject
     public string InstalledVersion => _updates?.CurrentVersion ?? "";
     [ObservableProperty] private string _updateStatusText = "";
 
+    /// <summary>In the order of MainWindowViewModel.SelectedLanguageIndex, which the language box sets.</summary>
     public IReadOnlyList<string> LocaleOptions { get; } = new[] { "de", "en", "it", "es" };
-    [ObservableProperty] private string _selectedLocale;
 
     partial void OnMailgunApiKeyChanged(string value) => _config?.UpdateSetting("Mailgun:ApiKey", value);
     partial void OnMailgunDomainChanged(string value) => _config?.UpdateSetting("Mailgun:Domain", value);
     partial void OnMailgunSenderChanged(string value) => _config?.UpdateSetting("Mailgun:Sender", value);
     partial void OnConsoleLoggingEnabledChanged(bool value) => _config?.UpdateSetting("Logging:ConsoleEnabled", value.ToString());
     partial void OnMinLogLevelChanged(string value) => _config?.UpdateSetting("Logging:MinLevel", value);
-    partial void OnSelectedLocaleChanged(string value) => _localization?.SetLanguage(value);
 
     /// <summary>Avalonia's developer tools are an outside program not shipped with the app; a plain stand-in says so.</summary>
     [RelayCommand]

@@ -25,11 +25,11 @@ public partial class OnboardingViewModel : ObservableObject
     /// <summary>The CLI assistants of the AI-assistants step; Exe is the name looked up on PATH.</summary>
     public ObservableCollection<OnboardingCliTool> CliTools { get; } = new()
     {
-        new() { Name = "Claude Code", Exe = "claude", IsRecommended = true, Description = L.GetString("Settings_ClaudeCodeEnabledDesc"),
+        new() { Name = "Claude Code", Exe = "claude", IsRecommended = true, DescriptionKey = "Settings_ClaudeCodeEnabledDesc",
             InstallCommand = "npm install -g @anthropic-ai/claude-code", DocsUrl = "https://docs.anthropic.com/en/docs/claude-code" },
-        new() { Name = "Gemini CLI", Exe = "gemini", Description = L.GetString("Settings_GeminiCliEnabledDesc"),
+        new() { Name = "Gemini CLI", Exe = "gemini", DescriptionKey = "Settings_GeminiCliEnabledDesc",
             InstallCommand = "npm install -g @google/gemini-cli", DocsUrl = "https://github.com/google-gemini/gemini-cli" },
-        new() { Name = "OpenCode", Exe = "opencode", Description = L.GetString("Settings_OpenCodeEnabledDesc"),
+        new() { Name = "OpenCode", Exe = "opencode", DescriptionKey = "Settings_OpenCodeEnabledDesc",
             InstallCommand = "npm install -g opencode-ai", DocsUrl = "https://opencode.ai/docs" },
     };
 
@@ -57,6 +57,7 @@ public partial class OnboardingViewModel : ObservableObject
         {
             var path = CliAgentDetector.Resolve(null, tool.Exe);
             tool.IsInstalled = path is not null;
+            tool.Description = L.GetString(tool.DescriptionKey);
             tool.StatusLabel = path ?? L.GetString("Standalone_CliNotFound");
         }
     }
@@ -90,10 +91,11 @@ public partial class OnboardingCliTool : ObservableObject
 {
     public string Name { get; init; } = "";
     public string Exe { get; init; } = "";
-    public string Description { get; init; } = "";
+    public string DescriptionKey { get; init; } = "";
     public string InstallCommand { get; init; } = "";
     public string DocsUrl { get; init; } = "";
     public bool IsRecommended { get; init; }
     [ObservableProperty] private bool _isInstalled;
+    [ObservableProperty] private string _description = "";
     [ObservableProperty] private string _statusLabel = "";
 }
