@@ -39,13 +39,8 @@ public static class Program
             .MinimumLevel.Is(Enum.TryParse<LogEventLevel>(config.GetSetting("Logging:MinLevel"), out var level) ? level : LogEventLevel.Information)
             .WriteTo.File(Path.Combine(logs, "synenia-.log"), rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14);
         if (bool.TryParse(config.GetSetting("Logging:ConsoleEnabled"), out var console) && console)
-            logger.WriteTo.Sink(new ConsoleSink());
+            logger.WriteTo.Console();
         return logger.CreateLogger();
-    }
-
-    private sealed class ConsoleSink : ILogEventSink
-    {
-        public void Emit(LogEvent e) => Console.WriteLine($"{e.Timestamp:HH:mm:ss} [{e.Level}] {e.RenderMessage()} {e.Exception}");
     }
 
     public static AppBuilder BuildAvaloniaApp() =>
