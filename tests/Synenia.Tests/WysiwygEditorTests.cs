@@ -5,10 +5,15 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
+using Synenia.App.Avalonia.ViewModels;
+using Synenia.App.Avalonia.Views;
 using Synenia.App.Avalonia.Views.Controls.WysiwygEditor;
+using Synenia.App.Avalonia.Views.Pages;
+using Synenia.App.Core.ViewModels;
 using Synenia.App.Core.Services;
 using Synenia.App.Core.Services.Llm;
 
@@ -190,5 +195,120 @@ public class WysiwygEditorTests
         hit.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.Equal(Path.Combine(project, "budget.md"), opened);
         window.Close();
+    }
+
+    /// <summary>The Projects page with the first-start onboarding overlay (opened again by the next window) closed, so the pointer reaches the page.</summary>
+    private static (MainWindow Window, ProjectsPage Page, ProjectsViewModel Vm, string Dir) OpenProject()
+    {
+        var opened = ProjectsTests.Open();
+        ((MainWindowViewModel)opened.Window.DataContext!).Onboarding.IsOpen = false;
+        Dispatcher.UIThread.RunJobs();
+        return opened;
+    }
+
+    /// <summary>Clicks a text box at the given character, with the modifiers held.</summary>
+    private static void ClickAt(Window window, TextBox tb, int index, RawInputModifiers modifiers)
+    {
+        var presenter = tb.GetVisualDescendants().OfType<Avalonia.Controls.Presenters.TextPresenter>().First();
+        var rect = presenter.TextLayout.HitTestTextPosition(index);
+        var at = presenter.TranslatePoint(rect.Center, window)!.Value;
+        window.MouseDown(at, MouseButton.Left, modifiers);
+        window.MouseUp(at, MouseButton.Left, modifiers);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void A_cs_tab_draws_its_text_with_line_numbers()
+    {
+        var (window, page, vm, dir) = OpenProject();
+        vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "Program.cs"));
+        Dispatcher.UIThread.RunJobs();
+
+        var code = page.FindControl<AvaloniaEdit.TextEditor>("CodeEditor")!;
+        Assert.Equal("class Program { }", code.TextArea.TextView.VisualLines[0].Document.GetText(code.TextArea.TextView.VisualLines[0].FirstDocumentLine));
+        Assert.True(code.TextArea.LeftMargins.OfType<AvaloniaEdit.Editing.LineNumberMargin>().Single().Bounds.Width > 0);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Outline_click_scrolls_the_note_and_a_preview_link_opens_its_note()
+    {
+        var (window, page, vm, dir) = OpenProject();
+        File.WriteAllText(Path.Combine(dir, "long.md"), "[Beta](beta.md)\n\n" + string.Concat(Enumerable.Range(1, 60).Select(i => $"Line {i}\n\n")) + "## End\n");
+        vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "long.md"));
+        vm.TogglePreviewCommand.Execute(null);
+        vm.ToggleOutlineCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        var scroll = page.FindControl<WysiwygEditorControl>("WysiwygEditorView")!.FindControl<ScrollViewer>("EditorScrollViewer")!;
+        Assert.Equal(0, scroll.Offset.Y);
+        var heading = page.FindControl<ItemsControl>("OutlineList")!.GetVisualDescendants().OfType<Button>().Single();
+        var point = heading.TranslatePoint(new Point(8, 8), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(scroll.Offset.Y > 1000);
+
+        var link = page.FindControl<Markdown.Avalonia.MarkdownScrollViewer>("MarkdownPreview")!.GetVisualDescendants().OfType<ColorTextBlock.Avalonia.CTextBlock>().First();
+        link.Background = Brushes.Transparent; // headless drawing gives text no hit area of its own
+        Dispatcher.UIThread.RunJobs();
+        var at = link.TranslatePoint(new Point(8, link.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("beta.md", vm.CurrentFileName);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Typing_brackets_closes_them_and_ctrl_click_on_a_wiki_link_opens_the_note()
+    {
+        var (window, page, vm, dir) = OpenProject();
+        vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "alpha.md"));
+        Dispatcher.UIThread.RunJobs();
+        var editor = page.FindControl<WysiwygEditorControl>("WysiwygEditorView")!;
+        var tb = Blocks(editor)[1].Editor!;
+
+        ClickAt(window, tb, tb.Text!.Length, RawInputModifiers.None);
+        window.KeyTextInput("[");
+        window.KeyTextInput("[");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("See [[beta]]. #draft[[]]", tb.Text);
+
+        ClickAt(window, tb, 7, RawInputModifiers.Control);
+        Assert.Equal("beta.md", vm.CurrentFileName);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Headings_keep_every_line_tables_their_alignment_and_text_its_theme_colour_and_find_shows_every_cell()
+    {
+        var theme = Application.Current!.RequestedThemeVariant;
+        Application.Current.RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
+        try
+        {
+            var (window, editor) = Open("one\ntwo\n\n| A | B |\n|:--|--:|\n| 1 | 2 |\n");
+            var tb = Blocks(editor)[0].Editor!;
+            tb.Focus();
+            tb.SelectAll();
+            editor.FindControl<Button>("BubbleBtnH2")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.StartsWith("## one\n\ntwo\n\n", editor.Text);
+            Assert.Equal(Color.Parse("#E6EDF3"), ((ISolidColorBrush)Blocks(editor)[0].Editor!.Foreground!).Color);
+
+            var cells = Blocks(editor)[2].Control.GetVisualDescendants().OfType<TextBox>().ToList();
+            cells[3].Text = "3";
+            Dispatcher.UIThread.RunJobs();
+            Assert.EndsWith("| A | B |\n|:-------|-------:|\n| 1 | 3 |\n", editor.Text);
+
+            Blocks(editor)[0].Editor!.Focus();
+            window.KeyPress(Key.F, RawInputModifiers.Control, PhysicalKey.F, "f");
+            Dispatcher.UIThread.RunJobs();
+            Assert.All(cells, c => Assert.NotEqual(Colors.Transparent, ((ISolidColorBrush)c.Foreground!).Color));
+            window.Close();
+        }
+        finally
+        {
+            Application.Current.RequestedThemeVariant = theme;
+        }
     }
 }

@@ -6,6 +6,7 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Core.Models;
 using Synenia.App.Core.Services.Llm;
@@ -65,6 +66,12 @@ public partial class ProjectsPage : UserControl
         _wysiwygEditor.WikiLinkClicked += OnNavigateToLinkFromSource;
         _wysiwygEditor.LinkClicked += OnOpenUrlFromSource;
         _wysiwygEditor.SourceFileClicked += OnOpenFileByPath;
+        // Preview links: web addresses open outside, any other link names a note of the project.
+        ((Markdown.Avalonia.Markdown)MarkdownPreview.Engine).HyperlinkCommand = new RelayCommand<string>(url =>
+        {
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && !uri.IsFile) OnOpenUrlFromPreview(url!);
+            else OnNavigateToLinkFromPreview(Path.GetFileNameWithoutExtension(Uri.UnescapeDataString(url ?? "")));
+        });
         _canvasView.CardLinkActivated += OnCanvasCardLinkActivated;
         _graphView.NodeClicked += OnGraphNodeClicked;
         KeyDown += OnKeyDown;
@@ -87,7 +94,7 @@ public partial class ProjectsPage : UserControl
         };
     }
 
-    /// <summary>Scrolls the text editors to an outline heading's line.</summary>
+    /// <summary>Scrolls the text editors to an outline heading's line, and the WYSIWYG editor to that heading.</summary>
     private void ScrollEditorsToLine(int line)
     {
         foreach (var editor in new[] { _codeEditor, _markdownSourceEditor })
@@ -96,6 +103,7 @@ public partial class ProjectsPage : UserControl
             editor.TextArea.Caret.Line = line;
             editor.ScrollTo(line, 0);
         }
+        if (Vm != null) _wysiwygEditor?.ScrollToHeading(Vm.OutlineItems.ToList().FindIndex(o => o.Line == line));
     }
 
     private async void EditBookSettings()

@@ -46,8 +46,9 @@ public partial class WysiwygEditorControl : UserControl
         // Track focus for toolbar actions
         tb.GotFocus += (_, _) => _focusedBlockIndex = _blocks.FindIndex(c => c.Editor == editor);
 
-        // Ctrl+Click on links to navigate or open externally
-        tb.PointerPressed += (_, e) =>
+        // Ctrl+Click on links to navigate or open externally. Handled events too, because the
+        // TextBox takes the press first (and moves the caret onto the clicked link).
+        tb.AddHandler(PointerPressedEvent, (_, e) =>
         {
             var props = e.GetCurrentPoint(tb).Properties;
             if (props.IsLeftButtonPressed && (e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta)))
@@ -67,7 +68,7 @@ public partial class WysiwygEditorControl : UserControl
                     e.Handled = true;
                 }
             }
-        };
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
 
         // Show a hand cursor over a link while Ctrl/Cmd is held
         tb.KeyDown += (_, e) =>
@@ -218,8 +219,9 @@ public partial class WysiwygEditorControl : UserControl
             }
         }, RoutingStrategies.Tunnel);
 
-        // Auto-close: bracket pairing, single backtick
-        tb.TextInput += (_, e) =>
+        // Auto-close: bracket pairing, single backtick. Tunnel, so it runs before the TextBox
+        // takes the typed text.
+        tb.AddHandler(TextInputEvent, (_, e) =>
         {
             if (_suppressChange || string.IsNullOrEmpty(e.Text)) return;
 
@@ -244,16 +246,16 @@ public partial class WysiwygEditorControl : UserControl
                     if (e.Text == "[" && caret > 0 && current[caret - 1] == '[')
                     {
                         _suppressChange = true;
-                        tb.Text = current[..tb.SelectionStart] + selected + "]]" + current[tb.SelectionEnd..];
-                        tb.SelectionStart = caret;
-                        tb.SelectionEnd = caret + selected.Length;
+                        tb.Text = current[..tb.SelectionStart] + "[" + selected + "]]" + current[tb.SelectionEnd..];
+                        tb.SelectionStart = caret + 1;
+                        tb.SelectionEnd = caret + 1 + selected.Length;
                         _suppressChange = false;
                         e.Handled = true;
                     }
                 }
                 else
                 {
-                    // [ typed after [ → auto-insert ]
+                    // [ typed after [ → auto-insert ]]
                     if (e.Text == "[" && caret > 0 && caret <= current.Length
                         && current[caret - 1] == '[')
                     {
@@ -266,7 +268,7 @@ public partial class WysiwygEditorControl : UserControl
                             var currentText = tb.Text ?? "";
                             var idx = tb.SelectionStart;
                             _suppressChange = true;
-                            tb.Text = currentText[..idx] + "]" + currentText[idx..];
+                            tb.Text = currentText[..idx] + "]]" + currentText[idx..];
                             tb.SelectionStart = idx;
                             tb.SelectionEnd = idx;
                             _suppressChange = false;
@@ -291,7 +293,7 @@ public partial class WysiwygEditorControl : UserControl
                     _suppressChange = false;
                 });
             }
-        };
+        }, RoutingStrategies.Tunnel);
 
         return tb;
     }
@@ -723,6 +725,10 @@ public partial class WysiwygEditorControl : UserControl
         InsertBlockAfter(idx, BlockType.Paragraph, "");
     }
 
+    /// <summary>Brings the heading block with the given index (0 = the note's first heading) into view.</summary>
+    public void ScrollToHeading(int index) =>
+        _blocks.Where(b => b.Type == BlockType.Heading).ElementAtOrDefault(index)?.Control.BringIntoView();
+
     /// <summary>Converts the focused paragraph to a heading with the given level.</summary>
     public void ConvertToHeading(int level)
     {
@@ -744,6 +750,13 @@ public partial class WysiwygEditorControl : UserControl
             _blocks.Insert(idx, newBlock);
             _blocksPanel?.Children.Insert(idx, newBlock.Control);
             newBlock.Editor?.Focus();
+            // A heading holds one line: the block's further lines stay below it as they parse.
+            foreach (var rest in doc.Skip(1))
+            {
+                if (ConvertBlock(rest, src) is not { } restBlock) continue;
+                _blocks.Insert(++idx, restBlock);
+                _blocksPanel?.Children.Insert(idx, restBlock.Control);
+            }
         }
 
         _suppressChange = true;

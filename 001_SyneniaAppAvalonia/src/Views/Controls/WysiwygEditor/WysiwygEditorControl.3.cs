@@ -239,7 +239,9 @@ namespace Synenia.App.Avalonia.Views.Controls.WysiwygEditor
 
             string after  = text.Substring(Math.Min(cursor, text.Length));
             // Everything from the "[[" up to the cursor, including the partial filter, is replaced
-            // by the full name. Text after the cursor is kept as it was.
+            // by the full name. Text after the cursor is kept as it was, less the "]]" that
+            // auto-close put there.
+            if (after.StartsWith("]]", StringComparison.Ordinal)) after = after[2..];
             string newText = text.Substring(0, openIdx) + "[[" + fileName + "]]" + after;
 
             // The flag is raised around the programmatic edit so change handlers do not treat it
@@ -265,7 +267,7 @@ namespace Synenia.App.Avalonia.Views.Controls.WysiwygEditor
         private IBrush GetBrush(string resourceKey)
         {
             // A missing resource, or one that is not a brush, falls back to black.
-            if (this.TryFindResource(resourceKey, out var r) && r is IBrush b) return b;
+            if (this.TryFindResource(resourceKey, ActualThemeVariant, out var r) && r is IBrush b) return b;
             return Brushes.Black;
         }
 
@@ -328,19 +330,21 @@ namespace Synenia.App.Avalonia.Views.Controls.WysiwygEditor
                 var tb = b.Editor;
                 if (tb == null) continue;
                 var stbs = b.Control.GetVisualDescendants().OfType<SelectableTextBlock>().ToList();
+                // A table's cells are text boxes of their own beside its first cell (the Editor).
+                var tbs = b.Control.GetVisualDescendants().OfType<TextBox>().Append(tb).Distinct().ToList();
                 if (rawView)
                 {
                     foreach (var s in stbs) s.IsVisible = false;
                     // In raw view the editor text must be drawn in the normal colour, because the
                     // preview that normally shows it is hidden.
-                    tb.Foreground = fg;
+                    foreach (var t in tbs) t.Foreground = fg;
                 }
                 else
                 {
                     foreach (var s in stbs) s.IsVisible = true;
                     // The editor text is made transparent only when a preview exists. A block
                     // without a preview would otherwise show no text at all.
-                    if (stbs.Count > 0) tb.Foreground = Brushes.Transparent;
+                    if (stbs.Count > 0) foreach (var t in tbs) t.Foreground = Brushes.Transparent;
                 }
             }
         }

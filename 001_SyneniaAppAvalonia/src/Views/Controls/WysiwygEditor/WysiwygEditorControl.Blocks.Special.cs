@@ -19,6 +19,7 @@ EditableBlock CreateTableBlock(Table table)
  // The column count comes from the first parsed row, so later rows that are wider lose their extra
  // cells. A table with no rows defaults to two columns.
  var colCount = rows.FirstOrDefault()?.Count ?? 2;
+        var aligns = table.ColumnDefinitions.Select(d => d.Alignment).ToList();
 
         var grid = new Grid { Margin = new Thickness(0, 6, 0, 6) };
         for (var c = 0; c < colCount; c++)
@@ -171,7 +172,7 @@ EditableBlock CreateTableBlock(Table table)
             newData.Add(Enumerable.Repeat("", colCount).ToList());
             // The buttons take no focus, so the table to rebuild is the one holding this toolbar.
             _focusedBlockIndex = _blocks.FindIndex(b => b.Control == tableToolbar.Parent);
-            RebuildTable(newData);
+            RebuildTable(newData, aligns);
         };
         tableToolbar.Children.Add(addRowBtn);
 
@@ -198,7 +199,7 @@ EditableBlock CreateTableBlock(Table table)
             }
 
             _focusedBlockIndex = _blocks.FindIndex(b => b.Control == tableToolbar.Parent);
-            RebuildTable(newData);
+            RebuildTable(newData, aligns);
         };
         tableToolbar.Children.Add(addColBtn);
 
@@ -227,7 +228,7 @@ EditableBlock CreateTableBlock(Table table)
         // The table is reported as a Paragraph block, and the whole panel, including the toolbar,
         // is its control.
         var tableBlock = new EditableBlock(BlockType.Paragraph, firstTb, tablePanel, 2);
-        tableBlock.Markdown = () => TableToMarkdown(textBoxes.Select(r => r.Select(tb => tb.Text ?? "").ToList()).ToList());
+        tableBlock.Markdown = () => TableToMarkdown(textBoxes.Select(r => r.Select(tb => tb.Text ?? "").ToList()).ToList(), aligns);
 
         // Track focus within table cells
         foreach (var cellTbList in textBoxes)

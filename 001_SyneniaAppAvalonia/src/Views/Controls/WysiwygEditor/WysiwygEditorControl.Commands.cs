@@ -124,7 +124,7 @@ public partial class WysiwygEditorControl
         _suppressChange = false;
     }
 
-    private void RebuildTable(List<List<string>> data)
+    private void RebuildTable(List<List<string>> data, IReadOnlyList<TableColumnAlign?> aligns)
     {
         // Row 0 is always written as the header, so an empty list leaves the document unchanged.
         if (data.Count == 0) return;
@@ -135,7 +135,7 @@ public partial class WysiwygEditorControl
         // ── Find which block index the table is being inserted into ──────
         var blockIdx = _focusedBlockIndex >= 0 ? _focusedBlockIndex : -1;
 
-        var sb = new System.Text.StringBuilder(TableToMarkdown(data));
+        var sb = new System.Text.StringBuilder(TableToMarkdown(data, aligns));
 
         // ── Remove old table block to avoid document duplication ──────────
         _suppressChange = true;
@@ -166,8 +166,8 @@ public partial class WysiwygEditorControl
         RestoreScrollPosition(scrollY);
     }
 
-    /// <summary>Pipe-table Markdown of the cell texts; row 0 is the header.</summary>
-    private static string TableToMarkdown(List<List<string>> data)
+    /// <summary>Pipe-table Markdown of the cell texts; row 0 is the header, the separator keeps each column's alignment.</summary>
+    private static string TableToMarkdown(List<List<string>> data, IReadOnlyList<TableColumnAlign?> aligns)
     {
         // Calculate column count
         var colCount = data.Max(r => r.Count);
@@ -183,7 +183,13 @@ public partial class WysiwygEditorControl
         // Separator
         sb.Append("|");
         for (int c = 0; c < colCount; c++)
-            sb.Append("--------|");
+            sb.Append((c < aligns.Count ? aligns[c] : null) switch
+            {
+                TableColumnAlign.Left => ":-------|",
+                TableColumnAlign.Center => ":------:|",
+                TableColumnAlign.Right => "-------:|",
+                _ => "--------|",
+            });
         sb.AppendLine();
 
         // Data rows
