@@ -725,9 +725,12 @@ public partial class WysiwygEditorControl : UserControl
         InsertBlockAfter(idx, BlockType.Paragraph, "");
     }
 
-    /// <summary>Brings the heading block with the given index (0 = the note's first heading) into view.</summary>
-    public void ScrollToHeading(int index) =>
-        _blocks.Where(b => b.Type == BlockType.Heading).ElementAtOrDefault(index)?.Control.BringIntoView();
+    /// <summary>Scrolls the heading block with the given index (0 = the note's first heading) to the top of the view.</summary>
+    public void ScrollToHeading(int index)
+    {
+        if (_blocks.Where(b => b.Type == BlockType.Heading).ElementAtOrDefault(index)?.Control is { } heading)
+            heading.BringIntoView(new Rect(0, 0, heading.Bounds.Width, _scrollViewer?.Viewport.Height ?? heading.Bounds.Height));
+    }
 
     /// <summary>Converts the focused paragraph to a heading with the given level.</summary>
     public void ConvertToHeading(int level)

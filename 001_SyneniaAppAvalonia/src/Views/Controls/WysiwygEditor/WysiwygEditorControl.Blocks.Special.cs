@@ -114,7 +114,7 @@ EditableBlock CreateTableBlock(Table table)
                     BorderBrush = GetBrush("BorderDefault"),
                     BorderThickness = new Thickness(1),
                     Background = isHeader
-                        ? SolidColorBrush.Parse("#F0F4FF")
+                        ? GetBrush("AccentBlueSubtle")
                         : Brushes.Transparent,
                     Padding = new Thickness(8, 5),
                     Child = cellContainer

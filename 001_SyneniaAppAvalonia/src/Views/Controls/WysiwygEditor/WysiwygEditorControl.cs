@@ -99,7 +99,7 @@ public partial class WysiwygEditorControl : UserControl
 
 		var cb = new Border
 		{
-			Background = isMermaid ? SolidColorBrush.Parse("#F0F4FF") : SolidColorBrush.Parse("#F5F7FA"),
+			Background = isMermaid ? SolidColorBrush.Parse("#F0F4FF") : GetBrush("CodeBlockBackground"),
 			BorderBrush = isMermaid ? SolidColorBrush.Parse("#C0D0F0") : GetBrush("BorderDefault"),
 			BorderThickness = new Thickness(1),
 			CornerRadius = new CornerRadius(6),
@@ -214,7 +214,7 @@ public partial class WysiwygEditorControl : UserControl
 		{
 			BorderBrush = SolidColorBrush.Parse("#93B5FF"),
 			BorderThickness = new Thickness(3, 0, 0, 0),
-			Background = SolidColorBrush.Parse("#F8FAFF"),
+			Background = GetBrush("AccentBlueSubtle"),
 			Padding = new Thickness(12, 6, 8, 6),
 			Margin = new Thickness(0, 4, 0, 4),
 			CornerRadius = new CornerRadius(0, 6, 6, 0),
