@@ -22,14 +22,6 @@ public class CommandCenterTests
 {
     private static MainWindowViewModel Vm => HeadlessApp.Services.GetRequiredService<MainWindowViewModel>();
 
-    private static MainWindow OpenWindow()
-    {
-        var window = new MainWindow { DataContext = Vm };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
-
     private static object? PageTabContent(MainWindow window) =>
         ((ContentControl)window.FindControl<TabControl>("MainTabs")!.SelectedContent!).Content;
 
@@ -37,7 +29,7 @@ public class CommandCenterTests
     public async Task Start_screen_shows_the_Command_Center_whose_no_agent_notice_opens_Settings()
     {
         var vm = Vm;
-        var window = OpenWindow();
+        var window = ShellTests.OpenWindow();
         var page = Assert.IsType<CommandCenterPage>(PageTabContent(window));
 
         // No CLI agent is on the test run's PATH.
@@ -66,7 +58,7 @@ public class CommandCenterTests
         await engine.StartRunAsync(new RoutineStartRequest("standard-coding-task-deploy", IdeType.Cursor));
         var older = engine.Runs[^1];
         await engine.StartRunAsync(new RoutineStartRequest("standard-coding-task-deploy", IdeType.Windsurf));
-        var window = OpenWindow();
+        var window = ShellTests.OpenWindow();
 
         typeof(MainWindow).GetMethod("JumpToRoutine", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, [older.RoutineId, older.Id]);
         Dispatcher.UIThread.RunJobs();
@@ -82,7 +74,7 @@ public class CommandCenterTests
     public void Choosing_Graph_with_the_Schedules_tab_in_front_shows_the_Graph_page()
     {
         var vm = Vm;
-        var window = OpenWindow();
+        var window = ShellTests.OpenWindow();
         var navigation = window.FindControl<ListBox>("NavigationList")!;
         navigation.SelectedItem = vm.NavigationItems.First(n => n.Page == NavigationPage.Projects);
         window.FindControl<TabControl>("MainTabs")!.SelectedItem = window.FindControl<TabItem>("SchedulerTab");

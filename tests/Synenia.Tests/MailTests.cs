@@ -159,15 +159,6 @@ public class MailTests
         window.Close();
     }
 
-    /// <summary>A left click in the middle of the control, through the window's headless mouse.</summary>
-    internal static void ClickAt(Window window, Control control)
-    {
-        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(at, MouseButton.Left);
-        window.MouseUp(at, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-    }
-
     [AvaloniaFact]
     public async Task Clicked_link_in_an_opened_mail_reaches_the_url_opener()
     {
@@ -185,7 +176,7 @@ public class MailTests
         Dispatcher.UIThread.RunJobs();
 
         var link = page.FindControl<ContentControl>("MessageBodyHost")!.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "notes & changes");
-        ClickAt(window, link);
+        ProjectsTests.Tap(window, link);
         await SettingsTests.WaitForAsync(() => File.Exists(opened));
         Environment.SetEnvironmentVariable("PATH", path);
         Assert.Equal("https://example.test/notes", File.ReadAllText(opened).Trim());
@@ -201,7 +192,7 @@ public class MailTests
         var box = page.FindControl<TextBox>("ComposeBodyBox")!;
         box.Focus();
         (box.SelectionStart, box.SelectionEnd) = (6, 10);
-        ClickAt(window, page.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "B")));
+        ProjectsTests.Tap(window, page.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "B")));
         Assert.Equal("alpha **beta**", vm.Composer.BodyMarkdown);
 
         // Space then types into the body rather than pressing the button again.

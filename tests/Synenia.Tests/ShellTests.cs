@@ -23,7 +23,7 @@ public class ShellTests
 {
     private static MainWindowViewModel Vm => HeadlessApp.Services.GetRequiredService<MainWindowViewModel>();
 
-    private static MainWindow OpenWindow()
+    internal static MainWindow OpenWindow()
     {
         var window = new MainWindow { DataContext = Vm };
         window.Show();

@@ -336,7 +336,7 @@ public class SkillsTests
         var window = new Window { Content = page };
         window.Show();
         Dispatcher.UIThread.RunJobs();
-        MailTests.ClickAt(window, page.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "New skill"));
+        ProjectsTests.Tap(window, page.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "New skill"));
         var dialog = await WaitFor(() => window.OwnedWindows.OfType<NewSkillDialog>().FirstOrDefault());
         var boxes = dialog.GetVisualDescendants().OfType<TextBox>().Where(b => b.TemplatedParent is null).ToList();
         (boxes[0].Text, boxes[1].Text) = ("Weekly digest", "Sums up the week.");
@@ -364,7 +364,7 @@ public class SkillsTests
         var buttons = dialog.GetVisualDescendants().OfType<Button>().ToList();
         async Task Press(string label)
         {
-            MailTests.ClickAt(dialog, buttons.First(b => b.Content as string == label && b.IsEffectivelyVisible));
+            ProjectsTests.Tap(dialog, buttons.First(b => b.Content as string == label && b.IsEffectivelyVisible));
             await SettingsTests.WaitForAsync(() => !import.IsSearchingMcp);
         }
 

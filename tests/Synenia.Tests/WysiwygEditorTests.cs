@@ -197,15 +197,6 @@ public class WysiwygEditorTests
         window.Close();
     }
 
-    /// <summary>The Projects page with the first-start onboarding overlay (opened again by the next window) closed, so the pointer reaches the page.</summary>
-    private static (MainWindow Window, ProjectsPage Page, ProjectsViewModel Vm, string Dir) OpenProject()
-    {
-        var opened = ProjectsTests.Open();
-        ((MainWindowViewModel)opened.Window.DataContext!).Onboarding.IsOpen = false;
-        Dispatcher.UIThread.RunJobs();
-        return opened;
-    }
-
     /// <summary>Clicks a text box at the given character, with the modifiers held.</summary>
     private static void ClickAt(Window window, TextBox tb, int index, RawInputModifiers modifiers)
     {
@@ -220,7 +211,7 @@ public class WysiwygEditorTests
     [AvaloniaFact]
     public void A_cs_tab_draws_its_text_with_line_numbers()
     {
-        var (window, page, vm, dir) = OpenProject();
+        var (window, page, vm, dir) = ProjectsTests.Open();
         vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "Program.cs"));
         Dispatcher.UIThread.RunJobs();
 
@@ -233,7 +224,7 @@ public class WysiwygEditorTests
     [AvaloniaFact]
     public void Outline_click_scrolls_the_note_and_a_preview_link_opens_its_note()
     {
-        var (window, page, vm, dir) = OpenProject();
+        var (window, page, vm, dir) = ProjectsTests.Open();
         File.WriteAllText(Path.Combine(dir, "long.md"), "[Beta](beta.md)\n\n" + string.Concat(Enumerable.Range(1, 60).Select(i => $"Line {i}\n\n")) + "## End\n");
         vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "long.md"));
         vm.TogglePreviewCommand.Execute(null);
@@ -263,7 +254,7 @@ public class WysiwygEditorTests
     [AvaloniaFact]
     public void Typing_brackets_closes_them_and_ctrl_click_on_a_wiki_link_opens_the_note()
     {
-        var (window, page, vm, dir) = OpenProject();
+        var (window, page, vm, dir) = ProjectsTests.Open();
         vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "alpha.md"));
         Dispatcher.UIThread.RunJobs();
         var editor = page.FindControl<WysiwygEditorControl>("WysiwygEditorView")!;
