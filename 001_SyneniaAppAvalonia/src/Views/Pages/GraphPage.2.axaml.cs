@@ -33,9 +33,9 @@ public partial class GraphPage : UserControl
 
     /// <summary>
     /// Reloads at most once per cooldown: a change within it is taken up by one reload when it ends.
-    /// The watcher raises its events on a worker thread, so the work is posted to the UI thread.
+    /// The watcher raises its events on a worker thread, so the work is posted to the page's own dispatcher.
     /// </summary>
-    private void OnProjectFileChanged(object sender, System.IO.FileSystemEventArgs e) => Dispatcher.UIThread.Post(() =>
+    private void OnProjectFileChanged(object sender, System.IO.FileSystemEventArgs e) => Dispatcher.Post(() =>
     {
         if (_liveReloadPending) return;
         _liveReloadPending = true;
