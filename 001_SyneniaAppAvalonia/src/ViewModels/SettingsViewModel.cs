@@ -1,9 +1,9 @@
 using Avalonia;
-using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog.Events;
+using Synenia.App.Core.Abstractions;
 using Synenia.App.Core.Services;
 
 namespace Synenia.App.Avalonia.ViewModels;
@@ -25,8 +25,8 @@ public partial class SettingsViewModel : ObservableObject
         _mailgunSender = _config?.GetSetting("Mailgun:Sender") ?? "";
         _consoleLoggingEnabled = bool.TryParse(_config?.GetSetting("Logging:ConsoleEnabled"), out var console) && console;
         _minLogLevel = _config?.GetSetting("Logging:MinLevel") ?? nameof(LogEventLevel.Information);
-        if (_updates != null)
-            _updates.UpdateStatusChanged += status => Dispatcher.UIThread.Post(() => UpdateStatusText = status);
+        if (_updates != null && services?.GetService<IDispatcherService>() is { } dispatcher)
+            _updates.UpdateStatusChanged += status => dispatcher.RunOnUI(() => UpdateStatusText = status);
     }
 
     [ObservableProperty]
