@@ -86,4 +86,63 @@ public class CommandCenterTests
         Assert.IsType<GraphPage>(PageTabContent(window));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void A_click_on_the_highlighted_navigation_item_or_on_Open_settings_shows_that_page()
+    {
+        var vm = Vm;
+        var window = ShellTests.OpenWindow();
+        var navigation = window.FindControl<ListBox>("NavigationList")!;
+        Control Item(NavigationPage page) => navigation.ContainerFromItem(vm.NavigationItems.First(n => n.Page == page))!;
+        vm.Onboarding.IsOpen = false;
+        // At start Projects is highlighted while the Command Center is shown.
+        Assert.Equal(NavigationPage.Projects, vm.SelectedNavigationItem?.Page);
+        Assert.IsType<CommandCenterPage>(PageTabContent(window));
+
+        ProjectsTests.Tap(window, Item(NavigationPage.Projects));
+        Assert.IsType<ProjectsPage>(PageTabContent(window));
+
+        // Settings is the selected item while the Command Center tab is in front.
+        ProjectsTests.Tap(window, Item(NavigationPage.Settings));
+        var tabs = window.FindControl<TabControl>("MainTabs")!;
+        tabs.SelectedItem = window.FindControl<TabItem>("CommandCenterTab");
+        Dispatcher.UIThread.RunJobs();
+        var view = Assert.IsType<CommandCenterView>(tabs.SelectedContent);
+        ProjectsTests.Tap(window, view.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, L.GetString("CommandCenter_NoAgentsOpenSettings"))));
+        Assert.Same(window.FindControl<TabItem>("PageTab"), tabs.SelectedItem);
+        Assert.IsType<SettingsPage>(PageTabContent(window));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task An_agent_found_by_the_onboardings_Refresh_status_is_listed_in_the_Command_Center_at_once()
+    {
+        var vm = Vm;
+        var window = ShellTests.OpenWindow();
+        if (!vm.Onboarding.IsOpen) vm.OpenOnboardingCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var bin = Directory.CreateTempSubdirectory("cli-bin").FullName;
+        var path = Environment.GetEnvironmentVariable("PATH");
+        try
+        {
+            // Claude Code is installed while the onboarding is open.
+            var claude = Path.Combine(bin, "claude");
+            File.WriteAllText(claude, "#!/bin/sh\n");
+            File.SetUnixFileMode(claude, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            ProjectsTests.Tap(window, window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, L.GetString("Onb_Cli_Refresh"))));
+            for (var i = 0; i < 50 && vm.CommandCenter.CliAgents.Count == 0; i++)
+            {
+                await Task.Delay(100);
+                Dispatcher.UIThread.RunJobs();
+            }
+            Assert.Equal("Claude Code", Assert.Single(vm.CommandCenter.CliAgents));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(bin, recursive: true);
+            window.Close();
+        }
+    }
 }

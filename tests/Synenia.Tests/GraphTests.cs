@@ -139,7 +139,8 @@ public class GraphTests
         {
             var (window, page) = Open(vm);
             var view = page.FindControl<GraphViewControl>("GraphView")!;
-            File.WriteAllText(Path.Combine(vm.Sidebar.CurrentProjectPath, "epsilon.md"), "elderberries, see [[alpha]]");
+            // A .txt note: the watcher follows every note type the graph indexes, not only .md.
+            File.WriteAllText(Path.Combine(vm.Sidebar.CurrentProjectPath, "epsilon.txt"), "elderberries, see [[alpha]]");
             for (var i = 0; i < 50 && !Drawn(view).Any(n => n.Id == "epsilon"); i++)
             {
                 await Task.Delay(100);

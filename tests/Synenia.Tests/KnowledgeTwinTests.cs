@@ -123,6 +123,9 @@ public class KnowledgeTwinTests
         var routine = Path.Combine(Get<ConfigurationService>().StoragePath, "routines", "on-new-entity.json");
         Directory.CreateDirectory(Path.GetDirectoryName(routine)!);
         File.WriteAllText(routine, """{"id":"on-new-entity","name":"On new entity","version":"1.0","description":"","trigger":"graph.entity.created","steps":[]}""");
+        // A null trigger counts as manual, as a missing one does.
+        var manual = Path.Combine(Path.GetDirectoryName(routine)!, "null-trigger.json");
+        File.WriteAllText(manual, """{"id":"null-trigger","name":"Null trigger","version":"1.0","description":"","trigger":null,"steps":[]}""");
         try
         {
             var vm = new TwinInspectorViewModel(await OpenProject(), Get<IndexingService>(), Get<IDispatcherService>(), Get<ConfigurationService>(), Get<RoutineEngine>());
@@ -136,6 +139,7 @@ public class KnowledgeTwinTests
         finally
         {
             File.Delete(routine);
+            File.Delete(manual);
         }
     }
 

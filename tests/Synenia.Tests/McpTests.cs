@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Text.Json;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Core.Models.Mcp;
@@ -12,14 +14,35 @@ namespace Synenia.Tests;
 public sealed class McpTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("mcp-tests").FullName;
-    private readonly MainWindowViewModel _vm = HeadlessApp.Services.GetRequiredService<MainWindowViewModel>();
-    private readonly McpServerService _server = HeadlessApp.Services.GetRequiredService<McpServerService>();
-    private readonly McpClientService _client = HeadlessApp.Services.GetRequiredService<McpClientService>();
+    // Resolved on first use, so a test can leave a servers file behind before the app reads it.
+    private MainWindowViewModel _vm => HeadlessApp.Services.GetRequiredService<MainWindowViewModel>();
+    private McpServerService _server => HeadlessApp.Services.GetRequiredService<McpServerService>();
+    private McpClientService _client => HeadlessApp.Services.GetRequiredService<McpClientService>();
 
     public void Dispose()
     {
         _vm.McpServerEnabled = false;
         Directory.Delete(_dir, recursive: true);
+    }
+
+    [AvaloniaFact]
+    public async Task Saved_servers_are_listed_in_the_settings_at_start_while_the_client_is_off()
+    {
+        var config = HeadlessApp.Services.GetRequiredService<ConfigurationService>();
+        config.McpClientEnabled = false;
+        // An earlier run saved a server to mcp_servers.json.
+        await new McpClientService(config).AddServerAsync("saved", new McpClientServerEntry { Enabled = false, Command = "true" });
+        try
+        {
+            var window = SettingsDefectsTests.OpenSettings(SettingsCategory.McpServers);
+            var list = window.GetVisualDescendants().OfType<ItemsControl>().Single(i => i.Name == "McpServerList");
+            Assert.Equal("saved", Assert.Single(list.Items.Cast<McpClientServerStatus>()).Name);
+            window.Close();
+        }
+        finally
+        {
+            await _client.RemoveServerAsync("saved");
+        }
     }
 
     [AvaloniaFact]

@@ -22,7 +22,7 @@ public class SettingsDefectsTests
 {
     private static MainWindowViewModel Vm => HeadlessApp.Services.GetRequiredService<MainWindowViewModel>();
 
-    private static MainWindow OpenSettings(SettingsCategory category)
+    internal static MainWindow OpenSettings(SettingsCategory category)
     {
         var window = new MainWindow { DataContext = Vm };
         window.Show();

@@ -505,7 +505,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
     private void NavigateToSettings()
     {
         // Switch sidebar to Settings nav item
-        SelectedNavigationItem = NavigationItems.FirstOrDefault(n => n.Page == NavigationPage.Settings);
+        NavigateToNavItem(NavigationItems.FirstOrDefault(n => n.Page == NavigationPage.Settings));
     }
 
     // ── PDF Signing Requests ──
@@ -605,7 +605,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
     private void NavigateToNavItem(NavigationItem? item)
     {
         if (item == null) return;
-        SelectedNavigationItem = item;
+        // The item already selected raises no selection change, so its page is shown again here.
+        if (SelectedNavigationItem == item)
+            OnSelectedNavigationItemChanged(item);
+        else
+            SelectedNavigationItem = item;
+        // Raised even when the page is unchanged, so the page tab comes to the front.
+        OnPropertyChanged(nameof(CurrentPageView));
     }
 
     [RelayCommand]

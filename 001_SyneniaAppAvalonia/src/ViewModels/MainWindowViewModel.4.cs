@@ -275,8 +275,15 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
     }
 
     /// <summary>Lazily resolved onboarding ViewModel</summary>
-    public OnboardingViewModel Onboarding =>
-        _onboarding ??= _serviceProvider.GetRequiredService<OnboardingViewModel>();
+    public OnboardingViewModel Onboarding => _onboarding ??= CreateOnboarding();
+
+    /// <summary>Agents the onboarding finds show in the Command Center at once.</summary>
+    private OnboardingViewModel CreateOnboarding()
+    {
+        var onboarding = _serviceProvider.GetRequiredService<OnboardingViewModel>();
+        onboarding.CliStatusRefreshed += RefreshCommandCenterAgents;
+        return onboarding;
+    }
 
     /// <summary>Profile settings ViewModel (display name, organization, URL, credentials)</summary>
     public ProfileSettingsViewModel ProfileSettings =>

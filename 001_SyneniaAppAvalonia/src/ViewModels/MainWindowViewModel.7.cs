@@ -273,6 +273,7 @@ public partial class MainWindowViewModel : ObservableObject
         _config.ClaudeCodePath = string.IsNullOrWhiteSpace(value) ? null : value;
         // Auto-detect availability
         IsClaudeCodeDetected = CliAgentDetector.IsAvailable(value, "claude");
+        RefreshCommandCenterAgents();
         // The status line shows the version the tool reports for the new path.
         _ = DetectCliCapabilitiesAsync();
     }
@@ -289,6 +290,7 @@ public partial class MainWindowViewModel : ObservableObject
         // availability is checked again on every edit.
         _config.GeminiCliPath = string.IsNullOrWhiteSpace(value) ? null : value;
         IsGeminiCliDetected = CliAgentDetector.IsAvailable(value, "gemini");
+        RefreshCommandCenterAgents();
         _ = DetectCliCapabilitiesAsync();
     }
 
@@ -302,6 +304,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         _config.OpenCodePath = string.IsNullOrWhiteSpace(value) ? null : value;
         IsOpenCodeDetected = CliAgentDetector.IsAvailable(value, "opencode");
+        RefreshCommandCenterAgents();
     }
 
     /// <summary>
@@ -314,6 +317,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         _config.AiderPath = string.IsNullOrWhiteSpace(value) ? null : value;
         IsAiderDetected = CliAgentDetector.IsAvailable(value, "aider");
+        RefreshCommandCenterAgents();
     }
 
     /// <summary>
@@ -326,6 +330,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         _config.ClinePath = string.IsNullOrWhiteSpace(value) ? null : value;
         IsClineDetected = CliAgentDetector.IsAvailable(value, "cline");
+        RefreshCommandCenterAgents();
     }
 
     /// <summary>
@@ -338,6 +343,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         _config.ContinuePath = string.IsNullOrWhiteSpace(value) ? null : value;
         IsContinueDetected = CliAgentDetector.IsAvailable(value, "continue");
+        RefreshCommandCenterAgents();
     }
 
     /// <summary>
@@ -350,6 +356,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         _config.CursorAgentPath = string.IsNullOrWhiteSpace(value) ? null : value;
         IsCursorAgentDetected = CliAgentDetector.IsAvailable(value, "cursor-agent");
+        RefreshCommandCenterAgents();
     }
 
     /// <summary>
@@ -362,6 +369,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         _config.CodexCliPath = string.IsNullOrWhiteSpace(value) ? null : value;
         IsCodexCliDetected = CliAgentDetector.IsAvailable(value, "codex");
+        RefreshCommandCenterAgents();
     }
 
     /// <summary>
@@ -374,6 +382,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         _config.OpenClawPath = string.IsNullOrWhiteSpace(value) ? null : value;
         IsOpenClawDetected = CliAgentDetector.IsAvailable(value, "openclaw");
+        RefreshCommandCenterAgents();
     }
 
     /// <summary>

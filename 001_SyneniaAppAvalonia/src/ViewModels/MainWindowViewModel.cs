@@ -215,6 +215,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable,
         McpServerEnabled = _config.McpServerEnabled;
         McpServerPort = _config.McpServerPort.ToString();
         McpClientEnabled = _config.McpClientEnabled;
+        // A stored false is no change and runs no handler, so the saved servers are listed here.
+        if (!McpClientEnabled) UpdateMcpClientStatus();
 
         // Computer Use settings
         InitComputerUseSettings();

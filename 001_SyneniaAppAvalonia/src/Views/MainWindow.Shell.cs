@@ -32,6 +32,12 @@ public partial class MainWindow : Window
         Opened += (_, _) => _ = (DataContext as Synenia.App.Avalonia.ViewModels.MainWindowViewModel)?.SkillScheduler;
         CommandPaletteList.ItemTemplate = new FuncDataTemplate<CommandPaletteItem>((_, _) => (Control)XamlClosure_25.Build_10(null!));
         OnboardingCliList.ItemTemplate = new FuncDataTemplate<OnboardingCliTool>((_, _) => (Control)XamlClosure_25.Build_15(null!));
+        // A click on the item already selected changes no selection, so every click shows its item's page.
+        NavigationList.AddHandler(TappedEvent, (_, e) =>
+        {
+            if ((e.Source as Control)?.DataContext is NavigationItem item)
+                (DataContext as MainWindowViewModel)?.NavigateToNavItemCommand.Execute(item);
+        }, handledEventsToo: true);
         CommandPaletteInput.KeyDown += OnCommandPaletteKeyDown;
         CommandPaletteList.Tapped += (_, _) => (DataContext as MainWindowViewModel)?.CommandPaletteConfirmCommand.Execute(null);
         Opened += OnOpenedSizeToScreen;

@@ -6,7 +6,7 @@ namespace Synenia.App.Core.Services;
 /// <summary>Resolves [[WikiLinks]] between the project's notes and caches them for the graph.</summary>
 public partial class WikiLinkService
 {
-    private static readonly string[] NoteExtensions = { ".md", ".markdown", ".txt" };
+    public static readonly string[] NoteExtensions = { ".md", ".markdown", ".txt" };
     private readonly ConfigurationService _config;
     private readonly ConcurrentDictionary<string, (DateTime Modified, List<string> Links)> _cache = new(StringComparer.Ordinal);
 

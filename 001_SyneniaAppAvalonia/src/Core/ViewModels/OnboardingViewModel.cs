@@ -20,6 +20,9 @@ public partial class OnboardingViewModel : ObservableObject
 
     public event Action<string>? NavigateToSettingsCategoryRequested;
 
+    /// <summary>Raised when the CLI tools are looked up again and when onboarding finishes.</summary>
+    public event Action? CliStatusRefreshed;
+
     public OnboardingViewModel(ConfigurationService config) => _config = config;
 
     /// <summary>The CLI assistants of the AI-assistants step; Exe is the name looked up on PATH.</summary>
@@ -48,6 +51,7 @@ public partial class OnboardingViewModel : ObservableObject
     {
         IsOpen = false;
         _config.UpdateSetting(CompletedKey, "true");
+        CliStatusRefreshed?.Invoke();
     }
 
     [RelayCommand]
@@ -60,6 +64,7 @@ public partial class OnboardingViewModel : ObservableObject
             tool.Description = L.GetString(tool.DescriptionKey);
             tool.StatusLabel = path ?? L.GetString("Standalone_CliNotFound");
         }
+        CliStatusRefreshed?.Invoke();
     }
 
     [RelayCommand]

@@ -72,7 +72,7 @@ public partial class TwinInspectorViewModel : ObservableObject
     private void RefreshLive()
     {
         ActiveRoutineCount = _routines.Routines.Count(r => _routines.IsRunning(r.Id));
-        GraphRoutineCount = _routines.Routines.Count(r => r.Trigger.StartsWith("graph.", StringComparison.OrdinalIgnoreCase));
+        GraphRoutineCount = _routines.Routines.Count(r => r.Trigger?.StartsWith("graph.", StringComparison.OrdinalIgnoreCase) == true);
         // The configured mail and Slack accounts are the sources synchronised into the workspace.
         SyncSources.Clear();
         foreach (var a in MailAccountsViewModel.Load(_config))

@@ -17,13 +17,14 @@ public partial class GraphPage : UserControl
 {
     private static readonly TimeSpan LiveReloadCooldown = TimeSpan.FromMilliseconds(1200);
 
-    /// <summary>Watches the open project's Markdown files, so a note added, changed, renamed or deleted shows in the graph.</summary>
+    /// <summary>Watches the open project's note files (the types the graph indexes), so a note added, changed, renamed or deleted shows in the graph.</summary>
     private void WatchProject(string? path)
     {
         _projectWatcher?.Dispose();
         _projectWatcher = null;
         if (string.IsNullOrEmpty(path) || !System.IO.Directory.Exists(path)) return;
-        _projectWatcher = new System.IO.FileSystemWatcher(path, "*.md") { IncludeSubdirectories = true };
+        _projectWatcher = new System.IO.FileSystemWatcher(path) { IncludeSubdirectories = true };
+        foreach (var extension in WikiLinkService.NoteExtensions) _projectWatcher.Filters.Add("*" + extension);
         _projectWatcher.Created += OnProjectFileChanged;
         _projectWatcher.Changed += OnProjectFileChanged;
         _projectWatcher.Deleted += OnProjectFileChanged;
