@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -88,6 +89,52 @@ public class SettingsDefectsTests
             window.FindControl<ComboBox>("OnboardingLanguage")!.SelectedIndex = 3;
             Dispatcher.UIThread.RunJobs();
             Assert.Equal("es", LanguageBox().SelectedItem);
+        }
+        finally
+        {
+            Vm.SelectedLanguageIndex = before;
+            window.Close();
+        }
+    }
+
+    private static void SelectLanguage(string code)
+    {
+        ShownPanel().GetVisualDescendants().OfType<FlatDropdown>().Single(d => d.ItemsSource == Vm.Settings.LocaleOptions).SelectedItem = code;
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void A_language_switch_swaps_the_strings_in_one_step_and_keeps_English_for_keys_the_language_lacks()
+    {
+        var before = Vm.SelectedLanguageIndex;
+        var window = OpenSettings(SettingsCategory.General);
+        var notifications = 0;
+        void Count(object? sender, ResourcesChangedEventArgs e) => notifications++;
+        Application.Current!.ResourcesChanged += Count;
+        try
+        {
+            SelectLanguage("it");
+            Assert.InRange(notifications, 1, 2); // the old strings leave and the new arrive, not one per string
+            Assert.Equal(AvaloniaLocalizationService.AllStrings["it"]["Nav_Projects"], window.FindResource("Nav_Projects"));
+            Assert.Equal(AvaloniaLocalizationService.AllStrings["en"]["Settings_Cat_SpeechToText"], window.FindResource("Settings_Cat_SpeechToText"));
+        }
+        finally
+        {
+            Application.Current!.ResourcesChanged -= Count;
+            Vm.SelectedLanguageIndex = before;
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public void The_category_list_follows_a_language_switch()
+    {
+        var before = Vm.SelectedLanguageIndex;
+        var window = OpenSettings(SettingsCategory.General);
+        try
+        {
+            SelectLanguage("it");
+            Assert.Contains(Page.FindControl<ListBox>("CategoryList")!.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Generale");
         }
         finally
         {

@@ -10,7 +10,7 @@ namespace Synenia.App.Avalonia.Services;
 /// Avalonia implementation of ILocalizationProvider.
 ///
 /// Design: strings are stored in plain Dictionary<string,string> instances
-/// (one per language) and copied into the application resources.
+/// (one per language) and copied into a dictionary merged into the application resources.
 ///
 /// The provider is wired into L (the static localization bridge).
 /// </summary>
@@ -30,6 +30,8 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
     private readonly ConfigurationService _config;
     private string _currentLanguage;
     private Dictionary<string, string> _strings = new();
+    // Shared by every instance, so a later instance replaces the strings an earlier one put in place.
+    private static global::Avalonia.Controls.ResourceDictionary? _resources;
 
     public string CurrentLanguage => _currentLanguage;
 
@@ -96,10 +98,18 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         if (app is null) return;
 
         // English is written first, so a key missing from the active language shows its English
-        // text, as GetString does. Keys are never removed.
+        // text, as GetString does. The strings fill a dictionary of their own that replaces the
+        // previous one in the merged dictionaries, so the window is notified of the swap, not of
+        // every string.
+        var strings = new global::Avalonia.Controls.ResourceDictionary();
         foreach (var kv in _englishFallback.Concat(_strings))
         {
-            app.Resources[kv.Key] = kv.Value;
+            strings[kv.Key] = kv.Value;
         }
+        var merged = app.Resources.MergedDictionaries;
+        var index = merged.IndexOf(_resources!);
+        if (index < 0) merged.Add(strings);
+        else merged[index] = strings;
+        _resources = strings;
     }
 }

@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
-using Synenia.App.Core.Abstractions;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Avalonia.Views.Dialogs;
 using Synenia.App.Core.Services.RestApi;
@@ -24,8 +23,14 @@ public partial class SettingsPage : UserControl
     public SettingsPage()
     {
         InitializeComponent();
+        // Each label follows the language resources, so a language switch renames the list as it
+        // does the rest of the page.
         CategoryList.ItemTemplate = new FuncDataTemplate<SettingsCategory>((category, _) =>
-            new TextBlock { Text = L.GetString("Settings_Cat_" + category) is var label && !label.StartsWith('[') ? label : category.ToString() });
+        {
+            var text = new TextBlock();
+            text.Bind(TextBlock.TextProperty, text.GetResourceObservable("Settings_Cat_" + category, label => label as string ?? category.ToString()));
+            return text;
+        });
 
         // The list templates are the page's own builders; their command bindings climb to the
         // enclosing ItemsControl or to this page.
