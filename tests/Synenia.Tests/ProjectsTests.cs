@@ -3,14 +3,17 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaEdit;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Synenia.App.Avalonia.Services;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Avalonia.Views;
 using Synenia.App.Avalonia.Views.Controls;
+using Synenia.App.Avalonia.Views.Controls.WysiwygEditor;
 using Synenia.App.Avalonia.Views.Pages;
 using Synenia.App.Core.Models;
 using Synenia.App.Core.ViewModels;
@@ -249,6 +252,47 @@ public class ProjectsTests
         await SettingsTests.WaitForAsync(() => File.ReadAllText(path) != json);
         Assert.True(JToken.DeepEquals(JToken.Parse(json), JToken.Parse(File.ReadAllText(path))), File.ReadAllText(path));
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_canvas_board_with_a_group_negative_positions_and_a_link_shows_every_card()
+    {
+        var (window, page, vm, dir) = Open();
+        var path = Path.Combine(dir, "groups.canvas");
+        File.WriteAllText(path, ("{'nodes':[{'id':'t','type':'text','text':'Inside','x':-300,'y':-200,'width':200,'height':80},"
+            + "{'id':'l','type':'link','url':'https://example.org','x':0,'y':0,'width':200,'height':80},"
+            + "{'id':'g','type':'group','label':'Ideas','x':-340,'y':-260,'width':600,'height':400}],'edges':[]}").Replace('\'', '"'));
+        vm.OpenFileByPathCommand.Execute(path);
+        Dispatcher.UIThread.RunJobs();
+        var cards = page.FindControl<CanvasViewControl>("CanvasView")!.GetVisualDescendants().OfType<Canvas>().First().Children.OfType<Border>().ToList();
+        Assert.All(cards, c => Assert.True(Canvas.GetLeft(c) >= 0 && Canvas.GetTop(c) >= 0));
+        Assert.Equal(["Ideas", "Inside", "https://example.org"], cards.Select(c => ((TextBlock)c.Child!).Text));
+        Assert.Null(cards[0].Background);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_switch_to_dark_from_the_palette_recolours_the_tree_names_and_the_open_note()
+    {
+        var (window, page, vm, dir) = Open();
+        vm.OpenFileByPathCommand.Execute(Path.Combine(dir, "beta.md"));
+        try
+        {
+            window.KeyPress(Key.P, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.P, "P");
+            Dispatcher.UIThread.RunJobs();
+            window.KeyTextInput("dark");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            Dispatcher.UIThread.RunJobs();
+            var name = page.FindControl<TreeView>("FileTreeView")!.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "alpha.md");
+            var heading = page.FindControl<WysiwygEditorControl>("WysiwygEditorView")!.GetVisualDescendants().OfType<TextBox>().First(t => t.Text == "Beta");
+            Assert.Equal(Color.Parse("#E6EDF3"), ((ISolidColorBrush)name.Foreground!).Color);
+            Assert.Equal(Color.Parse("#E6EDF3"), ((ISolidColorBrush)heading.Foreground!).Color);
+        }
+        finally
+        {
+            ((MainWindowViewModel)window.DataContext!).SelectedThemeIndex = (int)ThemeMode.Light;
+            window.Close();
+        }
     }
 
     [AvaloniaFact]

@@ -20,6 +20,9 @@ public class CanvasCard
     [JsonProperty("height")] public double Height { get; set; } = 120;
     [JsonProperty("text", NullValueHandling = NullValueHandling.Ignore)] public string? Text { get; set; }
     [JsonProperty("file", NullValueHandling = NullValueHandling.Ignore)] public string? LinkedFilePath { get; set; }
+    [JsonProperty("type", NullValueHandling = NullValueHandling.Ignore)] public string? Type { get; set; }
+    [JsonProperty("label", NullValueHandling = NullValueHandling.Ignore)] public string? Label { get; set; }
+    [JsonProperty("url", NullValueHandling = NullValueHandling.Ignore)] public string? Url { get; set; }
     [JsonExtensionData] public Dictionary<string, JToken> OtherFields { get; set; } = new();
 }
 

@@ -63,7 +63,9 @@ public partial class ProjectsPage : UserControl
             };
             nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
             nameText.Bind(TextBlock.FontWeightProperty, new Binding("IsActive") { Converter = BoolToFontWeightConverter.Instance });
-            nameText.Bind(TextBlock.ForegroundProperty, new Binding("IsActive") { Converter = BoolToAccentForegroundConverter.Instance });
+            var nameForeground = nameText.Bind(TextBlock.ForegroundProperty, new Binding("IsActive") { Converter = BoolToAccentForegroundConverter.Instance });
+            // The converter picks the brush of the current theme, so it runs again when the theme changes.
+            nameText.ActualThemeVariantChanged += (_, _) => nameForeground.UpdateTarget();
             infoGrid.Children.Add(nameText);
 
             var detailsPanel = new StackPanel
