@@ -177,7 +177,7 @@ public class MailTests
 
         var link = page.FindControl<ContentControl>("MessageBodyHost")!.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "notes & changes");
         ProjectsTests.Tap(window, link);
-        await SettingsTests.WaitForAsync(() => File.Exists(opened));
+        await SettingsTests.WaitForAsync(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0);
         Environment.SetEnvironmentVariable("PATH", path);
         Assert.Equal("https://example.test/notes", File.ReadAllText(opened).Trim());
         window.Close();

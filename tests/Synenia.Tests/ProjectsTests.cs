@@ -249,7 +249,8 @@ public class ProjectsTests
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(page.FindControl<CanvasViewControl>("CanvasView")!.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Hello board");
         Tap(window, page.FindControl<Button>("SaveCanvasButton")!);
-        await SettingsTests.WaitForAsync(() => File.ReadAllText(path) != json);
+        // The save writes asynchronously, so the file may be read while it is still empty.
+        await SettingsTests.WaitForAsync(() => File.ReadAllText(path) is var saved && saved != json && saved.TrimEnd().EndsWith('}'));
         Assert.True(JToken.DeepEquals(JToken.Parse(json), JToken.Parse(File.ReadAllText(path))), File.ReadAllText(path));
         window.Close();
     }
