@@ -277,11 +277,16 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
     /// <summary>Lazily resolved onboarding ViewModel</summary>
     public OnboardingViewModel Onboarding => _onboarding ??= CreateOnboarding();
 
-    /// <summary>Agents the onboarding finds show in the Command Center at once.</summary>
+    /// <summary>Agents the onboarding finds show in the settings, the status line and the Command Center at once, as after a path edit.</summary>
     private OnboardingViewModel CreateOnboarding()
     {
         var onboarding = _serviceProvider.GetRequiredService<OnboardingViewModel>();
-        onboarding.CliStatusRefreshed += RefreshCommandCenterAgents;
+        onboarding.CliStatusRefreshed += () =>
+        {
+            RefreshCliDetection();
+            RefreshCommandCenterAgents();
+            _ = DetectCliCapabilitiesAsync();
+        };
         return onboarding;
     }
 
