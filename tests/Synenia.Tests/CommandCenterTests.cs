@@ -115,7 +115,7 @@ public class CommandCenterTests
     }
 
     [AvaloniaFact]
-    public async Task An_agent_found_by_the_onboardings_Refresh_status_is_listed_in_the_Command_Center_at_once()
+    public async Task An_agent_found_by_the_onboardings_Refresh_status_is_listed_in_the_Command_Center_and_the_settings_at_once()
     {
         var vm = Vm;
         var window = ShellTests.OpenWindow();
@@ -127,7 +127,7 @@ public class CommandCenterTests
         {
             // Claude Code is installed while the onboarding is open.
             var claude = Path.Combine(bin, "claude");
-            File.WriteAllText(claude, "#!/bin/sh\n");
+            File.WriteAllText(claude, "#!/bin/sh\necho 9.9.9\n");
             File.SetUnixFileMode(claude, UnixFileMode.UserRead | UnixFileMode.UserExecute);
             Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
             ProjectsTests.Tap(window, window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, L.GetString("Onb_Cli_Refresh"))));
@@ -137,6 +137,11 @@ public class CommandCenterTests
                 Dispatcher.UIThread.RunJobs();
             }
             Assert.Equal("Claude Code", Assert.Single(vm.CommandCenter.CliAgents));
+            // Settings > AI & Connections shows it as detected, and the status line names it with its version.
+            vm.NavigateToSettingsCategoryByName(nameof(SettingsCategory.Connection));
+            var shown = () => Assert.IsType<SettingsPage>(vm.CurrentPageView).GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+            await SettingsTests.WaitForAsync(() => shown().Contains("Available: Claude Code 9.9.9"));
+            Assert.Contains("detected", shown());
         }
         finally
         {

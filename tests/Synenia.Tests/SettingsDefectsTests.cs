@@ -222,33 +222,6 @@ public class SettingsDefectsTests
     }
 
     [AvaloniaFact]
-    public async Task An_agent_the_onboarding_finds_shows_as_detected_with_its_version_in_the_status_line()
-    {
-        var window = OpenSettings(SettingsCategory.Connection);
-        if (!Vm.Onboarding.IsOpen) Vm.OpenOnboardingCommand.Execute(null);
-        Dispatcher.UIThread.RunJobs();
-        var bin = Directory.CreateTempSubdirectory("s31-bin").FullName;
-        var path = Environment.GetEnvironmentVariable("PATH");
-        try
-        {
-            var claude = Path.Combine(bin, "claude");
-            File.WriteAllText(claude, "#!/bin/sh\necho 9.9.9\n");
-            File.SetUnixFileMode(claude, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-            ProjectsTests.Tap(window, window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, L.GetString("Onb_Cli_Refresh"))));
-            var texts = () => ShownPanel().GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
-            await SettingsTests.WaitForAsync(() => texts().Contains("Available: Claude Code 9.9.9"));
-            Assert.Contains("detected", texts());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-            Directory.Delete(bin, recursive: true);
-            window.Close();
-        }
-    }
-
-    [AvaloniaFact]
     public void The_color_mode_box_reads_in_the_language_switched_to()
     {
         var before = Vm.SelectedLanguageIndex;
