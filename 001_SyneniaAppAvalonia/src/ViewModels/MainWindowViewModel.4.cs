@@ -223,8 +223,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IRecip
     {
         if (_projectsVm == null || tab == null) return;
         await _projectsVm.CloseTabCommand.ExecuteAsync(tab);
-        // Re-publish HasOpenTabs since it depends on collection count
-        OnPropertyChanged(nameof(HasOpenTabs));
+        // Re-publish tab-derived properties since they depend on collection count and active tab
+        NotifyTabsChanged();
     }
 
     internal void NotifyTabsChanged()
