@@ -272,7 +272,7 @@ public partial class WysiwygEditorControl : UserControl
         findItems.Children.Add(FindNextBtn);
 
         FindCloseBtn = CreateIconButton<Button>(scope, "FindCloseBtn", "Find_Close", 26, 26, new Thickness(4),
-            CreateIcon(11, "M6 4l6 6m0-6l-6 6", "TextSecondary"));
+            CreateIcon(11, "M19 6.41 17.59 5 12 10.59 6.41 5 5 6.41 10.59 12 5 17.59 6.41 19 12 13.41 17.59 19 19 17.59 13.41 12 19 6.41Z", "TextSecondary"));
         findItems.Children.Add(FindCloseBtn);
 
         FindBar = CreateCard(scope, "FindBar");
