@@ -290,6 +290,9 @@ public class WysiwygEditorTests
             cells[3].Text = "3";
             Dispatcher.UIThread.RunJobs();
             Assert.EndsWith("| A | B |\n|:-------|-------:|\n| 1 | 3 |\n", editor.Text);
+            cells[2].Text = "a|b";
+            Dispatcher.UIThread.RunJobs();
+            Assert.EndsWith("| A | B |\n|:-------|-------:|\n| a\\|b | 3 |\n", editor.Text);
 
             Blocks(editor)[0].Editor!.Focus();
             window.KeyPress(Key.F, RawInputModifiers.Control, PhysicalKey.F, "f");

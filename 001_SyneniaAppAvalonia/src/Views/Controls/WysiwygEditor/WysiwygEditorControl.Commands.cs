@@ -38,7 +38,7 @@ public partial class WysiwygEditorControl
         {
             // Removes bullet markers and leading indentation, so every line ends up at the top
             // level of the new list.
-            var line = lines[i].TrimStart('-', '*', ' ', '\t');
+            var line = Regex.Replace(lines[i], @"^[ \t]*(?:[-*+](?:[ \t]+|$))?", "");
             // Strips an existing "N. " prefix so converting an ordered list again renumbers it
             // instead of stacking numbers: "3. foo" on the first line becomes "1. foo".
             line = Regex.Replace(line, @"^\d+\.\s*", ""); // remove existing number
@@ -177,7 +177,7 @@ public partial class WysiwygEditorControl
         var header = data[0];
         sb.Append("|");
         for (int c = 0; c < colCount; c++)
-            sb.Append($" {(c < header.Count ? header[c] : "")} |");
+            sb.Append($" {(c < header.Count ? EscapeTableCell(header[c]) : "")} |");
         sb.AppendLine();
 
         // Separator
@@ -197,11 +197,16 @@ public partial class WysiwygEditorControl
         {
             sb.Append("|");
             for (int c = 0; c < colCount; c++)
-                sb.Append($" {(c < data[r].Count ? data[r][c] : "")} |");
+                sb.Append($" {(c < data[r].Count ? EscapeTableCell(data[r][c]) : "")} |");
             sb.AppendLine();
         }
 
         return sb.ToString().TrimEnd();
+    }
+
+    private static string EscapeTableCell(string? cell)
+    {
+        return (cell ?? "").Replace("|", "\\|").Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
     }
 
     public void InsertTable()
