@@ -298,7 +298,8 @@ public partial class WysiwygEditorControl : UserControl
 					});
 
 				// Hidden editable textbox holding the markdown source
-				var imgTb = CreateEditableTextBox($"![{altText}]({url})", 12, FontWeight.Normal);
+				var imgTitle = string.IsNullOrEmpty(imgLink.Title) ? "" : $" \"{imgLink.Title.Replace("\"", "\\\"")}\"";
+				var imgTb = CreateEditableTextBox($"![{GetInlineText(imgLink)}]({url}{imgTitle})", 12, FontWeight.Normal);
 				imgTb.IsVisible = false;
 				stack.Children.Add(imgTb);
 
