@@ -29,6 +29,8 @@ public partial class GraphPage : UserControl
     private System.IO.FileSystemWatcher? _projectWatcher;
     private bool _globalProgressHooked;
     private WikiLinkService? _wikiLinkServiceCache;
+    private SidebarViewModel? _hookedSidebar;
+    private System.ComponentModel.PropertyChangedEventHandler? _sidebarHandler;
 
     public GraphPage()
     {
@@ -49,13 +51,20 @@ public partial class GraphPage : UserControl
 
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
+        if (_hookedSidebar is not null && _sidebarHandler is not null)
+        {
+            _hookedSidebar.PropertyChanged -= _sidebarHandler;
+        }
+        _hookedSidebar = null;
+        _sidebarHandler = null;
+
         if (DataContext is MainWindowViewModel vm)
         {
             var bg = (global::Avalonia.Application.Current as App)?.Services?.GetService<BackgroundIndexerService>();
 
-            // A new handler is added on every DataContext change and never removed, so each change
-            // adds another reload per project switch.
-            vm.Sidebar.PropertyChanged += (_, pe) =>
+            // The previous handler is removed on every DataContext change, so only one reload runs
+            // per project switch.
+            _sidebarHandler = (_, pe) =>
             {
                 if (pe.PropertyName == nameof(SidebarViewModel.CurrentProjectPath))
                 {
@@ -70,6 +79,8 @@ public partial class GraphPage : UserControl
                     }
                 }
             };
+            vm.Sidebar.PropertyChanged += _sidebarHandler;
+            _hookedSidebar = vm.Sidebar;
 
             // Subscribe once to the global IndexingService so the hint
             // banner stays in sync without polling the per-page service.
