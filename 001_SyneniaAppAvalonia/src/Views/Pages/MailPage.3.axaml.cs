@@ -20,6 +20,16 @@ public partial class MailPage : UserControl
         base.OnDataContextBeginUpdate();
         if (DataContext is MailViewModel vm)
         {
+            // The outgoing model drops the handler so it no longer keeps this page referenced.
+            vm.SelectedMessageIds.CollectionChanged -= SelectedMessageIds_CollectionChanged;
+        }
+    }
+
+    protected override void OnDataContextEndUpdate()
+    {
+        base.OnDataContextEndUpdate();
+        if (DataContext is MailViewModel vm)
+        {
             // Removing the handler before adding it keeps a single subscription if the same model
             // is seen again. Otherwise each change would raise the handler more than once.
             vm.SelectedMessageIds.CollectionChanged -= SelectedMessageIds_CollectionChanged;
