@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Synenia.App.Avalonia.ViewModels;
 using Synenia.App.Avalonia.Views.Dialogs;
 using Synenia.App.Avalonia.Views.Pages;
+using Synenia.App.Core.Models;
 using Synenia.App.Core.Models.Integrations;
 using Synenia.App.Core.Services;
 
@@ -79,6 +80,14 @@ public class MailTests
             .Select(c => c.Child).OfType<TextBlock>().Single();
         Assert.Equal("notes & changes", link.Text);
         Assert.Equal("https://example.test/notes", ToolTip.GetTip(link));
+
+        // Lines straight under <body> show, and a link's &amp; reaches the tooltip as a plain &.
+        vm.Messages.Add(new MailMessage { Id = "loose", BodyHtml = "<html><body>Hi Alice,<br>see <a href=\"https://example.test/?a=1&amp;b=2\">this</a></body></html>" });
+        vm.SelectedMessage = vm.Messages[^1];
+        Dispatcher.UIThread.RunJobs();
+        var paragraph = Assert.Single(body.GetVisualDescendants().OfType<SelectableTextBlock>());
+        Assert.Equal("Hi Alice,", paragraph.Inlines!.OfType<Run>().First().Text);
+        Assert.Equal("https://example.test/?a=1&b=2", ToolTip.GetTip(paragraph.Inlines!.OfType<InlineUIContainer>().Single().Child));
         window.Close();
     }
 

@@ -87,10 +87,16 @@ public partial class MailPage : UserControl
                 var body = doc.DocumentNode.SelectSingleNode("//body") ?? doc.DocumentNode;
 
                 var panel = new StackPanel { Spacing = 8 };
-                RenderHtmlNode(body, panel);
+                if (HasOnlyInlineContent(body) && !string.IsNullOrWhiteSpace(HtmlText(body)))
+                    panel.Children.Add(BuildInlineParagraph(body));
+                else
+                    RenderHtmlNode(body, panel);
 
-                host.Content = panel;
-                return;
+                if (panel.Children.Count > 0)
+                {
+                    host.Content = panel;
+                    return;
+                }
             }
             catch
             {
@@ -389,7 +395,7 @@ public partial class MailPage : UserControl
                     }
                     case "a":
                     {
-                        var href = child.GetAttributeValue("href", "")?.Trim() ?? string.Empty;
+                        var href = WebUtility.HtmlDecode(child.GetAttributeValue("href", ""))?.Trim() ?? string.Empty;
                         var label = WebUtility.HtmlDecode(child.InnerText);
                         if (string.IsNullOrEmpty(label)) label = href;
 
