@@ -62,7 +62,7 @@ public partial class ProjectsPage : UserControl
                 }
                 else if (tag == "code")
                 {
-                    var run = new Run(child.InnerText)
+                    var run = new Run(System.Net.WebUtility.HtmlDecode(child.InnerText))
                     {
                         FontFamily = new FontFamily("JetBrains Mono, Menlo, Consolas, monospace")
                     };
@@ -70,7 +70,7 @@ public partial class ProjectsPage : UserControl
                 }
                 else if (tag == "a")
                 {
-                    var run = new Run(child.InnerText)
+                    var run = new Run(System.Net.WebUtility.HtmlDecode(child.InnerText))
                     {
                         Foreground = Brushes.SteelBlue,
                         TextDecorations = TextDecorations.Underline
@@ -576,9 +576,9 @@ public partial class ProjectsPage : UserControl
                 catch { /* image copy failed; the link is still inserted */ }
             }
             var altText = Path.GetFileNameWithoutExtension(Path.GetFileName(srcPath));
-            // Example: dropping "/tmp/Cat.PNG" appends "\n![Cat](Cat.PNG)\n" to the end of the
+            // Example: dropping "/tmp/Cat.PNG" appends "\n![Cat](<Cat.PNG>)\n" to the end of the
             // content. The link uses the bare file name relative to the note's directory.
-            var markdown = $"\n![{altText}]({Path.GetFileName(srcPath)})\n";
+            var markdown = $"\n![{altText}](<{Path.GetFileName(srcPath)}>)\n";
             Vm.EditorContent += markdown;
         }
     }
