@@ -113,6 +113,9 @@ public static class Program
                     continue;
                 }
 
+                // A notification gets no JSON-RPC reply, so an empty success body writes nothing.
+                if (string.IsNullOrWhiteSpace(body)) continue;
+
                 // The reply is written as one stdout line, so line breaks inside the body are
                 // removed; the client reads one JSON message per line.
                 await stdout.WriteLineAsync(body.ReplaceLineEndings(""));

@@ -50,6 +50,17 @@ public sealed class McpStdioBridgeTests : IDisposable
     }
 
     [Fact]
+    public async Task A_notification_answered_with_an_empty_202_writes_nothing_to_stdout()
+    {
+        using var server = new FakeServer { McpStatus = 202 };
+
+        var (exit, stdout, _) = await Bridge(Config(server), "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}\n");
+
+        Assert.Equal(0, exit);
+        Assert.Equal("", stdout);
+    }
+
+    [Fact]
     public async Task Non_success_status_gives_an_error_envelope_with_the_request_id()
     {
         // A 401 probe still lets the bridge start; the refused token then shows on each request.
