@@ -600,7 +600,7 @@ public partial class ProjectsPage : UserControl
         Vm.EditorContent = parser.BuildMarkdown(props, body);
     }
 
-    // BLK-06: the modal-style panels in ProjectsPage.axaml were declared with
+    // The modal-style panels in ProjectsPage.Workspace.axaml were declared with
     // `IsVisible="{Binding Is…}"` but the scrims / panels had no dismiss
     // handlers, so clicking the dark area around a panel left it stuck open with
     // no way to close it. Each scrim is now a tap target (empty area inside a
