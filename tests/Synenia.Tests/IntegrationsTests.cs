@@ -16,7 +16,7 @@ public class IntegrationsTests
 {
     private static (IntegrationsStubServer Server, string Data, IntegrationsPageViewModel Vm) Start(params (string File, string Text)[] files)
     {
-        var data = Directory.CreateTempSubdirectory("o16-integrations-").FullName;
+        var data = Directory.CreateTempSubdirectory("integrations-").FullName;
         foreach (var (file, text) in files) File.WriteAllText(Path.Combine(data, file), text);
         var server = new IntegrationsStubServer(OllamaManagementTests.FreePort(), data);
         server.Start();

@@ -19,7 +19,7 @@ public class OllamaManagementTests
     [AvaloniaFact]
     public async Task Page_lists_the_stand_ins_models_pulls_a_third_with_progress_and_shows_the_error_once_it_stops()
     {
-        var root = Directory.CreateTempSubdirectory("o16-ollama-").FullName;
+        var root = Directory.CreateTempSubdirectory("ollama-").FullName;
         Write(root, "models/llama3/latest", 3 << 20);
         Write(root, "models/mistral/7b", 2 << 20);
         Write(root, "library/qwen2.5/latest", 5 << 20);
@@ -68,7 +68,7 @@ public class OllamaManagementTests
     [AvaloniaFact]
     public async Task Keep_alive_goes_to_the_loaded_models_and_create_makes_a_quantized_copy()
     {
-        var root = Directory.CreateTempSubdirectory("o16-ollama-").FullName;
+        var root = Directory.CreateTempSubdirectory("ollama-").FullName;
         Write(root, "models/llama3/latest", 1600);
         using var server = new OllamaStubServer(FreePort(), Path.Combine(root, "models"));
         server.Start();

@@ -21,7 +21,7 @@ using NavigationPage = Synenia.App.Core.Models.NavigationPage;
 
 namespace Synenia.Tests;
 
-/// <summary>The projects workspace (issue 7) as the app joins it: the shell, the Projects page and its view model.</summary>
+/// <summary>The projects workspace as the app joins it: the shell, the Projects page and its view model.</summary>
 public class ProjectsTests
 {
     /// <summary>Makes a project folder with two notes and a C# file, shows the main window on the Projects page and opens the folder.</summary>

@@ -13,7 +13,7 @@ using Synenia.App.Core.Models;
 
 namespace Synenia.Tests;
 
-/// <summary>The projects workspace's tools (issue 8) on the page and view model the app shows.</summary>
+/// <summary>The projects workspace's tools on the page and view model the app shows.</summary>
 public class ProjectsToolsTests
 {
     private static void Git(string dir, params string[] args)

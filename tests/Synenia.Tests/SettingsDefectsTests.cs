@@ -19,7 +19,7 @@ using NavigationPage = Synenia.App.Core.Models.NavigationPage;
 
 namespace Synenia.Tests;
 
-/// <summary>Settings defects of issue 23, driven through the Settings page in the main window.</summary>
+/// <summary>Settings behaviours, driven through the Settings page in the main window.</summary>
 public class SettingsDefectsTests
 {
     private static MainWindowViewModel Vm => HeadlessApp.Services.GetRequiredService<MainWindowViewModel>();
@@ -202,7 +202,7 @@ public class SettingsDefectsTests
     [AvaloniaFact]
     public void An_agent_path_to_a_file_that_is_not_executable_shows_not_found()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("s23-agent-").FullName, "claude");
+        var file = Path.Combine(Directory.CreateTempSubdirectory("settings-agent-").FullName, "claude");
         File.WriteAllText(file, "not a program");
         var window = OpenSettings(SettingsCategory.Connection);
         var before = Vm.CliClaudeCodePath;

@@ -40,7 +40,7 @@ public class SettingsPanelsTests
     [AvaloniaFact]
     public async Task OpenApi_import_appends_or_replaces_the_api_list()
     {
-        var spec = Path.Combine(Directory.CreateTempSubdirectory("s56-openapi-").FullName, "pets.json");
+        var spec = Path.Combine(Directory.CreateTempSubdirectory("settings-openapi-").FullName, "pets.json");
         File.WriteAllText(spec, """
             {"openapi":"3.0.0","info":{"title":"Pets"},"servers":[{"url":"https://pets.example/v1"}],
              "paths":{"/pets":{"get":{"operationId":"listPets","summary":"List pets"},"post":{"operationId":"addPet"}},
@@ -66,7 +66,7 @@ public class SettingsPanelsTests
     [AvaloniaFact]
     public async Task Ollama_probe_runs_when_the_category_opens_and_reports_the_stand_ins_models_or_an_error()
     {
-        var models = Directory.CreateTempSubdirectory("s56-ollama-").FullName;
+        var models = Directory.CreateTempSubdirectory("settings-ollama-").FullName;
         Directory.CreateDirectory(Path.Combine(models, "llama3"));
         File.WriteAllText(Path.Combine(models, "llama3", "8b"), "weights");
         var port = OllamaManagementTests.FreePort();
@@ -94,7 +94,7 @@ public class SettingsPanelsTests
     [AvaloniaFact]
     public async Task Llm_model_rows_come_from_the_configured_provider()
     {
-        var data = Directory.CreateTempSubdirectory("s56-llm-").FullName;
+        var data = Directory.CreateTempSubdirectory("settings-llm-").FullName;
         File.WriteAllLines(Path.Combine(data, "models.txt"), ["alpha-1", "beta-2"]);
         using var server = new LlmStubServer(OllamaManagementTests.FreePort(), data);
         server.Start();
@@ -112,7 +112,7 @@ public class SettingsPanelsTests
     [AvaloniaFact]
     public async Task Email_index_counts_an_accounts_mail_on_reindex_and_keeps_the_error_of_a_failed_run()
     {
-        var data = Directory.CreateTempSubdirectory("s56-mail-").FullName;
+        var data = Directory.CreateTempSubdirectory("settings-mail-").FullName;
         var sample = Path.Combine(AppContext.BaseDirectory, "maildata");
         foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
         {
@@ -143,7 +143,7 @@ public class SettingsPanelsTests
     [AvaloniaFact]
     public void Agent_bridge_installs_its_entry_into_a_config_file_and_keeps_the_others()
     {
-        var home = Directory.CreateTempSubdirectory("s56-home-").FullName;
+        var home = Directory.CreateTempSubdirectory("settings-home-").FullName;
         var cursorConfig = Path.Combine(home, ".cursor", "mcp.json");
         Directory.CreateDirectory(Path.GetDirectoryName(cursorConfig)!);
         File.WriteAllText(cursorConfig, """{"mcpServers":{"other":{"command":"x"}},"theme":"dark"}""");

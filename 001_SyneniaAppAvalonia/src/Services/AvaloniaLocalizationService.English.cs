@@ -96,7 +96,7 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
 
         ["Vault_Indicator_Label"] = "VAULT",
 
-        // ── Vault licensing (per-vault, Phase 4) ──────────────────────────
+        // ── Vault licensing (per-vault) ──────────────────────────
         ["Vault_Wizard_SlotHint"] = "{0} of {1} vault slots available",
 
         ["Vault_License_Heading"]       = "Vault licenses",
@@ -1298,29 +1298,29 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         ["Tab_GitInit"] = "Git init",
         ["Tab_AiChat"] = "AI chat",
 
-        // ── File-tree sort menu (UI-11) ─────────────────────────────────
+        // ── File-tree sort menu ─────────────────────────────────
         ["Sort_ByName"] = "Sort by name",
         ["Sort_ByDate"] = "Sort by modified date",
         ["Sort_BySize"] = "Sort by size",
         ["Sort_ByCreated"] = "Sort by created date",
 
-        // ── Editor view toggles (UI-08) ─────────────────────────────────
+        // ── Editor view toggles ─────────────────────────────────
         ["Editor_SourceMode"] = "Source mode (⌘J)",
         ["Editor_Preview"] = "Preview (⌘E)",
         ["Editor_ToggleToolbar"] = "Toggle formatting toolbar",
         ["Editor_SplitView"] = "Split view",
 
-        // ── Toolbar buttons (UI-09) ─────────────────────────────────────
+        // ── Toolbar buttons ─────────────────────────────────────
         ["Fmt_BulletList"] = "Bullet list",
         ["Fmt_NumberedList"] = "Numbered list",
         ["Fmt_CodeBlock"] = "Code block",
         ["Fmt_HorizontalRule"] = "Horizontal rule",
         ["Fmt_NewLine"] = "New line (Enter)",
 
-        // ── File picker titles (UI-10) ──────────────────────────────────
+        // ── File picker titles ──────────────────────────────────
         ["Fmt_AllFiles"] = "All files",
 
-        // ── Graph view controls (UI-05) ─────────────────────────────────
+        // ── Graph view controls ─────────────────────────────────
         ["Graph_Recalculate"] = "Recalculate graph",
         ["Graph_Title"] = "Graph",
         ["Graph_ShowOrphans"] = "Show notes without links",
@@ -1832,7 +1832,7 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         ["PdfTools_OpenInFileManager"]           = "Open in file manager",
         ["Common_SearchPlaceholder"] = "Search…",
 
-        // ── Mail (Phase 1) ─────────────────────────────────────────────
+        // ── Mail ─────────────────────────────────────────────
         ["Mail_Title"] = "Mail",
         ["Mail_ConnectMicrosoft"] = "Connect Office 365",
         ["Mail_ConnectGoogle"] = "Connect Google Workspace",
@@ -1873,7 +1873,7 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         ["MailSig_MakeDefault"] = "Make default",
         ["Mail_FromLabel"] = "From: ",
 
-        // ── Calendar (Phase 2) ─────────────────────────────────────────
+        // ── Calendar ─────────────────────────────────────────
         ["Calendar_Title"] = "Calendar",
         ["Calendar_RangeHeading"] = "Range",
         ["Calendar_Today"] = "Today",
@@ -1882,12 +1882,12 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         ["Calendar_ListsHeading"] = "Calendars",
         ["Calendar_Subtitle"] = "Events from the selected account.",
 
-        // ── Contacts (Phase 2) ─────────────────────────────────────────
+        // ── Contacts ─────────────────────────────────────────
         ["Contacts_Title"] = "Contacts",
         ["Contacts_EmailHeading"] = "Email",
         ["Contacts_PhoneHeading"] = "Phone",
 
-        // ── IMAP/SMTP dialog (Phase 1) ─────────────────────────────────
+        // ── IMAP/SMTP dialog ─────────────────────────────────
         ["Imap_DialogTitle"] = "Add IMAP/SMTP account",
         ["Imap_DialogSubtitle"] = "Connect your mailbox locally — no cloud in between.",
         ["Imap_TestConnection"] = "Test connection",
@@ -1910,7 +1910,7 @@ public partial class AvaloniaLocalizationService : ILocalizationProvider
         ["Imap_DavHeading"] = "Optional: CalDAV / CardDAV",
         ["Imap_Add"] = "Add",
 
-        // ── Mail-Integration toggles (Phase 3) ─────────────────────────
+        // ── Mail-Integration toggles ─────────────────────────
         ["Integration_GraphIndex_Heading"]           = "Knowledge graph",
         ["Integration_GraphIndex_Toggle"]            = "Use for graph",
         ["Integration_GraphIndex_Lookback"]          = "History",

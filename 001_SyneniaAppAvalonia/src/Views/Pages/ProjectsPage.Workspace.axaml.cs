@@ -164,7 +164,7 @@ public partial class ProjectsPage : UserControl
         }
     }
 
-    /// <summary>BLK-SRC-1: Handle text changes from the Markdown source editor.</summary>
+    /// <summary>Handle text changes from the Markdown source editor.</summary>
     private void OnMarkdownSourceTextChanged(object sender, EventArgs e)
     {
         // Returns early for text that PushVmTextIntoMarkdownSource is writing.
@@ -185,7 +185,7 @@ public partial class ProjectsPage : UserControl
         }
     }
 
-    /// <summary>BLK-SRC-1: Push VM content into the Markdown source editor.</summary>
+    /// <summary>Push VM content into the Markdown source editor.</summary>
     private void PushVmTextIntoMarkdownSource(string text)
     {
         if (_markdownSourceEditor == null)
@@ -209,7 +209,7 @@ public partial class ProjectsPage : UserControl
         }
     }
 
-    /// <summary>BLK-16b: lazily set up the TextMate installation on first use.</summary>
+    /// <summary>Lazily set up the TextMate installation on first use.</summary>
     private void EnsureTextMateInstalled()
     {
         // Idempotent: after the first successful run _tmInstallation is non-null. This keeps the
@@ -254,7 +254,7 @@ public partial class ProjectsPage : UserControl
         _tmInstallation.SetTheme(_tmOptions.LoadTheme(name));
     }
 
-    /// <summary>BLK-16b: picks a TextMate grammar based on the current file's
+    /// <summary>Picks a TextMate grammar based on the current file's
     /// extension. Unknown extensions leave the editor with no grammar (plain
     /// text, identical to pre-16b behavior).</summary>
     private void ApplyHighlightingFor(string fileName)
@@ -277,7 +277,7 @@ public partial class ProjectsPage : UserControl
             return;
         }
 
-        // SET-26 / OP-9: Markdown has the dedicated WysiwygEditor preview path;
+        // Markdown has the dedicated WysiwygEditor preview path;
         // routing it through the code editor would bypass that.
         if (string.Equals(ext, ".md", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(ext, ".markdown", StringComparison.OrdinalIgnoreCase) ||
@@ -384,7 +384,7 @@ public partial class ProjectsPage : UserControl
         // Meta is accepted as well as Control, so Cmd works on macOS.
         bool ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
 
-        // SEC-28: Delete on a selected file (outside a text input) goes through
+        // Delete on a selected file (outside a text input) goes through
         // the delete command.
         if (e.Key == Key.Delete)
         {
@@ -397,10 +397,10 @@ public partial class ProjectsPage : UserControl
             }
         }
 
-        // BLK-10: Escape only dismisses overlays.
+        // Escape only dismisses overlays.
         if (e.Key == Key.Escape)
         {
-            // BLK-33 EXT: ESC dismisses the top-most overlay first; the bottom-
+            // ESC dismisses the top-most overlay first; the bottom-
             // most (find / replace) closes last. Repeated Escape unwinds in
             // stacking order, matching the user's mental model.
             if (Vm?.IsShortcutsOverlayOpen == true)
@@ -436,7 +436,7 @@ public partial class ProjectsPage : UserControl
             return;
         }
 
-        // BLK-34 EXT: Ctrl+Shift+F toggles Focus Mode.
+        // Ctrl+Shift+F toggles Focus Mode.
         if (e.Key == Key.F && e.KeyModifiers.HasFlag(KeyModifiers.Shift))
         {
             Vm?.ToggleFocusModeCommand.Execute(null);
@@ -447,7 +447,7 @@ public partial class ProjectsPage : UserControl
         // Mac (Cmd) + PC (Ctrl) hotkeys.
         switch (e.Key)
         {
-            // BLK-10 EXT: Ctrl+Z undoes the last file change via
+            // Ctrl+Z undoes the last file change via
             // UndoLastActionCommand when there is something to undo.
             case Key.Z when Vm?.CanUndo == true:
                 Vm.UndoLastActionCommand.Execute(null);
@@ -457,7 +457,7 @@ public partial class ProjectsPage : UserControl
                 Vm?.SaveFileCommand.Execute(null);
                 e.Handled = true;
                 break;
-            // BLK-33: Ctrl+O (quick switcher), Ctrl+P (command palette),
+            // Ctrl+O (quick switcher), Ctrl+P (command palette),
             // Ctrl+H (find / replace inside the active doc).
             case Key.O:
                 Vm?.ToggleQuickSwitcherCommand.Execute(null);
@@ -510,7 +510,7 @@ public partial class ProjectsPage : UserControl
                 Vm?.OpenDailyNoteCommand.Execute(null);
                 e.Handled = true;
                 break;
-            // BLK-33 EXT: Ctrl+N (new note), Ctrl+/ (shortcuts).
+            // Ctrl+N (new note), Ctrl+/ (shortcuts).
             case Key.N:
                 Vm?.CreateNewFileCommand.Execute(null);
                 e.Handled = true;
@@ -638,7 +638,7 @@ public partial class ProjectsPage : UserControl
         }
     }
 
-    /// <summary>BLK-33 EXT: ShortcutsOverlayBackdrop scrim → close overlay
+    /// <summary>ShortcutsOverlayBackdrop scrim → close overlay
     /// on click outside the shortcuts panel. The panel itself stops
     /// propagation by being a normal Border, not a Grid, so a click on the
     /// panel won't trigger this handler.</summary>
@@ -650,7 +650,7 @@ public partial class ProjectsPage : UserControl
         }
     }
 
-    /// <summary>BLK-33 EXT: command palette + quick switcher backdrop
+    /// <summary>Command palette + quick switcher backdrop
     /// click-outside dismiss.</summary>
     private void CommandPaletteBackdrop_Click(object sender, PointerPressedEventArgs e)
     {
@@ -668,7 +668,7 @@ public partial class ProjectsPage : UserControl
         }
     }
 
-    /// <summary>BLK-15d: Clipboard image paste (Ctrl+V). On Ctrl+V, checks for
+    /// <summary>Clipboard image paste (Ctrl+V). On Ctrl+V, checks for
     /// image data on clipboard. If present and a file directory is known, saves it
     /// next to the note and appends markdown image syntax.</summary>
     private async void OnEditorKeyDown(object sender, KeyEventArgs e)
@@ -727,7 +727,7 @@ public partial class ProjectsPage : UserControl
         }
     }
 
-    // BLK-06: wires a Button by name to an action.
+    // Wires a Button by name to an action.
     private void WireBtn(string name, Action action)
     {
         var btn = this.FindControl<Button>(name);
@@ -738,7 +738,7 @@ public partial class ProjectsPage : UserControl
         }
     }
 
-    /// <summary>BLK-24 Phase 3: ViewModel cast helper.</summary>
+    /// <summary>ViewModel cast helper.</summary>
     private ProjectsViewModel Vm => DataContext as ProjectsViewModel;
 
 
