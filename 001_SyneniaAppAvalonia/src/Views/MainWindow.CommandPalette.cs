@@ -11,9 +11,9 @@ namespace Synenia.App.Avalonia.Views;
 
 partial class MainWindow : global::Avalonia.Controls.Window
 {
-    private partial class XamlClosure_25
+    private partial class ItemTemplates
     {
-        public static object Build_10(global::System.IServiceProvider serviceProvider)
+        public static object BuildCommandPaletteRow(global::System.IServiceProvider serviceProvider)
         {
             // Auto, Star, Auto: icon and shortcut take only their measured width, and the text
             // column absorbs all leftover space, so long labels are clipped or wrapped there

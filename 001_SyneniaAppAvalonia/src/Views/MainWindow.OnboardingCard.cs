@@ -13,9 +13,9 @@ namespace Synenia.App.Avalonia.Views {
 
     public partial class MainWindow : Window {
 
-        private partial class XamlClosure_25 {
+        private partial class ItemTemplates {
 
-            public static object Build_15(IServiceProvider serviceProvider) {
+            public static object BuildOnboardingCliToolCard(IServiceProvider serviceProvider) {
                 var card = new Border {
                     BorderThickness = new Thickness(1, 1, 1, 1),
                     CornerRadius = new CornerRadius(10, 10, 10, 10),

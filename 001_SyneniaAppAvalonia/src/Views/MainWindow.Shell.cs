@@ -30,8 +30,8 @@ public partial class MainWindow : Window
         ScheduledTaskList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildScheduledTaskCard());
         // Touching SkillScheduler starts its timer, so scheduled skills run while the window is open.
         Opened += (_, _) => _ = (DataContext as Synenia.App.Avalonia.ViewModels.MainWindowViewModel)?.SkillScheduler;
-        CommandPaletteList.ItemTemplate = new FuncDataTemplate<CommandPaletteItem>((_, _) => (Control)XamlClosure_25.Build_10(null!));
-        OnboardingCliList.ItemTemplate = new FuncDataTemplate<OnboardingCliTool>((_, _) => (Control)XamlClosure_25.Build_15(null!));
+        CommandPaletteList.ItemTemplate = new FuncDataTemplate<CommandPaletteItem>((_, _) => (Control)ItemTemplates.BuildCommandPaletteRow(null!));
+        OnboardingCliList.ItemTemplate = new FuncDataTemplate<OnboardingCliTool>((_, _) => (Control)ItemTemplates.BuildOnboardingCliToolCard(null!));
         // A click on the item already selected changes no selection, so every click shows its item's page.
         NavigationList.AddHandler(TappedEvent, (_, e) =>
         {

@@ -20,7 +20,7 @@ public partial class BridgeConnectionsPage
         var cards = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel()),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_28.Build_2(null!)),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ItemTemplates.BuildConnectionCard(null!)),
         };
         cards.Bind(ItemsControl.ItemsSourceProperty, new Binding("Connections"));
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("StatusMessage") };

@@ -13,9 +13,9 @@ namespace Synenia.App.Avalonia.Views.Pages
     public partial class ProcessesPage : UserControl
     {
 
-        private partial class XamlClosure_39
+        private partial class ItemTemplates
         {
-            public static object Build_5(global::System.IServiceProvider _)
+            public static object BuildFlowNodesPanel(global::System.IServiceProvider _)
             {
                 // Spacing stays at zero so each connector line touches the card above and the card
                 // below, forming one unbroken chain.
@@ -26,7 +26,7 @@ namespace Synenia.App.Avalonia.Views.Pages
                 panel.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
                 return panel;
             }
-            public static object Build_6(global::System.IServiceProvider _)
+            public static object BuildFlowNode(global::System.IServiceProvider _)
             {
                 // Builds one step: a connector line above a card. The connector is part of the
                 // step, so each card draws its own link to the previous card.

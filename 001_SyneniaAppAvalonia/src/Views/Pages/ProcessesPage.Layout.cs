@@ -12,10 +12,10 @@ public partial class ProcessesPage
     private static readonly DataFormat<string> StepIndexFormat = ProcessesViewModel.StepIndexFormat;
 
     private static Panel? BuildProcessesPanel() => ItemsStackPanelTemplate.Build();
-    private static Control BuildProcessItem() => (Control)XamlClosure_39.BuildPageTree(null!);
+    private static Control BuildProcessItem() => (Control)ItemTemplates.BuildProcessCard(null!);
     private static Panel? BuildEditStepsPanel() => ItemsStackPanelTemplate.Build();
-    private static Panel? BuildFlowNodesPanel() => (Panel)XamlClosure_39.Build_5(null!);
-    private static Control BuildFlowNodeItem() => (Control)XamlClosure_39.Build_6(null!);
+    private static Panel? BuildFlowNodesPanel() => (Panel)ItemTemplates.BuildFlowNodesPanel(null!);
+    private static Control BuildFlowNodeItem() => (Control)ItemTemplates.BuildFlowNode(null!);
 
     /// <summary>A step row of the editor; pressing it starts a drag that carries the step's index.</summary>
     private static Control BuildEditStepItem()

@@ -12,9 +12,9 @@ namespace Synenia.App.Avalonia.Views.Pages
 
     public partial class ProcessesPage : UserControl
     {
-        private partial class XamlClosure_39
+        private partial class ItemTemplates
         {
-            public static object BuildPageTree(IServiceProvider provider)
+            public static object BuildProcessCard(IServiceProvider provider)
             {
                 var card = new Border();
                 card.Classes.Add("SyneniaCard");

@@ -12,9 +12,9 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class SettingsPage
 {
-    private partial class XamlClosure_43
+    private partial class ItemTemplates
     {
-        public static object Build_15(IServiceProvider serviceProvider)
+        public static object BuildEmailRagAccountCard(IServiceProvider serviceProvider)
         {
             var card = new Border
             {

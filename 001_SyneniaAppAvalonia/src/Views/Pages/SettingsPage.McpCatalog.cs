@@ -11,13 +11,13 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class SettingsPage : UserControl
 {
-    private partial class XamlClosure_43
+    private partial class ItemTemplates
     {
         /// <summary>
         /// Builds one catalogue card; every binding without an explicit source resolves against the
         /// card's DataContext, which is the catalogue entry it is templated for.
         /// </summary>
-        public static object Build_11(IServiceProvider serviceProvider)
+        public static object BuildMcpCatalogCard(IServiceProvider serviceProvider)
         {
             var card = new Border
             {

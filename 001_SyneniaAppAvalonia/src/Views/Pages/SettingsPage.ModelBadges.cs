@@ -12,10 +12,10 @@ namespace Synenia.App.Avalonia.Views.Pages
 {
     public partial class SettingsPage : UserControl
     {
-        private partial class XamlClosure_43
+        private partial class ItemTemplates
         {
             // Chip für ein erlaubtes Programm inklusive Entfernen-Knopf
-            public static object Build_20(IServiceProvider provider)
+            public static object BuildAllowedAppChip(IServiceProvider provider)
             {
                 var chip = new Border
                 {
@@ -77,7 +77,7 @@ namespace Synenia.App.Avalonia.Views.Pages
             }
 
             // Zeile eines Modells mit Namen und Fähigkeits-Badges
-            public static object Build_21(IServiceProvider provider)
+            public static object BuildLlmModelRow(IServiceProvider provider)
             {
                 var row = new StackPanel
                 {

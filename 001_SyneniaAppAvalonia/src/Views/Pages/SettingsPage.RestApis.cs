@@ -14,9 +14,9 @@ namespace Synenia.App.Avalonia.Views.Pages
 {
     public partial class SettingsPage : UserControl
     {
-        private partial class XamlClosure_43
+        private partial class ItemTemplates
         {
-            public static object Build_16(IServiceProvider serviceProvider)
+            public static object BuildRestApiRow(IServiceProvider serviceProvider)
             {
                 var root = new StackPanel
                 {
@@ -96,12 +96,12 @@ namespace Synenia.App.Avalonia.Views.Pages
             /// <summary>
             /// Items panel for a list, laying chips out left to right and wrapping.
             /// </summary>
-            public static object Build_17(IServiceProvider serviceProvider)
+            public static object BuildWrapPanel(IServiceProvider serviceProvider)
             {
                 return new WrapPanel();
             }
 
-            public static object Build_18(IServiceProvider serviceProvider)
+            public static object BuildAllowedDomainChip(IServiceProvider serviceProvider)
             {
                 // The right and bottom margin spaces chips inside the WrapPanel, which has no
                 // spacing of its own here.
@@ -163,7 +163,7 @@ namespace Synenia.App.Avalonia.Views.Pages
                 return chip;
             }
 
-            public static object Build_19(IServiceProvider serviceProvider)
+            public static object BuildAppsWrapPanel(IServiceProvider serviceProvider)
             {
                 return new WrapPanel();
             }

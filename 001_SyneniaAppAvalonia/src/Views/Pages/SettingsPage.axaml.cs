@@ -35,21 +35,21 @@ public partial class SettingsPage : UserControl
         // The list templates are the page's own builders; their command bindings climb to the
         // enclosing ItemsControl or to this page.
         static FuncDataTemplate<object> Template(Func<IServiceProvider, object> build) => new((_, _) => (Control)build(null!));
-        IgnoredDirsList.ItemTemplate = Template(XamlClosure_43.Build_6);
-        IgnoredDirsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_43.Build_17(null!));
-        CatalogSourcesList.ItemTemplate = Template(XamlClosure_43.Build_7);
-        TrustedSourcesList.ItemTemplate = Template(XamlClosure_43.Build_8);
-        McpCatalogList.ItemTemplate = Template(XamlClosure_43.Build_11);
-        EmailRagAccounts.ItemTemplate = Template(XamlClosure_43.Build_15);
-        RestApiList.ItemTemplate = Template(XamlClosure_43.Build_16);
-        SandboxDomainsList.ItemTemplate = Template(XamlClosure_43.Build_18);
-        SandboxDomainsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_43.Build_17(null!));
-        SandboxAppsList.ItemTemplate = Template(XamlClosure_43.Build_20);
-        SandboxAppsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_43.Build_19(null!));
-        LlmModelList.ItemTemplate = Template(XamlClosure_43.Build_21);
+        IgnoredDirsList.ItemTemplate = Template(ItemTemplates.BuildIgnoredDirChip);
+        IgnoredDirsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ItemTemplates.BuildWrapPanel(null!));
+        CatalogSourcesList.ItemTemplate = Template(ItemTemplates.BuildCatalogSourceRow);
+        TrustedSourcesList.ItemTemplate = Template(ItemTemplates.BuildTrustedSourceRow);
+        McpCatalogList.ItemTemplate = Template(ItemTemplates.BuildMcpCatalogCard);
+        EmailRagAccounts.ItemTemplate = Template(ItemTemplates.BuildEmailRagAccountCard);
+        RestApiList.ItemTemplate = Template(ItemTemplates.BuildRestApiRow);
+        SandboxDomainsList.ItemTemplate = Template(ItemTemplates.BuildAllowedDomainChip);
+        SandboxDomainsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ItemTemplates.BuildWrapPanel(null!));
+        SandboxAppsList.ItemTemplate = Template(ItemTemplates.BuildAllowedAppChip);
+        SandboxAppsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ItemTemplates.BuildAppsWrapPanel(null!));
+        LlmModelList.ItemTemplate = Template(ItemTemplates.BuildLlmModelRow);
         LlmLinkList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLlmReferenceLink());
         AgentBridgeCards.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAgentBridgeCard());
-        McpServerList.ItemTemplate = Template(SettingsPageLegacy.XamlClosure_44.BuildSettingsView);
+        McpServerList.ItemTemplate = Template(SettingsPageLegacy.ItemTemplates.BuildMcpServerRow);
         AccountList.ItemTemplate = new FuncDataTemplate<object>((_, _) => SettingsPageLegacy.BuildAccountItem());
     }
 

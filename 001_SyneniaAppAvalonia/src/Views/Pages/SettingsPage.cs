@@ -14,7 +14,7 @@ using global::Material.Icons;
 using global::Material.Icons.Avalonia;
 public partial class SettingsPage : UserControl
 {
-    private partial class XamlClosure_43
+    private partial class ItemTemplates
     {
         /// <summary>
         /// Glyph shown on the chip's remove button.
@@ -25,7 +25,7 @@ public partial class SettingsPage : UserControl
         /// Builds one ignored-folder chip: a rounded border holding the folder text and a small
         /// remove button. The item itself is the data context.
         /// </summary>
-        public static System.Object Build_6(System.IServiceProvider param)
+        public static System.Object BuildIgnoredDirChip(System.IServiceProvider param)
         {
             var border = new Border();
             // Dynamic resource so the chip background follows theme switches without rebuilding
@@ -81,7 +81,7 @@ public partial class SettingsPage : UserControl
         /// Builds one catalog source row: the address stretches in the star column, the button
         /// sizes to content in the auto column.
         /// </summary>
-        public static System.Object Build_7(System.IServiceProvider param)
+        public static System.Object BuildCatalogSourceRow(System.IServiceProvider param)
         {
             var grid = new Grid();
             grid.ColumnDefinitions = new ColumnDefinitions
@@ -119,7 +119,7 @@ public partial class SettingsPage : UserControl
         /// <summary>
         /// Same row layout as catalog sources, but for trusted sources.
         /// </summary>
-        public static System.Object Build_8(System.IServiceProvider param)
+        public static System.Object BuildTrustedSourceRow(System.IServiceProvider param)
         {
             var grid = new Grid();
             grid.ColumnDefinitions = new ColumnDefinitions

@@ -13,12 +13,12 @@ namespace Synenia.App.Avalonia.Views.Pages;
 
 public partial class SettingsPageLegacy : UserControl
 {
-	internal partial class XamlClosure_44
+	internal partial class ItemTemplates
 	{
 		/// <summary>
 		/// Builds one server row.
 		/// </summary>
-		public static object BuildSettingsView(IServiceProvider serviceProvider)
+		public static object BuildMcpServerRow(IServiceProvider serviceProvider)
 		{
 			// Each row's DataContext is one server item, so the commands are looked up on the
 			// DataContext of the enclosing ItemsControl instead.

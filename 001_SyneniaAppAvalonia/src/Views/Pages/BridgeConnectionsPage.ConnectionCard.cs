@@ -18,8 +18,8 @@ namespace Synenia.App.Avalonia.Views.Pages {
     /// BridgeConnectionsPage
     /// </summary>
     public partial class BridgeConnectionsPage : UserControl {
-        private partial class XamlClosure_28 {
-            public static object Build_2(IServiceProvider param) {
+        private partial class ItemTemplates {
+            public static object BuildConnectionCard(IServiceProvider param) {
                 var card = new Border();
                 card.Classes.Add("SyneniaCard");
                 card.Margin = new Thickness(0, 0, 12, 12);
