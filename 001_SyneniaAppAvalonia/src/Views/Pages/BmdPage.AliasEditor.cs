@@ -17,7 +17,7 @@ public partial class BmdPage : UserControl
         /// Builds one alias row: header text, normalised key and a remove button
         /// bound to the owning list's remove command.
         /// </summary>
-        public static object BuildContent(IServiceProvider serviceProvider)
+        public static object BuildAliasRow(IServiceProvider serviceProvider)
         {
             // The two text boxes split the free width equally, and the button column takes only
             // the width it needs.

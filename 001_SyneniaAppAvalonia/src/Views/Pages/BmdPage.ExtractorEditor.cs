@@ -13,7 +13,7 @@ public partial class BmdPage : UserControl
 {
     private partial class PageBuilders
     {
-        public static object BuildCard(IServiceProvider serviceProvider)
+        public static object BuildExtractorCard(IServiceProvider serviceProvider)
         {
             var card = new Border
             {

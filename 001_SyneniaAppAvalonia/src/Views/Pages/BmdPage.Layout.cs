@@ -8,6 +8,6 @@ public partial class BmdPage
     private void InitializeComponent() => Populate(this);
 
     private static Panel BuildConnectionsPanel() => new WrapPanel();
-    private static Control BuildExtractorEditor() => (Control)PageBuilders.BuildCard(null!);
-    private static Control BuildAliasEditor() => (Control)PageBuilders.BuildContent(null!);
+    private static Control BuildExtractorEditor() => (Control)PageBuilders.BuildExtractorCard(null!);
+    private static Control BuildAliasEditor() => (Control)PageBuilders.BuildAliasRow(null!);
 }

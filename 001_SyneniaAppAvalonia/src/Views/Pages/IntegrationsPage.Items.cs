@@ -62,5 +62,5 @@ public partial class IntegrationsPage
         },
     };
 
-    private static Control BuildSlackAccountItem() => (Control)IntegrationsPageBuilder.BuildContent(null!);
+    private static Control BuildSlackAccountItem() => (Control)IntegrationsPageBuilder.BuildSlackAccountRow(null!);
 }

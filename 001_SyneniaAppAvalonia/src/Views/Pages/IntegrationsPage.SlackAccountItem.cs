@@ -14,7 +14,7 @@ public partial class IntegrationsPage : UserControl
 
     private partial class IntegrationsPageBuilder
     {
-        public static object BuildContent(IServiceProvider serviceProvider)
+        public static object BuildSlackAccountRow(IServiceProvider serviceProvider)
         {
             // The name column takes the remaining width and the button keeps its natural size.
             var grid = new Grid

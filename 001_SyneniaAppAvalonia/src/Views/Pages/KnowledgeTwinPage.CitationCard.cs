@@ -14,7 +14,7 @@ public partial class KnowledgeTwinPage : UserControl
 {
     private partial class KnowledgeTwinPageViewBuilder
     {
-        public static object BuildPageContent(IServiceProvider serviceProvider)
+        public static object BuildCitationCard(IServiceProvider serviceProvider)
         {
             // With MaxWidth and the left alignment from the style below, the card hugs the left
             // edge. After 12 of padding on each side, text wraps at a width of 616 at most.

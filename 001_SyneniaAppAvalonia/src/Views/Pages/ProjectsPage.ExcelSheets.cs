@@ -15,7 +15,7 @@ public partial class ProjectsPage : UserControl
 {
     private partial class ProjectsPageBuilder
     {
-        public static object BuildProjectsLayout(IServiceProvider serviceProvider)
+        public static object BuildFrontmatterRow(IServiceProvider serviceProvider)
         {
             // The page comes from the XAML root object provider. Outside a ProjectsPage root this
             // is null, and rows are then built without the lost-focus handler.

@@ -26,7 +26,7 @@ public partial class ProjectsPage : UserControl
         /// Builds one list row. Its DataContext is the entry, which supplies IconKind, Name,
         /// IsActive, IsDirectory and the two display strings.
         /// </summary>
-        public static object BuildView2(IServiceProvider serviceProvider)
+        public static object BuildFileTreeItem(IServiceProvider serviceProvider)
         {
             // The middle star column takes the remaining width, so a long name is trimmed with an
             // ellipsis instead of pushing the menu button out.

@@ -19,7 +19,7 @@ public partial class ProjectsPage : UserControl
         /// Builds one row. Its DataContext must expose Name, Path, FileCount, FolderSizeDisplay and
         /// LastOpened; the outer button is returned as the root.
         /// </summary>
-        public static object Build(IServiceProvider serviceProvider)
+        public static object BuildRecentProjectRow(IServiceProvider serviceProvider)
         {
             var rowButton = new Button();
             rowButton.Classes.Add("SyneniaGhost");

@@ -19,7 +19,7 @@ public partial class ProjectsPage : UserControl
     private partial class ProjectsPageBuilder
     {
         // One entry of the revision list: timestamp, size and session on the left, restore button on the right.
-        public static object BuildPageContent(IServiceProvider serviceProvider)
+        public static object BuildRevisionRow(IServiceProvider serviceProvider)
         {
             var border = new Border
             {

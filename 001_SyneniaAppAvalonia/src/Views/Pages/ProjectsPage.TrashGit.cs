@@ -14,7 +14,7 @@ public partial class ProjectsPage : UserControl
 {
     private partial class ProjectsPageBuilder
     {
-        public static object BuildProjectRow(IServiceProvider serviceProvider)
+        public static object BuildTrashItemRow(IServiceProvider serviceProvider)
         {
             var border = new Border
             {
@@ -92,7 +92,7 @@ public partial class ProjectsPage : UserControl
             return textBlock;
         }
 
-        public static object BuildFileRow(IServiceProvider serviceProvider)
+        public static object BuildStagedFileRow(IServiceProvider serviceProvider)
         {
             var border = new Border
             {

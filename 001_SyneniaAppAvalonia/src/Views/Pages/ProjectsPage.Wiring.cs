@@ -30,8 +30,8 @@ public partial class ProjectsPage : UserControl
         _xmlRenderHost = XmlRenderHost;
 
         var services = new PageServices(this);
-        RecentProjectsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.Build(null!));
-        FileTreeView.ItemTemplate = new FuncTreeDataTemplate<FileTreeItem>((_, _) => (Control)ProjectsPageBuilder.BuildView2(null!), item => item.Children);
+        RecentProjectsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildRecentProjectRow(null!));
+        FileTreeView.ItemTemplate = new FuncTreeDataTemplate<FileTreeItem>((_, _) => (Control)ProjectsPageBuilder.BuildFileTreeItem(null!), item => item.Children);
         SearchResultsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildSearchResultButton(services));
         TagList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildFilterTagButton(services));
         BookmarkList.ItemTemplate = new FuncDataTemplate<Bookmark>((_, _) => new Button
@@ -41,15 +41,15 @@ public partial class ProjectsPage : UserControl
             [!Button.CommandParameterProperty] = new Binding(),
             [!ContentProperty] = new Binding(nameof(Bookmark.RelativePath)),
         });
-        XmlTreeView.ItemTemplate = new FuncTreeDataTemplate<XmlNodeItem>((_, _) => (Control)ProjectsPageBuilder.BuildView(services), node => node.Children);
+        XmlTreeView.ItemTemplate = new FuncTreeDataTemplate<XmlNodeItem>((_, _) => (Control)ProjectsPageBuilder.BuildXmlNodeItem(services), node => node.Children);
         OutlineList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildOutlineItemButton(services));
         BacklinkList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildBacklinkAccentButton(services));
-        GitStagedList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildFileRow(services));
-        TrashList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildProjectRow(services));
-        RevisionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildPageContent(services));
+        GitStagedList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildStagedFileRow(services));
+        TrashList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildTrashItemRow(services));
+        RevisionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildRevisionRow(services));
         QuickSwitcherList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildSelectCommandItem(services));
         CommandPaletteList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildExecuteCommandItem(services));
-        WorkspaceTypeList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildContent(services));
+        WorkspaceTypeList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildWorkspaceTypeButton(services));
         ExcelSheetTabs.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildNameLabel(services));
         ExcelSheetTabs.ContentTemplate = new FuncDataTemplate<object>((_, _) => (Control)ProjectsPageBuilder.BuildExcelSheetGrid(services));
         SealActivePdfPanel.DataContext = (Application.Current as App)?.Services?.GetService<SwissTrustLayerSettingsViewModel>();

@@ -13,7 +13,7 @@ public partial class ProjectsPage : UserControl
 {
     private partial class ProjectsPageBuilder
     {
-        public static object BuildContent(IServiceProvider serviceProvider)
+        public static object BuildWorkspaceTypeButton(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Classes.Add("SyneniaGhost");

@@ -17,7 +17,7 @@ public partial class ProjectsPage : UserControl
         /// These bindings name no source, so they resolve against the DataContext the returned
         /// panel receives; a renamed property fails silently at runtime.
         /// </summary>
-        public static object BuildView(IServiceProvider serviceProvider)
+        public static object BuildXmlNodeItem(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel
             {

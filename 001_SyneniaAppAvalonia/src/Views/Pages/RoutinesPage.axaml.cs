@@ -77,7 +77,7 @@ public partial class RoutinesPage : UserControl
     /// </summary>
     private class XamlPageBuilder
     {
-        public static object BuildContent(IServiceProvider serviceProvider)
+        public static object BuildRunHistoryRow(IServiceProvider serviceProvider)
         {
             // The dot and the duration size to their content, and the details take the remaining
             // width.
