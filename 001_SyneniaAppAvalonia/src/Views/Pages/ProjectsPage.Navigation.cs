@@ -139,10 +139,10 @@ namespace Synenia.App.Avalonia.Views.Pages
         /// The suffix is empty, so only the task-list marker is inserted before the selection.
         /// </summary>
         private void InsertCheckList() => _wysiwygEditor?.WrapSelection("- [ ] ", "");
-        private void ConvertToQuote2() => _wysiwygEditor?.ConvertToQuote();
-        private void ConvertToCodeBlock2() => _wysiwygEditor?.ConvertToCodeBlock("");
-        private void InsertHorizontalRule2() => _wysiwygEditor?.InsertHorizontalRule();
-        private void InsertTable2() => _wysiwygEditor?.InsertTable();
-        private void InsertNewLine2() => _wysiwygEditor?.InsertNewLine();
+        private void ConvertToQuote() => _wysiwygEditor?.ConvertToQuote();
+        private void ConvertToCodeBlock() => _wysiwygEditor?.ConvertToCodeBlock("");
+        private void InsertHorizontalRule() => _wysiwygEditor?.InsertHorizontalRule();
+        private void InsertTable() => _wysiwygEditor?.InsertTable();
+        private void InsertNewLine() => _wysiwygEditor?.InsertNewLine();
     }
 }

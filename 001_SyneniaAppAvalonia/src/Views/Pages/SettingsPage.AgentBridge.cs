@@ -19,23 +19,23 @@ public partial class SettingsPage : UserControl
     /// </summary>
     private Control BuildAgentBridgeCard()
     {
-        var decorator = new Border
+        var card = new Border
         {
             Margin = new Thickness(0, 0, 0, 12)
         };
-        decorator.Classes.Add("SyneniaCard");
+        card.Classes.Add("SyneniaCard");
 
-        var stackPanel_1 = new StackPanel
+        var content = new StackPanel
         {
             Spacing = 10
         };
-        decorator.Child = stackPanel_1;
+        card.Child = content;
 
         var header = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto")
         };
-        stackPanel_1.Children.Add(header);
+        content.Children.Add(header);
 
         var icon = new MaterialIcon
         {
@@ -98,7 +98,7 @@ public partial class SettingsPage : UserControl
         // Binding IsVisible to the string length relies on the int-to-bool conversion: a length of
         // 0 hides the path, and a null path leaves the binding without a value.
         configPath.Bind(Visual.IsVisibleProperty, new Binding("ConfigFilePath.Length"));
-        stackPanel_1.Children.Add(configPath);
+        content.Children.Add(configPath);
 
         var snippetBorder = new Border
         {
@@ -108,7 +108,7 @@ public partial class SettingsPage : UserControl
         };
         snippetBorder.Bind(Border.BackgroundProperty, snippetBorder.GetResourceObservable("SurfaceHover"));
         snippetBorder.Bind(Border.BorderBrushProperty, snippetBorder.GetResourceObservable("BorderDefault"));
-        stackPanel_1.Children.Add(snippetBorder);
+        content.Children.Add(snippetBorder);
 
         // A selectable block lets the user copy part of the snippet by hand as well as through the
         // copy button.
@@ -125,7 +125,7 @@ public partial class SettingsPage : UserControl
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,Auto,Auto,*")
         };
-        stackPanel_1.Children.Add(actions);
+        content.Children.Add(actions);
 
         var copyButton = new Button();
         Grid.SetColumn(copyButton, 0);
@@ -173,6 +173,6 @@ public partial class SettingsPage : UserControl
         status.Bind(Visual.IsVisibleProperty, new Binding("StatusMessage.Length"));
         actions.Children.Add(status);
 
-        return decorator;
+        return card;
     }
 }

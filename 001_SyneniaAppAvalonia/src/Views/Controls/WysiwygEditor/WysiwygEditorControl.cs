@@ -85,12 +85,12 @@ public partial class WysiwygEditorControl : UserControl
 		if (codeOverlay != null)
 		{
 			// Overlay mode: stack syntax-highlighted text beneath transparent editable text
-			var stackPanel = new Panel();
+			var overlayHost = new Panel();
 			// Order matters: the overlay is added first so the TextBox sits on top and receives
 			// input, while the overlay has hit testing off.
-			stackPanel.Children.Add(codeOverlay);
-			stackPanel.Children.Add(tb);
-			stack.Children.Add(stackPanel);
+			overlayHost.Children.Add(codeOverlay);
+			overlayHost.Children.Add(tb);
+			stack.Children.Add(overlayHost);
 		}
 		else
 		{
@@ -188,9 +188,9 @@ public partial class WysiwygEditorControl : UserControl
 		overlay.Foreground = SolidColorBrush.Parse("#6B7280");
 
 		// Container for overlay + editable
-		var stackPanel = new Panel();
-		stackPanel.Children.Add(overlay);
-		stackPanel.Children.Add(tb);
+		var overlayHost = new Panel();
+		overlayHost.Children.Add(overlay);
+		overlayHost.Children.Add(tb);
 
 		tb.GotFocus += (_, _) =>
 		{
@@ -218,19 +218,19 @@ public partial class WysiwygEditorControl : UserControl
 			Padding = new Thickness(12, 6, 8, 6),
 			Margin = new Thickness(0, 4, 0, 4),
 			CornerRadius = new CornerRadius(0, 6, 6, 0),
-			Child = stackPanel
+			Child = overlayHost
 		};
 		var addBtn = CreateAddParagraphButton();
 		var containerPanel = new StackPanel { Spacing = 0 };
 		containerPanel.Children.Add(border);
 		containerPanel.Children.Add(addBtn);
-		var utb = new EditableBlock(BlockType.Quote, tb, containerPanel, 2, null);
+		var quoteBlock = new EditableBlock(BlockType.Quote, tb, containerPanel, 2, null);
 		addBtn.Click += (_, _) =>
 		{
-			int idx = _blocks.IndexOf(utb);
+			int idx = _blocks.IndexOf(quoteBlock);
 			if (idx >= 0) InsertBlockAfter(idx, BlockType.Paragraph, "");
 		};
-		return utb;
+		return quoteBlock;
 	}
 
 	private EditableBlock? CreateImagePreviewBlock(LinkInline imgLink)
@@ -308,15 +308,15 @@ public partial class WysiwygEditorControl : UserControl
 
 				// Image blocks are stored as paragraphs whose text is the markdown source, so the
 				// hidden TextBox keeps the image in the document content.
-				var utb = new EditableBlock(BlockType.Paragraph, imgTb, stack, 2, null);
+				var imageBlock = new EditableBlock(BlockType.Paragraph, imgTb, stack, 2, null);
 
 				addBtn.Click += (_, _) =>
 				{
-					int idx = _blocks.IndexOf(utb);
+					int idx = _blocks.IndexOf(imageBlock);
 					if (idx >= 0) InsertBlockAfter(idx, BlockType.Paragraph, "");
 				};
 
-				return utb;
+				return imageBlock;
 			}
 		}
 		catch { }
