@@ -13,7 +13,6 @@ using NavigationPage = Synenia.App.Core.Models.NavigationPage;
 using Synenia.App.Core.Services;
 using System;
 using System.Linq;
-using System.Windows.Input;
 
 namespace Synenia.App.Avalonia.Views;
 
@@ -72,7 +71,7 @@ public partial class MainWindow : Window
         if (DataContext is not MainWindowViewModel vm) return;
         if (!vm.Onboarding.ShouldAutoOpen()) return;
 
-        Dispatcher.UIThread.Post(() => ((ICommand)vm.Onboarding.OpenCommand).Execute(null), DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(() => vm.Onboarding.OpenCommand.Execute(null), DispatcherPriority.Background);
     }
 
     private void OnWireViewModelEvents(object? sender, EventArgs e)

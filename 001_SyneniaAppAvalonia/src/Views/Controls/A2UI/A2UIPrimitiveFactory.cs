@@ -734,14 +734,13 @@ public static class A2UIPrimitiveFactory
                     // before that happens.
                     using var ms = new MemoryStream(bytes);
                     var bitmap = new global::Avalonia.Media.Imaging.Bitmap(ms);
-                    var img = new global::Avalonia.Controls.Image
+                    return new global::Avalonia.Controls.Image
                     {
                         Source = bitmap,
                         Stretch = Stretch.Uniform,
                         MaxWidth = 720,
                         Margin = new Thickness(0, 4, 0, 4)
                     };
-                    return img;
                 }
                 catch (Exception ex)
                 {
@@ -1403,10 +1402,10 @@ public static class A2UIPrimitiveFactory
         // headerVariants.
         bool isMinimal = string.Equals(headerVariant, "minimal", StringComparison.OrdinalIgnoreCase);
         var foreground = isMinimal
-            ? (IBrush)FindBrush("TextPrimary", Brushes.Black)
+            ? FindBrush("TextPrimary", Brushes.Black)
             : (IBrush)Brushes.White;
         var alphaForeground = isMinimal
-            ? (IBrush)FindBrush("TextMuted", Brushes.Gray)
+            ? FindBrush("TextMuted", Brushes.Gray)
             : (IBrush)new SolidColorBrush(Color.FromArgb(0xDC, 0xFF, 0xFF, 0xFF));
 
         // Eyebrow row: optional icon chip + title/subtitle stack.

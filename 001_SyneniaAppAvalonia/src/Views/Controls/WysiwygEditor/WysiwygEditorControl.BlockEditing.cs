@@ -41,10 +41,8 @@ public partial class WysiwygEditorControl : UserControl
             MinHeight = 24,
         };
 
-        var editor = tb;
-
         // Track focus for toolbar actions
-        tb.GotFocus += (_, _) => _focusedBlockIndex = _blocks.FindIndex(c => c.Editor == editor);
+        tb.GotFocus += (_, _) => _focusedBlockIndex = _blocks.FindIndex(c => c.Editor == tb);
 
         // Ctrl+Click on links to navigate or open externally. Handled events too, because the
         // TextBox takes the press first (and moves the caret onto the clicked link).
@@ -345,8 +343,7 @@ public partial class WysiwygEditorControl : UserControl
         var overlay = CreateFormattedOverlay(text, 14);
         overlay.LineHeight = 24;
 
-        var grid = new Panel { Margin = new Thickness(0, 3, 0, 3) };
-        Panel container = grid;
+        var container = new Panel { Margin = new Thickness(0, 3, 0, 3) };
         editor.Margin = new Thickness(0);
         container.Children.Add(overlay);
         container.Children.Add(editor);

@@ -376,8 +376,7 @@ public partial class WysiwygEditorControl
             row.Children.Add(new TextBlock { Text = cmd.Label, FontSize = 13, VerticalAlignment = VerticalAlignment.Center });
 
             btn.Content = row;
-            var captured = cmd;
-            btn.Click += (_, _) => InsertSlashCommand(anchorTextBox, captured);
+            btn.Click += (_, _) => InsertSlashCommand(anchorTextBox, cmd);
             _slashList.Children.Add(btn);
         }
 
@@ -594,8 +593,7 @@ public partial class WysiwygEditorControl
             });
             btn.Content = content;
 
-            var captured = tag;
-            btn.Click += (_, _) => InsertTagCompletion(anchorTextBox, captured);
+            btn.Click += (_, _) => InsertTagCompletion(anchorTextBox, tag);
             _tagList.Children.Add(btn);
         }
 

@@ -156,8 +156,6 @@ namespace Synenia.App.Avalonia.Views.Controls.WysiwygEditor
 
             foreach (var file in matching)
             {
-                // Each button's handler gets its own copy of the name to insert.
-                var captured = file;
                 var btn = new Button
                 {
                     HorizontalAlignment       = global::Avalonia.Layout.HorizontalAlignment.Stretch,
@@ -187,7 +185,7 @@ namespace Synenia.App.Avalonia.Views.Controls.WysiwygEditor
                         }
                     }
                 };
-                btn.Click += (_, _) => InsertLinkCompletion(anchorTextBox, captured);
+                btn.Click += (_, _) => InsertLinkCompletion(anchorTextBox, file);
                 _linkList.Children.Add(btn);
             }
 
