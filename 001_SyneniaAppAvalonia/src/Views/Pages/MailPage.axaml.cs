@@ -87,10 +87,7 @@ public partial class MailPage : UserControl
                 var body = doc.DocumentNode.SelectSingleNode("//body") ?? doc.DocumentNode;
 
                 var panel = new StackPanel { Spacing = 8 };
-                if (HasOnlyInlineContent(body) && !string.IsNullOrWhiteSpace(HtmlText(body)))
-                    panel.Children.Add(BuildInlineParagraph(body));
-                else
-                    RenderHtmlNode(body, panel);
+                RenderBlock(body, panel);
 
                 if (panel.Children.Count > 0)
                 {
@@ -288,19 +285,29 @@ public partial class MailPage : UserControl
 
                 default:
                 {
-                    if (HasOnlyInlineContent(child))
-                    {
-                        // Render as paragraph
-                        if (!string.IsNullOrWhiteSpace(HtmlText(child)))
-                            target.Children.Add(BuildInlineParagraph(child));
-                    }
-                    else
-                    {
-                        RenderHtmlNode(child, target);
-                    }
+                    RenderBlock(child, target);
                     break;
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// A node holding only inline content becomes one paragraph, or nothing when it has no text;
+    /// any other node is walked for its blocks. The body itself goes through here too, so text
+    /// straight under it shows.
+    /// </summary>
+    private static void RenderBlock(HtmlNode node, StackPanel target)
+    {
+        if (HasOnlyInlineContent(node))
+        {
+            // Render as paragraph
+            if (!string.IsNullOrWhiteSpace(HtmlText(node)))
+                target.Children.Add(BuildInlineParagraph(node));
+        }
+        else
+        {
+            RenderHtmlNode(node, target);
         }
     }
 
