@@ -177,7 +177,7 @@ public class SkillsTests
     {
         var personal = Directory.CreateTempSubdirectory("skills-app-").FullName;
         HeadlessApp.Services.GetRequiredService<SkillsSettings>().AutoTrustDirectory = personal;
-        var (server, _) = StartSources();
+        var (server, data) = StartSources();
         using var remote = server;
         var page = new SkillsManagerPage { DataContext = new Env().Manager() };
         var window = new Window { Content = page };
@@ -204,6 +204,11 @@ public class SkillsTests
         var record = Assert.Single(SkillTrustService.GetInstallationRecords(Path.Combine(personal, "meeting-notes", ".trust_db.json")));
         Assert.Equal("exampleowner/skills?path=skills/meeting-notes", record.Source);
         Assert.True(File.Exists(Path.Combine(personal, "meeting-notes", "SKILL.md")));
+
+        // A new commit of a skill the trust database already holds installs without the review dialog.
+        File.AppendAllText(Path.Combine(data, "github", "exampleowner", "skills", "skills", "meeting-notes", "SKILL.md"), "Keep it short.\n");
+        await import.ImportSelectedGitHubCommand.ExecuteAsync(null);
+        Assert.EndsWith("Keep it short.\n", File.ReadAllText(Path.Combine(personal, "meeting-notes", "SKILL.md")));
 
         // A trusted source installs without the review dialog.
         Config.UpdateSetting("Skills:TrustedSources", """["exampleowner/skills"]""");

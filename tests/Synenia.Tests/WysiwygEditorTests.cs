@@ -268,6 +268,16 @@ public class WysiwygEditorTests
 
         ClickAt(window, tb, 7, RawInputModifiers.Control);
         Assert.Equal("beta.md", vm.CurrentFileName);
+
+        // A link to a program on disk is not handed to the shell.
+        var (script, marker) = (Path.Combine(dir, "run.sh"), Path.Combine(dir, "ran"));
+        File.WriteAllText(script, $"#!/bin/sh\ntouch '{marker}'\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        tb = Blocks(editor)[1].Editor!;
+        tb.Text = $"[run]({script})";
+        ClickAt(window, tb, 2, RawInputModifiers.Control);
+        Thread.Sleep(500);
+        Assert.False(File.Exists(marker));
         window.Close();
     }
 
@@ -298,6 +308,18 @@ public class WysiwygEditorTests
             window.KeyPress(Key.F, RawInputModifiers.Control, PhysicalKey.F, "f");
             Dispatcher.UIThread.RunJobs();
             Assert.All(cells, c => Assert.NotEqual(Colors.Transparent, ((ISolidColorBrush)c.Foreground!).Color));
+
+            // Bold wraps a selection made right to left.
+            var paragraph = Blocks(editor)[1].Editor!;
+            paragraph.Focus();
+            (paragraph.SelectionStart, paragraph.SelectionEnd) = (3, 0);
+            editor.FindControl<Button>("BubbleBtnBold")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal("**two**", paragraph.Text);
+            // A paragraph whose first line becomes a heading keeps its further lines when it loses focus.
+            paragraph.Text = "# Two\nthree";
+            Blocks(editor)[0].Editor!.Focus();
+            Dispatcher.UIThread.RunJobs();
+            Assert.StartsWith("## one\n\n# Two\n\nthree\n\n| A", editor.Text);
             window.Close();
         }
         finally

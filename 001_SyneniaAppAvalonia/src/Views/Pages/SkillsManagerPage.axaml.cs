@@ -188,7 +188,7 @@ public partial class SkillsManagerPage : UserControl
                 if (ok)
                 {
                     dialog.ShowToast("Already in trust database — skipping review");
-                    return false;
+                    return true;
                 }
             }
 

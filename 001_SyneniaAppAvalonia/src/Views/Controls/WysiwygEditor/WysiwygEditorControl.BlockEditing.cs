@@ -414,7 +414,8 @@ public partial class WysiwygEditorControl : UserControl
         try
         {
             var src = text + "\n";
-            var firstBlock = Markdig.Markdown.Parse(src, Pipeline).FirstOrDefault();
+            var doc = Markdig.Markdown.Parse(src, Pipeline);
+            var firstBlock = doc.FirstOrDefault();
             if (firstBlock is null) return;
 
             var newBlock = ConvertBlock(firstBlock, src);
@@ -429,6 +430,13 @@ public partial class WysiwygEditorControl : UserControl
             _blocks.RemoveAt(idx);
             _blocks.Insert(idx, newBlock);
             _blocksPanel?.Children.Insert(idx, newBlock.Control);
+            // The paragraph's further lines stay below the new block as they parse.
+            foreach (var rest in doc.Skip(1))
+            {
+                if (ConvertBlock(rest, src) is not { } restBlock) continue;
+                _blocks.Insert(++idx, restBlock);
+                _blocksPanel?.Children.Insert(idx, restBlock.Control);
+            }
             Text = SerializeToMarkdown();
             _suppressChange = false;
         }
@@ -605,7 +613,11 @@ public partial class WysiwygEditorControl : UserControl
             };
             externalItem.Click += (_, _) =>
             {
-                // Hands the URL to the OS shell. A failure to launch is ignored.
+                // Hands a web or mail address to the OS shell; a path or another scheme could start a
+                // program, so it is not opened. A failure to launch is ignored.
+                if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)
+                    || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeMailto))
+                    return;
                 try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
             };
             menu.Items.Add(externalItem);
@@ -679,8 +691,9 @@ public partial class WysiwygEditorControl : UserControl
         if (block?.Editor == null) return;
         var editor = block.Editor;
         var text = editor.Text ?? "";
-        var start = editor.SelectionStart;
-        var end = editor.SelectionEnd;
+        // A selection made right to left has its end before its start.
+        var start = Math.Min(editor.SelectionStart, editor.SelectionEnd);
+        var end = Math.Max(editor.SelectionStart, editor.SelectionEnd);
         var selLength = end - start;
 
         if (selLength > 0)
